@@ -1,0 +1,10 @@
+namespace Graph3D
+{
+    /// <summary>
+    /// Whether the app is computing values or drawing graphs.
+    /// </summary>
+    public enum AppMode
+    {
+        Calculate, Visualize
+    }
+}

@@ -1,0 +1,10 @@
+namespace Graph3D
+{
+    /// <summary>
+    /// The three coordinate axes.
+    /// </summary>
+    public enum Axis
+    {
+        X, Y, Z
+    }
+}

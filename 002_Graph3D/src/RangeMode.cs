@@ -1,0 +1,10 @@
+namespace Graph3D
+{
+    /// <summary>
+    /// Selects a Cartesian or a trigonometric axis range.
+    /// </summary>
+    public enum RangeMode
+    {
+        Cartesian, Trigonometric
+    }
+}
