@@ -80,7 +80,7 @@ namespace Graph3D {
 				return 0;
 			// Same as (To-From)/Step + 1 then rounded up: From=-5, To=5, Steps=100 gives Step 0.1
 			// and 101 values.
-			return (int) Math.Ceiling ((To - From) * (1d / Step) + 1 / Step);
+			return (int) Math.Ceiling ((To - From) * (1d / Step) + 1);
 		}
 
 		/// <summary>

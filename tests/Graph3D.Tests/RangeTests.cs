@@ -1,0 +1,33 @@
+using System;
+using Graph3D;
+using Graph3D.Resources;
+using Xunit;
+
+namespace Graph3D.Tests {
+	public class RangeTests {
+		[Fact]
+		public void RangeRejectsEmptyOrStepless () {
+			Assert.Throws<ArgumentOutOfRangeException> (() => new Range (1, 1));
+			Assert.Throws<ArgumentOutOfRangeException> (() => new Range (0, 1, 0));
+			Assert.Throws<NotSupportedException> (() => new Range (0, 1, (FunctionType) 0));
+		}
+
+		[Fact]
+		public void RangeCountsAndStepsByFunctionType () {
+			Assert.Equal (101, Range.DefaultCartesian.Count ());
+			Assert.Equal (0, default (Range).Count ());
+			Assert.Equal (360, new Range (0, 2, FunctionType.Polar).Steps);
+			Assert.Equal (10, new Range (-5, 5, FunctionType.Vector3D, Axis.Z).Steps);
+			Assert.Equal (5, new Range (-5, 5, FunctionType.Vector3D).Steps);
+			var deg = Range.DefaultPolar.ToDegree ();
+			Assert.Equal (360, deg.To, 6);
+			Assert.Equal (new Range (-5, 5, 100), Range.DefaultCartesian);
+		}
+
+		[Fact]
+		public void AppResourcesReadThroughResourceManager () {
+			Assert.Equal ("Insert save name", AppResources.SavePlaceholder);
+			Assert.Equal ("Insert save name", AppResources.ResourceManager.GetString ("SavePlaceholder"));
+		}
+	}
+}
