@@ -3,6 +3,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using System.Windows.Controls;
 using Microsoft.Xna.Framework.Graphics;
+using IDrawable = System.Windows.IDrawable;
 
 namespace Graph3D.Components
 {
