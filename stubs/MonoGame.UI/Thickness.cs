@@ -14,12 +14,12 @@ namespace System.Windows
             Bottom = bottom;
         }
 
-        public float Left { get; set; }
+        public float Left { get; }
 
-        public float Top { get; set; }
+        public float Top { get; }
 
-        public float Right { get; set; }
+        public float Right { get; }
 
-        public float Bottom { get; set; }
+        public float Bottom { get; }
     }
 }

@@ -57,7 +57,7 @@ namespace Primitives
         {
             vertexBuffer = new VertexBuffer(graphicsDevice, typeof(VertexPositionNormalColor), vertices.Count, BufferUsage.None);
             vertexBuffer.SetData(vertices.ToArray());
-            indexBuffer = new IndexBuffer(graphicsDevice, typeof(ushort), indices.Count, BufferUsage.None);
+            indexBuffer = new IndexBuffer(graphicsDevice, IndexElementSize.SixteenBits, indices.Count, BufferUsage.None);
             indexBuffer.SetData(indices.ToArray());
             effect = new BasicEffect(graphicsDevice);
             effect.EnableDefaultLighting();

@@ -61,7 +61,7 @@ namespace Graph3D.Primitives
             vertexBuffer.SetData(vertices.ToArray());
 
             // Create a buffer to hold indices
-            indexBuffer = new IndexBuffer(graphicsDevice, typeof(ushort), indices.Count, BufferUsage.None);
+            indexBuffer = new IndexBuffer(graphicsDevice, IndexElementSize.SixteenBits, indices.Count, BufferUsage.None);
             indexBuffer.SetData(indices.ToArray());
 
             // Create a BasicEffect, which will be used to render the primitive.
