@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages="xvfb xauth libsdl2-2.0-0 libgl1 libgl1-mesa-dri libopenal1 libfreeimage-dev fonts-dejavu-core fonts-oflb-asana-math aapt android-framework-res"
+packages="xvfb xauth libsdl2-2.0-0 libgl1 libgl1-mesa-dri libopenal1 libfreeimage-dev libfreetype-dev fonts-dejavu-core fonts-oflb-asana-math aapt android-framework-res"
 missing=""
 for p in $packages; do
 	dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
