@@ -179,8 +179,6 @@ namespace Android.App
 
         public FragmentManager ChildFragmentManager => childFragmentManager ?? (childFragmentManager = new FragmentManager(Activity, this));
 
-        public bool IsAdded => View != null;
-
         public virtual void OnCreate(Bundle savedInstanceState)
         {
         }
@@ -227,11 +225,7 @@ namespace Android.App
 
         Activity Owner => activity ?? parent.Activity;
 
-        public IReadOnlyList<Fragment> Fragments => added.Select(a => a.fragment).ToList();
-
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
-
-        public Fragment FindFragmentByTag(string tag) => added.FirstOrDefault(a => a.tag == tag).fragment;
 
         internal void Add(int containerId, Fragment fragment, string tag)
         {
@@ -303,12 +297,6 @@ namespace Android.App
                 manager.RemoveIn(containerViewId);
                 manager.Add(containerViewId, fragment, null);
             });
-            return this;
-        }
-
-        public FragmentTransaction Remove(Fragment fragment)
-        {
-            operations.Add(() => manager.Remove(fragment));
             return this;
         }
 
@@ -439,12 +427,6 @@ namespace Android.App
             }
 
             public AlertDialog Create() => dialog;
-
-            public AlertDialog Show()
-            {
-                dialog.Show();
-                return dialog;
-            }
         }
     }
 }

@@ -448,7 +448,7 @@ namespace Android.Views
     /// Builds view trees from Resources/layout/NAME.xml. A plain tag names Android.Widget.X or
     /// Android.Views.X, a dotted tag the class of that full name (case-insensitive);
     /// android:id="@+id/x" gives the id of Resource.Id.x; the attributes the app relies on are read
-    /// (id, text, visibility, enabled, clickable, checked, max, progress, layout_width/height/weight).
+    /// (id, text, visibility, enabled, clickable, checked, max, progress, layout_width/height/weight/margins).
     /// </summary>
     public class LayoutInflater : Java.Lang.Object
     {
@@ -493,17 +493,7 @@ namespace Android.Views
         {
             string A(string name) => (string)element.Attribute(AndroidNs + name);
 
-            View view;
-            if (element.Name.LocalName == "include")
-            {
-                string layout = (string)element.Attribute("layout");
-                string file = System.IO.Path.Combine(Resources.Root, "layout", layout.Substring(layout.IndexOf('/') + 1).ToLowerInvariant() + ".xml");
-                view = Build(XDocument.Load(file).Root, parent);
-            }
-            else
-            {
-                view = (View)Activator.CreateInstance(TypeOf(element.Name.LocalName), Context);
-            }
+            var view = (View)Activator.CreateInstance(TypeOf(element.Name.LocalName), Context);
 
             if (A("id") != null)
             {
@@ -547,6 +537,14 @@ namespace Android.Views
                 {
                     linear.Weight = float.Parse(A("layout_weight"), System.Globalization.CultureInfo.InvariantCulture);
                 }
+                if (layoutParams is ViewGroup.MarginLayoutParams margins)
+                {
+                    int all = A("layout_margin") != null ? Resources.Pixels(A("layout_margin")) : 0;
+                    margins.LeftMargin = A("layout_marginLeft") != null ? Resources.Pixels(A("layout_marginLeft")) : all;
+                    margins.TopMargin = A("layout_marginTop") != null ? Resources.Pixels(A("layout_marginTop")) : all;
+                    margins.RightMargin = A("layout_marginRight") != null ? Resources.Pixels(A("layout_marginRight")) : all;
+                    margins.BottomMargin = A("layout_marginBottom") != null ? Resources.Pixels(A("layout_marginBottom")) : all;
+                }
                 view.LayoutParameters = layoutParams;
             }
 
@@ -557,7 +555,7 @@ namespace Android.Views
                     group.AddView(Build(child, group));
                 }
             }
-            else if (element.HasElements && element.Name.LocalName != "include")
+            else if (element.HasElements)
             {
                 throw new InvalidOperationException($"InflateException: <{element.Name.LocalName}> is not a ViewGroup and cannot hold children");
             }

@@ -152,13 +152,6 @@ namespace Android.Widget
         }
     }
 
-    public class CheckBox : CompoundButton
-    {
-        public CheckBox(Context context) : base(context)
-        {
-        }
-    }
-
     /// <summary>A tap only checks it; in a RadioGroup checking it unchecks the others.</summary>
     public class RadioButton : CompoundButton
     {
