@@ -1,0 +1,7 @@
+// Replaces the xFunc.Maths library: the formatter type TextExpression.ToString(IFormatter) names.
+namespace xFunc.Maths.Analyzers.Formatters
+{
+    public interface IFormatter
+    {
+    }
+}

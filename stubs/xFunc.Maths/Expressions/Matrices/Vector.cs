@@ -1,0 +1,28 @@
+// Replaces the xFunc.Maths library: a vector literal {a, b, ...}. Evaluation: part 3.
+using System;
+
+namespace xFunc.Maths.Expressions.Matrices
+{
+    public class Vector : DifferentParametersExpression
+    {
+        public Vector(int size) : base(new IExpression[size], size)
+        {
+        }
+
+        public IExpression this[int index]
+        {
+            get { return Arguments[index]; }
+            set { Arguments[index] = value; if (value != null) value.Parent = this; }
+        }
+
+        public override object Execute(ExpressionParameters parameters)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override string ToString()
+        {
+            return "{" + string.Join(", ", (object[])Arguments) + "}";
+        }
+    }
+}

@@ -1,0 +1,28 @@
+// Replaces the xFunc.Maths library: sum(body, from, to, increment, variable). Evaluation: part 2.
+using System;
+
+namespace xFunc.Maths.Expressions.Statistical
+{
+    public class Sum : DifferentParametersExpression
+    {
+        public Sum(IExpression body, IExpression from, IExpression to, IExpression increment, Variable variable)
+            : base(new[] { body, from, to, increment, variable }, 5)
+        {
+        }
+
+        public IExpression Body => Arguments[0];
+
+        public IExpression From => Arguments[1];
+
+        public IExpression To => Arguments[2];
+
+        public IExpression Increment => Arguments[3];
+
+        public Variable Variable => Arguments[4] as Variable;
+
+        public override object Execute(ExpressionParameters parameters)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
