@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using xFunc.Maths.Expressions;
 using xFunc.Maths.Expressions.Collections;
-using xFunc.Maths.Expressions.Visitor;
 
 namespace Graph3D.Graphs
 {

@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using xFunc.Maths;
 using xFunc.Maths.Expressions;
 using xFunc.Maths.Expressions.Collections;
-using xFunc.Maths.Expressions.Matrices;
 
 namespace Graph3D.Graphs
 {

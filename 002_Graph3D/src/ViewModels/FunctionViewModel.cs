@@ -22,7 +22,7 @@ using xFunc.Maths.Expressions.Statistical;
 using xFunc.Maths.Expressions.Programming;
 using xFunc.Maths.Expressions.ComplexNumbers;
 using xFunc.Maths;
-using xFunc.Maths.Analyzers.Expressions;
+using Vector = xFunc.Maths.Expressions.Matrices.Vector;
 using Timer = System.Timers.Timer;
 
 namespace Graph3D.ViewModels
@@ -1192,9 +1192,6 @@ namespace Graph3D.ViewModels
                         case "max":
                             text.InsertMax();
                             break;
-                        case "avg":
-                            text.InsertAvg();
-                            break;
                         case "lcm":
                             text.InsertLCM();
                             break;
@@ -1448,7 +1445,7 @@ namespace Graph3D.ViewModels
             TextExpression text = InputExtensions.AsText(exp);
             if (text != null)
             {
-                text.Remove();
+                text.Remove(false);
             }
             else if (InputExtensions.IsVariable(exp))
             {
@@ -1842,7 +1839,7 @@ namespace Graph3D.ViewModels
                 {
                     expression = parser.Parse(expressionText);
                     // detect solve
-                    if(expression is Solve)
+                    if(expression is xFunc.Maths.Expressions.Solve)
                     {
                         return true;
                     }
@@ -2036,7 +2033,7 @@ namespace Graph3D.ViewModels
                     expressionParameters.Variables["θ"] = 0;
 
                     expression = parser.Parse(result);
-                    if(expression is Solve)
+                    if(expression is xFunc.Maths.Expressions.Solve)
                     {
                         return typeof(double[]);
                     }

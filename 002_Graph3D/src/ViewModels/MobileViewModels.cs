@@ -5,7 +5,6 @@ using xFunc.Maths.Expressions;
 using System;
 using GalaSoft.MvvmLight.Ioc;
 using CommonServiceLocator;
-using xFunc.Maths.Tools;
 using xFunc.Maths;
 using Graph3DAlgebra;
 using GalaSoft.MvvmLight.Messaging;
