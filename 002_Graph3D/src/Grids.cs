@@ -11,6 +11,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 using System;
 using System.Globalization;
+using Plane = Graph3D.Components.Plane;
 
 #endregion
 

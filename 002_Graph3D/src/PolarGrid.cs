@@ -98,7 +98,7 @@ namespace Graph3D
                 for (float r = 1; r <= MAX_X; r += 1)
                 {
                     polarGraph.WireAlpha = 1f;
-                    polarGraph.Draw(gameTime, world * Matrix.CreateScale(r), view, projection, gridAlpha: 0.07f);
+                    polarGraph.Draw(gameTime, world * Matrix.CreateScale(r), view, projection, alpha: 0.07f);
                 }
             }
 

@@ -1,4 +1,3 @@
-using Graph3D.Extensions;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
@@ -6,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using xFunc.Maths.Expressions;
 using xFunc.Maths.Expressions.Collections;
-using xFunc.Maths.Expressions.Visitor;
 
 namespace Graph3D.Graphs
 {

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Numerics;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Graph3D.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using System.Globalization;
 
@@ -22,8 +21,8 @@ using xFunc.Maths.Expressions.Statistical;
 using xFunc.Maths.Expressions.Programming;
 using xFunc.Maths.Expressions.ComplexNumbers;
 using xFunc.Maths;
-using xFunc.Maths.Analyzers.Expressions;
 using Timer = System.Timers.Timer;
+using Vector = xFunc.Maths.Expressions.Matrices.Vector;
 
 namespace Graph3D.ViewModels
 {
@@ -672,7 +671,7 @@ namespace Graph3D.ViewModels
         private string FormatComplex(Complex complex, ComplexMode complexMode)
         {
             // Any ComplexMode other than rectangular or polar yields empty text.
-            if (complexMode == ComplexMode.Rectangular)
+            if (complexMode == ComplexMode.Rectangle)
             {
                 return FormatHelper.FormatRectangular(complex, 10, 17, 7);
             }
@@ -1192,9 +1191,6 @@ namespace Graph3D.ViewModels
                         case "max":
                             text.InsertMax();
                             break;
-                        case "avg":
-                            text.InsertAvg();
-                            break;
                         case "lcm":
                             text.InsertLCM();
                             break;
@@ -1448,7 +1444,7 @@ namespace Graph3D.ViewModels
             TextExpression text = InputExtensions.AsText(exp);
             if (text != null)
             {
-                text.Remove();
+                text.Remove(false);
             }
             else if (InputExtensions.IsVariable(exp))
             {

@@ -149,7 +149,7 @@ namespace Graph3D.ViewModels
             set
             {
                 // Raised on every assignment, even when the state is unchanged.
-                Graph3DGame.Current.RotationState = value ? RotationState.Running : RotationState.Stopped;
+                Graph3DGame.Current.RotationState = value ? RotationState.Running : RotationState.Paused;
                 RaisePropertyChanged(nameof(IsRotating));
             }
         }

@@ -5,9 +5,7 @@ using xFunc.Maths.Expressions;
 using System;
 using GalaSoft.MvvmLight.Ioc;
 using CommonServiceLocator;
-using xFunc.Maths.Tools;
 using xFunc.Maths;
-using Graph3DAlgebra;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace Graph3D.ViewModels

@@ -669,7 +669,7 @@ namespace xFunc.Maths
                     float y = rc.Y / 2 - size.Y / 2;
                     // Operators stay at full brightness while other characters follow the focus
                     // dimming.
-                    DrawCharacter(ch, batch, new Vector2(position.X + width, position.Y + y), ch.IsOperator() ? 1f : bright, scale, transform);
+                    DrawCharacter(ch, batch, new Vector2(position.X + width, position.Y + y), InputHelper.IsOperator(ch) ? 1f : bright, scale, transform);
                     AddCharacterBounds(exp, new RectangleF(position.X + width, position.Y + y, size.X, size.Y));
                     width += size.X;
                 }
@@ -1313,10 +1313,10 @@ namespace xFunc.Maths
                     float height = 0;
                     foreach (var ch in hint)
                     {
-                        Vector2 size = MeasureCharacter(ch, Fonts.Hint) * scale * 0.8f;
-                        width += size.X;
-                        if (size.Y > height)
-                            height = size.Y;
+                        Vector2 hintSize = MeasureCharacter(ch, Fonts.Hint) * scale * 0.8f;
+                        width += hintSize.X;
+                        if (hintSize.Y > height)
+                            height = hintSize.Y;
                     }
 
                     if (width < MinSize.X)
