@@ -738,15 +738,13 @@ namespace Graph3D
             graphs[index] = graph;
             graph.Initialize();
 
-            // Cart3D and Sphere start building in Initialize; a change of IsComplexEnabled
-            // rebuilds by itself.
-            bool started = graph is Cart3DGraph || graph is SphereGraph;
-            if (graph.IsComplexEnabled != settings.Complex)
+            // Cart3D and Sphere start building in Initialize; a change of IsComplexEnabled (read
+            // by Cart2D only) rebuilds by itself.
+            if (graph is Cart2DGraph && graph.IsComplexEnabled != settings.Complex)
             {
                 graph.IsComplexEnabled = settings.Complex;
-                started = true;
             }
-            if (!started)
+            else if (!(graph is Cart3DGraph || graph is SphereGraph))
             {
                 graph.CreateAsync();
             }

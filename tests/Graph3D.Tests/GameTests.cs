@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Threading;
+using GalaSoft.MvvmLight.Ioc;
+using Graph3D.Interfaces;
+using Graph3D.ViewModels;
+using Microsoft.Xna.Framework.Graphics;
+using xFunc.Maths.Expressions;
+using Xunit;
+
+namespace Graph3D.Tests
+{
+    /// <summary>
+    /// Runs one game on its own thread, as the host does; the tests play the UI thread.
+    /// </summary>
+    public sealed class GameFixture : IDisposable
+    {
+        private readonly Thread thread;
+
+        public GameFixture()
+        {
+            if (!SimpleIoc.Default.IsRegistered<IFeedbackService>())
+            {
+                SimpleIoc.Default.Register<IFeedbackService>(() => null);
+            }
+
+            var started = new ManualResetEventSlim();
+            thread = new Thread(() =>
+            {
+                Game = new Graph3DGame();
+                Game.Initialized += (s, e) => started.Set();
+                Game.Run();
+            });
+            thread.Start();
+            Assert.True(started.Wait(TimeSpan.FromMinutes(2)));
+            Main = ViewModelLocator.SharedLocator.Main;
+
+            // The game hands the view models their values on the thread that set a function
+            // first: here, in order, on the game thread itself.
+            SynchronizationContext.SetSynchronizationContext(new InlineContext());
+            Game.CurrentFunctionG = Game.CurrentFunctionG;
+        }
+
+        public Graph3DGame Game { get; private set; }
+
+        public MainViewModel Main { get; }
+
+        public void Dispose()
+        {
+            Game.GameThreadContext.Post(_ => Game.Exit(), null);
+            thread.Join(TimeSpan.FromSeconds(30));
+        }
+
+        private sealed class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => d(state);
+        }
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+
+    [Collection("Game")]
+    public class GameTests
+    {
+        private const AngleMeasurement Rad = AngleMeasurement.Radian;
+        private readonly GameFixture fixture;
+
+        public GameTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        public static TheoryData<FunctionType> FunctionTypes()
+        {
+            var data = new TheoryData<FunctionType>();
+            foreach (FunctionType type in Enum.GetValues(typeof(FunctionType)))
+            {
+                data.Add(type);
+            }
+            return data;
+        }
+
+        private static Function Create(FunctionType type)
+        {
+            switch (type)
+            {
+                case FunctionType.FuncFX: return new Function("sin(x)", Rad) { FnType = type };
+                case FunctionType.FuncFXY: return new Function("x*y", Rad);
+                case FunctionType.Polar: return new Function("2+sin(θ)", Rad) { FnType = type };
+                case FunctionType.Sphere: return new Function("3", Rad) { FnType = type };
+                case FunctionType.Param2D: return new Function("cos(x)", "sin(x)", Rad);
+                case FunctionType.FuncUV: return new Function("x", "y", "x*y", Rad);
+                case FunctionType.Vector2D: return Function.CreateVector2D("y", "x", Rad);
+                case FunctionType.Vector3D: return Function.CreateVector3D("y", "x", "z", Rad);
+                case FunctionType.Implicit2D: return Function.CreateImplicit2D("x^2+y^2==4", Rad);
+                case FunctionType.Implicit3D: return Function.CreateImplicit3D("x^2+y^2+z^2==16", Rad);
+                default: return Function.CreateContour2D("x*y", Rad);
+            }
+        }
+
+        /// <summary>
+        /// Shows f alone and waits for the legend of its built graph.
+        /// </summary>
+        private Legend.GraphInfo Show(Function f)
+        {
+            var old = fixture.Main.Legend;
+            fixture.Game.CurrentFunctionF = f;
+            fixture.Game.CurrentFunctionG = null;
+            fixture.Game.CurrentFunctionH = null;
+            return WaitForLegend(old, f.FnType);
+        }
+
+        private Legend.GraphInfo WaitForLegend(Legend old, FunctionType type)
+        {
+            var until = DateTime.Now.AddMinutes(1);
+            while (DateTime.Now < until)
+            {
+                var legend = fixture.Main.Legend;
+                if (legend != old && legend?.GraphFLeft?.FnType == type)
+                {
+                    return legend.GraphFLeft;
+                }
+                Thread.Sleep(20);
+            }
+            throw new TimeoutException("no legend for " + type);
+        }
+
+        [Theory]
+        [MemberData(nameof(FunctionTypes))]
+        public void EachFunctionTypeBuildsItsGraph(FunctionType type)
+        {
+            var info = Show(Create(type));
+
+            Assert.True(double.IsFinite(info.MinValue) && double.IsFinite(info.MaxValue), info.MinValue + " " + info.MaxValue);
+            Assert.True(info.MinValue <= info.MaxValue);
+            Assert.Equal(type == FunctionType.FuncFXY || type == FunctionType.FuncUV || type == FunctionType.Sphere ||
+                type == FunctionType.Vector3D || type == FunctionType.Implicit3D, fixture.Game.IsDarkMode);
+            Assert.Same(fixture.Game.CurrentFunctionF, Settings.Current.LastFunctionF);
+        }
+
+        [Fact]
+        public void RangesFollowSettings()
+        {
+            int x = Settings.Current.RangeX;
+            Assert.Equal(x, Show(new Function("x", Rad)).MaxValue, 0);
+
+            var old = fixture.Main.Legend;
+            Settings.Current.RangeX = x + 5;
+            try
+            {
+                // The graph of x is built again over the new range.
+                Assert.Equal(x + 5, WaitForLegend(old, FunctionType.FuncFXY).MaxValue, 0);
+                Assert.Equal(-(x + 5), fixture.Game.RangeX.From);
+                Assert.Equal(Settings.Current.RangeY, fixture.Game.RangeY.To);
+            }
+            finally
+            {
+                old = fixture.Main.Legend;
+                Settings.Current.RangeX = x;
+                WaitForLegend(old, FunctionType.FuncFXY);
+            }
+        }
+
+        [Fact]
+        public void SettingTheTimeRebuildsAGraphThatUsesT()
+        {
+            fixture.Game.ResetTime();
+            var f = new Function("x*t", Rad) { FnType = FunctionType.FuncFX };
+            Assert.Equal(0, Show(f).MaxValue);
+            Assert.True(fixture.Game.ContainsTimeVariable());
+
+            var old = fixture.Main.Legend;
+            fixture.Game.CurrentTimeVar = 0.5f;
+            var info = WaitForLegend(old, FunctionType.FuncFX);
+
+            Assert.True(info.MaxValue > 1, info.MaxValue.ToString());
+            Assert.Equal(-info.MaxValue, info.MinValue, 6);
+        }
+
+        [Fact]
+        public void SavedPhotoIsAJpegOfTheWindowsSize()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "Photo_" + Guid.NewGuid() + ".jpg");
+            try
+            {
+                fixture.Game.SavePhoto(path);
+
+                var bytes = File.ReadAllBytes(path);
+                Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, bytes[..3]);
+                var window = fixture.Game.Window.ClientBounds;
+                fixture.Game.GameThreadContext.Send(_ =>
+                {
+                    using (var texture = Texture2D.FromFile(fixture.Game.GraphicsDevice, path))
+                    {
+                        Assert.Equal(window.Width, texture.Width);
+                        Assert.Equal(window.Height, texture.Height);
+                    }
+                }, null);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
