@@ -1313,10 +1313,10 @@ namespace xFunc.Maths
                     float height = 0;
                     foreach (var ch in hint)
                     {
-                        Vector2 hintSize = MeasureCharacter(ch, Fonts.Hint) * scale * 0.8f;
-                        width += hintSize.X;
-                        if (hintSize.Y > height)
-                            height = hintSize.Y;
+                        Vector2 chSize = MeasureCharacter(ch, Fonts.Hint) * scale * 0.8f;
+                        width += chSize.X;
+                        if (chSize.Y > height)
+                            height = chSize.Y;
                     }
 
                     if (width < MinSize.X)
