@@ -7,7 +7,6 @@ using System.Threading;
 using System.Numerics;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Graph3D.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using System.Globalization;
 
@@ -22,8 +21,8 @@ using xFunc.Maths.Expressions.Statistical;
 using xFunc.Maths.Expressions.Programming;
 using xFunc.Maths.Expressions.ComplexNumbers;
 using xFunc.Maths;
-using Vector = xFunc.Maths.Expressions.Matrices.Vector;
 using Timer = System.Timers.Timer;
+using Vector = xFunc.Maths.Expressions.Matrices.Vector;
 
 namespace Graph3D.ViewModels
 {
@@ -672,7 +671,7 @@ namespace Graph3D.ViewModels
         private string FormatComplex(Complex complex, ComplexMode complexMode)
         {
             // Any ComplexMode other than rectangular or polar yields empty text.
-            if (complexMode == ComplexMode.Rectangular)
+            if (complexMode == ComplexMode.Rectangle)
             {
                 return FormatHelper.FormatRectangular(complex, 10, 17, 7);
             }
@@ -1839,7 +1838,7 @@ namespace Graph3D.ViewModels
                 {
                     expression = parser.Parse(expressionText);
                     // detect solve
-                    if(expression is xFunc.Maths.Expressions.Solve)
+                    if(expression is Solve)
                     {
                         return true;
                     }
@@ -2033,7 +2032,7 @@ namespace Graph3D.ViewModels
                     expressionParameters.Variables["θ"] = 0;
 
                     expression = parser.Parse(result);
-                    if(expression is xFunc.Maths.Expressions.Solve)
+                    if(expression is Solve)
                     {
                         return typeof(double[]);
                     }
