@@ -23,6 +23,7 @@ using Microsoft.Xna.Framework.Input.Touch;
 using Microsoft.Xna.Framework;
 using xFunc.Maths.Expressions.Trigonometric;
 using Color = Android.Graphics.Color;
+using Vector2 = Microsoft.Xna.Framework.Vector2;
 
 namespace Graph3D.Android.Fragments
 {
@@ -218,7 +219,7 @@ namespace Graph3D.Android.Fragments
             sgComplexMode.CheckedChange += (s, e) =>
             {
                 // Any state other than Rectangular being checked maps to Polar.
-                ViewModelLocator.SharedLocator.Function.OutputMode = radioRectMode.Checked ? ComplexMode.Rectangular : ComplexMode.Polar;
+                ViewModelLocator.SharedLocator.Function.OutputMode = radioRectMode.Checked ? ComplexMode.Rectangle : ComplexMode.Polar;
             };
 
             var buttonNlog = view.FindViewById<Button>(Resource.Id.button_nlog);

@@ -97,8 +97,8 @@ namespace Graph3D.Android.Fragments
                 
                 // The range is rebuilt with the current function mode as its type, so it follows
                 // whatever mode is active at the moment of the drag.
-                viewModel.RangeU = new xFunc.Maths.Expressions.Range((int)rangeSliderU.GetSelectedMinValue(),
-                    (int)rangeSliderU.GetSelectedMaxValue(), (xFunc.Maths.Expressions.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
+                viewModel.RangeU = new Graph3D.Range((int)rangeSliderU.GetSelectedMinValue(),
+                    (int)rangeSliderU.GetSelectedMaxValue(), (Graph3D.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
             };
 
 
@@ -107,8 +107,8 @@ namespace Graph3D.Android.Fragments
                 if ((int)rangeSliderU.GetSelectedMinValue() == (int)rangeSliderU.GetSelectedMaxValue())
                     return;
                 
-                viewModel.RangeU = new xFunc.Maths.Expressions.Range((int)rangeSliderU.GetSelectedMinValue(),
-                    (int)rangeSliderU.GetSelectedMaxValue(), (xFunc.Maths.Expressions.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
+                viewModel.RangeU = new Graph3D.Range((int)rangeSliderU.GetSelectedMinValue(),
+                    (int)rangeSliderU.GetSelectedMaxValue(), (Graph3D.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
             };
 
             rangeSliderV.SetRangeValues(0, 20);
@@ -118,15 +118,15 @@ namespace Graph3D.Android.Fragments
             {
                 if ((int)rangeSliderV.GetSelectedMinValue() == (int)rangeSliderV.GetSelectedMaxValue())
                     return;
-                viewModel.RangeV = new xFunc.Maths.Expressions.Range((int)rangeSliderV.GetSelectedMinValue(),
-                    (int)rangeSliderV.GetSelectedMaxValue(), (xFunc.Maths.Expressions.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
+                viewModel.RangeV = new Graph3D.Range((int)rangeSliderV.GetSelectedMinValue(),
+                    (int)rangeSliderV.GetSelectedMaxValue(), (Graph3D.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
             };
             rangeSliderV.UpperValueChanged += (sender, e) =>
             {
                 if ((int)rangeSliderV.GetSelectedMinValue() == (int)rangeSliderV.GetSelectedMaxValue())
                     return;
-                viewModel.RangeV = new xFunc.Maths.Expressions.Range((int)rangeSliderV.GetSelectedMinValue(),
-                    (int)rangeSliderV.GetSelectedMaxValue(), (xFunc.Maths.Expressions.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
+                viewModel.RangeV = new Graph3D.Range((int)rangeSliderV.GetSelectedMinValue(),
+                    (int)rangeSliderV.GetSelectedMaxValue(), (Graph3D.FunctionType)ViewModelLocator.SharedLocator.Function.Mode);
             };
 
             // Maps F, G, H to graph indices 0, 1, 2 for the range view model; other states give 0.

@@ -5,7 +5,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using Graph3D.ViewModels;
-using Graph3D.Matrices;
 
 namespace Graph3D.Android.Fragments
 {
