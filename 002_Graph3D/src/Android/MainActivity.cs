@@ -149,5 +149,10 @@ namespace Graph3D.Android
             // plugin.
             InAppBillingImplementation.HandleActivityResult(requestCode, resultCode, data);
         }
+
+        public override void OnBackPressed()
+        {
+            Messenger.Default.Send(new BackPressedMessage());
+        }
     }
 }
