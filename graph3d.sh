@@ -18,7 +18,7 @@ if [ -n "$missing" ]; then
 		exit 1
 	fi
 fi
-[ -f .config/dotnet-tools.json ] && dotnet tool restore
+[ -f .config/dotnet-tools.json ] && dotnet tool restore >&2
 
 # Under no display, the MonoGame window (tests and app alike) runs inside xvfb-run.
 headless() {
@@ -31,8 +31,9 @@ test)
 	headless dotnet test Graph3D.sln --no-build
 	;;
 start)
-	echo "The host that starts the app through MainActivity is not written yet." >&2
-	exit 1
+	# The host (stubs/AndroidHost) plays the Android system; it reads its commands on standard input.
+	dotnet build -v q -nologo stubs/AndroidHost >&2
+	headless dotnet stubs/AndroidHost/bin/Debug/net10.0/AndroidHost.dll
 	;;
 *)
 	echo "usage: $0 test|start" >&2
