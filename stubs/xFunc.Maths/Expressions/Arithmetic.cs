@@ -93,7 +93,16 @@ namespace xFunc.Maths.Expressions
         {
             object l = Left.Execute(parameters), r = Right.Execute(parameters);
             if (l is Complex || r is Complex)
-                return Complex.Pow(Calc.ToComplex(l), Calc.ToComplex(r));
+            {
+                Complex b = Calc.ToComplex(l), e = Calc.ToComplex(r);
+                if (e.Imaginary != 0 || e.Real != Math.Round(e.Real) || Math.Abs(e.Real) > 64)
+                    return Complex.Pow(b, e);
+                // Whole powers by multiplication, so i^2 is exactly -1.
+                Complex result = Complex.One;
+                for (int k = 0; k < Math.Abs(e.Real); k++)
+                    result *= b;
+                return e.Real < 0 ? 1 / result : result;
+            }
             return Math.Pow(Calc.Real(l), Calc.Real(r));
         }
     }
