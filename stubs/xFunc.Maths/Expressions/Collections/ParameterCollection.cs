@@ -31,6 +31,18 @@ namespace xFunc.Maths.Expressions.Collections
                 parameters[name] = new Parameter(name);
         }
 
+        /// <summary>
+        /// A new collection of the same Parameter objects (for sum, product, integral and solve):
+        /// Add a new Parameter to the copy to bind a name without changing the caller's values.
+        /// </summary>
+        internal ParameterCollection Copy()
+        {
+            var copy = new ParameterCollection();
+            foreach (var p in parameters.Values)
+                copy.parameters[p.Name] = p;
+            return copy;
+        }
+
         internal Parameter Find(string name)
         {
             parameters.TryGetValue(name, out Parameter p);
