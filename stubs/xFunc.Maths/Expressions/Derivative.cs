@@ -1,5 +1,4 @@
-// Replaces the xFunc.Maths library: derivative(expression, variable); executing it gives the symbolic derivative. Evaluation: part 2.
-using System;
+// Replaces the xFunc.Maths library: derivative(expression, variable); executing it gives the simplified symbolic derivative.
 using xFunc.Maths.Analyzers;
 
 namespace xFunc.Maths.Expressions
@@ -21,9 +20,11 @@ namespace xFunc.Maths.Expressions
 
         public Variable Variable => Arguments[1] as Variable;
 
+        /// <summary>An IExpression, which the caller evaluates again; nothing here reads a variable's value.</summary>
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            var derivative = new Differentiator(parameters, Variable).Analyze(Expression);
+            return (Simplifier ?? new Simplifier()).Analyze(derivative);
         }
     }
 }

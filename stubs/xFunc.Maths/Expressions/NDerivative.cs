@@ -1,5 +1,6 @@
-// Replaces the xFunc.Maths library: nderivative(expression, n, variable), the n-th symbolic derivative. Evaluation: part 2.
+// Replaces the xFunc.Maths library: nderivative(expression, n, variable), the n-th simplified symbolic derivative.
 using System;
+using xFunc.Maths.Analyzers;
 
 namespace xFunc.Maths.Expressions
 {
@@ -16,9 +17,18 @@ namespace xFunc.Maths.Expressions
 
         public Variable Variable => Arguments[2] as Variable;
 
+        /// <summary>An IExpression, which the caller evaluates again; only n is evaluated here.</summary>
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            double n = Calc.Real(Number.Execute(parameters));
+            if (n < 0 || n != Math.Floor(n))
+                throw new ArgumentException("The order of a derivative must be a natural number.");
+            var differentiator = new Differentiator(parameters, Variable);
+            var simplifier = new Simplifier();
+            var result = Expression.Clone();
+            for (int i = 0; i < n; i++)
+                result = simplifier.Analyze(differentiator.Analyze(result));
+            return result;
         }
     }
 }
