@@ -31,6 +31,15 @@ namespace xFunc.Maths.Expressions.Collections
                 parameters[name] = new Parameter(name);
         }
 
+        /// <summary>A new collection of the same Parameter instances, where a bound variable can be added.</summary>
+        internal ParameterCollection Copy()
+        {
+            var copy = new ParameterCollection();
+            foreach (var parameter in parameters.Values)
+                copy.Add(parameter);
+            return copy;
+        }
+
         internal Parameter Find(string name)
         {
             parameters.TryGetValue(name, out Parameter p);

@@ -1,6 +1,4 @@
-// Replaces the xFunc.Maths library: product(body, from, to, increment, variable). Evaluation: part 2.
-using System;
-
+// Replaces the xFunc.Maths library: product(body, from, to, increment, variable).
 namespace xFunc.Maths.Expressions.Statistical
 {
     public class Product : DifferentParametersExpression
@@ -22,7 +20,7 @@ namespace xFunc.Maths.Expressions.Statistical
 
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            return Sum.Iterate(Arguments, parameters, 1, (a, b) => a * b);
         }
     }
 }
