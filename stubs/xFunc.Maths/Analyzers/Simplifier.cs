@@ -52,7 +52,7 @@ namespace xFunc.Maths.Analyzers
                 case Number n: return new Number(0 - n.Value);
                 case UnaryMinus u: return u.Argument;
                 case Mul m when m.Left is Number n: return new Mul(new Number(-n.Value), m.Right);
-                case Sub s: return new Sub(s.Right, s.Left);
+                case Sub s: return Binary(new Sub(s.Right, s.Left));
                 default: return new UnaryMinus(e);
             }
         }
