@@ -71,12 +71,12 @@ namespace xFunc.Maths.Expressions
 
         internal static object Trig(object value, ExpressionParameters parameters, Func<double, double> real, Func<Complex, Complex> complex)
         {
-            return value is Complex c && c.Imaginary != 0 ? complex(c) : real(ToRadian(Real(value), parameters));
+            return value is Complex c && c.Imaginary != 0 ? (object)complex(c) : real(ToRadian(Real(value), parameters));
         }
 
         internal static object Arc(object value, ExpressionParameters parameters, Func<double, double> real, Func<Complex, Complex> complex)
         {
-            return value is Complex c && c.Imaginary != 0 ? complex(c) : FromRadian(real(Real(value)), parameters);
+            return value is Complex c && c.Imaginary != 0 ? (object)complex(c) : FromRadian(real(Real(value)), parameters);
         }
 
         /// <summary>Logic on two booleans, or bitwise on integral numbers (returned as double).</summary>
