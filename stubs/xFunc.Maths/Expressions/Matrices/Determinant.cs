@@ -1,5 +1,5 @@
-// Replaces the xFunc.Maths library: det(matrix), a double. Evaluation: part 3.
-using System;
+// Replaces the xFunc.Maths library: det(matrix), a double.
+using System.Linq;
 
 namespace xFunc.Maths.Expressions.Matrices
 {
@@ -13,7 +13,8 @@ namespace xFunc.Maths.Expressions.Matrices
 
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            var a = MatrixArithmetic.Square(Argument.Execute(parameters));
+            return MatrixArithmetic.Eliminate(a, a.Select(row => new double[0]).ToArray());
         }
     }
 }

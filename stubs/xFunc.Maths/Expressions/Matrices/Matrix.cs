@@ -1,5 +1,4 @@
-// Replaces the xFunc.Maths library: a matrix literal {{a, b}, {c, d}}, rows of Vectors. Evaluation: part 3.
-using System;
+// Replaces the xFunc.Maths library: a matrix literal {{a, b}, {c, d}}, rows of Vectors.
 using System.Linq;
 
 namespace xFunc.Maths.Expressions.Matrices
@@ -30,7 +29,10 @@ namespace xFunc.Maths.Expressions.Matrices
 
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            var matrix = new Matrix(ParametersCount, SizeOfVectors);
+            for (int i = 0; i < ParametersCount; i++)
+                matrix[i] = (Vector)this[i].Execute(parameters);
+            return matrix;
         }
 
         public override string ToString()

@@ -1,5 +1,6 @@
-// Replaces the xFunc.Maths library: transpose(matrix). Evaluation: part 3.
+// Replaces the xFunc.Maths library: transpose(matrix).
 using System;
+using System.Linq;
 
 namespace xFunc.Maths.Expressions.Matrices
 {
@@ -11,7 +12,8 @@ namespace xFunc.Maths.Expressions.Matrices
 
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            var a = MatrixArithmetic.Values(Argument.Execute(parameters) as Matrix ?? throw new InvalidOperationException("The argument must be a matrix."));
+            return MatrixArithmetic.ToMatrix(Enumerable.Range(0, a.Length == 0 ? 0 : a[0].Length).Select(j => a.Select(row => row[j]).ToArray()).ToArray());
         }
     }
 }

@@ -1,4 +1,4 @@
-// Replaces the xFunc.Maths library: a vector literal {a, b, ...}. Evaluation: part 3.
+// Replaces the xFunc.Maths library: a vector literal {a, b, ...}.
 using System;
 
 namespace xFunc.Maths.Expressions.Matrices
@@ -17,7 +17,7 @@ namespace xFunc.Maths.Expressions.Matrices
 
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            return MatrixArithmetic.ToVector(Array.ConvertAll(Arguments, cell => Calc.Real(cell.Execute(parameters))));
         }
 
         public override string ToString()
