@@ -1,6 +1,4 @@
-// Replaces the xFunc.Maths library: condition(expression, logic), one piece of a piecewise function. Evaluation: part 3.
-using System;
-
+// Replaces the xFunc.Maths library: condition(expression, logic), one piece of a piecewise function.
 namespace xFunc.Maths.Expressions
 {
     public class Condition : DifferentParametersExpression
@@ -13,9 +11,14 @@ namespace xFunc.Maths.Expressions
 
         public IExpression ConditionLogic => Arguments[1];
 
+        internal bool Holds(ExpressionParameters parameters)
+        {
+            return ConditionLogic.Execute(parameters) is true;
+        }
+
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            return Holds(parameters) ? Expression.Execute(parameters) : double.NaN;
         }
     }
 }

@@ -1,6 +1,4 @@
-// Replaces the xFunc.Maths library: multicondition(condition(...), ...), a piecewise function. Evaluation: part 3.
-using System;
-
+// Replaces the xFunc.Maths library: multicondition(condition(...), ...), a piecewise function.
 namespace xFunc.Maths.Expressions
 {
     public class MultiCondition : DifferentParametersExpression
@@ -11,7 +9,10 @@ namespace xFunc.Maths.Expressions
 
         public override object Execute(ExpressionParameters parameters)
         {
-            throw new NotImplementedException();
+            foreach (Condition condition in Arguments)
+                if (condition.Holds(parameters))
+                    return condition.Expression.Execute(parameters);
+            return double.NaN;
         }
     }
 }
