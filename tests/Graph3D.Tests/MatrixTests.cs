@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using Graph3D;
+using xFunc.Maths;
+using xFunc.Maths.Expressions;
+using xFunc.Maths.Expressions.Collections;
+using xFunc.Maths.Expressions.Matrices;
+using xFunc.Maths.Expressions.Programming;
+using xFunc.Maths.Extensions;
+using Xunit;
+
+namespace Graph3D.Tests {
+	public class MatrixTests {
+		// Types each cell's digits into the focused cell and moves on with the cursor key, as the keypad does.
+		static void TypeCells (params string[] cells) {
+			foreach (var cell in cells) {
+				foreach (var c in cell)
+					((TextExpression) InputExtensions.GetFocusedExpression ()).Insert (c);
+				InputExtensions.CursorRight ();
+			}
+		}
+
+		static object Evaluate (TextExpression text) => new Parser ().Parse (text.ToString ()).Execute ();
+
+		class Near : System.Collections.Generic.IEqualityComparer<double> {
+			public bool Equals (double a, double b) => Math.Abs (a - b) < 1e-9;
+			public int GetHashCode (double a) => 0;
+		}
+
+		static double[][] Cells (object value) =>
+			((Matrix) value).Arguments.Select (row => row.Arguments.Select (c => ((Number) c).Value).ToArray ()).ToArray ();
+
+		[Fact]
+		public void MatrixEnteredOnTheKeypadEvaluates () {
+			var text = new TextExpression ();
+			text.Focus ();
+			text.InsertMatrix (2, 2);
+			TypeCells ("1", "2", "3", "4");
+			Assert.Equal ("{{1, 2}, {3, 4}}", text.ToString ());
+			Assert.Equal ("{{1, 2}, {3, 4}}", new Parser ().Parse (text.ToString ()).ToString ());
+			Assert.Equal (new[] { new[] { 2.0, 4 }, new[] { 6.0, 8 } }, Cells (new Parser ().Parse (text + "*2").Execute ()));
+
+			var det = new TextExpression ();
+			det.Focus ();
+			det.InsertDeterminant ();
+			((TextExpression) InputExtensions.GetFocusedExpression ()).InsertMatrix (2, 2);
+			TypeCells ("1", "2", "3", "4");
+			Assert.Equal (-2.0, (double) Evaluate (det), 10);
+
+			var inverse = new TextExpression ();
+			inverse.Focus ();
+			inverse.InsertInverse (2, 2);
+			TypeCells ("1", "2", "3", "4");
+			// The result goes back into the editor, as ShowResult does, and is parsed again from there.
+			var result = new Parser ().Parse (((IExpression) Evaluate (inverse)).ToTextExpression ().ToString ()).Execute ();
+			Assert.Equal (new[] { -2.0, 1, 1.5, -0.5 }, Cells (result).SelectMany (row => row), new Near ());
+
+			var transpose = new TextExpression ();
+			transpose.Focus ();
+			transpose.InsertTranspose (2, 2);
+			TypeCells ("1", "2", "3", "4");
+			Assert.Equal (new[] { new[] { 1.0, 3 }, new[] { 2.0, 4 } }, Cells (Evaluate (transpose)));
+		}
+
+		[Fact]
+		public void PiecewiseSampleTakesTheBranchOfEachSide () {
+			var sample = Settings.Default.StoreItems.Single (i => i.Name == "Piecewise-defined").ExpressionF;
+			var piecewise = ((Equal) sample.GetZExpression ()).Left;
+			var x = new Parameter ("x", 0);
+			var parameters = new ExpressionParameters (AngleMeasurement.Radian);
+			parameters.Variables.Add (x);
+			x.Value = -1.5;
+			Assert.Equal (Math.Cos (2.25), (double) piecewise.Execute (parameters), 10);
+			x.Value = 2;
+			Assert.Equal (Math.Exp (-2), (double) piecewise.Execute (parameters), 10);
+			Assert.Equal (piecewise.ToString (), new Parser ().Parse (piecewise.ToString ()).ToString ());
+		}
+	}
+}
