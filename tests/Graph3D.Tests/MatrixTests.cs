@@ -65,7 +65,9 @@ namespace Graph3D.Tests {
 		[Fact]
 		public void PiecewiseSampleTakesTheBranchOfEachSide () {
 			var sample = Settings.Default.StoreItems.Single (i => i.Name == "Piecewise-defined").ExpressionF;
-			var piecewise = ((Equal) sample.GetZExpression ()).Left;
+			// Loaded into the editor as FunctionViewModel.Load does, then parsed from the editor's text.
+			var text = new TextExpression (sample.GetZExpression ());
+			var piecewise = ((Equal) new Parser ().Parse (text.ToString ())).Left;
 			var x = new Parameter ("x", 0);
 			var parameters = new ExpressionParameters (AngleMeasurement.Radian);
 			parameters.Variables.Add (x);
@@ -73,7 +75,6 @@ namespace Graph3D.Tests {
 			Assert.Equal (Math.Cos (2.25), (double) piecewise.Execute (parameters), 10);
 			x.Value = 2;
 			Assert.Equal (Math.Exp (-2), (double) piecewise.Execute (parameters), 10);
-			Assert.Equal (piecewise.ToString (), new Parser ().Parse (piecewise.ToString ()).ToString ());
 		}
 	}
 }
