@@ -78,7 +78,8 @@ namespace Graph3D
             isDarkMode = GetIsDarkMode();
 
             ExpressionContainer = new ExpressionContainer();
-            Scale = 1f;
+            // MainViewModel.UpdateScale sets 0.4 in 3D and 0.6 in 2D.
+            Scale = 0.4f;
             CurrentRotationY = -40f;
         }
 
@@ -536,7 +537,11 @@ namespace Graph3D
 
             foreach (var graph in graphs)
             {
-                graph?.Draw(gameTime, world, view, projection, 1f);
+                // Implicit3D swaps in a new primitive while it builds, before that has buffers.
+                if (graph != null && (graph.IsLoaded || !(graph is Implicit3DGraph)))
+                {
+                    graph.Draw(gameTime, world, view, projection, 1f);
+                }
             }
 
             if (IsExpressionEnabled && Monitor.TryEnter(gate, 100))
