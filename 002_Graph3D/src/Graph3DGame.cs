@@ -42,6 +42,7 @@ namespace Graph3D
         private Legend legend;
         private bool isInitialized;
         private SpriteBatch spriteBatch;
+        private Texture2D pixel;
         private Grid3D grid3D;
         private Grid2D grid2D;
         private PolarGrid polarGrid;
@@ -401,6 +402,8 @@ namespace Graph3D
         protected override void LoadContent()
         {
             spriteBatch = new SpriteBatch(GraphicsDevice);
+            pixel = new Texture2D(GraphicsDevice, 1, 1);
+            pixel.SetData(new[] { Color.White });
             UIElement.DefaultGraphicsDevice = GraphicsDevice;
 
             // In namespace Graph3D a bare Fonts is the other, unused class.
@@ -548,6 +551,11 @@ namespace Graph3D
             {
                 try
                 {
+                    // The formula is drawn in white, on the dark panel of the calculator.
+                    var frame = expressionFrame;
+                    spriteBatch.Begin();
+                    spriteBatch.Draw(pixel, new Rectangle(frame.X, frame.Y, frame.Width, frame.Height), DarkBackground);
+                    spriteBatch.End();
                     GraphicsDevice.DepthStencilState = DepthStencilState.None;
                     ExpressionContainer.Draw(gameTime, spriteBatch, 1f, Matrix.Identity);
                 }
