@@ -21,8 +21,8 @@ using xFunc.Maths.Expressions.Statistical;
 using xFunc.Maths.Expressions.Programming;
 using xFunc.Maths.Expressions.ComplexNumbers;
 using xFunc.Maths;
-using Timer = System.Timers.Timer;
 using Vector = xFunc.Maths.Expressions.Matrices.Vector;
+using Timer = System.Timers.Timer;
 
 namespace Graph3D.ViewModels
 {
@@ -1838,7 +1838,7 @@ namespace Graph3D.ViewModels
                 {
                     expression = parser.Parse(expressionText);
                     // detect solve
-                    if(expression is Solve)
+                    if(expression is xFunc.Maths.Expressions.Solve)
                     {
                         return true;
                     }
@@ -2032,7 +2032,7 @@ namespace Graph3D.ViewModels
                     expressionParameters.Variables["θ"] = 0;
 
                     expression = parser.Parse(result);
-                    if(expression is Solve)
+                    if(expression is xFunc.Maths.Expressions.Solve)
                     {
                         return typeof(double[]);
                     }
