@@ -87,11 +87,11 @@ namespace Graph3D.Tests
         {
             switch (type)
             {
-                case FunctionType.FuncFX: return new Function("sin(x)", Rad) { FnType = type };
+                case FunctionType.FuncFX: return new Function("x^2-1", Rad) { FnType = type };
                 case FunctionType.FuncFXY: return new Function("x*y", Rad);
-                case FunctionType.Polar: return new Function("2+sin(θ)", Rad) { FnType = type };
+                case FunctionType.Polar: return new Function("1+θ", Rad) { FnType = type };
                 case FunctionType.Sphere: return new Function("3", Rad) { FnType = type };
-                case FunctionType.Param2D: return new Function("cos(x)", "sin(x)", Rad);
+                case FunctionType.Param2D: return new Function("x", "x^2", Rad);
                 case FunctionType.FuncUV: return new Function("x", "y", "x*y", Rad);
                 case FunctionType.Vector2D: return Function.CreateVector2D("y", "x", Rad);
                 case FunctionType.Vector3D: return Function.CreateVector3D("y", "x", "z", Rad);
