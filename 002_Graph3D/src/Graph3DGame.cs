@@ -619,7 +619,7 @@ namespace Graph3D
 
                 if (isDarkMode)
                 {
-                    CurrentRotationX += delta.X * 0.01f;
+                    CurrentRotationX += delta.X * 0.005f;
                     CurrentRotationY = MathHelper.Clamp(CurrentRotationY - delta.Y * 0.5f, -150f, 150f);
                 }
                 else
