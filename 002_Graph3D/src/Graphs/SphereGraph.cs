@@ -1,4 +1,3 @@
-using Graph3D.Extensions;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;

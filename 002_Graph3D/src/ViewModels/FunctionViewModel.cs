@@ -7,7 +7,6 @@ using System.Threading;
 using System.Numerics;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Graph3D.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using System.Globalization;
 
@@ -672,7 +671,7 @@ namespace Graph3D.ViewModels
         private string FormatComplex(Complex complex, ComplexMode complexMode)
         {
             // Any ComplexMode other than rectangular or polar yields empty text.
-            if (complexMode == ComplexMode.Rectangular)
+            if (complexMode == ComplexMode.Rectangle)
             {
                 return FormatHelper.FormatRectangular(complex, 10, 17, 7);
             }

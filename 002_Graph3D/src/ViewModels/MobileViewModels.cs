@@ -6,7 +6,6 @@ using System;
 using GalaSoft.MvvmLight.Ioc;
 using CommonServiceLocator;
 using xFunc.Maths;
-using Graph3DAlgebra;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace Graph3D.ViewModels
