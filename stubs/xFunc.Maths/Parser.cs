@@ -79,6 +79,7 @@ namespace xFunc.Maths
             f["lcm"] = a => a.Length >= 2 ? new LCM(a[0], a[1]) { Arguments = a } : throw Error("lcm takes two or more arguments");
             f["min"] = a => a.Length >= 1 ? new Min(a, a.Length) : throw Error("min takes arguments");
             f["max"] = a => a.Length >= 1 ? new Max(a, a.Length) : throw Error("max takes arguments");
+            f["avg"] = a => a.Length >= 1 ? new Avg(a, a.Length) : throw Error("avg takes arguments");
             f["rand"] = a => a.Length == 0 ? new Rand() : throw Error("rand takes no arguments");
             f["ans"] = a => a.Length == 0 ? new UserFunction("ans", 0) : throw Error("ans takes no arguments");
             f["sum"] = a => Series(a, (b, from, to, inc, v) => new Sum(b, from, to, inc, v));

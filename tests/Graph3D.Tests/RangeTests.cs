@@ -3,6 +3,8 @@ using Graph3D;
 using Graph3D.Resources;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Graph3D.Tests {
 	public class RangeTests {
 		[Fact]

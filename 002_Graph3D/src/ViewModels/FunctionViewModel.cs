@@ -1191,6 +1191,9 @@ namespace Graph3D.ViewModels
                         case "max":
                             text.InsertMax();
                             break;
+                        case "avg":
+                            text.InsertAvg();
+                            break;
                         case "lcm":
                             text.InsertLCM();
                             break;

@@ -1,4 +1,4 @@
-// Replaces the xFunc.Maths library: min and max of any number of arguments.
+// Replaces the xFunc.Maths library: min, max and average of any number of arguments.
 using System.Linq;
 
 namespace xFunc.Maths.Expressions.Statistical
@@ -20,6 +20,16 @@ namespace xFunc.Maths.Expressions.Statistical
         public override object Execute(ExpressionParameters parameters)
         {
             return Arguments.Max(a => Calc.Real(a.Execute(parameters)));
+        }
+    }
+
+    public class Avg : DifferentParametersExpression
+    {
+        public Avg(IExpression[] arguments, int countOfParams) : base(arguments, countOfParams) { }
+
+        public override object Execute(ExpressionParameters parameters)
+        {
+            return Arguments.Average(a => Calc.Real(a.Execute(parameters)));
         }
     }
 }

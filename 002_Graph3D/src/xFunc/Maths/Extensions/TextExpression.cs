@@ -1872,6 +1872,18 @@ namespace xFunc.Maths.Extensions
             InsertDifferentParameters(min);
         }
 
+        public void InsertAvg()
+        {
+            TextExpression left = new TextExpression();
+            TextExpression right = new TextExpression();
+
+            Avg avg = new Avg(new IExpression[] { left, right }, 2);
+            left.Parent = avg;
+            right.Parent = avg;
+
+            InsertDifferentParameters(avg);
+        }
+
         public void InsertGCD()
         {
             InsertDifferentParameters(new GCD(new TextExpression(), new TextExpression()));
