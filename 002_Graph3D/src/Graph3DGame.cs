@@ -42,6 +42,7 @@ namespace Graph3D
         private Legend legend;
         private bool isInitialized;
         private SpriteBatch spriteBatch;
+        private Texture2D pixel;
         private Grid3D grid3D;
         private Grid2D grid2D;
         private PolarGrid polarGrid;
@@ -78,7 +79,8 @@ namespace Graph3D
             isDarkMode = GetIsDarkMode();
 
             ExpressionContainer = new ExpressionContainer();
-            Scale = 1f;
+            // MainViewModel.UpdateScale sets 0.4 in 3D and 0.6 in 2D.
+            Scale = 0.4f;
             CurrentRotationY = -40f;
         }
 
@@ -400,6 +402,8 @@ namespace Graph3D
         protected override void LoadContent()
         {
             spriteBatch = new SpriteBatch(GraphicsDevice);
+            pixel = new Texture2D(GraphicsDevice, 1, 1);
+            pixel.SetData(new[] { Color.White });
             UIElement.DefaultGraphicsDevice = GraphicsDevice;
 
             // In namespace Graph3D a bare Fonts is the other, unused class.
@@ -536,13 +540,22 @@ namespace Graph3D
 
             foreach (var graph in graphs)
             {
-                graph?.Draw(gameTime, world, view, projection, 1f);
+                // Implicit3D swaps in a new primitive while it builds, before that has buffers.
+                if (graph != null && (graph.IsLoaded || !(graph is Implicit3DGraph)))
+                {
+                    graph.Draw(gameTime, world, view, projection, 1f);
+                }
             }
 
             if (IsExpressionEnabled && Monitor.TryEnter(gate, 100))
             {
                 try
                 {
+                    // The formula is drawn in white, on the dark panel of the calculator.
+                    var frame = expressionFrame;
+                    spriteBatch.Begin();
+                    spriteBatch.Draw(pixel, new Rectangle(frame.X, frame.Y, frame.Width, frame.Height), DarkBackground);
+                    spriteBatch.End();
                     GraphicsDevice.DepthStencilState = DepthStencilState.None;
                     ExpressionContainer.Draw(gameTime, spriteBatch, 1f, Matrix.Identity);
                 }
@@ -606,7 +619,7 @@ namespace Graph3D
 
                 if (isDarkMode)
                 {
-                    CurrentRotationX += delta.X * 0.01f;
+                    CurrentRotationX += delta.X * 0.005f;
                     CurrentRotationY = MathHelper.Clamp(CurrentRotationY - delta.Y * 0.5f, -150f, 150f);
                 }
                 else
