@@ -4,6 +4,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Android.Host;
 using Android.Runtime;
@@ -15,7 +16,6 @@ using Android.Widget;
 using Graph3D;
 using Graph3D.Android;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using Xamarin.RangeSlider;
 
@@ -258,14 +258,18 @@ namespace AndroidHost
 
         public override void Update(GameTime gameTime)
         {
-            var mouse = Mouse.GetState();
-            bool pressed = mouse.LeftButton == ButtonState.Pressed;
+            bool pressed = (SDL_GetMouseState(out int x, out int y) & 1) != 0;
             if (pressed || down)
             {
                 var state = !down ? TouchLocationState.Pressed : pressed ? TouchLocationState.Moved : TouchLocationState.Released;
-                AddEvent.Invoke(null, new object[] { 1, state, new Vector2(mouse.X, mouse.Y), true });
+                AddEvent.Invoke(null, new object[] { 1, state, new Vector2(x, y), true });
             }
             down = pressed;
         }
+
+        // The pointer in the window, from SDL's events (MonoGame's Mouse asks X for the global
+        // pointer, which XTest input, as from xdotool or a VNC server, does not move under Xvfb).
+        [DllImport("libSDL2-2.0.so.0")]
+        static extern uint SDL_GetMouseState(out int x, out int y);
     }
 }
