@@ -14,6 +14,8 @@ namespace Android.Views.Animations
 {
     public class Animation : Java.Lang.Object
     {
+        int runs;
+
         internal Animation(long duration)
         {
             Duration = duration;
@@ -32,16 +34,27 @@ namespace Android.Views.Animations
         internal void Run()
         {
             HasEnded = false;
+            int current = ++runs;
             Device.Post(() =>
             {
+                if (current != runs)
+                {
+                    return;
+                }
                 AnimationStart?.Invoke(this, EventArgs.Empty);
                 Device.Post(() =>
                 {
-                    HasEnded = true;
-                    AnimationEnd?.Invoke(this, EventArgs.Empty);
+                    if (current == runs)
+                    {
+                        HasEnded = true;
+                        AnimationEnd?.Invoke(this, EventArgs.Empty);
+                    }
                 });
             });
         }
+
+        /// <summary>Another animation took its view (or it started again): what it had still to raise is dropped.</summary>
+        internal void Cancel() => runs++;
     }
 
     public static class AnimationUtils

@@ -125,6 +125,7 @@ namespace Android.Views
 
         public void StartAnimation(Animations.Animation animation)
         {
+            Animation?.Cancel();
             Animation = animation;
             animation.Run();
         }
