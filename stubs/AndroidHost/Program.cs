@@ -135,8 +135,7 @@ namespace AndroidHost
                     done = view.PerformTouch(MotionEventActions.Up, 0, 0);
                     break;
                 case "touch":
-                    var action = args[0] == "down" ? MotionEventActions.Down : args[0] == "move" ? MotionEventActions.Move : MotionEventActions.Up;
-                    done = args.Length == 3 && view.PerformTouch(action, float.Parse(args[1]), float.Parse(args[2]));
+                    done = args.Length == 3 && Enum.TryParse(args[0], true, out MotionEventActions action) && view.PerformTouch(action, float.Parse(args[1]), float.Parse(args[2]));
                     break;
                 case "text":
                     done = view is TextView;
@@ -220,6 +219,12 @@ namespace AndroidHost
                         break;
                     case Spinner s:
                         line += " selected=" + s.SelectedItemPosition;
+                        break;
+                    case NumberPicker n:
+                        line += " value=" + n.Value;
+                        break;
+                    case RangeSliderControl r:
+                        line += " range=" + r.GetSelectedMinValue() + ".." + r.GetSelectedMaxValue();
                         break;
                     case ListView l:
                         line += " rows=" + l.ChildCount;
