@@ -114,6 +114,8 @@ namespace AndroidHost
                 }
                 return;
             }
+            // A touch elsewhere closes an open popup menu.
+            Device.Menu?.Dismiss();
             var view = Device.FindVisible(id);
             if (view == null)
             {
