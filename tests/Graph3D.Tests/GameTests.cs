@@ -10,65 +10,13 @@ using Xunit;
 
 namespace Graph3D.Tests
 {
-    /// <summary>
-    /// Runs one game on its own thread, as the host does; the tests play the UI thread.
-    /// </summary>
-    public sealed class GameFixture : IDisposable
-    {
-        private readonly Thread thread;
-
-        public GameFixture()
-        {
-            if (!SimpleIoc.Default.IsRegistered<IFeedbackService>())
-            {
-                SimpleIoc.Default.Register<IFeedbackService>(() => null);
-            }
-
-            var started = new ManualResetEventSlim();
-            thread = new Thread(() =>
-            {
-                Game = new Graph3DGame();
-                Game.Initialized += (s, e) => started.Set();
-                Game.Run();
-            });
-            thread.Start();
-            Assert.True(started.Wait(TimeSpan.FromMinutes(2)));
-            Main = ViewModelLocator.SharedLocator.Main;
-
-            // The game hands the view models their values on the thread that set a function
-            // first: here, in order, on the game thread itself.
-            SynchronizationContext.SetSynchronizationContext(new InlineContext());
-            Game.CurrentFunctionG = Game.CurrentFunctionG;
-        }
-
-        public Graph3DGame Game { get; private set; }
-
-        public MainViewModel Main { get; }
-
-        public void Dispose()
-        {
-            Game.GameThreadContext.Post(_ => Game.Exit(), null);
-            thread.Join(TimeSpan.FromSeconds(30));
-        }
-
-        private sealed class InlineContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state) => d(state);
-        }
-    }
-
-    [CollectionDefinition("Game")]
-    public class GameCollection : ICollectionFixture<GameFixture>
-    {
-    }
-
-    [Collection("Game")]
+    [Collection("App")]
     public class GameTests
     {
         private const AngleMeasurement Rad = AngleMeasurement.Radian;
-        private readonly GameFixture fixture;
+        private readonly AppFixture fixture;
 
-        public GameTests(GameFixture fixture)
+        public GameTests(AppFixture fixture)
         {
             this.fixture = fixture;
         }
