@@ -1536,6 +1536,8 @@ namespace Graph3D.Android.Fragments
             // The mode enum value is used directly as the spinner position, so the spinner items
             // must come from GetModes in enum order.
             spinnerMode.SetSelection((int)mode);
+            // Param2D and Vector2D disable h; every other mode has it.
+            radioH.Enabled = true;
 
             switch (mode)
             {
