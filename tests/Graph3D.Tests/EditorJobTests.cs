@@ -1,0 +1,187 @@
+using Android.Host;
+using Android.Views;
+using Android.Widget;
+using Graph3D.ViewModels;
+using Xunit;
+
+namespace Graph3D.Tests
+{
+    /// <summary>
+    /// The side menu and the formula editor (jobs J0-J7), driven through the views as the host does.
+    /// </summary>
+    [Collection("App")]
+    public class EditorJobTests
+    {
+        private readonly AppFixture app;
+
+        public EditorJobTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        private static FunctionViewModel Function => ViewModelLocator.SharedLocator.Function;
+
+        /// <summary>The result line, once it starts with the given text (it is computed on a task).</summary>
+        private string Result(string start)
+        {
+            return Soon(() => (Device.FindVisible("tv_result_value") as TextView)?.Text, r => r.StartsWith(start));
+        }
+
+        private string Soon(System.Func<string> read, System.Func<string, bool> done)
+        {
+            string value = null;
+            for (int i = 0; i < 50 && (value == null || !done(value)); i++)
+            {
+                app.Act(() => value = read());
+            }
+            return value;
+        }
+
+        private void OpenCalculator(int mode)
+        {
+            app.Tap("cmdHome", "tableRowFunction");
+            Select("spinner_mode", mode);
+            app.Tap("button_ac");
+        }
+
+        private void Select(string id, int position)
+        {
+            var spinner = app.View<Spinner>(id);
+            app.Act(() => spinner.SetSelection(position));
+        }
+
+        /// <summary>Taps keys; "&gt;" is a short press of the cursor-right key.</summary>
+        private void Keys(params string[] ids)
+        {
+            foreach (var id in ids)
+            {
+                if (id != ">")
+                {
+                    app.Tap(id);
+                    continue;
+                }
+                var key = app.View<View>("button_right");
+                app.Act(() =>
+                {
+                    key.PerformTouch(MotionEventActions.Down, 0, 0);
+                    key.PerformTouch(MotionEventActions.Up, 0, 0);
+                });
+            }
+        }
+
+        [Fact]
+        public void SideMenuOpensEachPanelAndBackClosesIt()
+        {
+            foreach (var (row, id) in new[] { ("tableRowOpen", "docList"), ("tableRowSettings", "moreViewTabLayout"), ("tableRowAbout", "feedbackBtn") })
+            {
+                app.Tap("cmdHome", row);
+                app.View<View>(id);
+                app.Act(() => Device.CurrentActivity.OnBackPressed());
+                app.Act(() => Assert.Null(Device.FindVisible(id)));
+            }
+        }
+
+        [Fact]
+        public void ModeRelabelsTheTabsAndTheVariableKeys()
+        {
+            OpenCalculator(3);
+            Assert.Equal("f(θ)", app.View<RadioButton>("rb_FN1").Text);
+            Assert.False(app.View<View>("button_const_y").Enabled);
+            Keys("button_const_x");
+            Assert.Equal("θ", Function.ExpressionF.ToString());
+
+            Select("spinner_mode", 6);
+            Assert.Equal("z(u,v)", app.View<RadioButton>("rb_FN3").Text);
+            Assert.Equal(string.Empty, Function.ExpressionF.ToString());
+            Keys("button_const_x", "button_add", "button_const_y");
+            Assert.Equal("u+v", Function.ExpressionF.ToString());
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void EachTabEditsItsOwnFunctionAfterAModeWithoutH()
+        {
+            OpenCalculator(5);
+            Select("spinner_mode", 1);
+            Keys("button_2", "rb_FN3", "button_3", "rb_FN2", "button_4", "rb_FN1", "button_5");
+            Assert.Equal("25", Function.ExpressionF.ToString());
+            Assert.Equal("4", Function.ExpressionG.ToString());
+            Assert.Equal("3", Function.ExpressionH.ToString());
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void KeypadTemplatesCursorAndDeleteBuildTheFormula()
+        {
+            OpenCalculator(0);
+            Keys("button_functionsigma", "button_sum", "button_1", ">", "button_4", ">", "button_functionvariables", "button_k", "button_pow2", "button_save");
+            Assert.Equal("=30", Result("=30"));
+
+            Keys("button_ac", "button_2", "button_3");
+            var left = app.View<View>("button_left");
+            app.Act(() =>
+            {
+                left.PerformTouch(MotionEventActions.Down, 0, 0);
+                left.PerformTouch(MotionEventActions.Up, 0, 0);
+            });
+            Keys("button_backspace", "button_4", "button_save");
+            Assert.Equal("=43", Result("=43"));
+
+            // The degree sign is drawn by the game too (the formula font lacked it).
+            Keys("button_ac", "button_2", "button_functioncomplex", "button_rad", "button_9", "button_0", "button_functioncomplex", "button_deg", "button_save");
+            Assert.Equal("=2i", Result("=2i"));
+
+            app.TakeOutput();
+            Keys("button_ac", "button_functionsigma", "button_integral", "button_3", "button_save");
+            Assert.Contains("[dialog] Invalid Expression", app.TakeOutput());
+            app.Act(() => Device.Dialog.PerformButton("positive"));
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void AngleUnitAppliesToTrigonometry()
+        {
+            OpenCalculator(0);
+            Select("spinner_rm", 0);
+            Keys("button_functiontrig", "button_sin", "button_9", "button_0", "button_save");
+            Assert.Equal("=1", Result("=1"));
+            Select("spinner_rm", 2);
+            Keys("button_save");
+            Assert.StartsWith("=0.98768", Result("=0.98768"));
+            Select("spinner_rm", 1);
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void ConstantFromTheListIsInserted()
+        {
+            OpenCalculator(0);
+            Keys("button_2", "button_mul", "button_constants");
+            var list = app.View<ListView>("listView");
+            app.Act(() => list.PerformItemClick(0));
+            Keys("cmdHide", "button_save");
+            Assert.StartsWith("=6.28318", Result("=6.28318"));
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void InverseMatrixFromThePickerIsComputed()
+        {
+            OpenCalculator(0);
+            Keys("button_functionMatrixAndVectors", "button_inv", "cmdAdd", "button_4", ">", "button_7", ">", "button_2", ">", "button_6", "button_save");
+            Assert.Equal("{{(0.6), (-0.7)}, {(-0.2), (0.4)}}", Soon(() => Function.ExpressionF.ToString(), f => f.StartsWith("{")));
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void PiecewiseFunctionTakesTheTrueCondition()
+        {
+            OpenCalculator(0);
+            Keys("button_functionoperators", "button_multicondition", "cmdAdd",
+                "button_1", ">", "button_2", "button_functionoperators", "button_nlog", "button_1", ">",
+                "button_5", ">", "button_2", "button_functionoperators", "button_opow", "button_1", "button_save");
+            Assert.Equal("=5", Result("=5"));
+            app.Tap("button_ac");
+        }
+    }
+}
