@@ -21,7 +21,7 @@ namespace Graph3D.Tests
             app.Tap("cmdHome", "tableRowFunction");
             var mode = app.View<Spinner>("spinner_mode");
             app.Act(() => mode.SetSelection(0));
-            app.Tap("button_2", "button_add", "button_3", "button_save");
+            app.Tap("button_ac", "button_2", "button_add", "button_3", "button_save");
 
             Assert.Equal("=5", app.View<TextView>("tv_result_value").Text);
         }
