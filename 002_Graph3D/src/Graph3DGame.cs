@@ -351,10 +351,16 @@ namespace Graph3D
             double m = 0;
             foreach (var function in new[] { f, g, h })
             {
-                if (function != null)
+                if (function == null)
                 {
-                    m = Math.Max(m, function.GetAbsoluteMaximum());
+                    continue;
                 }
+                // Function scans only FuncFX and FuncFXY; the other kinds keep Z from Settings.
+                if (function.FnType != FunctionType.FuncFX && function.FnType != FunctionType.FuncFXY)
+                {
+                    return new Range(-Settings.Current.RangeZ, Settings.Current.RangeZ, FunctionType.FuncFXY, Axis.Z);
+                }
+                m = Math.Max(m, function.GetAbsoluteMaximum());
             }
 
             int[] bounds = { 1, 5, 10, 20, 50, 100, 500, 1000, 5000 };
