@@ -793,7 +793,11 @@ namespace Graph3D
                 case FunctionType.FuncUV:
                     return new Param3DGraph(this, f.GetXExpression(), f.GetYExpression(), f.GetZExpression(), m, LowColors[index], HighColors[index]);
                 case FunctionType.Vector2D:
-                    return new Vector2DGraph(this, f.GetXExpression(), f.GetYExpression(), m);
+                    // Range gives the vector kinds their few steps (one arrow a unit here).
+                    var vector2D = new Vector2DGraph(this, f.GetXExpression(), f.GetYExpression(), m);
+                    vector2D.Ranges["x"] = new Range(RangeX.From, RangeX.To, FunctionType.Vector2D, Axis.X);
+                    vector2D.Ranges["y"] = new Range(RangeY.From, RangeY.To, FunctionType.Vector2D, Axis.Y);
+                    return vector2D;
                 case FunctionType.Vector3D:
                     return new Vector3DGraph(this, f.GetXExpression(), f.GetYExpression(), f.GetZExpression(), m) { Color = LineColors[index] };
                 case FunctionType.Implicit2D:
