@@ -930,6 +930,11 @@ namespace Graph3D
                     return;
                 }
             }
+            // Save clears every slot first; MainFragment can't show a legend with no graph.
+            if (graphs[0] == null && graphs[1] == null && graphs[2] == null)
+            {
+                return;
+            }
 
             legend = new Legend
             {
