@@ -310,6 +310,9 @@ namespace Graph3D
                 if (!IsPlaying || gameThread == Thread.CurrentThread)
                 {
                     SetTimeVar(value);
+                    // The seek bar writes here; tvTime follows the main view model's TimeValue.
+                    float time = currentTimeVar;
+                    RunOnUi(() => ViewModelLocator.SharedLocator.Main.TimeValue = time);
                 }
             }
         }
