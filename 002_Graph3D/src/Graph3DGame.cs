@@ -310,6 +310,9 @@ namespace Graph3D
                 if (!IsPlaying || gameThread == Thread.CurrentThread)
                 {
                     SetTimeVar(value);
+                    // The seek bar writes here; tvTime follows the main view model's TimeValue.
+                    float time = currentTimeVar;
+                    RunOnUi(() => ViewModelLocator.SharedLocator.Main.TimeValue = time);
                 }
             }
         }
@@ -351,10 +354,16 @@ namespace Graph3D
             double m = 0;
             foreach (var function in new[] { f, g, h })
             {
-                if (function != null)
+                if (function == null)
                 {
-                    m = Math.Max(m, function.GetAbsoluteMaximum());
+                    continue;
                 }
+                // Function scans only FuncFX and FuncFXY; the other kinds keep Z from Settings.
+                if (function.FnType != FunctionType.FuncFX && function.FnType != FunctionType.FuncFXY)
+                {
+                    return new Range(-Settings.Current.RangeZ, Settings.Current.RangeZ, FunctionType.FuncFXY, Axis.Z);
+                }
+                m = Math.Max(m, function.GetAbsoluteMaximum());
             }
 
             int[] bounds = { 1, 5, 10, 20, 50, 100, 500, 1000, 5000 };
@@ -787,7 +796,11 @@ namespace Graph3D
                 case FunctionType.FuncUV:
                     return new Param3DGraph(this, f.GetXExpression(), f.GetYExpression(), f.GetZExpression(), m, LowColors[index], HighColors[index]);
                 case FunctionType.Vector2D:
-                    return new Vector2DGraph(this, f.GetXExpression(), f.GetYExpression(), m);
+                    // Range gives the vector kinds their few steps (one arrow a unit here).
+                    var vector2D = new Vector2DGraph(this, f.GetXExpression(), f.GetYExpression(), m);
+                    vector2D.Ranges["x"] = new Range(RangeX.From, RangeX.To, FunctionType.Vector2D, Axis.X);
+                    vector2D.Ranges["y"] = new Range(RangeY.From, RangeY.To, FunctionType.Vector2D, Axis.Y);
+                    return vector2D;
                 case FunctionType.Vector3D:
                     return new Vector3DGraph(this, f.GetXExpression(), f.GetYExpression(), f.GetZExpression(), m) { Color = LineColors[index] };
                 case FunctionType.Implicit2D:
@@ -919,6 +932,11 @@ namespace Graph3D
                 {
                     return;
                 }
+            }
+            // Save clears every slot first; MainFragment can't show a legend with no graph.
+            if (graphs[0] == null && graphs[1] == null && graphs[2] == null)
+            {
+                return;
             }
 
             legend = new Legend
