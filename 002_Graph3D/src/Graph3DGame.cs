@@ -50,6 +50,7 @@ namespace Graph3D
 
         private Range rangeX, rangeY, rangeZ;
         private int appliedX, appliedY, appliedZ;
+        private bool appliedIntersections, appliedComplex;
         private bool isDarkMode;
         private float currentTimeVar;
         private System.Drawing.Rectangle expressionFrame;
@@ -73,6 +74,8 @@ namespace Graph3D
 
             var settings = Settings.Current;
             ApplyRanges(settings.RangeX, settings.RangeY, settings.RangeZ);
+            appliedIntersections = settings.IntersectionsEnabled;
+            appliedComplex = settings.Complex;
             functions[0] = settings.LastFunctionF;
             functions[1] = settings.LastFunctionG;
             functions[2] = settings.LastFunctionH;
@@ -458,6 +461,14 @@ namespace Graph3D
                 {
                     ApplyRanges(settings.RangeX, settings.RangeY, AutoZRange ? 0 : settings.RangeZ);
                 }
+                RebuildGraphs();
+            }
+
+            // The settings' intersection and complex switches reach the graphs by building them again.
+            if (settings.IntersectionsEnabled != appliedIntersections || settings.Complex != appliedComplex)
+            {
+                appliedIntersections = settings.IntersectionsEnabled;
+                appliedComplex = settings.Complex;
                 RebuildGraphs();
             }
 
