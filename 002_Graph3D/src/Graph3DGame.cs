@@ -508,6 +508,15 @@ namespace Graph3D
             }
         }
 
+        /// <summary>
+        /// Keeps the settings, the last graph among them, for the next start.
+        /// </summary>
+        protected override void OnExiting(object sender, ExitingEventArgs args)
+        {
+            Settings.Current.Save();
+            base.OnExiting(sender, args);
+        }
+
         protected override void Draw(GameTime gameTime)
         {
             lastGameTime = gameTime;
