@@ -2358,11 +2358,12 @@ namespace Graph3D.ViewModels
                 y = null;
                 z = null;
                 ViewModelLocator.SharedLocator.Range.SetRangeF(
-                    ef?.RangePhi ?? Range.DefaultPolar, ef?.RangeTheta ?? Range.DefaultPolar);
+                    ef?.RangeTheta ?? Range.DefaultPolar, ef?.RangePhi ?? Range.DefaultPolar);
                 ViewModelLocator.SharedLocator.Range.SetRangeG(
-                    eg?.RangePhi ?? Range.DefaultPolar, eg?.RangeTheta ?? Range.DefaultPolar);
+                    eg?.RangeTheta ?? Range.DefaultPolar, eg?.RangePhi ?? Range.DefaultPolar);
                 ViewModelLocator.SharedLocator.Range.SetRangeH(
-                    eh?.RangePhi ?? Range.DefaultPolar, eh?.RangeTheta ?? Range.DefaultPolar);
+                    eh?.RangeTheta ?? Range.DefaultPolar, eh?.RangePhi ?? Range.DefaultPolar);
+                ViewModelLocator.SharedLocator.Range.RangesChanged();
                 this.CreateTextExpression(ef?.Copy(), out x, out y, out z);
                 this.ExpressionF = z ?? new TextExpression();
                 z = null;
