@@ -45,6 +45,7 @@ namespace Graph3D.ViewModels
                 {
                     case nameof(functionVM.Mode):
                         LoadRanges();
+                        RangesChanged();
                         RaisePropertyChanged(nameof(IsPolarMode));
                         break;
                 }
@@ -287,12 +288,15 @@ namespace Graph3D.ViewModels
                 {
                     case 0:
                         rangeU_F = value;
+                        Settings.Current.RangeF_U = value;
                         break;
                     case 1:
                         rangeU_G = value;
+                        Settings.Current.RangeG_U = value;
                         break;
                     case 2:
                         rangeU_H = value;
+                        Settings.Current.RangeH_U = value;
                         break;
                 }
 
@@ -324,12 +328,15 @@ namespace Graph3D.ViewModels
                 {
                     case 0:
                         rangeV_F = value;
+                        Settings.Current.RangeF_V = value;
                         break;
                     case 1:
                         rangeV_G = value;
+                        Settings.Current.RangeG_V = value;
                         break;
                     case 2:
                         rangeV_H = value;
+                        Settings.Current.RangeH_V = value;
                         break;
                 }
 
