@@ -16,8 +16,8 @@ namespace Graph3D
             {
                 GraphIndex = index,
                 Wire = 70,
-                Grid = 80,
-                Color = 20
+                Grid = 70,
+                Color = 17
             };
         }
         /// <summary>
