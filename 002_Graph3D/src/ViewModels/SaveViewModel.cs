@@ -38,7 +38,7 @@ namespace Graph3D.ViewModels
                 Graph3DGame.Current.CurrentFunctionF,
                 Graph3DGame.Current.CurrentFunctionG,
                 Graph3DGame.Current.CurrentFunctionH,
-				Graph3DGame.Current.CurrentFunctionF.FnType,
+				(Graph3DGame.Current.CurrentFunctionF ?? Graph3DGame.Current.CurrentFunctionG ?? Graph3DGame.Current.CurrentFunctionH).FnType,
                 functionVM.Measurement)
             { Date = DateTime.Now };
 
