@@ -136,9 +136,8 @@ namespace Graph3D.Android
             var view = (View)game.Services.GetService(typeof(View));
 
             SetContentView(view);
-            game.Run();
-
             AndroidPlaystoreAudit.Instance.Run(this);
+            game.Run();
         }
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
