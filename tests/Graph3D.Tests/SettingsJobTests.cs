@@ -1,0 +1,299 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Android.Host;
+using Android.Support.Design.Widget;
+using Android.Views.InputMethods;
+using Android.Widget;
+using AuditApp.Android;
+using Graph3D.Graphs;
+using Graph3D.ViewModels;
+using Microsoft.Xna.Framework;
+using Xamarin.RangeSlider;
+using Xunit;
+
+namespace Graph3D.Tests
+{
+    /// <summary>
+    /// The jobs of the settings, the saved graphs and the About page (J21-J34), through the menu
+    /// and the panels' controls.
+    /// </summary>
+    [Collection("App")]
+    public class SettingsJobTests
+    {
+        private const int Sample2 = 1, IntersectionSample = 4, SphereSectionSample = 12;
+
+        private readonly AppFixture app;
+
+        public SettingsJobTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        private void Settings(int tab)
+        {
+            app.Tap("cmdHome", "tableRowSettings");
+            var tabs = app.View<TabLayout>("moreViewTabLayout");
+            app.Act(() => tabs.GetTabAt(tab).Select());
+        }
+
+        private void Progress(string id, int value)
+        {
+            var bar = app.View<SeekBar>(id);
+            app.Act(() => bar.PerformProgressChange(value));
+        }
+
+        private string Text(string id)
+        {
+            var view = app.View<TextView>(id);
+            string text = null;
+            app.Act(() => text = view.Text);
+            return text;
+        }
+
+        private void Select(string id, int row)
+        {
+            var list = app.View<ListView>(id);
+            app.Act(() => Assert.True(list.PerformItemClick(row)));
+        }
+
+        private void OpenItem(int row)
+        {
+            app.Tap("cmdHome", "tableRowOpen");
+            Select("docList", row);
+            app.Tap("cmdOpen");
+        }
+
+        /// <summary>Plots the keys in the calculator's mode, typed from f after AC.</summary>
+        private void Plot(int mode, params string[] keys)
+        {
+            app.Tap("cmdHome", "tableRowFunction");
+            var spinner = app.View<Spinner>("spinner_mode");
+            app.Act(() => spinner.SetSelection(mode));
+            app.Tap(keys.Prepend("rb_FN1").Prepend("button_ac").Append("button_save").ToArray());
+        }
+
+        private static void Eventually(Func<bool> condition)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+                Thread.Sleep(50);
+            }
+        }
+
+        private BaseGraph GraphF => ((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
+
+        [Fact]
+        public void SwitchesReachTheGraph()
+        {
+            OpenItem(IntersectionSample);
+            Settings(0);
+            bool complex = Graph3D.Settings.Current.Complex;
+            app.Tap("switchIntersections", "switchComplex", "switchContour");
+
+            Eventually(() => GraphF is Cart2DGraph g && !g.IntersectionEnabled && g.IsComplexEnabled != complex);
+            Assert.True(Graph3D.Settings.Current.ContourEnabled);
+            app.Tap("switchContour", "switchIntersections", "switchComplex");
+            Assert.False(Graph3D.Settings.Current.ContourEnabled);
+            Eventually(() => GraphF is Cart2DGraph g && g.IntersectionEnabled && g.IsComplexEnabled == complex);
+            app.Tap("cmdSettingsCancel");
+            // A 3D graph again, with its automatic z range (an equation of x gives ±1).
+            OpenItem(Sample2);
+        }
+
+        [Fact]
+        public void OpacitySlidersSetTheChosenGraphs()
+        {
+            Settings(0);
+            float surfaceF = app.Game.SolidAlphaF;
+            string textF = Text("textViewSurface");
+            app.Tap("radioG");
+            Progress("seekBarSurface", 100);
+            Progress("seekBarWire", 0);
+            Progress("seekBarGrid", 40);
+
+            Assert.Equal(1f, app.Game.SolidAlphaG);
+            Assert.Equal(0f, app.Game.WireAlphaG);
+            Assert.Equal(0.4f, app.Game.CaptionAlpha);
+            Assert.Equal("100 %", Text("textViewSurface"));
+            app.Tap("radioF");
+            Assert.Equal(surfaceF, app.Game.SolidAlphaF);
+            Assert.Equal(textF, Text("textViewSurface"));
+            app.Tap("cmdSetDefaults", "cmdSettingsCancel");
+        }
+
+        [Fact]
+        public void AxisRangesAndAutoZReachTheGame()
+        {
+            Settings(1);
+            Progress("seekBar1", 7);
+            app.Tap("switchAutoRange");
+            Assert.True(app.View<SeekBar>("seekBar3").Enabled);
+            Progress("seekBar3", 8);
+
+            Eventually(() => app.Game.RangeX.To == 50 && app.Game.RangeZ.To == 100);
+            app.Tap("switchAutoRange");
+            Assert.True(app.Game.AutoZRange);
+            Assert.False(app.View<SeekBar>("seekBar3").Enabled);
+            app.Tap("cmdSetDefaults", "cmdSettingsCancel");
+        }
+
+        [Fact]
+        public void ThetaRangeReachesThePolarGraphAndAnOpenedOneShowsItsOwn()
+        {
+            Plot(2, "button_const_x");
+            Settings(1);
+            var slider = app.View<RangeSliderControl>("rangeSliderU");
+            app.Act(() => slider.PerformRangeChange(0, 1));
+            app.Tap("cmdSettingsCancel");
+            Plot(3, "button_1");
+            Assert.Equal(new Range(0, 1, FunctionType.Polar), app.Game.CurrentFunctionF.RangeTheta);
+
+            OpenItem(SphereSectionSample);
+            Settings(1);
+            Assert.Equal("[0;2π]", Text("textViewRangeU"));
+            Assert.Equal("[0;π]", Text("textViewRangeV"));
+            app.Tap("cmdSetDefaults", "cmdSettingsCancel");
+            OpenItem(Sample2);
+        }
+
+        [Fact]
+        public void DefaultsResetTheTabShown()
+        {
+            Settings(0);
+            Progress("seekBarSurface", 50);
+            app.Tap("switchLegend", "cmdSetDefaults");
+            Assert.Equal("17 %", Text("textViewSurface"));
+            Assert.Equal(0.17f, app.Game.SolidAlphaF);
+            Assert.True(app.View<Switch>("switchLegend").Checked);
+
+            Settings(1);
+            Progress("seekBar2", 9);
+            app.Tap("cmdSetDefaults");
+            Assert.Equal("± 5", Text("textView2"));
+            Assert.Equal(5, Graph3D.Settings.Current.RangeY);
+            app.Tap("cmdSettingsCancel");
+        }
+
+        [Fact]
+        public void ShareWritesAPhotoAndOffersIt()
+        {
+            OpenItem(Sample2);
+            app.TakeOutput();
+            app.Tap("cmdShare");
+
+            string line = app.TakeOutput().Split('\n').Single(l => l.Contains("action.SEND type=image/jpeg"));
+            string path = line.Substring(line.IndexOf("stream=file:///") + 15).Trim();
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(path).Take(2));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void SaveKeepsAGraphOfGOnly()
+        {
+            Plot(1, "rb_FN2", "button_const_x", "button_mul", "button_const_x");
+            Assert.Null(app.Game.CurrentFunctionF);
+
+            app.Tap("cmdAdd");
+            var name = app.View<EditText>("etName");
+            app.Act(() => name.Text = "");
+            Assert.False(app.View<Button>("save").Enabled);
+            app.Act(() => Assert.False(name.OnEditorAction(ImeAction.Done)));
+            app.Act(() => name.Text = "Only g");
+            app.Tap("save");
+            app.Tap("cmdAdd");
+            name = app.View<EditText>("etName");
+            app.Act(() => name.Text = "Only g by Done");
+            app.Act(() => Assert.True(name.OnEditorAction(ImeAction.Done)));
+
+            var saved = Graph3D.Settings.Load().StoreItems.TakeLast(2).ToArray();
+            Assert.Equal(new[] { "Only g", "Only g by Done" }, saved.Select(i => i.Name));
+            Assert.All(saved, i => Assert.True(i.ExpressionF == null && i.ExpressionG.FnType == FunctionType.FuncFX && i.Date != null));
+        }
+
+        [Fact]
+        public void OpenShowsTheGraphAndItsFormulas()
+        {
+            app.Tap("cmdHome", "tableRowOpen");
+            Assert.False(app.View<Button>("cmdOpen").Enabled);
+            Select("docList", Sample2);
+            app.Tap("cmdOpen");
+
+            var item = Graph3D.Settings.Current.StoreItems[Sample2];
+            Assert.Same(item.ExpressionF, app.Game.CurrentFunctionF);
+            Assert.Equal(CalculatorMode.Cart3D, ViewModelLocator.SharedLocator.Function.Mode);
+            var parser = new xFunc.Maths.Parser();
+            Assert.Equal(parser.Parse(item.ExpressionF.ZFunction).ToString(), parser.Parse(ViewModelLocator.SharedLocator.Function.ExpressionF.ToString()).ToString());
+            Assert.Null(Device.FindVisible("docList"));
+        }
+
+        [Fact]
+        public void DeleteAsksFirst()
+        {
+            OpenItem(Sample2);
+            app.Tap("cmdAdd");
+            var name = app.View<EditText>("etName");
+            app.Act(() => name.Text = "To delete");
+            app.Tap("save", "cmdHome", "tableRowOpen");
+            int last = Graph3D.Settings.Current.StoreItems.Count - 1;
+            Select("docList", last);
+
+            app.Tap("deleteBtn");
+            app.Act(() => Device.Dialog.PerformButton("negative"));
+            Assert.Equal("To delete", Graph3D.Settings.Current.StoreItems[last].Name);
+            app.Tap("deleteBtn");
+            app.Act(() => Device.Dialog.PerformButton("positive"));
+            Assert.DoesNotContain(Graph3D.Settings.Load().StoreItems, i => i.Name == "To delete");
+            Assert.False(app.View<Button>("cmdOpen").Enabled);
+            app.Tap("cmdCancel");
+        }
+
+        [Fact]
+        public void LastGraphIsKeptWhenTheAppCloses()
+        {
+            Plot(1, "button_const_x", "button_add", "button_7");
+            typeof(Game).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Game, new object[] { app.Game, new ExitingEventArgs() });
+
+            Assert.Equal(app.Game.CurrentFunctionF.ZFunction, Graph3D.Settings.Load().LastFunctionF.ZFunction);
+        }
+
+        [Fact]
+        public void AboutSendsMailReviewsDonatesUnpaidAndShowsThePage()
+        {
+            app.Tap("cmdHome", "tableRowAbout");
+            app.TakeOutput();
+            app.Tap("feedbackBtn", "reviewBtn", "facebookBtn", "donateBtn");
+            app.Act(() => Device.Dialog.PerformButton("positive"));
+            AppFixture.Settle();
+
+            string output = app.TakeOutput();
+            Assert.Contains("mailto:feedback@mathapp.example subject=Visual Math 4D", output);
+            Assert.Contains("market://details?id=com.RalriTo.VisualGraph3D", output);
+            Assert.Contains("VIEW https://fb.me/example-page", output);
+            Assert.Contains("cappuccino: not purchased", output);
+            Assert.False(Graph3D.Settings.Current.IsPurchased);
+            Assert.Matches(@"^v\d", Text("textVersionStamp"));
+        }
+
+        [Fact]
+        public void ReviewPromptComesAfterThreeUsesAndThreeDays()
+        {
+            // The start counted its use while the app runs.
+            Assert.True(File.Exists(AndroidPlaystoreAudit.StateFile));
+            long first = DateTime.UtcNow.AddDays(-3.1).Ticks;
+            File.WriteAllLines(AndroidPlaystoreAudit.StateFile, new[] { first.ToString(), "2", "0", "False" });
+            app.TakeOutput();
+            app.Act(() => AndroidPlaystoreAudit.Instance.Run(Device.CurrentActivity));
+
+            Assert.Contains("[neutral: Remind me later]", app.TakeOutput());
+            app.Act(() => Device.Dialog.PerformButton("positive"));
+            Assert.Contains("market://details?id=", app.TakeOutput());
+            app.Act(() => AndroidPlaystoreAudit.Instance.Run(Device.CurrentActivity));
+            Assert.DoesNotContain("[dialog]", app.TakeOutput());
+        }
+    }
+}
