@@ -50,6 +50,7 @@ namespace Graph3D
 
         private Range rangeX, rangeY, rangeZ;
         private int appliedX, appliedY, appliedZ;
+        private bool appliedIntersections, appliedComplex;
         private bool isDarkMode;
         private float currentTimeVar;
         private System.Drawing.Rectangle expressionFrame;
@@ -73,6 +74,8 @@ namespace Graph3D
 
             var settings = Settings.Current;
             ApplyRanges(settings.RangeX, settings.RangeY, settings.RangeZ);
+            appliedIntersections = settings.IntersectionsEnabled;
+            appliedComplex = settings.Complex;
             functions[0] = settings.LastFunctionF;
             functions[1] = settings.LastFunctionG;
             functions[2] = settings.LastFunctionH;
@@ -470,6 +473,14 @@ namespace Graph3D
                 RebuildGraphs();
             }
 
+            // The settings' intersection and complex switches reach the graphs by building them again.
+            if (settings.IntersectionsEnabled != appliedIntersections || settings.Complex != appliedComplex)
+            {
+                appliedIntersections = settings.IntersectionsEnabled;
+                appliedComplex = settings.Complex;
+                RebuildGraphs();
+            }
+
             if (isDarkMode && RotationState == RotationState.Running && !IsTouchDown)
             {
                 CurrentRotationX += elapsed * 0.3f;
@@ -504,6 +515,15 @@ namespace Graph3D
                     Monitor.Exit(gate);
                 }
             }
+        }
+
+        /// <summary>
+        /// Keeps the settings, the last graph among them, for the next start.
+        /// </summary>
+        protected override void OnExiting(object sender, ExitingEventArgs args)
+        {
+            Settings.Current.Save();
+            base.OnExiting(sender, args);
         }
 
         protected override void Draw(GameTime gameTime)
