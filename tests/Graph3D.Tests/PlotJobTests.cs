@@ -91,7 +91,10 @@ namespace Graph3D.Tests
 
         private void ToggleInSettings(string id)
         {
-            app.Tap("cmdHome", "tableRowSettings", id, "cmdSettingsCancel");
+            app.Tap("cmdHome", "tableRowSettings");
+            var tabs = app.View<TabLayout>("moreViewTabLayout");
+            app.Act(() => tabs.GetTabAt(0).Select());
+            app.Tap(id, "cmdSettingsCancel");
         }
 
         [Fact]

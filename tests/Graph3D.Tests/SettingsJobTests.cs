@@ -136,10 +136,12 @@ namespace Graph3D.Tests
             Progress("seekBar3", 8);
 
             Eventually(() => app.Game.RangeX.To == 50 && app.Game.RangeZ.To == 100);
-            app.Tap("switchAutoRange");
+            // Defaults, taken while Z is manual, also put its saved value back and auto Z on.
+            app.Tap("cmdSetDefaults");
             Assert.True(app.Game.AutoZRange);
             Assert.False(app.View<SeekBar>("seekBar3").Enabled);
-            app.Tap("cmdSetDefaults", "cmdSettingsCancel");
+            Assert.Equal(10, Graph3D.Settings.Current.RangeZ);
+            app.Tap("cmdSettingsCancel");
         }
 
         [Fact]

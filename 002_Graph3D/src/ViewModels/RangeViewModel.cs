@@ -514,6 +514,7 @@ namespace Graph3D.ViewModels
             rangeV_G = Range.DefaultPolar;
             rangeU_H = Range.DefaultPolar;
             rangeV_H = Range.DefaultPolar;
+            Settings.Current.RangeF_U = Settings.Current.RangeF_V = Settings.Current.RangeG_U = Settings.Current.RangeG_V = Settings.Current.RangeH_U = Settings.Current.RangeH_V = Range.DefaultPolar;
 
             // Update the UI
             RaisePropertyChanged<Range>(() => RangeU);
