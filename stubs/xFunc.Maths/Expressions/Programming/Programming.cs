@@ -88,31 +88,13 @@ namespace xFunc.Maths.Expressions.Programming
         }
     }
 
-    public class And : BinaryExpression
+    public class And : LogicalAndBitwise.And
     {
         public And(IExpression left, IExpression right) : base(left, right) { }
-
-        internal override string Sign => "&";
-
-        internal override int Precedence => Calc.AndLevel;
-
-        public override object Execute(ExpressionParameters parameters)
-        {
-            return Calc.Logic(Left.Execute(parameters), Right.Execute(parameters), (a, b) => a && b, (a, b) => a & b);
-        }
     }
 
-    public class Or : BinaryExpression
+    public class Or : LogicalAndBitwise.Or
     {
         public Or(IExpression left, IExpression right) : base(left, right) { }
-
-        internal override string Sign => "|";
-
-        internal override int Precedence => Calc.OrLevel;
-
-        public override object Execute(ExpressionParameters parameters)
-        {
-            return Calc.Logic(Left.Execute(parameters), Right.Execute(parameters), (a, b) => a || b, (a, b) => a | b);
-        }
     }
 }
