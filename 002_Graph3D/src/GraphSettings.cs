@@ -1,3 +1,4 @@
+using System;
 using Graph3D.ViewModels;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Ioc;
@@ -35,13 +36,11 @@ namespace Graph3D
                 switch (GraphIndex)
                 {
                     case 0:
-                        // Casting truncates, so 0.699 maps to 69, not 70; a get after set can read
-                        // one lower.
-                        return (int)Helper.MapRange(BaseColorsViewModel.WireAlphaF, 0f, 1f, 0f, 100f);
+                        return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.WireAlphaF, 0f, 1f, 0f, 100f));
                     case 1:
-                        return (int)Helper.MapRange(BaseColorsViewModel.WireAlphaG, 0f, 1f, 0f, 100f);
+                        return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.WireAlphaG, 0f, 1f, 0f, 100f));
                     case 2:
-                        return (int)Helper.MapRange(BaseColorsViewModel.WireAlphaH, 0f, 1f, 0f, 100f);
+                        return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.WireAlphaH, 0f, 1f, 0f, 100f));
                     // Other indices read as 0 and ignore writes, but the change is still raised.
                     default:
                         return 0;
@@ -74,11 +73,11 @@ namespace Graph3D
                 switch (GraphIndex)
                 {
                     case 0:
-                        return (int)Helper.MapRange(BaseColorsViewModel.SurfaceF, 0f, 1f, 0f, 100f);
+                        return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.SurfaceF, 0f, 1f, 0f, 100f));
                     case 1:
-                        return (int)Helper.MapRange(BaseColorsViewModel.SurfaceG, 0f, 1f, 0f, 100f);
+                        return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.SurfaceG, 0f, 1f, 0f, 100f));
                     case 2:
-                        return (int)Helper.MapRange(BaseColorsViewModel.SurfaceH, 0f, 1f, 0f, 100f);
+                        return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.SurfaceH, 0f, 1f, 0f, 100f));
                     default:
                         return 0;
                 }
@@ -110,7 +109,7 @@ namespace Graph3D
         {
             get
             {
-                return (int)Helper.MapRange(BaseColorsViewModel.GridAlpha, 0f, 1f, 0f, 100f);
+                return (int)Math.Round(Helper.MapRange(BaseColorsViewModel.GridAlpha, 0f, 1f, 0f, 100f));
             }
             set
             {

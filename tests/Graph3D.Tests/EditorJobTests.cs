@@ -78,6 +78,12 @@ namespace Graph3D.Tests
                 app.View<View>(id);
                 app.Act(() => Device.CurrentActivity.OnBackPressed());
                 app.Act(() => Assert.Null(Device.FindVisible(id)));
+                app.TakeOutput();
+                app.Act(() => Device.CurrentActivity.OnBackPressed());
+                Assert.Contains("[activity] moved to back", app.TakeOutput());
+                // The menu closed by its overlay gives the graph's controls back, as Home does.
+                app.Tap("cmdHome", "gridDisableView");
+                app.View<View>("cmdAdd");
             }
         }
 
@@ -126,6 +132,10 @@ namespace Graph3D.Tests
             });
             Keys("button_backspace", "button_4", "button_save");
             Assert.Equal("=43", Result("=43"));
+
+            // Π goes with the third delete; the cursor stays after the 7.
+            Keys("button_ac", "button_7", "button_functionsigma", "button_product", "button_backspace", "button_backspace", "button_backspace", "button_3", "button_save");
+            Assert.Equal("=73", Result("=73"));
 
             // The degree sign is drawn by the game too (the formula font lacked it).
             Keys("button_ac", "button_2", "button_functioncomplex", "button_rad", "button_9", "button_0", "button_functioncomplex", "button_deg", "button_save");

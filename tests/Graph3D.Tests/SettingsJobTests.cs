@@ -112,14 +112,14 @@ namespace Graph3D.Tests
             float surfaceF = app.Game.SolidAlphaF;
             string textF = Text("textViewSurface");
             app.Tap("radioG");
-            Progress("seekBarSurface", 100);
+            Progress("seekBarSurface", 53);
             Progress("seekBarWire", 0);
             Progress("seekBarGrid", 40);
 
-            Assert.Equal(1f, app.Game.SolidAlphaG);
+            Assert.Equal(0.53f, app.Game.SolidAlphaG, 3);
             Assert.Equal(0f, app.Game.WireAlphaG);
             Assert.Equal(0.4f, app.Game.CaptionAlpha);
-            Assert.Equal("100 %", Text("textViewSurface"));
+            Assert.Equal("53 %", Text("textViewSurface"));
             app.Tap("radioF");
             Assert.Equal(surfaceF, app.Game.SolidAlphaF);
             Assert.Equal(textF, Text("textViewSurface"));

@@ -250,7 +250,7 @@ namespace Graph3D.Android.Fragments
 
             gridDisableView.Click += delegate
             {
-                HideMenu();
+                Home_Click(gridDisableView, System.EventArgs.Empty);
             };
             
             gridMenu.Clickable = false;
@@ -378,11 +378,12 @@ namespace Graph3D.Android.Fragments
 
             Messenger.Default.Register<BackPressedMessage>(this, (a) =>
             {
-                // Every back press is consumed here. Open, about and settings close their panel.
-                // Anything else, including save and the calculator, sends the app to the
-                // background instead of finishing the activity.
+                // Every back press is consumed here. Open, about and settings close their panel
+                // while it is shown. Anything else, including save and the calculator, sends the
+                // app to the background instead of finishing the activity.
                 a.IsHandled = true;
-                if (selectedFragment is OpenFragment || selectedFragment is AboutFragment || selectedFragment is SettingsFragment)
+                if ((selectedFragment is OpenFragment || selectedFragment is AboutFragment || selectedFragment is SettingsFragment)
+                    && (isTabletMode ? rightContainer : childContainer).Visibility == ViewStates.Visible)
                 {
                     HideChildView();
                     ShowShareButtons();
@@ -390,6 +391,7 @@ namespace Graph3D.Android.Fragments
                     {
                         ShowTimer();
                     }
+                    isGraphMode = true;
                 }
                 else
                 {

@@ -552,7 +552,7 @@ namespace xFunc.Maths.Extensions
 
         /// <summary>
         /// Deletes the '$' under the cursor together with its part. Keys after it shift down by
-        /// one, and the cursor moves back one place.
+        /// one, and the cursor stays where the part was.
         /// </summary>
         public void RemoveCurrentExpression()
         {
@@ -562,7 +562,6 @@ namespace xFunc.Maths.Extensions
 
                 RemoveExpression(index);
                 Text = Text.Remove(index, 1);
-                this.DecrementIndex();
                 RearrangeAfterDelete(index);
                 this.Focus();
             }
