@@ -1,7 +1,6 @@
 using System;
 using Android.Content;
 using Android.Net;
-using Android.Provider;
 using Graph3D.Interfaces;
 
 namespace Graph3D

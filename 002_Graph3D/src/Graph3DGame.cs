@@ -30,7 +30,6 @@ namespace Graph3D
         private const string Glyphs = "XYZ0123456789-.";
 
         private readonly GameContext context = new GameContext();
-        private readonly object gate = new object();
         private readonly object rangeLock = new object();
         private readonly Function[] functions = new Function[3];
         private readonly Function[] graphFunctions = new Function[3];
@@ -126,12 +125,6 @@ namespace Graph3D
         /// thread waits until the game thread has run it.
         /// </summary>
         public SynchronizationContext GameThreadContext => context;
-
-        /// <summary>
-        /// Held by the game while it updates, draws or touches the formula (ExpressionContainer and
-        /// its TextExpression); another thread that changes them holds it meanwhile.
-        /// </summary>
-        public object SyncRoot => gate;
 
         public bool IsPhone { get; set; }
 
@@ -369,17 +362,7 @@ namespace Graph3D
                 m = Math.Max(m, function.GetAbsoluteMaximum());
             }
 
-            int[] bounds = { 1, 5, 10, 20, 50, 100, 500, 1000, 5000 };
-            double[] limits = { 0.5, 1, 5, 10, 20, 50, 100, 500, 1000 };
-            int r = 10000;
-            for (int i = 0; i < limits.Length; i++)
-            {
-                if (m < limits[i])
-                {
-                    r = bounds[i];
-                    break;
-                }
-            }
+            int r = ViewModelLocator.SharedLocator.Range.GetAutoRange(0, (float)m);
             return new Range(-r, r, FunctionType.FuncFXY, Axis.Z);
         }
 
@@ -498,22 +481,10 @@ namespace Graph3D
                 RunOnUi(() => ViewModelLocator.SharedLocator.Main.TimeValue = value);
             }
 
-            // Skipped for a frame when another thread holds SyncRoot for long (it may wait for
-            // MonoGame, which runs after this update).
-            if (Monitor.TryEnter(gate, 100))
+            UpdateTouch();
+            if (IsExpressionEnabled)
             {
-                try
-                {
-                    UpdateTouch();
-                    if (IsExpressionEnabled)
-                    {
-                        ExpressionContainer.Update(gameTime);
-                    }
-                }
-                finally
-                {
-                    Monitor.Exit(gate);
-                }
+                ExpressionContainer.Update(gameTime);
             }
         }
 
@@ -576,22 +547,15 @@ namespace Graph3D
                 }
             }
 
-            if (IsExpressionEnabled && Monitor.TryEnter(gate, 100))
+            if (IsExpressionEnabled)
             {
-                try
-                {
-                    // The formula is drawn in white, on the dark panel of the calculator.
-                    var frame = expressionFrame;
-                    spriteBatch.Begin();
-                    spriteBatch.Draw(pixel, new Rectangle(frame.X, frame.Y, frame.Width, frame.Height), DarkBackground);
-                    spriteBatch.End();
-                    GraphicsDevice.DepthStencilState = DepthStencilState.None;
-                    ExpressionContainer.Draw(gameTime, spriteBatch, 1f, Matrix.Identity);
-                }
-                finally
-                {
-                    Monitor.Exit(gate);
-                }
+                // The formula is drawn in white, on the dark panel of the calculator.
+                var frame = expressionFrame;
+                spriteBatch.Begin();
+                spriteBatch.Draw(pixel, new Rectangle(frame.X, frame.Y, frame.Width, frame.Height), DarkBackground);
+                spriteBatch.End();
+                GraphicsDevice.DepthStencilState = DepthStencilState.None;
+                ExpressionContainer.Draw(gameTime, spriteBatch, 1f, Matrix.Identity);
             }
         }
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
@@ -159,11 +158,6 @@ namespace Android.Content
         }
     }
 
-    /// <summary>Only a target of "using static".</summary>
-    public static class DialogInterface
-    {
-    }
-
     public class DialogClickEventArgs : EventArgs
     {
         public DialogClickEventArgs(int which)
@@ -225,17 +219,10 @@ namespace Android.Content.PM
                 {
                     var info = new PackageInfo();
                     string dir = AppContext.BaseDirectory;
-                    string file = new[] { Path.Combine(dir, "AndroidManifest.xml"), Path.Combine(dir, "Properties", "AndroidManifest.xml") }.FirstOrDefault(File.Exists);
-                    if (file != null)
-                    {
-                        XNamespace android = "http://schemas.android.com/apk/res/android";
-                        var root = XDocument.Load(file).Root;
-                        info.PackageName = (string)root.Attribute("package");
-                        info.VersionName = (string)root.Attribute(android + "versionName");
-                    }
-                    var entry = Assembly.GetEntryAssembly()?.GetName();
-                    info.PackageName = info.PackageName ?? entry?.Name;
-                    info.VersionName = info.VersionName ?? entry?.Version?.ToString(3);
+                    XNamespace android = "http://schemas.android.com/apk/res/android";
+                    var root = XDocument.Load(Path.Combine(dir, "Properties", "AndroidManifest.xml")).Root;
+                    info.PackageName = (string)root.Attribute("package");
+                    info.VersionName = (string)root.Attribute(android + "versionName");
                     manifest = info;
                 }
                 return manifest;

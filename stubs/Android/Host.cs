@@ -194,14 +194,12 @@ namespace Android.Host
     {
         static readonly Dictionary<int, string> names = new Dictionary<int, string>();
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        static bool registered;
         static int nextId = 0x7f7f0000;
 
         public static void Register(Type resourceClass)
         {
             lock (names)
             {
-                registered = true;
                 foreach (var kind in resourceClass.GetNestedTypes())
                 {
                     foreach (var field in kind.GetFields(BindingFlags.Public | BindingFlags.Static))
@@ -220,43 +218,10 @@ namespace Android.Host
             }
         }
 
-        static void Find()
-        {
-            if (registered)
-            {
-                return;
-            }
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (assembly == typeof(ResourceNames).Assembly || assembly.IsDynamic)
-                {
-                    continue;
-                }
-                Type[] types;
-                try
-                {
-                    types = assembly.GetTypes();
-                }
-                catch (ReflectionTypeLoadException ex)
-                {
-                    types = ex.Types;
-                }
-                foreach (var type in types)
-                {
-                    if (type != null && type.Name == "Resource" && type.GetNestedType("Id") != null && type.GetNestedType("Layout") != null)
-                    {
-                        Register(type);
-                        return;
-                    }
-                }
-            }
-        }
-
         public static string Name(int id)
         {
             lock (names)
             {
-                Find();
                 return names.TryGetValue(id, out var name) ? name : null;
             }
         }
@@ -265,7 +230,6 @@ namespace Android.Host
         {
             lock (names)
             {
-                Find();
                 return ids.TryGetValue(name, out var id) ? id : 0;
             }
         }
@@ -275,7 +239,6 @@ namespace Android.Host
         {
             lock (names)
             {
-                Find();
                 if (!ids.TryGetValue(name, out var id))
                 {
                     id = nextId++;

@@ -40,11 +40,3 @@ namespace Java.IO
         public override string ToString() => AbsolutePath;
     }
 }
-
-namespace Java.Interop
-{
-    /// <summary>Only here so that the namespace exists.</summary>
-    public static class JniEnvironment
-    {
-    }
-}

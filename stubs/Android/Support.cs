@@ -16,7 +16,6 @@ namespace Android.Support.Design.Widget
     public class TabLayout : FrameLayout
     {
         public const int GravityFill = 0;
-        public const int GravityCenter = 1;
 
         readonly List<Tab> tabs = new List<Tab>();
 
@@ -236,12 +235,5 @@ namespace Android.Support.V13.App
             }
             pages.Clear();
         }
-    }
-}
-
-namespace Android.Support.V7.App
-{
-    public class AppCompatActivity : Android.App.Activity
-    {
     }
 }

@@ -100,21 +100,16 @@ namespace Plugin.InAppBilling.Abstractions
     public enum ItemType
     {
         InAppPurchase,
-        Subscription,
     }
 
     public enum PurchaseState
     {
         Purchased,
-        Canceled,
-        Refunded,
-        Unknown,
     }
 
     public class InAppBillingPurchase
     {
         public string Id { get; set; }
-        public string ProductId { get; set; }
         public string PurchaseToken { get; set; }
         public PurchaseState State { get; set; }
     }
@@ -169,13 +164,13 @@ namespace AuditApp.Android
     {
         public static AndroidPlaystoreAudit Instance { get; } = new AndroidPlaystoreAudit();
 
-        public string PromptTitle { get; set; } = "Rate this app";
-        public string RemindLaterButtonText { get; set; } = "Later";
-        public string ReviewAppStoreButtonText { get; set; } = "Review";
-        public string DontRemindButtonText { get; set; } = "No, thanks";
-        public TimeSpan RemindLaterTimeToWait { get; set; } = TimeSpan.FromDays(1);
-        public int UsesUntilPrompt { get; set; } = 5;
-        public TimeSpan TimeUntilPrompt { get; set; } = TimeSpan.FromDays(3);
+        public string PromptTitle { get; set; }
+        public string RemindLaterButtonText { get; set; }
+        public string ReviewAppStoreButtonText { get; set; }
+        public string DontRemindButtonText { get; set; }
+        public TimeSpan RemindLaterTimeToWait { get; set; }
+        public int UsesUntilPrompt { get; set; }
+        public TimeSpan TimeUntilPrompt { get; set; }
 
         /// <summary>The file of the counts: first use (ticks), uses, not before (ticks), don't remind.</summary>
         public static string StateFile { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "AuditApp", "audit.txt");
@@ -227,7 +222,6 @@ namespace Microsoft.Phone.Tasks
     public enum MarketplaceContentType
     {
         Applications,
-        Music,
     }
 
     /// <summary>Opens the app's store page: starts a VIEW intent for market://details?id=ContentIdentifier.</summary>

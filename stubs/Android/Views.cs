@@ -62,9 +62,6 @@ namespace Android.Views
 
         public Animations.Animation Animation { get; private set; }
 
-        /// <summary>Shown: visible, and so are its parents up to the window.</summary>
-        public bool IsShown => Visibility == ViewStates.Visible && (Parent == null ? this is Window.DecorFrame : Parent.IsShown && Parent.ShownChildren.Contains(this));
-
         public event EventHandler Click
         {
             add

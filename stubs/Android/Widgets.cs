@@ -145,13 +145,6 @@ namespace Android.Widget
         }
     }
 
-    public class ToggleButton : CompoundButton
-    {
-        public ToggleButton(Context context) : base(context)
-        {
-        }
-    }
-
     /// <summary>A tap only checks it; in a RadioGroup checking it unchecks the others.</summary>
     public class RadioButton : CompoundButton
     {
@@ -220,13 +213,6 @@ namespace Android.Widget
             public LayoutParams(ViewGroup.LayoutParams source) : base(source)
             {
             }
-        }
-    }
-
-    public class ScrollView : FrameLayout
-    {
-        public ScrollView(Context context) : base(context)
-        {
         }
     }
 

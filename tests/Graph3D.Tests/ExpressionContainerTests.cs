@@ -13,7 +13,7 @@ namespace Graph3D.Tests
 {
     /// <summary>
     /// The formula the calculator draws in the game window: the game's own container, worked on
-    /// the game thread under the game's SyncRoot, in a frame like the one the calculator gives it.
+    /// the game thread, in a frame like the one the calculator gives it.
     /// </summary>
     [Collection("App")]
     public class ExpressionContainerTests
@@ -36,38 +36,35 @@ namespace Graph3D.Tests
             var game = app.Game;
             game.GameThreadContext.Send(_ =>
             {
-                lock (game.SyncRoot)
+                var container = game.ExpressionContainer;
+                var old = container.Expression;
+                var focused = InputExtensions.GetFocusedExpression();
+                int index = focused?.GetCursorIndex() ?? 0;
+                var frame = game.ExpressionFrame;
+                int horizontal = container.HorizontalOffset, vertical = container.VerticalOffset;
+                try
                 {
-                    var container = game.ExpressionContainer;
-                    var old = container.Expression;
-                    var focused = InputExtensions.GetFocusedExpression();
-                    int index = focused?.GetCursorIndex() ?? 0;
-                    var frame = game.ExpressionFrame;
-                    int horizontal = container.HorizontalOffset, vertical = container.VerticalOffset;
-                    try
+                    game.ExpressionFrame = Frame;
+                    var expression = new TextExpression();
+                    container.Expression = expression;
+                    expression.Focus();
+                    foreach (char c in text)
                     {
-                        game.ExpressionFrame = Frame;
-                        var expression = new TextExpression();
-                        container.Expression = expression;
-                        expression.Focus();
-                        foreach (char c in text)
-                        {
-                            expression.Insert(c);
-                        }
-                        using (var batch = new SpriteBatch(game.GraphicsDevice))
-                        {
-                            test(container, expression, batch);
-                        }
+                        expression.Insert(c);
                     }
-                    finally
+                    using (var batch = new SpriteBatch(game.GraphicsDevice))
                     {
-                        game.ExpressionFrame = frame;
-                        container.Expression = old;
-                        focused?.Focus();
-                        focused?.SetCursorIndex(index);
-                        container.HorizontalOffset = horizontal;
-                        container.VerticalOffset = vertical;
+                        test(container, expression, batch);
                     }
+                }
+                finally
+                {
+                    game.ExpressionFrame = frame;
+                    container.Expression = old;
+                    focused?.Focus();
+                    focused?.SetCursorIndex(index);
+                    container.HorizontalOffset = horizontal;
+                    container.VerticalOffset = vertical;
                 }
             }, null);
         }

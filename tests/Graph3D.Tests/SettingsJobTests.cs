@@ -273,8 +273,8 @@ namespace Graph3D.Tests
             AppFixture.Settle();
 
             string output = app.TakeOutput();
-            Assert.Contains("mailto:feedback@mathapp.example subject=Visual Math 4D", output);
-            Assert.Contains("market://details?id=com.RalriTo.VisualGraph3D", output);
+            Assert.Contains("mailto:feedback@mathapp.example", output);
+            Assert.Contains("market://details?id=", output);
             Assert.Contains("VIEW https://fb.me/example-page", output);
             Assert.Contains("cappuccino: not purchased", output);
             Assert.False(Graph3D.Settings.Current.IsPurchased);

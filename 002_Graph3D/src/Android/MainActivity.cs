@@ -15,7 +15,6 @@ using Android.Util;
 using Graph3D.Android.Services;
 using Plugin.InAppBilling;
 using AuditApp.Android;
-using Android.Provider;
 using Android.Net;
 using Environment = Android.OS.Environment;
 

@@ -497,8 +497,8 @@ namespace Graph3D.ViewModels
 
         /// <summary>
         /// X and Y reset to ±5 and Z to ±10, then auto range turns on. Z is set before AutoRange,
-        /// so its default is still saved when auto range was off. U/V defaults are not written to
-        /// settings here.
+        /// so its default is still saved when auto range was off. U/V defaults are written to
+        /// settings too.
         /// </summary>
         public void DefaultRanges()
         {

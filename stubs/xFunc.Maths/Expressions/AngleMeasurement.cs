@@ -4,7 +4,6 @@ namespace xFunc.Maths.Expressions
     public enum AngleMeasurement
     {
         Deg = 0,
-        Degree = 0,
         Rad = 1,
         Radian = 1,
         Gra = 2,

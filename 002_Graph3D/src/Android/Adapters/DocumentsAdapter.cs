@@ -5,7 +5,6 @@ using Android.Widget;
 using Java.Lang;
 using Graph3D.Interfaces;
 using Graph3D.ViewModels;
-using static Android.Content.DialogInterface;
 using System.Collections.Generic;
 
 namespace Graph3D.Android.Adapters

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Plugin.InAppBilling;
 using Plugin.InAppBilling.Abstractions;
 using Android.App;
-using static Android.Content.DialogInterface;
 using static Graph3D.ViewModels.ViewModelLocator;
 
 namespace Graph3D.Android.Fragments

@@ -8,7 +8,6 @@ using Android.Widget;
 using GalaSoft.MvvmLight.Messaging;
 using Android.Animation;
 using Android.Views.Animations;
-using Java.Interop;
 using Android.Content.Res;
 using Android.Support.Design.Widget;
 using Graph3D.ViewModels;

@@ -14,8 +14,6 @@ namespace xFunc.Maths.Expressions.Statistical
 
         public IExpression To => Arguments[2];
 
-        public IExpression Increment => Arguments[3];
-
         public Variable Variable => Arguments[4] as Variable;
 
         public override object Execute(ExpressionParameters parameters)
