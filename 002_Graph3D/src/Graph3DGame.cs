@@ -612,6 +612,8 @@ namespace Graph3D
                     Scale = MathHelper.Clamp(Scale * distance / lastPinch, 0.05f, 10f);
                 }
                 lastPinch = distance;
+                // A finger left down when the other lifts moves on from where it is now.
+                lastTouch = touches[touches[0].State == TouchLocationState.Released ? 1 : 0].Position;
                 return;
             }
             lastPinch = 0;

@@ -2,10 +2,12 @@
 // OnCreate runs the MonoGame window on the main thread), and acts as a finger on the screen from the
 // commands read on standard input, one a line, on the Android UI thread (the stand-in's looper).
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Host;
 using Android.Runtime;
 using Android.Support.Design.Widget;
@@ -26,6 +28,7 @@ namespace AndroidHost
         static readonly string[] Commands = { "tap", "press", "release", "touch", "text", "ime", "select", "progress", "value", "range", "menu" };
 
         static MainActivity activity;
+        static MouseFinger finger;
 
         public static void Main()
         {
@@ -46,9 +49,9 @@ namespace AndroidHost
                     Thread.Sleep(10);
                 }
                 Graph3DGame.Current.Initialized += (s, e) => ready.Set();
-                Graph3DGame.Current.GameThreadContext.Post(_ => Graph3DGame.Current.Components.Add(new MouseFinger(Graph3DGame.Current)), null);
                 ready.Wait();
             }
+            Graph3DGame.Current.GameThreadContext.Send(_ => Graph3DGame.Current.Components.Add(finger = new MouseFinger(Graph3DGame.Current)), null);
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
@@ -89,6 +92,13 @@ namespace AndroidHost
             if (command == "dump")
             {
                 Dump();
+                return;
+            }
+            if (command == "pinch")
+            {
+                // pinch X Y FROM TO: two fingers on the game view around (X, Y), FROM apart, then TO.
+                var p = string.Join(" ", words.Skip(1)).Split(' ').Select(float.Parse).ToArray();
+                finger.Pinch(new Vector2(p[0], p[1]), p[2], p[3]).Wait();
                 return;
             }
             if (command == "dialog")
@@ -248,11 +258,13 @@ namespace AndroidHost
     /// The touch screen: MonoGame's desktop window does not turn the mouse into touches itself, so
     /// in each game update the left button and the pointer go to the TouchPanel as a mouse touch
     /// (which it takes since EnableMouseTouchPoint is set), before the game reads the TouchPanel.
+    /// Fingers given to Play go there too, one frame of them each update.
     /// </summary>
-    sealed class MouseFinger : GameComponent
+    public sealed class MouseFinger : GameComponent
     {
         static readonly MethodInfo AddEvent = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Static, new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2), typeof(bool) });
 
+        readonly ConcurrentQueue<Action> frames = new ConcurrentQueue<Action>();
         bool down;
 
         public MouseFinger(Game game) : base(game)
@@ -272,6 +284,36 @@ namespace AndroidHost
                 AddEvent.Invoke(null, new object[] { 1, state, new Vector2(x, y), true });
             }
             down = pressed;
+            if (frames.TryDequeue(out var frame))
+            {
+                frame();
+            }
+        }
+
+        /// <summary>
+        /// Plays touches (id, state, position in screen pixels), one frame of them each update; the
+        /// task ends an update after the last frame, once the game has read it.
+        /// </summary>
+        public Task Play(params (int Id, TouchLocationState State, Vector2 Position)[][] touches)
+        {
+            var played = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            foreach (var frame in touches)
+            {
+                frames.Enqueue(() => Array.ForEach(frame, t => AddEvent.Invoke(null, new object[] { t.Id, t.State, t.Position, false })));
+            }
+            frames.Enqueue(played.SetResult);
+            return played.Task;
+        }
+
+        /// <summary>Two fingers level with <paramref name="centre"/>, pressed <paramref name="from"/> pixels apart, moved over ten frames until <paramref name="to"/> apart, then lifted.</summary>
+        public Task Pinch(Vector2 centre, float from, float to)
+        {
+            return Play(Enumerable.Range(0, 12).Select(i =>
+            {
+                var state = i == 0 ? TouchLocationState.Pressed : i == 11 ? TouchLocationState.Released : TouchLocationState.Moved;
+                var half = new Vector2(MathHelper.Lerp(from, to, Math.Min(i, 10) / 10f) / 2, 0);
+                return new[] { (2, state, centre - half), (3, state, centre + half) };
+            }).ToArray());
         }
 
         // The pointer in the window, from SDL's events (MonoGame's Mouse asks X for the global

@@ -1,10 +1,14 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
+using AndroidHost;
 using GalaSoft.MvvmLight.Ioc;
 using Graph3D.Interfaces;
 using Graph3D.ViewModels;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input.Touch;
 using xFunc.Maths.Expressions;
 using Xunit;
 
@@ -126,6 +130,53 @@ namespace Graph3D.Tests
 
             Assert.True(info.MaxValue > 1, info.MaxValue.ToString());
             Assert.Equal(-info.MaxValue, info.MinValue, 6);
+        }
+
+        [Fact]
+        public async Task FingersTurnPanAndZoomTheGraph()
+        {
+            var game = fixture.Game;
+            var finger = new MouseFinger(game);
+            game.GameThreadContext.Send(_ => game.Components.Add(finger), null);
+            try
+            {
+                Show(Create(FunctionType.FuncFXY));
+                float turn = game.CurrentRotationY;
+                await Drag(finger, new Vector2(0, -20));
+                Assert.Equal(turn + 10, game.CurrentRotationY, 3);
+
+                Show(Create(FunctionType.FuncFX));
+                var offset = game.Offset;
+                await Drag(finger, new Vector2(10, 0));
+                var pan = game.Offset - offset;
+                Assert.True(pan.X > 0 && pan.Y == 0, pan.ToString());
+
+                float scale = game.Scale;
+                await finger.Pinch(new Vector2(270, 480), 100, 200);
+                Assert.Equal(scale * 2, game.Scale, 3);
+
+                // Finger 2 lifts; finger 3's next move, 10 px, pans as far as the drag above.
+                offset = game.Offset;
+                await finger.Play(
+                    new[] { (2, TouchLocationState.Pressed, new Vector2(220, 480)), (3, TouchLocationState.Pressed, new Vector2(320, 480)) },
+                    new[] { (2, TouchLocationState.Released, new Vector2(220, 480)), (3, TouchLocationState.Moved, new Vector2(320, 480)) },
+                    new[] { (3, TouchLocationState.Moved, new Vector2(330, 480)) },
+                    new[] { (3, TouchLocationState.Released, new Vector2(330, 480)) });
+                Assert.Equal(pan.X, (game.Offset - offset).X, 5);
+            }
+            finally
+            {
+                game.GameThreadContext.Send(_ => game.Components.Remove(finger), null);
+            }
+        }
+
+        private static Task Drag(MouseFinger finger, Vector2 by)
+        {
+            var from = new Vector2(270, 480);
+            return finger.Play(
+                new[] { (1, TouchLocationState.Pressed, from) },
+                new[] { (1, TouchLocationState.Moved, from + by) },
+                new[] { (1, TouchLocationState.Released, from + by) });
         }
 
         [Fact]
