@@ -165,6 +165,16 @@ namespace Graph3D.Tests
         }
 
         [Fact]
+        public void SquareRootOfANegativeNumberIsImaginary()
+        {
+            Open();
+            Assert.Equal("=2i", Compute("button_sqrt", "button_sub", "button_4"));
+            Keys("rb_Polar");
+            Assert.Equal("=2∠90°", Text("tv_result_value"));
+            Keys("rb_Rectangular");
+        }
+
+        [Fact]
         public void FreeVariablesGiveATableOfValues()
         {
             Open();

@@ -46,6 +46,12 @@ namespace Graph3D.Tests {
 		}
 
 		[Fact]
+		public void SimplifyFoldsLikeTerms () {
+			foreach (var (formula, folded) in new[] { ("x+x+x", "3x"), ("2x+3x", "5x"), ("3x-x", "2x") })
+				Assert.Equal (folded, new Processor ().Simplify (new Parser ().Parse (formula)).ToTextExpression ().ToString ());
+		}
+
+		[Fact]
 		public void DerivativeResultIsEvaluatedAgain () {
 			// ResultViewModel.GetResult executes the symbolic result a second time.
 			var exp = new Parser ().Parse ("derivative(x^3, x)");

@@ -98,14 +98,14 @@ namespace Graph3D.Tests {
 				("lcm(4, 6)", 12), ("min(3, 1, 2)", 1), ("max(3, 1, 2)", 3), ("log(2, 8)", 3), ("lb(8)", 3), ("lg(1000)", 3),
 				("fract(2.5)", 0.5), ("sign(-3)", -1), ("floor(-1.5)", -2), ("ceil(1.2)", 2), ("round(2.5)", 3), ("round(2.567, 2)", 2.57),
 				("5&3", 1), ("5|3", 7), ("5⊕3", 6), ("~0", -1), ("2x", 1), ("1E-05*1E5", 1), ("re(3+4i)", 3), ("im(3+4i)", 4),
-				("abs(3+4i)", 5), ("cosh(0)+sinh(0)+tanh(0)", 1), ("arsinh(0)+exp(0)", 1), ("2^-1", 0.5),
+				("abs(3+4i)", 5), ("cosh(0)+sinh(0)+tanh(0)", 1), ("arsinh(0)+exp(0)", 1), ("2^-1", 0.5), ("G*10^11", 6.67408),
 			};
 			foreach (var (text, value) in expected) {
 				var result = Eval (text);
 				Assert.IsType<double> (result);
 				Assert.Equal (value, (double)result, 9);
 			}
-			Assert.True (double.IsNaN ((double)Eval ("sqrt(-1)")));
+			Assert.Equal (new Complex (0, 1), Eval ("sqrt(-1)"));
 			Assert.True (double.IsNaN ((double)Eval ("ln(-1)")));
 			Assert.Equal (true, Eval ("1<2&2≤2&x≠1"));
 			Assert.Equal (false, Eval ("x==1"));

@@ -62,6 +62,14 @@ namespace xFunc.Maths.Analyzers
             return e is Number n && n.Value == value;
         }
 
+        /// <summary>Folds like terms a·v ± b·v into (a ± b)·v, a term without a number factor counting once; else null.</summary>
+        private static IExpression Like(IExpression l, IExpression r, double sign)
+        {
+            var (a, v) = l is Mul lm && lm.Left is Number ln ? (ln.Value, lm.Right) : (1.0, l);
+            var (b, w) = r is Mul rm && rm.Left is Number rn ? (rn.Value, rm.Right) : (1.0, r);
+            return v.Equals(w) ? Binary(new Mul(new Number(a + sign * b), v)) : null;
+        }
+
         private static IExpression Binary(BinaryExpression b)
         {
             IExpression l = b.Left, r = b.Right;
@@ -78,12 +86,12 @@ namespace xFunc.Maths.Analyzers
                     if (r is Number rn && rn.Value < 0) return Binary(new Sub(l, new Number(-rn.Value)));
                     if (r is UnaryMinus ru) return Binary(new Sub(l, ru.Argument));
                     if (l is UnaryMinus lu) return Binary(new Sub(r, lu.Argument));
-                    if (l.Equals(r)) return Binary(new Mul(new Number(2), l));
+                    if (Like(l, r, 1) is IExpression sum) return sum;
                     return b;
                 case Sub _:
                     if (Is(r, 0)) return l;
                     if (Is(l, 0)) return Negate(r);
-                    if (l.Equals(r)) return new Number(0);
+                    if (Like(l, r, -1) is IExpression difference) return difference;
                     if (r is Number sn && sn.Value < 0) return Binary(new Add(l, new Number(-sn.Value)));
                     if (r is UnaryMinus su) return Binary(new Add(l, su.Argument));
                     // The editor writes a - (b + c) without parentheses, so the tree is kept flat.

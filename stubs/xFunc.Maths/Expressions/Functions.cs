@@ -61,7 +61,10 @@ namespace xFunc.Maths.Expressions
 
         public override object Execute(ExpressionParameters parameters)
         {
-            return Calc.Unary(Argument.Execute(parameters), x => Math.Sqrt(x), c => Complex.Sqrt(c));
+            // A real negative argument has the complex root i·√|x|; Real is NaN for a complex one.
+            var v = Argument.Execute(parameters);
+            double real = Calc.Real(v);
+            return real < 0 ? new Complex(0, Math.Sqrt(-real)) : Calc.Unary(v, x => Math.Sqrt(x), c => Complex.Sqrt(c));
         }
     }
 

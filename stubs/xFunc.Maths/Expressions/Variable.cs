@@ -11,7 +11,7 @@ namespace xFunc.Maths.Expressions
         private static readonly Dictionary<string, double> constants = new Dictionary<string, double>
         {
             ["π"] = Math.PI, ["e"] = Math.E, ["F"] = 96485.33289, ["ε"] = 8.854187817e-12, ["µ"] = 1.2566370614e-6,
-            ["c"] = 299792458, ["g"] = 9.80665, ["G"] = 6.64078e-11, ["h"] = 6.62607004e-34,
+            ["c"] = 299792458, ["g"] = 9.80665, ["G"] = 6.67408e-11, ["h"] = 6.62607004e-34,
             ["α"] = 2.5029078750958928, ["σ"] = 5.670367e-8, ["γ"] = 0.5772156649015329
         };
 
