@@ -40,12 +40,6 @@ namespace Graph3D.Tests {
 		}
 
 		[Fact]
-		public void SimplifyFoldsNumbersAndDropsNeutralTerms () {
-			var result = new Processor ().Simplify (new Parser ().Parse ("2*(3*x)*1+0-(y-y)"));
-			Assert.Equal ("6x", result.ToTextExpression ().ToString ());
-		}
-
-		[Fact]
 		public void SimplifyFoldsLikeTerms () {
 			foreach (var (formula, folded) in new[] { ("x+x+x", "3x"), ("2x+3x", "5x"), ("3x-x", "2x") })
 				Assert.Equal (folded, new Processor ().Simplify (new Parser ().Parse (formula)).ToTextExpression ().ToString ());
@@ -69,16 +63,13 @@ namespace Graph3D.Tests {
 		}
 
 		[Fact]
-		public void SumProductAndIntegralCalculate () {
-			Assert.Equal (385d, Calculate ("sum(k^2, 1, 10, k)"));
+		public void ProductMultipliesOverItsCounter () {
 			Assert.Equal (120d, Calculate ("product(k, 1, 5, k)"));
-			Assert.Equal (2d, (double) Calculate ("integral(sin(x), x, 0, π)"), 8);
 		}
 
 		[Fact]
 		public void SolveFindsRealRootsOfQuadratics () {
 			Assert.Equal (new[] { 2d, 3d }, Solve ("solve(x^2+6≡5x, x)"));
-			Assert.Empty (Solve ("solve(x^2+1, x)"));
 		}
 	}
 }

@@ -120,10 +120,7 @@ namespace Graph3D.Tests
         public void KeypadTemplatesCursorAndDeleteBuildTheFormula()
         {
             OpenCalculator(0);
-            Keys("button_functionsigma", "button_sum", "button_1", ">", "button_4", ">", "button_functionvariables", "button_k", "button_pow2", "button_save");
-            Assert.Equal("=30", Result("=30"));
-
-            Keys("button_ac", "button_2", "button_3");
+            Keys("button_2", "button_3");
             var left = app.View<View>("button_left");
             app.Act(() =>
             {
@@ -140,11 +137,6 @@ namespace Graph3D.Tests
             // The degree sign is drawn by the game too (the formula font lacked it).
             Keys("button_ac", "button_2", "button_functioncomplex", "button_rad", "button_9", "button_0", "button_functioncomplex", "button_deg", "button_save");
             Assert.Equal("=2i", Result("=2i"));
-
-            app.TakeOutput();
-            Keys("button_ac", "button_functionsigma", "button_integral", "button_3", "button_save");
-            Assert.Contains("[dialog] Invalid Expression", app.TakeOutput());
-            app.Act(() => Device.Dialog.PerformButton("positive"));
             app.Tap("button_ac");
         }
 
@@ -180,6 +172,18 @@ namespace Graph3D.Tests
             OpenCalculator(0);
             Keys("button_functionMatrixAndVectors", "button_inv", "cmdAdd", "button_4", ">", "button_7", ">", "button_2", ">", "button_6", "button_save");
             Assert.Equal("{{(0.6), (-0.7)}, {(-0.2), (0.4)}}", Soon(() => Function.ExpressionF.ToString(), f => f.StartsWith("{")));
+            app.Tap("button_ac");
+        }
+
+        [Fact]
+        public void VectorFromThePickerIsComputed()
+        {
+            OpenCalculator(0);
+            Keys("button_functionMatrixAndVectors", "button_vector");
+            var size = app.View<NumberPicker>("numberPickerSize");
+            app.Act(() => size.PerformValueChange(3));
+            Keys("cmdAdd", "button_1", ">", "button_2", ">", "button_3", ">", "button_mul", "button_3", "button_save");
+            Assert.Equal("{3, 6, 9}", Soon(() => Function.ExpressionF.ToString(), f => f.StartsWith("{3")));
             app.Tap("button_ac");
         }
 

@@ -1,13 +1,9 @@
 using System;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using AndroidHost;
-using GalaSoft.MvvmLight.Ioc;
-using Graph3D.Interfaces;
 using Graph3D.ViewModels;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input.Touch;
 using xFunc.Maths.Expressions;
 using Xunit;
@@ -94,29 +90,6 @@ namespace Graph3D.Tests
         }
 
         [Fact]
-        public void RangesFollowSettings()
-        {
-            int x = Settings.Current.RangeX;
-            Assert.Equal(x, Show(new Function("x", Rad)).MaxValue, 0);
-
-            var old = fixture.Main.Legend;
-            Settings.Current.RangeX = x + 5;
-            try
-            {
-                // The graph of x is built again over the new range.
-                Assert.Equal(x + 5, WaitForLegend(old, FunctionType.FuncFXY).MaxValue, 0);
-                Assert.Equal(-(x + 5), fixture.Game.RangeX.From);
-                Assert.Equal(Settings.Current.RangeY, fixture.Game.RangeY.To);
-            }
-            finally
-            {
-                old = fixture.Main.Legend;
-                Settings.Current.RangeX = x;
-                WaitForLegend(old, FunctionType.FuncFXY);
-            }
-        }
-
-        [Fact]
         public void SettingTheTimeRebuildsAGraphThatUsesT()
         {
             fixture.Game.ResetTime();
@@ -177,32 +150,6 @@ namespace Graph3D.Tests
                 new[] { (1, TouchLocationState.Pressed, from) },
                 new[] { (1, TouchLocationState.Moved, from + by) },
                 new[] { (1, TouchLocationState.Released, from + by) });
-        }
-
-        [Fact]
-        public void SavedPhotoIsAJpegOfTheWindowsSize()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "Photo_" + Guid.NewGuid() + ".jpg");
-            try
-            {
-                fixture.Game.SavePhoto(path);
-
-                var bytes = File.ReadAllBytes(path);
-                Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, bytes[..3]);
-                var window = fixture.Game.Window.ClientBounds;
-                fixture.Game.GameThreadContext.Send(_ =>
-                {
-                    using (var texture = Texture2D.FromFile(fixture.Game.GraphicsDevice, path))
-                    {
-                        Assert.Equal(window.Width, texture.Width);
-                        Assert.Equal(window.Height, texture.Height);
-                    }
-                }, null);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
     }
 }

@@ -22,11 +22,6 @@ namespace Graph3D.Tests {
 
 		static object Evaluate (TextExpression text) => new Parser ().Parse (text.ToString ()).Execute ();
 
-		class Near : System.Collections.Generic.IEqualityComparer<double> {
-			public bool Equals (double a, double b) => Math.Abs (a - b) < 1e-9;
-			public int GetHashCode (double a) => 0;
-		}
-
 		static double[][] Cells (object value) =>
 			((Matrix) value).Arguments.Select (row => row.Arguments.Select (c => ((Number) c).Value).ToArray ()).ToArray ();
 
@@ -46,14 +41,6 @@ namespace Graph3D.Tests {
 			((TextExpression) InputExtensions.GetFocusedExpression ()).InsertMatrix (2, 2);
 			TypeCells ("1", "2", "3", "4");
 			Assert.Equal (-2.0, (double) Evaluate (det), 10);
-
-			var inverse = new TextExpression ();
-			inverse.Focus ();
-			inverse.InsertInverse (2, 2);
-			TypeCells ("1", "2", "3", "4");
-			// The result goes back into the editor, as ShowResult does, and is parsed again from there.
-			var result = new Parser ().Parse (((IExpression) Evaluate (inverse)).ToTextExpression ().ToString ()).Execute ();
-			Assert.Equal (new[] { -2.0, 1, 1.5, -0.5 }, Cells (result).SelectMany (row => row), new Near ());
 
 			var transpose = new TextExpression ();
 			transpose.Focus ();

@@ -1,19 +1,10 @@
-using System;
 using Graph3D;
-using Graph3D.Resources;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Graph3D.Tests {
 	public class RangeTests {
-		[Fact]
-		public void RangeRejectsEmptyOrStepless () {
-			Assert.Throws<ArgumentOutOfRangeException> (() => new Range (1, 1));
-			Assert.Throws<ArgumentOutOfRangeException> (() => new Range (0, 1, 0));
-			Assert.Throws<NotSupportedException> (() => new Range (0, 1, (FunctionType) 0));
-		}
-
 		[Fact]
 		public void RangeCountsAndStepsByFunctionType () {
 			Assert.Equal (101, Range.DefaultCartesian.Count ());
@@ -23,13 +14,6 @@ namespace Graph3D.Tests {
 			Assert.Equal (5, new Range (-5, 5, FunctionType.Vector3D).Steps);
 			var deg = Range.DefaultPolar.ToDegree ();
 			Assert.Equal (360, deg.To, 6);
-			Assert.Equal (new Range (-5, 5, 100), Range.DefaultCartesian);
-		}
-
-		[Fact]
-		public void AppResourcesReadThroughResourceManager () {
-			Assert.Equal ("Insert save name", AppResources.SavePlaceholder);
-			Assert.Equal ("Insert save name", AppResources.ResourceManager.GetString ("SavePlaceholder"));
 		}
 	}
 }

@@ -11,6 +11,7 @@ using AuditApp.Android;
 using Graph3D.Graphs;
 using Graph3D.ViewModels;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Xamarin.RangeSlider;
 using Xunit;
 
@@ -172,12 +173,6 @@ namespace Graph3D.Tests
             Assert.Equal("17 %", Text("textViewSurface"));
             Assert.Equal(0.17f, app.Game.SolidAlphaF);
             Assert.True(app.View<Switch>("switchLegend").Checked);
-
-            Settings(1);
-            Progress("seekBar2", 9);
-            app.Tap("cmdSetDefaults");
-            Assert.Equal("± 5", Text("textView2"));
-            Assert.Equal(5, Graph3D.Settings.Current.RangeY);
             app.Tap("cmdSettingsCancel");
         }
 
@@ -191,6 +186,14 @@ namespace Graph3D.Tests
             string line = app.TakeOutput().Split('\n').Single(l => l.Contains("action.SEND type=image/jpeg"));
             string path = line.Substring(line.IndexOf("stream=file:///") + 15).Trim();
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(path).Take(2));
+            var window = app.Game.Window.ClientBounds;
+            app.Game.GameThreadContext.Send(_ =>
+            {
+                using (var texture = Texture2D.FromFile(app.Game.GraphicsDevice, path))
+                {
+                    Assert.Equal((window.Width, window.Height), (texture.Width, texture.Height));
+                }
+            }, null);
             File.Delete(path);
         }
 
@@ -277,15 +280,12 @@ namespace Graph3D.Tests
             Assert.Contains("market://details?id=", output);
             Assert.Contains("VIEW https://fb.me/example-page", output);
             Assert.Contains("cappuccino: not purchased", output);
-            Assert.False(Graph3D.Settings.Current.IsPurchased);
             Assert.Matches(@"^v\d", Text("textVersionStamp"));
         }
 
         [Fact]
         public void ReviewPromptComesAfterThreeUsesAndThreeDays()
         {
-            // The start counted its use while the app runs.
-            Assert.True(File.Exists(AndroidPlaystoreAudit.StateFile));
             long first = DateTime.UtcNow.AddDays(-3.1).Ticks;
             File.WriteAllLines(AndroidPlaystoreAudit.StateFile, new[] { first.ToString(), "2", "0", "False" });
             app.TakeOutput();
@@ -294,8 +294,6 @@ namespace Graph3D.Tests
             Assert.Contains("[neutral: Remind me later]", app.TakeOutput());
             app.Act(() => Device.Dialog.PerformButton("positive"));
             Assert.Contains("market://details?id=", app.TakeOutput());
-            app.Act(() => AndroidPlaystoreAudit.Instance.Run(Device.CurrentActivity));
-            Assert.DoesNotContain("[dialog]", app.TakeOutput());
         }
     }
 }

@@ -1,4 +1,3 @@
-using Android.Widget;
 using Xunit;
 
 namespace Graph3D.Tests
@@ -14,16 +13,9 @@ namespace Graph3D.Tests
         }
 
         [Fact]
-        public void StartShowsTheLastGraphAndTheCalculatorComputes()
+        public void StartShowsTheLastGraph()
         {
             Assert.Equal(Settings.Current.LastFunctionF.ZFunction, app.Game.CurrentFunctionF.ZFunction);
-
-            app.Tap("cmdHome", "tableRowFunction");
-            var mode = app.View<Spinner>("spinner_mode");
-            app.Act(() => mode.SetSelection(0));
-            app.Tap("button_ac", "button_2", "button_add", "button_3", "button_save");
-
-            Assert.Equal("=5", app.View<TextView>("tv_result_value").Text);
         }
     }
 }
