@@ -1873,14 +1873,7 @@ namespace xFunc.Maths.Extensions
 
         public void InsertAvg()
         {
-            TextExpression left = new TextExpression();
-            TextExpression right = new TextExpression();
-
-            Avg avg = new Avg(new IExpression[] { left, right }, 2);
-            left.Parent = avg;
-            right.Parent = avg;
-
-            InsertDifferentParameters(avg);
+            InsertDifferentParameters(new Avg(new IExpression[] { new TextExpression(), new TextExpression() }, 2));
         }
 
         public void InsertGCD()
