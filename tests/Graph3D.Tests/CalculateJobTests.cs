@@ -95,6 +95,13 @@ namespace Graph3D.Tests
 
         private string[] Rows()
         {
+            // Several roots open the table once the solve's task ends.
+            var watch = Stopwatch.StartNew();
+            bool shown = false;
+            while (!shown && watch.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                app.Act(() => shown = Device.FindVisible("resultsList") != null);
+            }
             var list = app.View<ListView>("resultsList");
             var adapter = (ResultsAdapter)list.Adapter;
             return Enumerable.Range(0, adapter.Count)
