@@ -306,9 +306,10 @@ namespace Graph3D
                 if (!IsPlaying || gameThread == Thread.CurrentThread)
                 {
                     SetTimeVar(value);
-                    // The seek bar writes here; tvTime follows the main view model's TimeValue.
+                    // The seek bar writes here; tvTime follows the main view model's TimeValue,
+                    // which is not echoed back when it wrote this value itself.
                     float time = currentTimeVar;
-                    RunOnUi(() => ViewModelLocator.SharedLocator.Main.TimeValue = time);
+                    if (ViewModelLocator.SharedLocator.Main.TimeValue != time) RunOnUi(() => ViewModelLocator.SharedLocator.Main.TimeValue = time);
                 }
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Host;
 using Android.Runtime;
 using Android.Views;
@@ -81,9 +82,12 @@ namespace Graph3D.Tests
 
         public static void Settle()
         {
-            Device.WaitIdle();
-            Thread.Sleep(100);
-            Device.WaitIdle();
+            Assert.True(Task.Run(() =>
+            {
+                Device.WaitIdle();
+                Thread.Sleep(100);
+                Device.WaitIdle();
+            }).Wait(TimeSpan.FromMinutes(1)), "the UI thread never idles");
         }
 
         public void Dispose()

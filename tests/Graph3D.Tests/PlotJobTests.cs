@@ -202,7 +202,13 @@ namespace Graph3D.Tests
 
             app.Tap("tglPlay");
             Thread.Sleep(1000);
-            app.Tap("tglPlay");
+            // The stop comes while the frames' t still wait for the UI thread: they settle, not echo for ever.
+            var play = app.View<View>("tglPlay");
+            app.Act(() =>
+            {
+                Thread.Sleep(200);
+                play.PerformClick();
+            });
             Assert.False(app.Game.IsPlaying);
             Assert.NotEqual("t=0.00", time.Text);
 
