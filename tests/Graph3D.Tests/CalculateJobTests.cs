@@ -84,24 +84,25 @@ namespace Graph3D.Tests
         private string Result()
         {
             Keys("button_save");
-            var watch = Stopwatch.StartNew();
-            bool busy = true;
-            while (busy && watch.Elapsed < TimeSpan.FromSeconds(20))
-            {
-                app.Act(() => busy = Function.IsCalculating || Function.ResultValue == null);
-            }
+            WaitFor(() => !Function.IsCalculating && Function.ResultValue != null);
             return Text("tv_result_value");
+        }
+
+        /// <summary>Checks the condition on the UI thread until it holds, for up to 20 s.</summary>
+        private void WaitFor(Func<bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            bool ready = false;
+            while (!ready && watch.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                app.Act(() => ready = done());
+            }
         }
 
         private string[] Rows()
         {
             // Several roots open the table once the solve's task ends.
-            var watch = Stopwatch.StartNew();
-            bool shown = false;
-            while (!shown && watch.Elapsed < TimeSpan.FromSeconds(20))
-            {
-                app.Act(() => shown = Device.FindVisible("resultsList") != null);
-            }
+            WaitFor(() => Device.FindVisible("resultsList") != null);
             var list = app.View<ListView>("resultsList");
             var adapter = (ResultsAdapter)list.Adapter;
             return Enumerable.Range(0, adapter.Count)
