@@ -21,9 +21,13 @@ namespace Graph3D.Android.Fragments
         public event EventHandler Hide;
 
         /// <summary>
-        /// The view model comes in through the constructor, so this fragment cannot be rebuilt by
-        /// the system's parameterless creation path.
+        /// The view model comes in through the constructor. The system rebuilds the fragment
+        /// through the parameterless one, without a view model, and then it shows no view.
         /// </summary>
+        public ResultsFragment() : base()
+        {
+        }
+
         public ResultsFragment(ResultsTableViewModel viewModel) : base()
         {
             ViewModel = viewModel;
@@ -37,6 +41,11 @@ namespace Graph3D.Android.Fragments
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            if (ViewModel == null)
+            {
+                return null;
+            }
+
             View view = inflater.Inflate(Resource.Layout.ResultsView, container, false);
 
             var title = view.FindViewById<TextView>(ResId.moreViewTitle);
