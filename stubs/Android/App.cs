@@ -197,6 +197,14 @@ namespace Android.App
         {
         }
 
+        public virtual void OnDestroyView()
+        {
+        }
+
+        public virtual void OnDestroy()
+        {
+        }
+
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
         }
@@ -253,10 +261,13 @@ namespace Android.App
             fragment.OnResume();
         }
 
+        /// <summary>Runs the end of the fragment's lifecycle, as a removal does: OnDestroyView (its view leaves the container), OnDestroy.</summary>
         internal void Remove(Fragment fragment)
         {
+            fragment.OnDestroyView();
             fragment.View?.Parent?.RemoveView(fragment.View);
             fragment.View = null;
+            fragment.OnDestroy();
             added.RemoveAll(a => a.fragment == fragment);
         }
 

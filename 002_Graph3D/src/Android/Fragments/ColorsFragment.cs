@@ -19,6 +19,7 @@ namespace Graph3D.Android.Fragments
         SeekBar seekBarGrid, seekBarWire, seekBarSurface;
 
         ColorsViewModel viewModel;
+        System.ComponentModel.PropertyChangedEventHandler viewModelChanged;
 
         public override void OnActivityCreated(Bundle savedInstanceState)
         {
@@ -119,9 +120,9 @@ namespace Graph3D.Android.Fragments
                 seekBarSurface.Progress = viewModel.SelectedGraph.Color;
             };
 
-            // This handler is attached on every view creation and never removed, so recreating the
-            // fragment adds another subscription on the shared view model.
-            viewModel.PropertyChanged += (sender, e) =>
+            // This handler is attached on every view creation and removed when the view is
+            // destroyed, so the shared view model holds only the live view's subscription.
+            viewModel.PropertyChanged += viewModelChanged = (sender, e) =>
             {
                 var property = e.PropertyName;
                 switch (property)
@@ -159,6 +160,15 @@ namespace Graph3D.Android.Fragments
             viewModel.SelectedGraph.PropertyChanged += UpdateSelectedGraph;
 
             return view;
+        }
+
+        public override void OnDestroyView()
+        {
+            viewModel.PropertyChanged -= viewModelChanged;
+            viewModel.F.PropertyChanged -= UpdateSelectedGraph;
+            viewModel.G.PropertyChanged -= UpdateSelectedGraph;
+            viewModel.H.PropertyChanged -= UpdateSelectedGraph;
+            base.OnDestroyView();
         }
 
         /// <summary>

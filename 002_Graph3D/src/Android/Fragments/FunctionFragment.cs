@@ -68,6 +68,9 @@ namespace Graph3D.Android.Fragments
 
         FrameLayout childViewContainer;
 
+        EventHandler modeSelectionChanged;
+        System.ComponentModel.PropertyChangedEventHandler functionChanged;
+
         public event EventHandler Hide;
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -314,7 +317,7 @@ namespace Graph3D.Android.Fragments
 
             // Mode changes in the Mode view model are pushed into Function. Its "SelectedMode"
             // notification then updates this screen through UpdateMode.
-            ViewModelLocator.SharedLocator.Mode.SelectionChanged += (s, e) =>
+            ViewModelLocator.SharedLocator.Mode.SelectionChanged += modeSelectionChanged = (s, e) =>
             {
                 ViewModelLocator.SharedLocator.Function.SelectedMode = ViewModelLocator.SharedLocator.Mode.SelectedMode;
             };
@@ -955,7 +958,7 @@ namespace Graph3D.Android.Fragments
 
             // Property names are compared as strings. Renaming a view model property silently
             // stops the matching update here.
-            ViewModelLocator.SharedLocator.Function.PropertyChanged += (s, e) =>
+            ViewModelLocator.SharedLocator.Function.PropertyChanged += functionChanged = (s, e) =>
             {
                 var viewModel = ViewModelLocator.SharedLocator.Function;
                 switch (e.PropertyName)
@@ -1017,6 +1020,16 @@ namespace Graph3D.Android.Fragments
             UpdateMode(ViewModelLocator.SharedLocator.Function.SelectedMode);
 
             return view;
+        }
+
+        public override void OnDestroyView()
+        {
+            // The shared view models and the messenger outlive this view; a view created again
+            // subscribes anew.
+            ViewModelLocator.SharedLocator.Mode.SelectionChanged -= modeSelectionChanged;
+            ViewModelLocator.SharedLocator.Function.PropertyChanged -= functionChanged;
+            Messenger.Default.Unregister(this);
+            base.OnDestroyView();
         }
 
         /// <summary>
@@ -1100,8 +1113,7 @@ namespace Graph3D.Android.Fragments
             animation2.Update += (s, e) =>
             {
                 lastSubView.Alpha = (float)e.Animation.AnimatedValue;
-                // The overlay alpha is driven as 1 minus the panel alpha.
-                gridDisableView.Alpha = 1 - (float)e.Animation.AnimatedValue;
+                gridDisableView.Alpha = (float)e.Animation.AnimatedValue;
             };
             animation2.AnimationStart += (a, b) =>
             {

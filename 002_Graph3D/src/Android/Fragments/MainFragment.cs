@@ -67,6 +67,8 @@ namespace Graph3D.Android.Fragments
         Animation slideDownAnimation;
         public bool IsMenuOpen { get; set; }
         bool isGraphMode = true;
+        System.ComponentModel.PropertyChangedEventHandler viewModelChanged;
+        EventHandler gameModeChanged;
 
         public MainFragment()
         {
@@ -398,7 +400,7 @@ namespace Graph3D.Android.Fragments
                 }
             });
 
-            viewModel.PropertyChanged += (s, e) =>
+            viewModel.PropertyChanged += viewModelChanged = (s, e) =>
             {
                 switch (e.PropertyName)
                 {
@@ -453,7 +455,7 @@ namespace Graph3D.Android.Fragments
                 }
             };
 
-            Graph3DGame.Current.ModeChanged += (a, b) => {
+            Graph3DGame.Current.ModeChanged += gameModeChanged = (a, b) => {
                 OnModeChanged(Graph3DGame.Current.IsDarkMode);
             };
 
@@ -491,6 +493,16 @@ namespace Graph3D.Android.Fragments
             return view;
         }
 
+        public override void OnDestroyView()
+        {
+            // The messenger, the view model and the game outlive this view; a view created again
+            // subscribes anew.
+            Messenger.Default.Unregister(this);
+            viewModel.PropertyChanged -= viewModelChanged;
+            Graph3DGame.Current.ModeChanged -= gameModeChanged;
+            base.OnDestroyView();
+        }
+
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] global::Android.Content.PM.Permission[] grantResults)
         {
             // Code 1 is the request made by the share button. Other codes are ignored, as is a
@@ -526,6 +538,10 @@ namespace Graph3D.Android.Fragments
                         catch (Exception ex)
                         {
                             Console.WriteLine(ex.Message);
+                            var dialog = new AlertDialog.Builder(Activity).Create();
+                            dialog.SetMessage(Graph3D.Resources.AppResources.Error);
+                            dialog.SetButton("OK", (c, ev) => { });
+                            dialog.Show();
                         }
                     });
                 }

@@ -19,6 +19,7 @@ namespace Graph3D.Android.Fragments
     {
         private ListView listView;
         private View rootView;
+        private System.ComponentModel.PropertyChangedEventHandler storeChanged;
 
         public event EventHandler Canceled;
         public event EventHandler Opened;
@@ -46,7 +47,7 @@ namespace Graph3D.Android.Fragments
             Button cmdOpen = view.FindViewById<Button>(ResId.cmdOpen);
 
             OpenViewModel vm = ViewModelLocator.SharedLocator.Open;
-            vm.PropertyChanged += (s, e) =>
+            vm.PropertyChanged += storeChanged = (s, e) =>
             {
                 // A fresh list of stored items clears the selection, so Open stays disabled until
                 // a row is tapped again.
@@ -83,6 +84,17 @@ namespace Graph3D.Android.Fragments
             rootView = view;
 
             return view;
+        }
+
+        /// <summary>
+        /// The cached view and its view-model subscription end with the fragment, so a fragment
+        /// added again builds and subscribes a new view.
+        /// </summary>
+        public override void OnDestroy()
+        {
+            ViewModelLocator.SharedLocator.Open.PropertyChanged -= storeChanged;
+            rootView = null;
+            base.OnDestroy();
         }
         private void onDelete( object sender, EventArgs e)
         {

@@ -17,6 +17,8 @@ namespace Graph3D.Android.Fragments
     /// </summary>
     public class RangesFragment : Fragment
     {
+        System.ComponentModel.PropertyChangedEventHandler viewModelChanged;
+
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             var view = inflater.Inflate(Resource.Layout.ranges, container, false);
@@ -141,9 +143,9 @@ namespace Graph3D.Android.Fragments
                 viewModel.SelectedIndex = index;
             };
 
-            // Like the colours panel, this subscription is added per view creation and never
-            // removed from the shared view model.
-            viewModel.PropertyChanged += (s, e) =>
+            // Like the colours panel, this subscription is added per view creation and removed
+            // from the shared view model when the view is destroyed.
+            viewModel.PropertyChanged += viewModelChanged = (s, e) =>
             {
                 var property = e.PropertyName;
                 switch (property)
@@ -195,6 +197,12 @@ namespace Graph3D.Android.Fragments
             viewModel.RaisePropertyChanged(nameof(viewModel.RangeVText));
 
             return view;
+        }
+
+        public override void OnDestroyView()
+        {
+            ViewModelLocator.SharedLocator.Range.PropertyChanged -= viewModelChanged;
+            base.OnDestroyView();
         }
     }
 }
