@@ -76,7 +76,7 @@ namespace Graph3D.Android
             }
 
             // Keep the soft keyboard hidden when the window gets focus
-            this.Window.SetSoftInputMode(SoftInput.StateAlwaysHidden);
+            this.Window.SetSoftInputMode(SoftInput.StateAlwaysHidden | SoftInput.AdjustPan);
 
             // Listen for window resize ( keyboard input )
             View rootView = Window.DecorView.FindViewById(global::Android.Resource.Id.Content);
