@@ -109,6 +109,20 @@ namespace Graph3D.Tests
             Assert.Equal(-2, info.MinValue, 1);
             Assert.False(IsVisible("spinner_mode"));
             Assert.True(app.Game.IsDarkMode);
+
+            // A frame waits while a build, which locks the graph, resets and refills its vertices.
+            var sphere = (SphereGraph)((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
+            lock (sphere)
+            {
+                bool waits = false;
+                for (int i = 0; i < 5 && !waits; i++)
+                {
+                    var frame = new ManualResetEventSlim();
+                    app.Game.GameThreadContext.Post(_ => frame.Set(), null);
+                    waits = !frame.Wait(1000);
+                }
+                Assert.True(waits, "the frames went on during the build");
+            }
         }
 
         [Fact]

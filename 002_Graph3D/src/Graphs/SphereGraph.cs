@@ -181,7 +181,10 @@ namespace Graph3D.Graphs
                 this.eff.VertexColorEnabled = true;
                 this.eff.Alpha = alpha;
 
-                this.UpdateVertexBuffer();
+                lock (this)
+                {
+                    this.UpdateVertexBuffer();
+                }
 
                 this.DrawSurface(this.eff);
 
@@ -191,7 +194,7 @@ namespace Graph3D.Graphs
                     // surface colour.
                     this.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
                     this.GraphicsDevice.BlendState = BlendState.Additive;
-                    this.eff.Alpha = this.WireAlpha * alpha * this.Opacity;
+                    this.eff.Alpha = alpha;
 
                     this.DrawWire(this.eff);
                 }
@@ -203,9 +206,8 @@ namespace Graph3D.Graphs
             if (this.verticesLength > 2)
             {
                 effect.GraphicsDevice.SetVertexBuffer(this.vertexFXYBuffer);
-                // This replaces the alpha set in Draw, so the alpha argument doesn't reach the
-                // surface.
-                effect.Alpha = this.SurfaceAlpha * this.Opacity;
+                // This scales the alpha set in Draw, so the alpha argument reaches the surface.
+                effect.Alpha *= this.SurfaceAlpha * this.Opacity;
                 if (effect.CurrentTechnique.Passes.Count > 0)
                 {
                     EffectPass pass = effect.CurrentTechnique.Passes[0];
@@ -221,7 +223,7 @@ namespace Graph3D.Graphs
         {
             if (this.linesLength > 1)
             {
-                effect.Alpha = this.WireAlpha * this.Opacity;
+                effect.Alpha *= this.WireAlpha * this.Opacity;
                 effect.GraphicsDevice.SetVertexBuffer(this.vertexFXYLineBuffer);
                 foreach (EffectPass pass in effect.CurrentTechnique.Passes)
                 {
@@ -516,13 +518,13 @@ namespace Graph3D.Graphs
             }
         }
 
-        public void Dispose()
+        protected override void Dispose(bool disposing)
         {
             if (vertexFXYBuffer != null) vertexFXYBuffer.Dispose();
             if (vertexFXYLineBuffer != null) vertexFXYLineBuffer.Dispose();
             if (eff != null) eff.Dispose();
 
-            base.Dispose();
+            base.Dispose(disposing);
         }
 
         private void OnDrawModeChanged()
