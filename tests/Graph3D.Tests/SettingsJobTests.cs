@@ -130,7 +130,26 @@ namespace Graph3D.Tests
         [Fact]
         public void AxisRangesAndAutoZReachTheGame()
         {
+            // z = y over x in ±4: each band under the surface runs along x within its own cell, none back across the grid.
+            Plot(2, "button_const_y");
             Settings(1);
+            Progress("seekBar1", 3);
+            Eventually(() => GraphF is Cart3DGraph g && g.IsLoaded && g.Ranges["x"]?.To == 4);
+            float widest = 0;
+            app.Game.GameThreadContext.Send(_ =>
+            {
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                var vertices = (VertexPositionNormalColor[])typeof(Cart3DGraph).GetField("contourVertices", flags).GetValue(GraphF);
+                int count = (int)typeof(Cart3DGraph).GetField("primitiveContourCount", flags).GetValue(GraphF);
+                for (int i = 0; i < count * 3; i += 6)
+                {
+                    // A segment of no length makes a quad of NaN, which draws nothing.
+                    var xs = vertices.Skip(i).Take(6).Select(v => v.Position.X).Where(x => !float.IsNaN(x)).DefaultIfEmpty().ToArray();
+                    widest = Math.Max(widest, xs.Max() - xs.Min());
+                }
+            }, null);
+            Assert.InRange(widest, 0.01f, 0.2f);
+
             Progress("seekBar1", 7);
             app.Tap("switchAutoRange");
             Assert.True(app.View<SeekBar>("seekBar3").Enabled);

@@ -267,7 +267,7 @@ namespace Graph3D.Helpers
             lines = new Line[levels][];
             for (int i = 0; i < lineList.Length; i++)
             {
-                lines[i] = lineList[i].ToArray();
+                lines[i] = lineList[i]?.ToArray() ?? new Line[0];
             }
         }
 
@@ -303,11 +303,11 @@ namespace Graph3D.Helpers
             int x = 0, y = 0;
             // The loop bounds and step come from Range, so the number of iterations follows its
             // From/To/Step values.
-            for (double j = yRange.From; j <= yRange.To; j += yRange.Step)
+            for (double j = yRange.From; j <= yRange.To + yRange.Step / 2; j += yRange.Step)
             {
                 yValues[y] = j;
                 x = 0; // first value of x-coordinate array
-                for (double i = xRange.From; i <= xRange.To; i += xRange.Step)
+                for (double i = xRange.From; i <= xRange.To + xRange.Step / 2; i += xRange.Step)
                 {
                     var value = func(i, j);
                     if (double.IsNaN(min1) || value < min1)
@@ -474,7 +474,7 @@ namespace Graph3D.Helpers
                 contourLevels = new double[lines.Length];
                 for (int i = 0; i < contourLevels.Length; i++)
                 {
-                    contourLevels[i] = lines[i].First().Z1;
+                    contourLevels[i] = lines[i].FirstOrDefault().Z1;
                 }
                 contourLevels = contourLevels
                     .OrderBy(x => x).ToArray();
@@ -666,7 +666,7 @@ namespace Graph3D.Helpers
                 contourLevels = new double[lines.Length];
                 for (int i = 0; i < contourLevels.Length; i++)
                 {
-                    contourLevels[i] = lines[i].First().Z1;
+                    contourLevels[i] = lines[i].FirstOrDefault().Z1;
                 }
                 contourLevels = contourLevels
                     .OrderBy(x => x).ToArray();
