@@ -157,7 +157,7 @@ namespace Graph3D.Graphs
                 // 50 the grid spans -25..25 and ends as -5..5, the same 10-unit box MapRange
                 // targets.
                 primitives.Draw(
-                    world * Matrix.CreateTranslation(-Size / 2f, -Size / 2f, -Size / 2f) * Matrix.CreateScale(0.2f),
+                    Matrix.CreateTranslation(-Size / 2f, -Size / 2f, -Size / 2f) * Matrix.CreateScale(0.2f) * world,
                     view,
                     projection,
                     Color.White * alpha * SurfaceAlpha * 4f);
