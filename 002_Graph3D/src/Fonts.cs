@@ -36,6 +36,7 @@ namespace Graph3D
         {
             // Asset names must match the compiled content names. The properties stay null until
             // this runs, so call it before anything draws text with these fonts.
+            Large = content.Load<SpriteFont>("Large");
             Symbol = content.Load<SpriteFont>("Symbol");
             Math = content.Load<SpriteFont>("Math");
         }
