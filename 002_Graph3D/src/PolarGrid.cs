@@ -354,6 +354,11 @@ namespace Graph3D
             {
                 effect.Dispose();
             }
+
+            if (polarGraph != null)
+            {
+                polarGraph.Dispose();
+            }
         }
 
         #endregion

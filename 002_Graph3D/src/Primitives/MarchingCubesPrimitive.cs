@@ -56,6 +56,11 @@ namespace Graph3D.Primitives
         /// </summary>
         public void InitializePrimitive(GraphicsDevice graphicsDevice)
         {
+            // A later upload replaces the buffers and the effect of the previous one.
+            vertexBuffer?.Dispose();
+            indexBuffer?.Dispose();
+            basicEffect?.Dispose();
+
             // Create a buffer to hold the vertices
             vertexBuffer = new VertexBuffer(graphicsDevice, typeof(VertexPositionNormalColor), vertices.Count, BufferUsage.None);
             vertexBuffer.SetData(vertices.ToArray());
@@ -108,10 +113,7 @@ namespace Graph3D.Primitives
             // Draw the object
             graphicsDevice.SetVertexBuffer(vertexBuffer);
             graphicsDevice.Indices = indexBuffer;
-            var rasterizerState = new RasterizerState();
-            rasterizerState.CullMode = CullMode.None;
-            rasterizerState.FillMode = FillMode.Solid;
-            graphicsDevice.RasterizerState = rasterizerState;
+            graphicsDevice.RasterizerState = RasterizerState.CullNone;
 
             foreach (EffectPass pass in effect.CurrentTechnique.Passes)
             {

@@ -80,6 +80,12 @@ namespace xFunc.Maths.Extensions
             ((GraphicsResource)Play)?.Dispose();
             ((GraphicsResource)Pause)?.Dispose();
             ((GraphicsResource)Rotate)?.Dispose();
+            ((GraphicsResource)Circle)?.Dispose();
+            ((GraphicsResource)CapitalPI)?.Dispose();
+            ((GraphicsResource)OpenBracket)?.Dispose();
+            ((GraphicsResource)CloseBracket)?.Dispose();
+            ((GraphicsResource)SqrtExpression)?.Dispose();
+            ((GraphicsResource)RootExpression)?.Dispose();
             // Set only after every Dispose call above has run.
             IsLoaded = false;
         }
