@@ -217,6 +217,7 @@ namespace Graph3D
             if (fnType == FunctionType.FuncUV && (expX == null || expY == null || expZ == null))
                 throw new ArgumentNullException();
             expressionParams.AngleMeasurement = measurement;
+            this.angleMeasurement = measurement;
             this.xFunction = expX != null ? expX.ToString() : null;
             this.yFunction = expY != null ? expY.ToString() : null;
             this.zFunction = expZ != null ? expZ.ToString() : null;

@@ -76,6 +76,14 @@ namespace Graph3D.Tests
             app.Tap(keys.Prepend("rb_FN1").Prepend("button_ac").Append("button_save").ToArray());
         }
 
+        /// <summary>Picks DEG, RAD or GRA in the calculator.</summary>
+        private void Unit(int position)
+        {
+            app.Tap("cmdHome", "tableRowFunction");
+            var spinner = app.View<Spinner>("spinner_rm");
+            app.Act(() => spinner.SetSelection(position));
+        }
+
         private static void Eventually(Func<bool> condition)
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
@@ -264,6 +272,14 @@ namespace Graph3D.Tests
             typeof(Game).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Game, new object[] { app.Game, new ExitingEventArgs() });
 
             Assert.Equal(app.Game.CurrentFunctionF.ZFunction, Graph3D.Settings.Load().LastFunctionF.ZFunction);
+
+            // A parametric curve drawn in DEG keeps its unit.
+            Unit(0);
+            Plot(5, "button_const_x", "rb_FN2", "button_const_x");
+            typeof(Game).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Game, new object[] { app.Game, new ExitingEventArgs() });
+            var kept = Graph3D.Settings.Load().LastFunctionF;
+            Unit(1);
+            Assert.Equal(xFunc.Maths.Expressions.AngleMeasurement.Deg, kept.AngleMeasurement);
         }
 
         [Fact]
