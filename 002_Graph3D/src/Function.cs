@@ -620,6 +620,9 @@ namespace Graph3D
                         {
                             case Graph3D.FunctionType.FuncFX:
                             case Graph3D.FunctionType.FuncFXY:
+                            case Graph3D.FunctionType.Implicit2D:
+                            case Graph3D.FunctionType.Implicit3D:
+                            case Graph3D.FunctionType.Contour2D:
                                 // A null expression on the other side gives false, so two
                                 // functions whose z text was never parsed never compare equal.
                                 return (f.zFuncExp?.Equals(this.zFuncExp)).GetValueOrDefault();

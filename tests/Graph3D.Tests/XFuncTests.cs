@@ -189,10 +189,12 @@ namespace Graph3D.Tests {
 				var settings = Settings.Default;
 				settings.AngleMeasurement = AngleMeasurement.Gra;
 				settings.LastFunctionF = Function.IntersectionExample;
+				settings.LastFunctionG = Function.ImplicitCurve;
 				settings.Save ();
 				var loaded = Settings.Load ();
 				Assert.Equal (AngleMeasurement.Gradian, loaded.AngleMeasurement);
 				Assert.Equal (settings.LastFunctionF, loaded.LastFunctionF.Copy ());
+				Assert.Equal (settings.LastFunctionG, loaded.LastFunctionG.Copy ());
 				Assert.Equal (settings.StoreItems.Count, loaded.StoreItems.Count);
 			} finally {
 				Environment.SetEnvironmentVariable ("XDG_DATA_HOME", old);
