@@ -359,19 +359,19 @@ namespace Graph3D
         /// Gets or sets the x function.
         /// </summary>
         /// <value>The x function.</value>
-        public string XFunction { get { return xFunction; } set { xFunction = value; } }
+        public string XFunction { get { return xFunction; } set { xFunction = value; xFuncExp = xFuncOriginExp = null; } }
 
         /// <summary>
         /// Gets or sets the y function.
         /// </summary>
         /// <value>The y function.</value>
-        public string YFunction { get { return yFunction; } set { yFunction = value; } }
+        public string YFunction { get { return yFunction; } set { yFunction = value; yFuncExp = yFuncOriginExp = null; } }
 
         /// <summary>
         /// Gets or sets the z function.
         /// </summary>
         /// <value>The z function.</value>
-        public string ZFunction { get { return zFunction; } set { zFunction = value; } }
+        public string ZFunction { get { return zFunction; } set { zFunction = value; zFuncExp = zFuncOriginExp = null; } }
 
         /// <summary>
         /// Gets or sets the alpha channel value of the surface's wire mesh.
