@@ -652,10 +652,10 @@ namespace Graph3D
         /// </summary>
         public override int GetHashCode()
         {
-            // Built from the texts, Name and ranges, while Equals compares parsed expressions and
-            // ignores Name. Two functions that are equal can therefore hash differently.
-            return string.Format("[Function: FnType={0}, Name={1}, XFunction={2}, YFunction={3}, ZFunction={4}, AngleMeasurement={5}, RangePhi={6}, RangeTheta={7}]",
-                FnType, Name, XFunction, YFunction, ZFunction, AngleMeasurement, RangePhi, RangeTheta).GetHashCode();
+            // Built only from what Equals always compares, so two functions that are equal hash
+            // alike whatever their names, texts and ranges.
+            return string.Format("[Function: FnType={0}, AngleMeasurement={1}]",
+                FnType, AngleMeasurement).GetHashCode();
         }
 
         public static bool IsEmpty(Function f)
