@@ -71,10 +71,9 @@ namespace Graph3D
         public float XStep;
         public float YStep;
         /// <summary>
-        /// Default never sets this list, so AddFunction throws on a fresh Default instance until
-        /// something assigns it.
+        /// Starts empty, so AddFunction works on Default and on a file that stored no list.
         /// </summary>
-        public List<Function> Functions;
+        public List<Function> Functions = new List<Function>();
         public AngleMeasurement AngleMeasurement;
         public Function LastFunctionF;
         public Function LastFunctionG;
@@ -224,8 +223,8 @@ namespace Graph3D
 						Function.Beautiful.ToStoreItem(),
                         Function.Sample1.ToStoreItem(),
                     });
-                // Fields not assigned below keep their CLR defaults, e.g. XStep and YStep stay 0
-                // and Functions stays null.
+                // Fields not assigned below keep their defaults, e.g. XStep and YStep stay 0
+                // and Functions stays empty.
                 settings.AngleMeasurement = AngleMeasurement.Radian;
                 // A copy, so editing the current F function does not alter the shared Sample2
                 // instance.
