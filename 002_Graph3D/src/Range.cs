@@ -58,7 +58,7 @@ namespace Graph3D {
 		}
 
 		public Range (double from, double toInclusive, FunctionType fnType, Axis? axis = null)
-			: this (from, toInclusive, ComputeStepSize ((int) from, (int) toInclusive, fnType, axis)) { }
+			: this (from, toInclusive, ComputeStepSize ((int) Math.Floor (from), (int) Math.Ceiling (toInclusive), fnType, axis)) { }
 
 		#endregion
 
@@ -76,7 +76,7 @@ namespace Graph3D {
 
 		public int Count () {
 			// A default Range has Steps 0, which makes Step NaN, and this check then returns 0.
-			if (Step <= 0)
+			if (!(Step > 0))
 				return 0;
 			// Same as (To-From)/Step + 1 then rounded up: From=-5, To=5, Steps=100 gives Step 0.1
 			// and 101 values.
