@@ -30,6 +30,9 @@ namespace Graph3D
 
         public static Fraction? FromNumber(double number)
         {
+            // NaN and values beyond the int range have no fraction here.
+            if (double.IsNaN(number) || Math.Abs(number) >= int.MaxValue)
+                return null;
             return RealToFraction(number);
         }
 
