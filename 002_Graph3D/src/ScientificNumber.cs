@@ -70,15 +70,13 @@ namespace Graph3D
                 var length = checked(num.Length - s);
                 exponent = int.Parse(num.Substring(s, length));
                 baseValue = double.Parse(num.Substring(0, index));
-                // Returns true only if the value was in E notation with an exponent other than 1;
-                // otherwise the exponent stays 1 even though the base already holds the full
-                // value.
+                // Returns true only if the value was in E notation with an exponent other than 1.
                 return exponent != 1;
             }
             else
             {
                 baseValue = value;
-                exponent = 1;
+                exponent = 0;
                 return false;
             }
         }
