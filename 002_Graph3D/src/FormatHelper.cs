@@ -48,7 +48,7 @@ namespace Graph3D
         {
             // Exact zero tests would fail after floating-point arithmetic, so parts within 1e-13
             // of a target count as equal.
-            if (AreEqual(complex.Real, 0))
+            if (AreEqual(complex.Real, 0) && !AreEqual(complex.Imaginary, 0))
             {
                 if (AreEqual(complex.Imaginary, 1))
                 {
@@ -179,9 +179,8 @@ namespace Graph3D
 
         public static char GetSubscript(char c)
         {
-            // The range ends at ':' (the character after '9'), so ':' maps to U+208A, the
-            // subscript plus sign; digits map to U+2080 to U+2089.
-            if ((c >= '0') && (c <= ':'))
+            // Digits map to U+2080 to U+2089; every other character is kept.
+            if ((c >= '0') && (c <= '9'))
             {
                 return (char)(0x2080 + (c - '0'));
             }
