@@ -217,6 +217,7 @@ namespace Graph3D
             if (fnType == FunctionType.FuncUV && (expX == null || expY == null || expZ == null))
                 throw new ArgumentNullException();
             expressionParams.AngleMeasurement = measurement;
+            this.angleMeasurement = measurement;
             this.xFunction = expX != null ? expX.ToString() : null;
             this.yFunction = expY != null ? expY.ToString() : null;
             this.zFunction = expZ != null ? expZ.ToString() : null;
@@ -358,19 +359,19 @@ namespace Graph3D
         /// Gets or sets the x function.
         /// </summary>
         /// <value>The x function.</value>
-        public string XFunction { get { return xFunction; } set { xFunction = value; } }
+        public string XFunction { get { return xFunction; } set { xFunction = value; xFuncExp = xFuncOriginExp = null; } }
 
         /// <summary>
         /// Gets or sets the y function.
         /// </summary>
         /// <value>The y function.</value>
-        public string YFunction { get { return yFunction; } set { yFunction = value; } }
+        public string YFunction { get { return yFunction; } set { yFunction = value; yFuncExp = yFuncOriginExp = null; } }
 
         /// <summary>
         /// Gets or sets the z function.
         /// </summary>
         /// <value>The z function.</value>
-        public string ZFunction { get { return zFunction; } set { zFunction = value; } }
+        public string ZFunction { get { return zFunction; } set { zFunction = value; zFuncExp = zFuncOriginExp = null; } }
 
         /// <summary>
         /// Gets or sets the alpha channel value of the surface's wire mesh.
@@ -619,6 +620,9 @@ namespace Graph3D
                         {
                             case Graph3D.FunctionType.FuncFX:
                             case Graph3D.FunctionType.FuncFXY:
+                            case Graph3D.FunctionType.Implicit2D:
+                            case Graph3D.FunctionType.Implicit3D:
+                            case Graph3D.FunctionType.Contour2D:
                                 // A null expression on the other side gives false, so two
                                 // functions whose z text was never parsed never compare equal.
                                 return (f.zFuncExp?.Equals(this.zFuncExp)).GetValueOrDefault();
@@ -648,10 +652,10 @@ namespace Graph3D
         /// </summary>
         public override int GetHashCode()
         {
-            // Built from the texts, Name and ranges, while Equals compares parsed expressions and
-            // ignores Name. Two functions that are equal can therefore hash differently.
-            return string.Format("[Function: FnType={0}, Name={1}, XFunction={2}, YFunction={3}, ZFunction={4}, AngleMeasurement={5}, RangePhi={6}, RangeTheta={7}]",
-                FnType, Name, XFunction, YFunction, ZFunction, AngleMeasurement, RangePhi, RangeTheta).GetHashCode();
+            // Built only from what Equals always compares, so two functions that are equal hash
+            // alike whatever their names, texts and ranges.
+            return string.Format("[Function: FnType={0}, AngleMeasurement={1}]",
+                FnType, AngleMeasurement).GetHashCode();
         }
 
         public static bool IsEmpty(Function f)
