@@ -20,6 +20,7 @@ namespace xFunc.Maths.Extensions
             Glyphs = ModernMath.GetGlyphs();
             Math   = content.Load<SpriteFont>("Math");
             Symbol = content.Load<SpriteFont>("MathSymbol");
+            Large  = content.Load<SpriteFont>("Large");
             // Hint is the same SpriteFont instance as ModernMath, not a separate load, so anything
             // that measures or draws with Hint matches ModernMath exactly.
             Hint = ModernMath;
