@@ -180,6 +180,25 @@ namespace Graph3D.Tests
 
                 Assert.Same(expression, InputExtensions.GetFocusedExpression());
                 Assert.Equal(k + 1, expression.GetCursorIndex());
+
+                // A drag from another character that scrolls the formula back by 100 px is no tap:
+                // the cursor stays.
+                int offset = container.HorizontalOffset;
+                rc = expression.GetCharacterRegions()[k - 10];
+                var from = OnScreen(container, rc.Left + rc.Width / 2, rc.Top + rc.Height / 2);
+                from = new Vector2((int)from.X, (int)from.Y);
+                Assert.True(Frame.Contains((int)from.X, (int)from.Y), from.ToString());
+                container.OnTouchDown(new TouchLocation(1, TouchLocationState.Pressed, from));
+                container.OnTouchMove(new TouchLocation(1, TouchLocationState.Moved, from + new Vector2(100, 0)));
+                container.OnTouchUp(new TouchLocation(1, TouchLocationState.Released, from + new Vector2(100, 0)));
+                Assert.Equal(offset + 100, container.HorizontalOffset);
+                Assert.Equal(k + 1, expression.GetCursorIndex());
+
+                // A tap on the panel before a formula is given to it does nothing.
+                container.Expression = null;
+                var start = new Vector2(Frame.Left + 20, Frame.Top + 20);
+                container.OnTouchDown(new TouchLocation(1, TouchLocationState.Pressed, start));
+                container.OnTouchUp(new TouchLocation(1, TouchLocationState.Released, start));
             });
         }
     }

@@ -29,6 +29,7 @@ namespace Graph3D.Components
 
         private int startPosX;
         private int startPosY;
+        private Vector2 downPosition;
         private bool scrolling;
 
         private TextExpression expression;
@@ -243,6 +244,7 @@ namespace Graph3D.Components
                 startPosX = (int)(state.Position.X - HorizontalOffset);
                 startPosY = (int)(state.Position.Y - VerticalOffset);
             }
+            downPosition = state.Position;
             base.OnTouchDown(state);
         }
 
@@ -264,7 +266,7 @@ namespace Graph3D.Components
                     text.MoveCursorTo(x, y);
                 }
             }
-            else
+            else if (Expression != null)
             {
                 // A tap that hits no sub-expression puts the cursor at the start if x < 50, at the
                 // end if right of the expression, and otherwise keeps the index and only focuses
@@ -322,9 +324,8 @@ namespace Graph3D.Components
             scrolling = false;
             base.OnTouchUp(state);
 
-            // Distance from where the touch started, with the current offset put back. Under 20 px
-            // counts as a tap, not a drag.
-            float distance = Vector2.Distance(state.Position, new Vector2(startPosX + HorizontalOffset, startPosY + VerticalOffset));
+            // Distance from where the finger went down. Under 20 px counts as a tap, not a drag.
+            float distance = Vector2.Distance(state.Position, downPosition);
             int delta = 20;
 
             if (distance < delta)
