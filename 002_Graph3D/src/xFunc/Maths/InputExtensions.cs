@@ -68,13 +68,18 @@ namespace xFunc.Maths
 		}
 
 		/// <summary>
-		/// Only Variable and TextExpression can report the end position. A Variable counts as one
-		/// character, so offset 1 is its end. Any other node type always returns false here, so
-		/// CursorRight keeps incrementing its offset instead of leaving it.
+		/// Only Variable, Number and TextExpression can report the end position. A Variable counts
+		/// as one character, so offset 1 is its end, and a Number ends after its digits. Any other
+		/// node type always returns false here, so CursorRight keeps incrementing its offset
+		/// instead of leaving it.
 		/// </summary>
 		public static bool IsLastIndex(this IExpression exp)
 		{
 			if (exp is Variable && exp.GetCursorIndex() == 1)
+			{
+				return true;
+			}
+			if (exp is Number && exp.GetCursorIndex() == ((Number)exp).GetLength())
 			{
 				return true;
 			}

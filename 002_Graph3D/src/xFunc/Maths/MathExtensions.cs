@@ -722,6 +722,20 @@ namespace xFunc.Maths
                 exp.DrawExpression(batch, position, transform, new[] { exp.Left, exp.Right });
                 return;
             }
+            else
+            {
+                // Comparison and logical operators: left, the sign MeasureBinary measures (Equal
+                // as "="), then right, each centred on the taller side.
+                string sign = exp is Equal ? "=" : InputHelper.GetOperatorChar(exp).ToString();
+                var leftSize = exp.Left.Measure();
+                var rightSize = exp.Right.Measure();
+                var signSize = MathFont.MeasureString(sign);
+                var maxSize = System.Math.Max(leftSize.Y, rightSize.Y);
+
+                exp.Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
+                DrawString(sign, batch, new Vector2(position.X + leftSize.X, (int)Math.Ceiling(position.Y + maxSize / 2 - signSize.Y / 2)), 1f, 1f, transform);
+                exp.Right.Draw(batch, new Vector2(position.X + leftSize.X + signSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
+            }
         }
         private static void DrawOpenBracket(SpriteBatch batch, Vector2 position, float height, Color color, Matrix transform)
         {
@@ -1705,9 +1719,9 @@ namespace xFunc.Maths
         {
             var expSize = condition.Expression.Measure();
             var logicSize = condition.ConditionLogic.Measure();
-            // The 71 px plus bracket width reserves room for the ", if" label, which DrawCondition
+            // The 76 px plus bracket width reserves room for the ", if" label, which DrawCondition
             // places 96 px after the expression.
-            var size = new Vector2(expSize.X + logicSize.X + BRACKET_WIDTH + 71, System.Math.Max(expSize.Y, logicSize.Y));
+            var size = new Vector2(expSize.X + logicSize.X + BRACKET_WIDTH + 76, System.Math.Max(expSize.Y, logicSize.Y));
             return size;
         }
         private static Vector2 MeasureExpression(this IExpression exp, params IExpression[] arguments)
