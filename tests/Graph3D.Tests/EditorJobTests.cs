@@ -50,17 +50,17 @@ namespace Graph3D.Tests
             app.Act(() => spinner.SetSelection(position));
         }
 
-        /// <summary>Taps keys; "&gt;" is a short press of the cursor-right key.</summary>
+        /// <summary>Taps keys; "&gt;" and "&lt;" are short presses of the cursor-right and -left keys.</summary>
         private void Keys(params string[] ids)
         {
             foreach (var id in ids)
             {
-                if (id != ">")
+                if (id != ">" && id != "<")
                 {
                     app.Tap(id);
                     continue;
                 }
-                var key = app.View<View>("button_right");
+                var key = app.View<View>(id == ">" ? "button_right" : "button_left");
                 app.Act(() =>
                 {
                     key.PerformTouch(MotionEventActions.Down, 0, 0);
@@ -172,6 +172,18 @@ namespace Graph3D.Tests
             OpenCalculator(0);
             Keys("button_functionMatrixAndVectors", "button_inv", "cmdAdd", "button_4", ">", "button_7", ">", "button_2", ">", "button_6", "button_save");
             Assert.Equal("{{(0.6), (-0.7)}, {(-0.2), (0.4)}}", Soon(() => Function.ExpressionF.ToString(), f => f.StartsWith("{")));
+
+            // Delete in the first cell of a matrix before √9 takes the matrix away and leaves the root.
+            Keys("button_ac", "button_sqrt", "button_9", "<", "<", "button_functionMatrixAndVectors", "button_matrix", "cmdAdd", "button_backspace", "button_save");
+            Assert.Equal("=3", Result("=3"));
+
+            // Delete after a matrix of 2 rows and 3 columns goes into its last cell.
+            Keys("button_ac", "button_functionMatrixAndVectors", "button_matrix");
+            var rows = app.View<NumberPicker>("numberPickerRows");
+            var columns = app.View<NumberPicker>("numberPickerColumns");
+            app.Act(() => { rows.PerformValueChange(2); columns.PerformValueChange(3); });
+            Keys("cmdAdd", "button_1", ">", "button_2", ">", "button_3", ">", "button_4", ">", "button_5", ">", "button_6", ">", "button_backspace", "button_backspace", "button_7", "button_save");
+            Assert.Equal("{{1, 2, 3}, {4, 5, 7}}", Soon(() => Function.ExpressionF.ToString(), f => f.StartsWith("{")));
             app.Tap("button_ac");
         }
 

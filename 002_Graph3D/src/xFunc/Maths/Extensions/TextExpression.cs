@@ -765,6 +765,7 @@ namespace xFunc.Maths.Extensions
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is UnaryExpression)
             {
@@ -813,33 +814,36 @@ namespace xFunc.Maths.Extensions
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp.IsVector())
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp.IsIntegral())
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is NDerivative)
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is Solve)
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is MultiCondition)
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
-                // These branches also shift later keys down, while the other removal branches
-                // above do not.
                 RearrangeAfterDelete(index);
             }
             else if (exp is DifferentParametersExpression)
@@ -1072,7 +1076,7 @@ namespace xFunc.Maths.Extensions
                     else if (exp is Matrix)
                     {
                         Matrix m = exp.AsMatrix();
-                        ((Vector)m.Arguments[m.GetColumnSize() - 1]).Arguments[m.GetRowSize() - 1].Focus(false);
+                        ((Vector)m.Arguments[m.GetRowSize() - 1]).Arguments[m.GetColumnSize() - 1].Focus(false);
                     }
                     else if (exp is Vector)
                     {
