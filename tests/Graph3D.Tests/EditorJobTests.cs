@@ -137,6 +137,13 @@ namespace Graph3D.Tests
             // The degree sign is drawn by the game too (the formula font lacked it).
             Keys("button_ac", "button_2", "button_functioncomplex", "button_rad", "button_9", "button_0", "button_functioncomplex", "button_deg", "button_save");
             Assert.Equal("=2i", Result("=2i"));
+
+            // x² after 2x3 squares the 3 alone; after the 12 of 12+√4+√9 it keeps both roots.
+            Keys("button_ac", "button_2", "button_const_x", "button_3", "button_pow2");
+            Assert.Equal("2x3^2", Function.ExpressionF.ToString());
+            Keys("button_ac", "button_1", "button_2", "button_add", "button_sqrt", "button_4", ">", "button_add", "button_sqrt", "button_9", ">",
+                "<", "<", "<", "<", "<", "<", "<", "<", "button_pow2", "button_save");
+            Assert.Equal("=149", Result("=149"));
             app.Tap("button_ac");
         }
 

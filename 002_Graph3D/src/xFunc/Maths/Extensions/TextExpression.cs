@@ -1565,7 +1565,8 @@ namespace xFunc.Maths.Extensions
         /// Scans left from the cursor for the operand that a new exponent should apply to, and
         /// returns it in reading order. It yields a bracketed group such as "(a+b)", a single '$',
         /// a run of digits with commas and factorials, or a single variable or constant. It stops
-        /// at an operator outside brackets, at an unmatched '(' or at the character U+2261.
+        /// at an operator outside brackets, at an unmatched '(', at a variable or constant before
+        /// a run of digits, or at the character U+2261.
         /// </summary>
         private string ParseBase()
         {
@@ -1629,6 +1630,8 @@ namespace xFunc.Maths.Extensions
                         expr += ch.ToString();
                         break;
                     }
+                    else
+                        break;
                 }
             }
 
@@ -1729,9 +1732,10 @@ namespace xFunc.Maths.Extensions
             InsertBinary(new Pow(b, e2));
 
             // Parts after the removed base still carry their old keys, since InsertBinary shifted
-            // only from the cursor. They move left by the base length. For example, removing a
-            // 3-character base at 2 moves key 9 to 6.
-            foreach (var k in InnerExpressions.Where(i => i.Key > (baseIndex + removed.Length - 1)).Select(k => k.Key).ToArray())
+            // only from the cursor. They move left by the base length, lowest key first, so none
+            // lands on a key not yet moved. For example, removing a 3-character base at 2 moves
+            // key 9 to 6.
+            foreach (var k in InnerExpressions.Where(i => i.Key > (baseIndex + removed.Length - 1)).Select(k => k.Key).OrderBy(k => k).ToArray())
             {
                 IExpression v = InnerExpressions[k];
                 InnerExpressions.Remove(k);
