@@ -62,6 +62,11 @@ namespace Graph3D.Tests {
 			Assert.Equal (Math.Cos (2.25), (double) piecewise.Execute (parameters), 10);
 			x.Value = 2;
 			Assert.Equal (Math.Exp (-2), (double) piecewise.Execute (parameters), 10);
+
+			// A long session loads formulas into the editor again and again, some 24,000 parts in all.
+			for (int i = 0; i < 4000; i++)
+				text = new TextExpression (new Parser ().Parse (sample.ZFunction));
+			Assert.Equal (((Equal) new Parser ().Parse (text.ToString ())).Left.ToString (), piecewise.ToString ());
 		}
 	}
 }

@@ -141,6 +141,7 @@ namespace xFunc.Maths.Extensions
                 if (num >= 10000)
                 {
                     innerExpressions[index] = GetExpr(c);
+                    map.Remove(c);
                     newText += "$";
                 }
                 else
@@ -154,10 +155,13 @@ namespace xFunc.Maths.Extensions
 
         /// <summary>
         /// Registers exp under the next free placeholder character and makes this instance its
-        /// parent. Each call uses a new character, so keys are never reused.
+        /// parent. Characters are used again only once every stored part has been taken back.
         /// </summary>
         private char StoreExpr(IExpression exp)
         {
+            if (map.Count == 0)
+                mapOffset = 10000;
+
             char key = Convert.ToChar(mapOffset);
 
             exp.Parent = this;
