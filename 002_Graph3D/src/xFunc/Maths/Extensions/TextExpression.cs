@@ -141,6 +141,7 @@ namespace xFunc.Maths.Extensions
                 if (num >= 10000)
                 {
                     innerExpressions[index] = GetExpr(c);
+                    map.Remove(c);
                     newText += "$";
                 }
                 else
@@ -154,10 +155,13 @@ namespace xFunc.Maths.Extensions
 
         /// <summary>
         /// Registers exp under the next free placeholder character and makes this instance its
-        /// parent. Each call uses a new character, so keys are never reused.
+        /// parent. Characters are used again only once every stored part has been taken back.
         /// </summary>
         private char StoreExpr(IExpression exp)
         {
+            if (map.Count == 0)
+                mapOffset = 10000;
+
             char key = Convert.ToChar(mapOffset);
 
             exp.Parent = this;
@@ -765,6 +769,7 @@ namespace xFunc.Maths.Extensions
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is UnaryExpression)
             {
@@ -813,33 +818,36 @@ namespace xFunc.Maths.Extensions
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp.IsVector())
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp.IsIntegral())
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is NDerivative)
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is Solve)
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
+                RearrangeAfterDelete(index);
             }
             else if (exp is MultiCondition)
             {
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
-                // These branches also shift later keys down, while the other removal branches
-                // above do not.
                 RearrangeAfterDelete(index);
             }
             else if (exp is DifferentParametersExpression)
@@ -1072,7 +1080,7 @@ namespace xFunc.Maths.Extensions
                     else if (exp is Matrix)
                     {
                         Matrix m = exp.AsMatrix();
-                        ((Vector)m.Arguments[m.GetColumnSize() - 1]).Arguments[m.GetRowSize() - 1].Focus(false);
+                        ((Vector)m.Arguments[m.GetRowSize() - 1]).Arguments[m.GetColumnSize() - 1].Focus(false);
                     }
                     else if (exp is Vector)
                     {
@@ -1561,7 +1569,8 @@ namespace xFunc.Maths.Extensions
         /// Scans left from the cursor for the operand that a new exponent should apply to, and
         /// returns it in reading order. It yields a bracketed group such as "(a+b)", a single '$',
         /// a run of digits with commas and factorials, or a single variable or constant. It stops
-        /// at an operator outside brackets, at an unmatched '(' or at the character U+2261.
+        /// at an operator outside brackets, at an unmatched '(', at a variable or constant before
+        /// a run of digits, or at the character U+2261.
         /// </summary>
         private string ParseBase()
         {
@@ -1625,6 +1634,8 @@ namespace xFunc.Maths.Extensions
                         expr += ch.ToString();
                         break;
                     }
+                    else
+                        break;
                 }
             }
 
@@ -1725,9 +1736,10 @@ namespace xFunc.Maths.Extensions
             InsertBinary(new Pow(b, e2));
 
             // Parts after the removed base still carry their old keys, since InsertBinary shifted
-            // only from the cursor. They move left by the base length. For example, removing a
-            // 3-character base at 2 moves key 9 to 6.
-            foreach (var k in InnerExpressions.Where(i => i.Key > (baseIndex + removed.Length - 1)).Select(k => k.Key).ToArray())
+            // only from the cursor. They move left by the base length, lowest key first, so none
+            // lands on a key not yet moved. For example, removing a 3-character base at 2 moves
+            // key 9 to 6.
+            foreach (var k in InnerExpressions.Where(i => i.Key > (baseIndex + removed.Length - 1)).Select(k => k.Key).OrderBy(k => k).ToArray())
             {
                 IExpression v = InnerExpressions[k];
                 InnerExpressions.Remove(k);
