@@ -134,6 +134,11 @@ namespace Graph3D.Tests
             Keys("button_ac", "button_7", "button_functionsigma", "button_product", "button_backspace", "button_backspace", "button_backspace", "button_3", "button_save");
             Assert.Equal("=73", Result("=73"));
 
+            // A counter whose name was deleted leaves the next sum and derivative their letters.
+            Keys("button_ac", "button_functionsigma", "button_product", "button_backspace", "button_backspace", ">", ">",
+                "button_functionsigma", "button_sum", "button_functionsigma", "button_derivative");
+            Assert.Equal("product(, (sum(, (derivative(, x)), , 1, k)), , 1, )", Function.ExpressionF.ToString());
+
             // The degree sign is drawn by the game too (the formula font lacked it).
             Keys("button_ac", "button_2", "button_functioncomplex", "button_rad", "button_9", "button_0", "button_functioncomplex", "button_deg", "button_save");
             Assert.Equal("=2i", Result("=2i"));

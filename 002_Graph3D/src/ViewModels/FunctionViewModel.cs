@@ -1502,9 +1502,9 @@ namespace Graph3D.ViewModels
 
                     if (item.IsVariable())
                     {
-                        // Name[0] throws on an empty variable name, and Delete can leave a name
-                        // empty.
-                        vars.Remove(item.AsVariable().Name[0]);
+                        // Delete can leave a name empty; such a slot takes no letter.
+                        if (item.AsVariable().Name.Length > 0)
+                            vars.Remove(item.AsVariable().Name[0]);
                     }
                     else if (item.IsText())
                     {
@@ -1552,7 +1552,8 @@ namespace Graph3D.ViewModels
 
                     if (item.IsVariable())
                     {
-                        vars.Remove(item.AsVariable().Name[0]);
+                        if (item.AsVariable().Name.Length > 0)
+                            vars.Remove(item.AsVariable().Name[0]);
                     }
                     else if (item.IsText())
                     {
