@@ -233,7 +233,9 @@ namespace Graph3D.ViewModels
             {
                 if (value != Settings.Current.ContourEnabled)
                 {
-                    Graph3DGame.Current.IsContourEnabled = value;
+                    Settings.Current.ContourEnabled = value;
+                    if (Graph3DGame.Current != null)
+                        Graph3DGame.Current.IsContourEnabled = value;
                     RaisePropertyChanged(nameof(ContourEnabled));
                 }
             }
