@@ -1,6 +1,7 @@
 using Android.Host;
 using Android.Views;
 using Android.Widget;
+using Graph3D.Android;
 using Graph3D.ViewModels;
 using Xunit;
 
@@ -165,6 +166,8 @@ namespace Graph3D.Tests
             OpenCalculator(0);
             Keys("button_2", "button_mul", "button_constants");
             var list = app.View<ListView>("listView");
+            // G's row shows the value that G computes.
+            app.Act(() => Assert.StartsWith("≈6.67408 ", list.GetChildAt(5).FindViewById<TextView>(Resource.Id.constant_value).Text));
             app.Act(() => list.PerformItemClick(0));
             Keys("cmdHide", "button_save");
             Assert.StartsWith("=6.28318", Result("=6.28318"));

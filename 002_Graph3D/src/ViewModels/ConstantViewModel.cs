@@ -92,11 +92,11 @@ namespace Graph3D.ViewModels
 		public static Constant π = new Constant() { Name = "π", Description = "Pi - Archimedes' constant", Value = "≈" + Math.PI };
 		public static Constant e = new Constant() { Name = "e", Description = "Euler's number", Value = "≈" + Math.E };
 		public static Constant F = new Constant() { Name = "F", Description = "Faraday constant ", Value = "≈96485.33289", Unit = "C/mol" };
-		public static Constant ε0 = new Constant() { Name = "ε", Description = "Electric constant ", Value = "≈8.854187817", EPower = -12, Unit = "F/m⁻¹" };
+		public static Constant ε0 = new Constant() { Name = "ε", Description = "Electric constant ", Value = "≈8.854187817", EPower = -12, Unit = "F/m" };
 		public static Constant µ0 = new Constant() { Name = "µ", Description = "Magnetic constant ", Value = "≈1.2566370614", EPower = -6, Unit = "H/m" };
 		public static Constant c = new Constant() { Name = "c", Description = "Speed of light", Value = "≈299792458", Unit = "m/s" };
 		public static Constant g = new Constant() { Name = "g", Description = "Gravity of Earth", Value = "≈9.80665", Unit = "m/s²" };
-		public static Constant G = new Constant() { Name = "G", Description = "Gravitational constant", Value = "≈6.64078", EPower = -11, Unit = "m³ / kg×s²" };
+		public static Constant G = new Constant() { Name = "G", Description = "Gravitational constant", Value = "≈6.67408", EPower = -11, Unit = "m³ / kg×s²" };
 		public static Constant h = new Constant() { Name = "h", Description = "Planck's constant", Value = "≈6.62607004", EPower = -34, Unit = "Js" };
 		public static Constant i = new Constant() { Name = "i", Description = "Imaginary number", Value = "=√(-1)" };
 		public static Constant α = new Constant { Name = "α", Description = "Feigenbaum constant", Value = "≈2.5029078750958928222839" };
