@@ -155,6 +155,10 @@ namespace Graph3D.Tests
             app.Tap("cmdSettingsCancel");
             Plot(3, "button_1");
             Assert.Equal(new Range(0, 1, FunctionType.Polar), app.Game.CurrentFunctionF.RangeTheta);
+            // The panel, made in the Cart3D mode, shows the range as the new mode reads it.
+            Settings(1);
+            Assert.Equal("[0;π]", Text("textViewRangeU"));
+            app.Tap("cmdSettingsCancel");
 
             OpenItem(SphereSectionSample);
             Settings(1);
