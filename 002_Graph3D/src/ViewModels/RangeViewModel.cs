@@ -543,6 +543,10 @@ namespace Graph3D.ViewModels
 
             RaisePropertyChanged(nameof(RangeU));
             RaisePropertyChanged(nameof(RangeV));
+            RaisePropertyChanged(nameof(RangeULowerValue));
+            RaisePropertyChanged(nameof(RangeUUpperValue));
+            RaisePropertyChanged(nameof(RangeVLowerValue));
+            RaisePropertyChanged(nameof(RangeVUpperValue));
 
             RaisePropertyChanged(nameof(RangeXText));
             RaisePropertyChanged(nameof(RangeYText));
@@ -552,6 +556,7 @@ namespace Graph3D.ViewModels
             RaisePropertyChanged(nameof(RangeVText));
 
             RaisePropertyChanged(nameof(AutoRange));
+            RaisePropertyChanged(nameof(IsRangeZEnabled));
         }
 
 		/// <summary>
