@@ -2129,9 +2129,9 @@ namespace Graph3D.ViewModels
                         if(AnsValue != null)
                         {
                             // The previous result is stored as an object, so its text form is
-                            // parsed again here. For a number, that text comes from ToString with
-                            // the current culture, not the invariant culture used for display.
-                            string ansString = AnsValue.ToString();
+                            // parsed again here. For a number, that text is written with the
+                            // invariant culture, as for display, whatever the device locale.
+                            string ansString = Convert.ToString(AnsValue, CultureInfo.InvariantCulture);
                             try
                             {
                                 var processor = new Processor();
