@@ -591,7 +591,7 @@ namespace Graph3D.ViewModels
                 try
                 {
                     Parser parser = new Parser();
-                    var exp = parser.Parse(ExpressionF.ToString());
+                    var exp = parser.Parse(expression.ToString());
                     approximated = exp.Contains<xFunc.Maths.Expressions.DefiniteIntegral>();
                 }
                 catch
