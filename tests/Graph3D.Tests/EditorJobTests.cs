@@ -1,8 +1,11 @@
+using System.Linq;
+using System.Threading;
 using Android.Host;
 using Android.Views;
 using Android.Widget;
 using Graph3D.Android;
 using Graph3D.ViewModels;
+using xFunc.Maths;
 using Xunit;
 
 namespace Graph3D.Tests
@@ -139,6 +142,18 @@ namespace Graph3D.Tests
             Keys("button_ac", "button_functionsigma", "button_product", "button_backspace", "button_backspace", ">", ">",
                 "button_functionsigma", "button_sum", "button_functionsigma", "button_derivative");
             Assert.Equal("product(, (sum(, (derivative(, x)), , 1, k)), , 1, )", Function.ExpressionF.ToString());
+
+            // A held cursor key repeats on the UI thread, between its other work, never during it.
+            Keys(new[] { "button_ac" }.Concat(Enumerable.Repeat("button_1", 15)).ToArray());
+            app.Act(() => left.PerformTouch(MotionEventActions.Down, 0, 0));
+            Thread.Sleep(700);
+            app.Act(() =>
+            {
+                int index = InputExtensions.GetCursorIndex(Function.ExpressionF);
+                Thread.Sleep(600);
+                Assert.Equal(index, InputExtensions.GetCursorIndex(Function.ExpressionF));
+            });
+            app.Act(() => left.PerformTouch(MotionEventActions.Up, 0, 0));
 
             // The degree sign is drawn by the game too (the formula font lacked it).
             Keys("button_ac", "button_2", "button_functioncomplex", "button_rad", "button_9", "button_0", "button_functioncomplex", "button_deg", "button_save");

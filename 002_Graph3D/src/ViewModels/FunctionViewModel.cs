@@ -1307,11 +1307,12 @@ namespace Graph3D.ViewModels
             this.deleteTokenSource = new CancellationTokenSource();
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread, so the repeated Delete
-            // calls run off the UI thread.
+            // calls are posted back to this thread, which owns the expression tree.
+            var context = SynchronizationContext.Current;
             this.deleteTimer = new Timer(intervalSteps);
             this.deleteTimer.Elapsed += (sender, e) =>
             {
-                Delete();
+                context.Post(_ => Delete(), null);
             };
 
             Task task = Task.Delay(interval, this.deleteTokenSource.Token);
@@ -1349,10 +1350,11 @@ namespace Graph3D.ViewModels
             this.cursorLeftTokenSource?.Cancel();
             this.cursorLeftTokenSource = new CancellationTokenSource();
 
+            var context = SynchronizationContext.Current;
             this.cursorLeftTimer = new Timer(intervalSteps);
             this.cursorLeftTimer.Elapsed += (sender, e) =>
             {
-                CursorLeft();
+                context.Post(_ => CursorLeft(), null);
             };
 
             Task task = Task.Delay(interval, this.cursorLeftTokenSource.Token);
@@ -1388,10 +1390,11 @@ namespace Graph3D.ViewModels
             this.cursorRightTokenSource?.Cancel();
             this.cursorRightTokenSource = new CancellationTokenSource();
 
+            var context = SynchronizationContext.Current;
             this.cursorRightTimer = new Timer(intervalSteps);
             this.cursorRightTimer.Elapsed += (sender, e) =>
             {
-                CursorRight();
+                context.Post(_ => CursorRight(), null);
             };
 
             Task task = Task.Delay(interval, this.cursorRightTokenSource.Token);
