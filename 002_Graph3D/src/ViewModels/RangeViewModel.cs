@@ -108,10 +108,11 @@ namespace Graph3D.ViewModels
             }
             set
             {
-				// Pushed to the game and raised on every set, even when the value is unchanged.
+				// Pushed to the game, when one runs, and raised on every set, even when unchanged.
 				autoRange = value;
 
-				Graph3DGame.Current.AutoZRange = value;
+				if (Graph3DGame.Current != null)
+					Graph3DGame.Current.AutoZRange = value;
 
                 RaisePropertyChanged(nameof(AutoRange));
                 RaisePropertyChanged(nameof(IsRangeZEnabled));
