@@ -591,7 +591,7 @@ namespace Graph3D.ViewModels
                 try
                 {
                     Parser parser = new Parser();
-                    var exp = parser.Parse(ExpressionF.ToString());
+                    var exp = parser.Parse(expression.ToString());
                     approximated = exp.Contains<xFunc.Maths.Expressions.DefiniteIntegral>();
                 }
                 catch
@@ -1307,11 +1307,12 @@ namespace Graph3D.ViewModels
             this.deleteTokenSource = new CancellationTokenSource();
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread, so the repeated Delete
-            // calls run off the UI thread.
+            // calls are posted back to this thread, which owns the expression tree.
+            var context = SynchronizationContext.Current;
             this.deleteTimer = new Timer(intervalSteps);
             this.deleteTimer.Elapsed += (sender, e) =>
             {
-                Delete();
+                context.Post(_ => Delete(), null);
             };
 
             Task task = Task.Delay(interval, this.deleteTokenSource.Token);
@@ -1349,10 +1350,11 @@ namespace Graph3D.ViewModels
             this.cursorLeftTokenSource?.Cancel();
             this.cursorLeftTokenSource = new CancellationTokenSource();
 
+            var context = SynchronizationContext.Current;
             this.cursorLeftTimer = new Timer(intervalSteps);
             this.cursorLeftTimer.Elapsed += (sender, e) =>
             {
-                CursorLeft();
+                context.Post(_ => CursorLeft(), null);
             };
 
             Task task = Task.Delay(interval, this.cursorLeftTokenSource.Token);
@@ -1388,10 +1390,11 @@ namespace Graph3D.ViewModels
             this.cursorRightTokenSource?.Cancel();
             this.cursorRightTokenSource = new CancellationTokenSource();
 
+            var context = SynchronizationContext.Current;
             this.cursorRightTimer = new Timer(intervalSteps);
             this.cursorRightTimer.Elapsed += (sender, e) =>
             {
-                CursorRight();
+                context.Post(_ => CursorRight(), null);
             };
 
             Task task = Task.Delay(interval, this.cursorRightTokenSource.Token);
@@ -1502,9 +1505,9 @@ namespace Graph3D.ViewModels
 
                     if (item.IsVariable())
                     {
-                        // Name[0] throws on an empty variable name, and Delete can leave a name
-                        // empty.
-                        vars.Remove(item.AsVariable().Name[0]);
+                        // Delete can leave a name empty; such a slot takes no letter.
+                        if (item.AsVariable().Name.Length > 0)
+                            vars.Remove(item.AsVariable().Name[0]);
                     }
                     else if (item.IsText())
                     {
@@ -1552,7 +1555,8 @@ namespace Graph3D.ViewModels
 
                     if (item.IsVariable())
                     {
-                        vars.Remove(item.AsVariable().Name[0]);
+                        if (item.AsVariable().Name.Length > 0)
+                            vars.Remove(item.AsVariable().Name[0]);
                     }
                     else if (item.IsText())
                     {
@@ -2128,9 +2132,9 @@ namespace Graph3D.ViewModels
                         if(AnsValue != null)
                         {
                             // The previous result is stored as an object, so its text form is
-                            // parsed again here. For a number, that text comes from ToString with
-                            // the current culture, not the invariant culture used for display.
-                            string ansString = AnsValue.ToString();
+                            // parsed again here. For a number, that text is written with the
+                            // invariant culture, as for display, whatever the device locale.
+                            string ansString = Convert.ToString(AnsValue, CultureInfo.InvariantCulture);
                             try
                             {
                                 var processor = new Processor();

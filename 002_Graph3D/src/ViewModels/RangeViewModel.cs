@@ -108,10 +108,11 @@ namespace Graph3D.ViewModels
             }
             set
             {
-				// Pushed to the game and raised on every set, even when the value is unchanged.
+				// Pushed to the game, when one runs, and raised on every set, even when unchanged.
 				autoRange = value;
 
-				Graph3DGame.Current.AutoZRange = value;
+				if (Graph3DGame.Current != null)
+					Graph3DGame.Current.AutoZRange = value;
 
                 RaisePropertyChanged(nameof(AutoRange));
                 RaisePropertyChanged(nameof(IsRangeZEnabled));
@@ -543,6 +544,10 @@ namespace Graph3D.ViewModels
 
             RaisePropertyChanged(nameof(RangeU));
             RaisePropertyChanged(nameof(RangeV));
+            RaisePropertyChanged(nameof(RangeULowerValue));
+            RaisePropertyChanged(nameof(RangeUUpperValue));
+            RaisePropertyChanged(nameof(RangeVLowerValue));
+            RaisePropertyChanged(nameof(RangeVUpperValue));
 
             RaisePropertyChanged(nameof(RangeXText));
             RaisePropertyChanged(nameof(RangeYText));
@@ -552,6 +557,7 @@ namespace Graph3D.ViewModels
             RaisePropertyChanged(nameof(RangeVText));
 
             RaisePropertyChanged(nameof(AutoRange));
+            RaisePropertyChanged(nameof(IsRangeZEnabled));
         }
 
 		/// <summary>
