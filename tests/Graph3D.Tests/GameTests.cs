@@ -103,6 +103,22 @@ namespace Graph3D.Tests
 
             Assert.True(info.MaxValue > 1, info.MaxValue.ToString());
             Assert.Equal(-info.MaxValue, info.MinValue, 6);
+
+            // The contour switch cancels the rebuild for a new t and builds again: the legend is the last build's.
+            fixture.Game.ResetTime();
+            Assert.Equal(0, Show(new Function("x*y*t", Rad)).MaxValue);
+            bool contour = fixture.Game.IsContourEnabled;
+            old = fixture.Main.Legend;
+            fixture.Game.GameThreadContext.Send(_ =>
+            {
+                fixture.Game.CurrentTimeVar = 0.5f;
+                fixture.Game.IsContourEnabled = !contour;
+            }, null);
+            info = WaitForLegend(old, FunctionType.FuncFXY);
+            fixture.Game.IsContourEnabled = contour;
+
+            Assert.True(info.MaxValue > 1, info.MaxValue.ToString());
+            Assert.Equal(-info.MaxValue, info.MinValue, 6);
         }
 
         [Fact]

@@ -341,21 +341,28 @@ namespace Graph3D.Graphs
             this.IsLoaded = false;
             this.cts = new CancellationTokenSource();
 
-            // The lambda reads this.cts when it runs, so a later CreateAsync call before it starts
-            // hands it the newer token.
+            // The build and its continuation keep this call's token, so a later CreateAsync call
+            // cancels this build only.
+            var token = this.cts.Token;
             Task create = new Task(() =>
             {
                 // Ranges are copied first so the build uses the game's current ranges.
                 this.UpdateRanges();
-                this.Create(this.cts.Token);
+                this.Create(token);
 
-            }, cts.Token);
+            }, token);
 
             // FromCurrentSynchronizationContext throws when there is no current context, so
             // CreateAsync must be called from a thread that has one; the continuation then runs on
             // that context.
             create.ContinueWith(t =>
             {
+                // A build cancelled by a later CreateAsync call leaves the state to that build.
+                if (token.IsCancellationRequested == true)
+                {
+                    return;
+                }
+
                 // Min and max are published only for a build that finished normally; a cancelled
                 // or failed build keeps the previous values.
                 if (t.IsCompleted == true && 
@@ -367,7 +374,7 @@ namespace Graph3D.Graphs
                     this.MaxValue = this.fMax;
                 }
 
-                // These run whatever the outcome, including for a cancelled earlier build.
+                // These run whatever the outcome of the current build.
                 this.IsLoaded = true;
                 this.IsInvalid = false;
 
