@@ -1,9 +1,12 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AndroidHost;
 using Graph3D.ViewModels;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input.Touch;
 using xFunc.Maths.Expressions;
 using Xunit;
@@ -119,6 +122,50 @@ namespace Graph3D.Tests
 
             Assert.True(info.MaxValue > 1, info.MaxValue.ToString());
             Assert.Equal(-info.MaxValue, info.MinValue, 6);
+        }
+
+        /// <summary>
+        /// A photo of the game, as the share button takes it, at the start's zoom.
+        /// </summary>
+        private Color[] Photo(out int width)
+        {
+            var game = fixture.Game;
+            string path = Path.Combine(Path.GetTempPath(), "Game_" + Guid.NewGuid() + ".jpg");
+            game.GameThreadContext.Send(_ => { game.Scale = 0.4f; game.Offset = Vector2.Zero; }, null);
+            game.SavePhoto(path);
+            Color[] pixels = null;
+            int w = 0;
+            game.GameThreadContext.Send(_ =>
+            {
+                using (var texture = Texture2D.FromFile(game.GraphicsDevice, path))
+                {
+                    w = texture.Width;
+                    pixels = new Color[w * texture.Height];
+                    texture.GetData(pixels);
+                }
+            }, null);
+            File.Delete(path);
+            width = w;
+            return pixels;
+        }
+
+        private static bool IsRed(Color c) => c.R > c.G + 80 && c.R > c.B + 80;
+
+        [Fact]
+        public void AParametricCurveIsDrawnWhereItsLastBuildIsDefined()
+        {
+            // Undefined for u < 5t: at t = 0 the first samples fail, and the curve starts at u = 0.
+            fixture.Game.ResetTime();
+            Show(new Function("x", "sqrt(x-5*t)", Rad));
+            int whole = Photo(out _).Count(IsRed);
+            Assert.True(whole > 50, whole + " red pixels");
+
+            // At t = 0.5 it starts at u = 2.5: the longer curve before it is not drawn as well.
+            var old = fixture.Main.Legend;
+            fixture.Game.CurrentTimeVar = 0.5f;
+            WaitForLegend(old, FunctionType.Param2D);
+            int shorter = Photo(out _).Count(IsRed);
+            Assert.True(shorter < whole * 0.8, shorter + " of " + whole + " red pixels");
         }
 
         [Fact]

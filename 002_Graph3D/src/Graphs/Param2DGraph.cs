@@ -20,10 +20,8 @@ namespace Graph3D.Graphs
         private static readonly Vector3 NORMAL = new Vector3(0, 1, 0);
 
         /// <summary>
-        /// Offsets for the glow copies. Each one is multiplied onto the view left by the previous
-        /// copy, so they add up within a frame: the five vertical entries move the view down by
-        /// 0.0005, 0.0015, 0.003, 0.005 and then 0.0075 in total. Draw sets View again each frame,
-        /// so the total starts from zero every time.
+        /// Offsets for the glow copies, each from the view Draw sets: down by up to 0.0025, then
+        /// left and right by up to 0.0025.
         /// </summary>
         private static readonly Vector3[] FX_BLUR = new Vector3[] {
             Vector3.Zero,
@@ -119,8 +117,7 @@ namespace Graph3D.Graphs
             fMin = double.NaN;
             fMax = double.NaN;
 
-            // Fills every slot with a zeroed vertex: it sits at the origin and is black. Draws of
-            // a fixed count then show nothing of the previous curve.
+            // Fills every slot with a zeroed vertex: it sits at the origin and is black.
             if(IsInvalid)
             {
                 var vertex = new VertexPositionNormalColor();
@@ -162,10 +159,13 @@ namespace Graph3D.Graphs
                 if (NearlyEqual(lastPosition.Value, position))
                     return;
 
-                // lastPosition still takes the NaN value below. A single NaN sample therefore
+                // lastPosition still takes the NaN value here. A single NaN sample therefore
                 // drops both segments that touch it, and this leaves a gap in the curve.
                 if (ContainsNaN(position, lastPosition.Value))
+                {
+                    lastPosition = position;
                     return;
+                }
 
 
                 // Each segment takes two LineList vertices, so lineIndex grows by 2 per segment.
@@ -248,21 +248,20 @@ namespace Graph3D.Graphs
 
         protected void DrawGraph(BasicEffect effect)
         {
-            if (linesVertices != null)
+            if (linesVertices != null && lineIndex > 1)
             {
+                var view = effect.View;
                 foreach (var offset in FX_BLUR)
                 {
-                    effect.View = effect.View * Matrix.CreateTranslation(offset);
+                    effect.View = view * Matrix.CreateTranslation(offset);
 
                     effect.GraphicsDevice.SetVertexBuffer(vertexFXBuffer);
 
                     foreach (EffectPass pass in effect.CurrentTechnique.Passes)
                     {
                         pass.Apply();
-                        // Draws a fixed 1440 lines, which is 2880 vertices from the start of the
-                        // buffer, whatever lineIndex reached. Slots that Reset cleared give
-                        // zero-length black lines at the origin.
-                        effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, 1440);
+                        // Draws the lines the last build wrote, two vertices each.
+                        effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, lineIndex / 2);
                     }
                 }
             }
