@@ -169,6 +169,17 @@ namespace Graph3D.Tests
         }
 
         [Fact]
+        public void APolarCurveIsDrawnOverItsWholeRange()
+        {
+            // r = θ/4 over 0…8π, then over 0…10π, one more turn further out.
+            Show(new Function("θ/4", Rad) { FnType = FunctionType.Polar, RangeTheta = new Range(0, 8, FunctionType.Polar) });
+            int turns4 = Photo(out _).Count(IsRed);
+            Show(new Function("θ/4", Rad) { FnType = FunctionType.Polar, RangeTheta = new Range(0, 10, FunctionType.Polar) });
+            int turns5 = Photo(out _).Count(IsRed);
+            Assert.True(turns5 > turns4 * 1.2, turns5 + " against " + turns4 + " red pixels");
+        }
+
+        [Fact]
         public async Task FingersTurnPanAndZoomTheGraph()
         {
             var game = fixture.Game;

@@ -113,6 +113,10 @@ namespace Graph3D.Graphs
         /// Line Index
         /// </summary>
         private int lineIndex;
+        /// <summary>
+        /// Vertices the last finished build wrote.
+        /// </summary>
+        private int lineCount;
 
         /// <summary>
         /// Initializes a new instance of the class PolarGraph.
@@ -279,6 +283,7 @@ namespace Graph3D.Graphs
             {
                 this.AddLineTo(results[index++], this.Color.ToVector3());
             }
+            this.lineCount = this.lineIndex;
         }
 
         public override double GetAbsoluteMaximum()
@@ -329,13 +334,13 @@ namespace Graph3D.Graphs
 
         protected void DrawGraph(BasicEffect effect)
         {
-            if (linesVertices != null)
+            if (linesVertices != null && lineCount > 1)
             {
+                Matrix view = effect.View;
                 foreach (Vector3 value in FX_BLUR)
                 {
-                    // Offsets accumulate on View across the 16 passes. Draw sets View afresh each
-                    // frame, so the drift does not build up between frames.
-                    effect.View *= Matrix.CreateTranslation(value);
+                    // Each pass is offset from the view Draw set.
+                    effect.View = view * Matrix.CreateTranslation(value);
 
                     effect.GraphicsDevice.SetVertexBuffer(this.vertexFXBuffer);
 
@@ -343,9 +348,8 @@ namespace Graph3D.Graphs
                     {
                         pass.Apply();
 
-                        // Always draws 1440 segments, reading the first 2880 vertices whatever
-                        // lineIndex is.
-                        effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, 1440);
+                        // Draws the segments of the last finished build.
+                        effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, lineCount / 2);
                     }
                 }
             }
