@@ -149,6 +149,27 @@ namespace Graph3D.Tests
             return pixels;
         }
 
+        /// <summary>
+        /// Counts the matching pixels within 4 of where the 3D graphs draw the point (x, y, z).
+        /// </summary>
+        private int CountAround(Color[] pixels, int width, double x, double y, double z, Func<Color, bool> match)
+        {
+            var game = fixture.Game;
+            Func<double, Range, float, float, float> map = (v, r, a, b) => (float)((v - r.From) / (r.To - r.From) * (b - a) + a);
+            var point = new Vector3(map(x, game.RangeX, -5, 5), map(z, game.RangeZ, -10, 10), map(y, game.RangeY, 5, -5));
+            Vector3 screen = default;
+            game.GameThreadContext.Send(_ => screen = game.GraphicsDevice.Viewport.Project(point, game.currentPerspective, game.currentView, game.currentWorld), null);
+            int count = 0;
+            for (int i = (int)screen.X - 4; i <= (int)screen.X + 4; i++)
+            {
+                for (int j = (int)screen.Y - 4; j <= (int)screen.Y + 4; j++)
+                {
+                    count += match(pixels[j * width + i]) ? 1 : 0;
+                }
+            }
+            return count;
+        }
+
         private static bool IsRed(Color c) => c.R > c.G + 80 && c.R > c.B + 80;
 
         [Fact]
@@ -177,6 +198,39 @@ namespace Graph3D.Tests
             Show(new Function("θ/4", Rad) { FnType = FunctionType.Polar, RangeTheta = new Range(0, 10, FunctionType.Polar) });
             int turns5 = Photo(out _).Count(IsRed);
             Assert.True(turns5 > turns4 * 1.2, turns5 + " against " + turns4 + " red pixels");
+        }
+
+        [Fact]
+        public void AParametricSurfaceOrCurveIsDrawnOverItsWholeRange()
+        {
+            Func<Color, bool> lit = c => c.R > 140 && c.B < c.R - 3;
+            var rotation = fixture.Game.RotationState;
+            fixture.Game.RotationState = RotationState.Paused;
+            try
+            {
+                // The plane z = 2 over u, v in -5…5, undefined for u > 5 - 10t.
+                fixture.Game.ResetTime();
+                Show(new Function("x", "y", "2+0*sqrt(5-10*t-x)", Rad));
+                var pixels = Photo(out int width);
+                Assert.True(CountAround(pixels, width, 4.5, 4.5, 2, lit) > 10);
+
+                // At t = 0.5 only its half u <= 0 is drawn, not the rest of the plane before it.
+                var old = fixture.Main.Legend;
+                fixture.Game.CurrentTimeVar = 0.5f;
+                WaitForLegend(old, FunctionType.FuncUV);
+                pixels = Photo(out width);
+                Assert.True(CountAround(pixels, width, -2.5, 0, 2, lit) > 10);
+                Assert.Equal(0, CountAround(pixels, width, 2.5, 0, 2, lit));
+
+                // Without v it is the curve (u, 0, 2), red to its end.
+                Show(new Function("x", "0", "2", Rad));
+                pixels = Photo(out width);
+                Assert.True(CountAround(pixels, width, 4.5, 0, 2, IsRed) > 3);
+            }
+            finally
+            {
+                fixture.Game.RotationState = rotation;
+            }
         }
 
         [Fact]

@@ -594,9 +594,9 @@ namespace Graph3D.Graphs
             int iii = 0;
             // Each cell becomes two triangles: (i,j),(i+1,j),(i+1,j+1) and
             // (i,j),(i,j+1),(i+1,j+1). p4 is the same point as p1.
-            for (; iii < arrLen - 10; iii += 1) // 步长是指轴上定义域的间隔单位多少
+            for (; iii < arrLen - 1; iii += 1) // 步长是指轴上定义域的间隔单位多少
             {
-                for (int jj = 0; jj < arrLen2 - 10; jj += 1)
+                for (int jj = 0; jj < arrLen2 - 1; jj += 1)
                 {
                     Vector3 p1 = points[iii, jj];
                     Vector3 p2, p3, p4, p5, p6;
@@ -692,7 +692,7 @@ namespace Graph3D.Graphs
             int ii = 0;
             // Consecutive samples are joined in red. No triangles are made, so a curve has only
             // wire.
-            for (; ii < arrLen - 10; ii += 1) // 步长是指轴上定义域的间隔单位多少
+            for (; ii < arrLen - 1; ii += 1) // 步长是指轴上定义域的间隔单位多少
             {
                 Vector3 p1 = points[ii];
                 Vector3 p2 = points[ii + 1];
@@ -707,13 +707,14 @@ namespace Graph3D.Graphs
 
         #region UpdateBuffer + Dispose
 
-        // Updates the vertex buffer.
+        // Updates the vertex buffer. The counts are those of the last finished build, so a build
+        // in progress draws no more than the one before it.
         private void UpdateVertexBuffer()
         {
             if (verticesFXY.Length > 2)
             {
                 vertexFXYBuffer.SetData(verticesFXY);
-                verticesLength = verticesFXY.Length;
+                verticesLength = base.IsLoaded ? vertexIndex : verticesLength;
             }
             else
             {
@@ -723,7 +724,7 @@ namespace Graph3D.Graphs
             if (linesFXY.Length > 1)
             {
                 vertexFXYLineBuffer.SetData(linesFXY);
-                linesLength = linesFXY.Length;
+                linesLength = base.IsLoaded ? lineIndex : linesLength;
             }
             else
             {
