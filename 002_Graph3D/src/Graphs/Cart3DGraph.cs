@@ -419,9 +419,8 @@ namespace Graph3D.Graphs
 
                 var time = Time;
 
-                // The results grid is allocated only on the first build, sized by the ranges at
-                // that moment.
-                if (results == null)
+                // The results grid is allocated again when the ranges change its size.
+                if (results == null || results.GetLength(0) != rangeX.Count() || results.GetLength(1) != rangeY.Count())
                 {
                     results = new Microsoft.Xna.Framework.Vector3[rangeX.Count(), rangeY.Count() ];
                 }
