@@ -291,10 +291,10 @@ namespace Graph3D.Graphs
                 AddArrow(g.Item1, g.Item2, g.Item3, color);
             }
 
-            // Counts come from the number of valid points. For 100 points, verticesLength is 99*6
-            // = 594 and lineLength is 99.
-            verticesLength = (index - 1) * 6;
-            lineLength = (index - 1);
+            // Counts come from the number of valid points. For 100 points, verticesLength is 100*6
+            // = 600 and lineLength is 100.
+            verticesLength = index * 6;
+            lineLength = index;
 
             created = true;
         }
@@ -340,11 +340,12 @@ namespace Graph3D.Graphs
                 // passed to Draw.
                 effect.Alpha = WireAlpha;
 
+                var view = effect.View;
                 foreach (var offset in FX_BLUR)
                 {
                     effect.Alpha = WireAlpha;
-                    // View offsets add up across copies here the same way as in Param2DGraph.
-                    effect.View = effect.View * Matrix.CreateTranslation(offset);
+                    // Each copy is offset from the view Draw set, as in Param2DGraph.
+                    effect.View = view * Matrix.CreateTranslation(offset);
 
                     effect.GraphicsDevice.SetVertexBuffer(vertexLineBuffer);
 
@@ -354,6 +355,7 @@ namespace Graph3D.Graphs
                         effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, lineLength);
                     }
                 }
+                effect.View = view;
             }
         }
 

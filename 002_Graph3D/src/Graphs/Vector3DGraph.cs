@@ -360,7 +360,8 @@ namespace Graph3D.Graphs
             if (this.arrowArray != null && this.arrowArray.Length > 0)
                 foreach (var arrowItem in this.arrowArray)
                 {
-                    if (arrowItem == null)
+                    // A zero vector has no direction to draw.
+                    if (arrowItem == null || arrowItem.Item3 == arrowItem.Item1)
                         continue;
                     
                     var p1 = arrowItem.Item1;
@@ -371,8 +372,7 @@ namespace Graph3D.Graphs
                     var len = shaft.Length();
                     var up = new Vector3(0, 1, 0);
                     // The angle between the shaft and +Y gives the rotation that turns the
-                    // Y-aligned primitives along the shaft. A zero-length shaft divides by zero
-                    // and yields NaN.
+                    // Y-aligned primitives along the shaft; zero-length shafts are skipped above.
                     var cosTheta = Vector3.Dot(shaft, up) / (shaft.Length() * up.Length());
                     var rotationAxis = Vector3.Cross(new Vector3(0, 1, 0), shaft) / shaft.Length();
                     var angle = (float)Math.Acos(cosTheta);
