@@ -201,7 +201,7 @@ namespace Graph3D.Tests
         }
 
         [Fact]
-        public void AParametricSurfaceOrCurveIsDrawnOverItsWholeRange()
+        public void A3DGraphIsDrawnOverItsWholeRangeWhereItsLastBuildIsDefined()
         {
             Func<Color, bool> lit = c => c.R > 140 && c.B < c.R - 3;
             var rotation = fixture.Game.RotationState;
@@ -226,6 +226,16 @@ namespace Graph3D.Tests
                 Show(new Function("x", "0", "2", Rad));
                 pixels = Photo(out width);
                 Assert.True(CountAround(pixels, width, 4.5, 0, 2, IsRed) > 3);
+
+                // z = √(5 - 10t - x) likewise loses its half x > 0 at t = 0.5.
+                fixture.Game.ResetTime();
+                Show(new Function("sqrt(5-10*t-x)", Rad));
+                old = fixture.Main.Legend;
+                fixture.Game.CurrentTimeVar = 0.5f;
+                WaitForLegend(old, FunctionType.FuncFXY);
+                pixels = Photo(out width);
+                Assert.True(CountAround(pixels, width, -2.5, 0, Math.Sqrt(2.5), c => c.R > 100) > 10);
+                Assert.Equal(0, CountAround(pixels, width, 2.5, 0, Math.Sqrt(2.5), c => c.R > 100));
             }
             finally
             {

@@ -623,16 +623,16 @@ namespace Graph3D.Graphs
         }
 
         /// <summary>
-        /// Uploads the whole fixed-size arrays every frame, including entries cleared by Reset. The
-        /// draw counts therefore follow the array length, not the number of vertices written by the
-        /// last build.
+        /// Uploads the whole fixed-size arrays every frame, including entries cleared by Reset. Once
+        /// the graph is loaded the draw counts are the vertices its build wrote; while a build runs
+        /// they follow the array length.
         /// </summary>
         private void UpdateVertexBuffer()
         {
             if (verticesFXY.Length > 2)
             {
                 vertexFXYBuffer.SetData(verticesFXY);
-                verticesLength = verticesFXY.Length;
+                verticesLength = IsLoaded ? vertexIndex : verticesFXY.Length;
             }
             else
             {
@@ -642,7 +642,7 @@ namespace Graph3D.Graphs
             if (linesFXY.Length > 1)
             {
                 vertexFXYLineBuffer.SetData(linesFXY);
-                linesLength = linesFXY.Length;
+                linesLength = IsLoaded ? lineIndex : linesFXY.Length;
             }
             else
             {
