@@ -135,28 +135,41 @@ namespace Graph3D.Tests
             app.Tap("cmdSetDefaults", "cmdSettingsCancel");
         }
 
-        [Fact]
-        public void AxisRangesAndAutoZReachTheGame()
+        /// <summary>The widest span in x of one segment of f's contour, made of this many vertices, as primitives of so many.</summary>
+        private float WidestContourSegment(int vertices, int perPrimitive)
         {
-            // z = y over x in ±4: each band under the surface runs along x within its own cell, none back across the grid.
-            Plot(2, "button_const_y");
-            Settings(1);
-            Progress("seekBar1", 3);
-            Eventually(() => GraphF is Cart3DGraph g && g.IsLoaded && g.Ranges["x"]?.To == 4);
             float widest = 0;
             app.Game.GameThreadContext.Send(_ =>
             {
                 var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                var vertices = (VertexPositionNormalColor[])typeof(Cart3DGraph).GetField("contourVertices", flags).GetValue(GraphF);
+                var all = (VertexPositionNormalColor[])typeof(Cart3DGraph).GetField("contourVertices", flags).GetValue(GraphF);
                 int count = (int)typeof(Cart3DGraph).GetField("primitiveContourCount", flags).GetValue(GraphF);
-                for (int i = 0; i < count * 3; i += 6)
+                for (int i = 0; i < count * perPrimitive; i += vertices)
                 {
                     // A segment of no length makes a quad of NaN, which draws nothing.
-                    var xs = vertices.Skip(i).Take(6).Select(v => v.Position.X).Where(x => !float.IsNaN(x)).DefaultIfEmpty().ToArray();
+                    var xs = all.Skip(i).Take(vertices).Select(v => v.Position.X).Where(x => !float.IsNaN(x)).DefaultIfEmpty().ToArray();
                     widest = Math.Max(widest, xs.Max() - xs.Min());
                 }
             }, null);
-            Assert.InRange(widest, 0.01f, 0.2f);
+            return widest;
+        }
+
+        [Fact]
+        public void AxisRangesAndAutoZReachTheGame()
+        {
+            // z = y over x in ±4: each band under the surface, and each contour line, runs along x within its own cell, none back across the grid.
+            Plot(2, "button_const_y");
+            Settings(1);
+            Progress("seekBar1", 3);
+            Eventually(() => GraphF is Cart3DGraph g && g.IsLoaded && g.Ranges["x"]?.To == 4);
+            Assert.InRange(WidestContourSegment(6, 3), 0.01f, 0.2f);
+            app.Tap("cmdSettingsCancel");
+            Settings(0);
+            app.Tap("switchContour");
+            Eventually(() => GraphF is Cart3DGraph g && g.IsLoaded && g.IsContourEnabled);
+            Assert.InRange(WidestContourSegment(2, 2), 0.01f, 0.2f);
+            app.Tap("switchContour", "cmdSettingsCancel");
+            Settings(1);
 
             Progress("seekBar1", 7);
             app.Tap("switchAutoRange");

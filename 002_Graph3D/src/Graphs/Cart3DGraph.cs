@@ -435,7 +435,7 @@ namespace Graph3D.Graphs
 
                 int xIndex = 0;
                 int yIndex = 0;
-                for (double x = rangeX.From; x <= rangeX.To; x += rangeX.Step)
+                for (double x = rangeX.From; x <= rangeX.To + rangeX.Step / 2; x += rangeX.Step)
                 {
                     if (token.IsCancellationRequested)
                     {
@@ -443,7 +443,7 @@ namespace Graph3D.Graphs
                     }
                     arrayX[xIndex] = x;
                     yIndex = 0;
-                    for (double y = rangeY.From; y <= rangeY.To; y += rangeY.Step)
+                    for (double y = rangeY.From; y <= rangeY.To + rangeY.Step / 2; y += rangeY.Step)
                     {
                         if (xIndex == 0)
                         {
