@@ -24,6 +24,8 @@ namespace Graph3D.Tests
     {
         private readonly AppFixture app;
 
+        private BaseGraph GraphF => ((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
+
         public PlotJobTests(AppFixture app)
         {
             this.app = app;
@@ -111,7 +113,7 @@ namespace Graph3D.Tests
             Assert.True(app.Game.IsDarkMode);
 
             // A frame waits while a build, which locks the graph, resets and refills its vertices.
-            var sphere = (SphereGraph)((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
+            var sphere = (SphereGraph)GraphF;
             lock (sphere)
             {
                 bool waits = false;
@@ -147,7 +149,7 @@ namespace Graph3D.Tests
         {
             Plot(CalculatorMode.Cart2D, "functiontrig cos const_x right add const_x pow2 sub 5 functionoperators ooroot functiontrig sin const_x");
 
-            var graph = (Cart2DGraph)((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
+            var graph = (Cart2DGraph)GraphF;
             Assert.Equal(2, graph.Intersections.Count);
             foreach (var point in graph.Intersections)
             {

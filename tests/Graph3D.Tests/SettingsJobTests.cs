@@ -304,15 +304,17 @@ namespace Graph3D.Tests
         [Fact]
         public void LastGraphIsKeptWhenTheAppCloses()
         {
+            // The game saves the last graph as it closes.
+            Action exiting = () => typeof(Game).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Game, new object[] { app.Game, new ExitingEventArgs() });
             Plot(1, "button_const_x", "button_add", "button_7");
-            typeof(Game).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Game, new object[] { app.Game, new ExitingEventArgs() });
+            exiting();
 
             Assert.Equal(app.Game.CurrentFunctionF.ZFunction, Graph3D.Settings.Load().LastFunctionF.ZFunction);
 
             // A parametric curve drawn in DEG keeps its unit.
             Unit(0);
             Plot(5, "button_const_x", "rb_FN2", "button_const_x");
-            typeof(Game).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Game, new object[] { app.Game, new ExitingEventArgs() });
+            exiting();
             var kept = Graph3D.Settings.Load().LastFunctionF;
             Unit(1);
             Assert.Equal(xFunc.Maths.Expressions.AngleMeasurement.Deg, kept.AngleMeasurement);
