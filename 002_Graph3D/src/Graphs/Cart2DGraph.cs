@@ -674,9 +674,11 @@ namespace Graph3D.Graphs
 
         void DrawImaginaryLines(BasicEffect eff)
         {
+            // A build's Reset zeroes imaginaryLinesLength on its own thread, so it is read once.
+            var count = imaginaryLinesLength;
             // Also requires containsComplex, so a complex-mode graph whose imaginary parts never
             // passed the sign test in Create draws no imaginary lines.
-            if (imaginaryLinesLength > 0 && containsComplex && IsComplexEnabled)
+            if (count > 0 && containsComplex && IsComplexEnabled)
             {
                 vertexLineBuffer.SetData<VertexPositionNormalColor>(imagLineVertices);
                 eff.Alpha = WireAlpha;
@@ -685,7 +687,7 @@ namespace Graph3D.Graphs
                 foreach (var pass in eff.CurrentTechnique.Passes)
                 {
                     pass.Apply();
-                    effect.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleList, 0, imaginaryLinesLength);
+                    effect.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleList, 0, count);
                 }
             }
         }

@@ -255,7 +255,9 @@ namespace Graph3D.Graphs
         //Draw wire 
         private void DrawWire(BasicEffect effect)
         {
-            if (linesLength > 1)
+            // A build's Reset zeroes linesLength on its own thread, so the count is read once.
+            var length = linesLength;
+            if (length > 1)
             {
                 effect.Alpha = WireAlpha * Opacity;
                 effect.VertexColorEnabled = true;
@@ -271,7 +273,7 @@ namespace Graph3D.Graphs
                 {
                     pass.Apply();
                     // The vertex count is divided by 2 to get whole line pairs.
-                    var primitiveCount = linesLength / 2;
+                    var primitiveCount = length / 2;
                     effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, primitiveCount);
                 }
             }
