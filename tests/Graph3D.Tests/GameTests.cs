@@ -206,6 +206,13 @@ namespace Graph3D.Tests
             Func<Color, bool> lit = c => c.R > 140 && c.B < c.R - 3;
             var rotation = fixture.Game.RotationState;
             fixture.Game.RotationState = RotationState.Paused;
+            // Seen from the start's angles, not where earlier tests left the turn, the empty halves
+            // below hide behind nothing.
+            fixture.Game.GameThreadContext.Send(_ =>
+            {
+                typeof(Graph3DGame).GetProperty(nameof(Graph3DGame.CurrentRotationX)).SetValue(fixture.Game, 0f);
+                typeof(Graph3DGame).GetProperty(nameof(Graph3DGame.CurrentRotationY)).SetValue(fixture.Game, -40f);
+            }, null);
             try
             {
                 // The plane z = 2 over u, v in -5…5, undefined for u > 5 - 10t.
