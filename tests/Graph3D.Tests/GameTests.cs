@@ -131,12 +131,16 @@ namespace Graph3D.Tests
         {
             var game = fixture.Game;
             string path = Path.Combine(Path.GetTempPath(), "Game_" + Guid.NewGuid() + ".jpg");
-            game.GameThreadContext.Send(_ => { game.Scale = 0.4f; game.Offset = Vector2.Zero; }, null);
+            // The calculator's panel, which an earlier test may leave open, would cover the graph's
+            // top; it is drawn again after the photograph.
+            bool panel = false;
+            game.GameThreadContext.Send(_ => { game.Scale = 0.4f; game.Offset = Vector2.Zero; panel = game.IsExpressionEnabled; game.IsExpressionEnabled = false; }, null);
             game.SavePhoto(path);
             Color[] pixels = null;
             int w = 0;
             game.GameThreadContext.Send(_ =>
             {
+                game.IsExpressionEnabled = panel;
                 using (var texture = Texture2D.FromFile(game.GraphicsDevice, path))
                 {
                     w = texture.Width;
