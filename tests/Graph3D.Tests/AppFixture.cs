@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Runtime;
 using Android.Views;
 using Graph3D.Android;
+using Graph3D.Graphs;
 using Graph3D.ViewModels;
 using Xunit;
 
@@ -41,6 +43,9 @@ namespace Graph3D.Tests
         }
 
         public Graph3DGame Game => Graph3DGame.Current;
+
+        /// <summary>The graph of f, which the game keeps to itself.</summary>
+        public BaseGraph GraphF => ((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game))[0];
 
         public MainViewModel Main => ViewModelLocator.SharedLocator.Main;
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Android.Host;
 using Android.Support.Design.Widget;
@@ -23,8 +22,6 @@ namespace Graph3D.Tests
     public class PlotJobTests
     {
         private readonly AppFixture app;
-
-        private BaseGraph GraphF => ((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
 
         public PlotJobTests(AppFixture app)
         {
@@ -113,7 +110,7 @@ namespace Graph3D.Tests
             Assert.True(app.Game.IsDarkMode);
 
             // A frame waits while a build, which locks the graph, resets and refills its vertices.
-            var sphere = (SphereGraph)GraphF;
+            var sphere = (SphereGraph)app.GraphF;
             lock (sphere)
             {
                 bool waits = false;
@@ -149,7 +146,7 @@ namespace Graph3D.Tests
         {
             Plot(CalculatorMode.Cart2D, "functiontrig cos const_x right add const_x pow2 sub 5 functionoperators ooroot functiontrig sin const_x");
 
-            var graph = (Cart2DGraph)GraphF;
+            var graph = (Cart2DGraph)app.GraphF;
             Assert.Equal(2, graph.Intersections.Count);
             foreach (var point in graph.Intersections)
             {

@@ -94,8 +94,6 @@ namespace Graph3D.Tests
             }
         }
 
-        private BaseGraph GraphF => ((BaseGraph[])typeof(Graph3DGame).GetField("graphs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Game))[0];
-
         [Fact]
         public void SwitchesReachTheGraph()
         {
@@ -104,11 +102,11 @@ namespace Graph3D.Tests
             bool complex = Graph3D.Settings.Current.Complex;
             app.Tap("switchIntersections", "switchComplex", "switchContour");
 
-            Eventually(() => GraphF is Cart2DGraph g && !g.IntersectionEnabled && g.IsComplexEnabled != complex);
+            Eventually(() => app.GraphF is Cart2DGraph g && !g.IntersectionEnabled && g.IsComplexEnabled != complex);
             Assert.True(Graph3D.Settings.Current.ContourEnabled);
             app.Tap("switchContour", "switchIntersections", "switchComplex");
             Assert.False(Graph3D.Settings.Current.ContourEnabled);
-            Eventually(() => GraphF is Cart2DGraph g && g.IntersectionEnabled && g.IsComplexEnabled == complex);
+            Eventually(() => app.GraphF is Cart2DGraph g && g.IntersectionEnabled && g.IsComplexEnabled == complex);
             app.Tap("cmdSettingsCancel");
             // A 3D graph again, with its automatic z range (an equation of x gives ±1).
             OpenItem(Sample2);
@@ -142,8 +140,8 @@ namespace Graph3D.Tests
             app.Game.GameThreadContext.Send(_ =>
             {
                 var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                var all = (VertexPositionNormalColor[])typeof(Cart3DGraph).GetField("contourVertices", flags).GetValue(GraphF);
-                int count = (int)typeof(Cart3DGraph).GetField("primitiveContourCount", flags).GetValue(GraphF);
+                var all = (VertexPositionNormalColor[])typeof(Cart3DGraph).GetField("contourVertices", flags).GetValue(app.GraphF);
+                int count = (int)typeof(Cart3DGraph).GetField("primitiveContourCount", flags).GetValue(app.GraphF);
                 for (int i = 0; i < count * perPrimitive; i += vertices)
                 {
                     // A segment of no length makes a quad of NaN, which draws nothing.
@@ -161,12 +159,12 @@ namespace Graph3D.Tests
             Plot(2, "button_const_y");
             Settings(1);
             Progress("seekBar1", 3);
-            Eventually(() => GraphF is Cart3DGraph g && g.IsLoaded && g.Ranges["x"]?.To == 4);
+            Eventually(() => app.GraphF is Cart3DGraph g && g.IsLoaded && g.Ranges["x"]?.To == 4);
             Assert.InRange(WidestContourSegment(6, 3), 0.01f, 0.2f);
             app.Tap("cmdSettingsCancel");
             Settings(0);
             app.Tap("switchContour");
-            Eventually(() => GraphF is Cart3DGraph g && g.IsLoaded && g.IsContourEnabled);
+            Eventually(() => app.GraphF is Cart3DGraph g && g.IsLoaded && g.IsContourEnabled);
             Assert.InRange(WidestContourSegment(2, 2), 0.01f, 0.2f);
             app.Tap("switchContour", "cmdSettingsCancel");
             Settings(1);
