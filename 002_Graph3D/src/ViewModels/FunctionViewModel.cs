@@ -579,9 +579,9 @@ namespace Graph3D.ViewModels
         /// </summary>
         public void CalculateAsync()
         {
-            // The expression and angle unit are captured before the task starts, so changes made
-            // while it runs do not affect this calculation.
-            var expression = this.ExpressionF;
+            // The expression's text and angle unit are captured before the task starts, so edits
+            // made to ExpressionF while it runs do not affect this calculation.
+            var expression = new TextExpression(this.ExpressionF?.ToString());
             var measurement = this.Measurement;
             bool approximated = false;
             this.IsCalculating = true;
@@ -1956,10 +1956,10 @@ namespace Graph3D.ViewModels
         /// <returns></returns>
         public Task<double[]> SolveAsync()
         {
+            // The text is read here, on the caller's thread, as GetSolveVariable reads it.
+            string expression = ExpressionF?.ToString();
             return Task.Run(() =>
             {
-                string expression = ExpressionF?.ToString();
-
                 Processor processor = new Processor();
                 var expTemp = processor.Parse(expression);
 
