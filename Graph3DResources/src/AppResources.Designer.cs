@@ -408,7 +408,6 @@ namespace Graph3D.Resources {
         ///   Looks up a localized string similar to Invalid Expression Result.
         /// </summary>
         public static string InvalidExpressionResult
-
         {
             get {
                 return ResourceManager.GetString("InvalidExpressionResult", resourceCulture);
