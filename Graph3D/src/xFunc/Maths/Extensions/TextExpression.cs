@@ -29,7 +29,7 @@ namespace xFunc.Maths.Extensions
         /// Placeholder characters start at code 10000. InitWithExpression treats any character at
         /// or above this as a stored expression, so ordinary text characters must stay below it.
         /// </summary>
-        private static short mapOffset = unchecked((short)10000L);
+        private static short mapOffset = 10000;
         private string text;
         private Dictionary<int, IExpression> innerExpressions;
         private string tmp = "";
@@ -136,9 +136,7 @@ namespace xFunc.Maths.Extensions
             int index = 0;
             foreach (char c in Text)
             {
-                int num = c;
-
-                if (num >= 10000)
+                if (c >= 10000)
                 {
                     innerExpressions[index] = GetExpr(c);
                     map.Remove(c);
