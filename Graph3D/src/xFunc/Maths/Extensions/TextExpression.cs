@@ -419,12 +419,12 @@ namespace xFunc.Maths.Extensions
                 {
                     // A numeric factor is moved to the left. For example, x*2 becomes 2x, which
                     // lets the rule below omit the sign.
-                    if ((((Mul)be).Right is Number) && !(((Mul)be).Left is Number))
+                    if ((be.Right is Number) && !(be.Left is Number))
                     { 
-                        IExpression tmpExpr = ((Mul)be).Left.Clone();
+                        IExpression tmpExpr = be.Left.Clone();
 
-                        ((Mul)be).Left = ((Mul)be).Right.Clone();
-                        ((Mul)be).Right = tmpExpr;
+                        be.Left = be.Right.Clone();
+                        be.Right = tmpExpr;
 
                     }
 
@@ -432,18 +432,18 @@ namespace xFunc.Maths.Extensions
                     // 2sin(x), a fraction followed by x, and xy. It stays for 2*(-x), where the
                     // right side is a unary minus.
                     bool showMultOp = true;
-                    if (((Mul)be).Left is Number)
+                    if (be.Left is Number)
                     {
-                        if (((Mul)be).Right is Variable || ((Mul)be).Right is Pow || (((Mul)be).Right as UnaryExpression != null && ((Mul)be).Right as UnaryMinus == null))
+                        if (be.Right is Variable || be.Right is Pow || (be.Right as UnaryExpression != null && be.Right as UnaryMinus == null))
                         {
                             showMultOp = false;
                         }
                     }
-                    if ((((Mul)be).Left is Div && ((Mul)be).Right is Variable))
+                    if ((be.Left is Div && be.Right is Variable))
                     {
                         showMultOp = false;
                     }
-                    if ((((Mul)be).Left is Variable && ((Mul)be).Right is Variable))
+                    if ((be.Left is Variable && be.Right is Variable))
                     {
                         showMultOp = false;
                     }
