@@ -215,17 +215,17 @@ namespace xFunc.Maths.Extensions
                 UnaryMinus um = exp as UnaryMinus;
                 if (um != null)
                 {
-                    UnaryExpression ueum = um.Argument as UnaryExpression;
-                    if (ueum != null)
+                    UnaryExpression function = um.Argument as UnaryExpression;
+                    if (function != null)
                     {
-                        if (!(ueum.Argument is TextExpression))
+                        if (!(function.Argument is TextExpression))
                         {
-                            ueum.Argument = new TextExpression(ueum.Argument);
+                            function.Argument = new TextExpression(function.Argument);
                         }
 
                         tmp += "-$";
 
-                        char c = StoreExpr(ueum);
+                        char c = StoreExpr(function);
                         return "-" + c.ToString();
                     }
                 }
@@ -258,19 +258,19 @@ namespace xFunc.Maths.Extensions
                     for (int j = 0; j < m.GetColumnSize(); j++)
                     {
                         var innerExp = ((Vector)m.Arguments[i]).Arguments[j];
-                        TextExpression newTxti = null;
+                        TextExpression cell = null;
                         if (innerExp is TextExpression)
                         {
-                            newTxti = (TextExpression)innerExp;
+                            cell = (TextExpression)innerExp;
                         }
                         else
                         {
-                            newTxti = new TextExpression(innerExp);
+                            cell = new TextExpression(innerExp);
                         }
 
-                        ((Vector)m.Arguments[i]).Arguments[j].Parent = newTxti;
-                        newTxti.Parent = v;
-                        v[j] = newTxti;
+                        ((Vector)m.Arguments[i]).Arguments[j].Parent = cell;
+                        cell.Parent = v;
+                        v[j] = cell;
 
 
                     }
@@ -296,19 +296,19 @@ namespace xFunc.Maths.Extensions
                 for (int i = 0; i < v.Arguments.Length; i++)
                 {
                     var innerExp = v[i];
-                    TextExpression newTxti = null;
+                    TextExpression element = null;
                     if (innerExp is TextExpression)
                     {
-                        newTxti = (TextExpression)innerExp;
+                        element = (TextExpression)innerExp;
                     }
                     else
                     {
-                        newTxti = new TextExpression(innerExp);
+                        element = new TextExpression(innerExp);
                     }
 
-                    v[i].Parent = newTxti;
-                    newTxti.Parent = v;
-                    args[i] = newTxti;
+                    v[i].Parent = element;
+                    element.Parent = v;
+                    args[i] = element;
                 }
 
                 v.Arguments = args;
@@ -329,14 +329,14 @@ namespace xFunc.Maths.Extensions
                     c.Parent = mc;
                     // Each condition keeps its two slots: index 0 for the expression and index 1
                     // for the condition logic. Both are wrapped so each can be edited separately.
-                    TextExpression cond = new TextExpression(c.Expression);
-                    TextExpression cl = new TextExpression(c.ConditionLogic);
+                    TextExpression expression = new TextExpression(c.Expression);
+                    TextExpression logic = new TextExpression(c.ConditionLogic);
 
-                    cond.Parent = c;
-                    cl.Parent = c;
+                    expression.Parent = c;
+                    logic.Parent = c;
 
-                    c.Arguments[0] = cond;
-                    c.Arguments[1] = cl;
+                    c.Arguments[0] = expression;
+                    c.Arguments[1] = logic;
 
                     mc.Arguments[i] = c;
                 }
@@ -623,11 +623,11 @@ namespace xFunc.Maths.Extensions
                     // For matrix and vector rows, focus goes to the previous row. The first row
                     // removes the whole part, and when the owner is wrapped in a transpose or
                     // inverse, the enclosing text is one level higher.
-                    var vv = owner.GetIndexOfExpression((Vector)Parent);
+                    var rowIndex = owner.GetIndexOfExpression((Vector)Parent);
 
-                    if (vv > 0)
+                    if (rowIndex > 0)
                     {
-                        owner.Arguments[vv - 1].Focus(false);
+                        owner.Arguments[rowIndex - 1].Focus(false);
                     }
                     else
                     {
@@ -983,19 +983,19 @@ namespace xFunc.Maths.Extensions
                         {
                             MultiCondition mc = c.Parent as MultiCondition;
 
-                            int indx = -1;
+                            int rowIndex = -1;
                             for (int i = 0; i < mc.Arguments.Length; i++)
                             {
                                 if (mc.Arguments[i] == c)
                                 {
-                                    indx = i;
+                                    rowIndex = i;
                                     break;
                                 }
                             }
 
-                            if (indx > 0)
+                            if (rowIndex > 0)
                             {
-                                IExpression e = mc.Arguments[indx - 1];
+                                IExpression e = mc.Arguments[rowIndex - 1];
                                 e.Focus(false);
                             }
                             else
@@ -1006,11 +1006,11 @@ namespace xFunc.Maths.Extensions
                     {
                         DifferentParametersExpression dpe = Parent as DifferentParametersExpression;
 
-                        int indx = dpe.GetIndexOfExpression(this);
+                        int argumentIndex = dpe.GetIndexOfExpression(this);
 
-                        if (indx > 0)
+                        if (argumentIndex > 0)
                         {
-                            dpe.Arguments[indx - 1].Focus(false);
+                            dpe.Arguments[argumentIndex - 1].Focus(false);
                         }
                         else
                         {
@@ -1114,11 +1114,9 @@ namespace xFunc.Maths.Extensions
                     {
                         DifferentParametersExpression dpe = exp as DifferentParametersExpression;
 
-                        int pc = dpe.ParametersCount;
-
                         // A part with no parameters has nothing to enter, so its '$' is deleted
                         // like an ordinary character.
-                        if (pc == 0)
+                        if (dpe.ParametersCount == 0)
                         {
                             Text = Text.Remove(index, 1);
                             this.DecrementIndex();
@@ -1349,14 +1347,14 @@ namespace xFunc.Maths.Extensions
 
             for (int i = 0; i < rows; i++)
             {
-                TextExpression cond = new TextExpression();
-                TextExpression cl = new TextExpression();
+                TextExpression expression = new TextExpression();
+                TextExpression logic = new TextExpression();
 
-                var arg = new IExpression[] { cond, cl };
+                var arg = new IExpression[] { expression, logic };
                 // Each row owns its own two-slot array: expression first, then condition logic.
                 Condition c = new Condition(arg, arg.Length);
-                cond.Parent = c;
-                cl.Parent = c;
+                expression.Parent = c;
+                logic.Parent = c;
                 args.Add(c);
             }
 
@@ -1375,9 +1373,9 @@ namespace xFunc.Maths.Extensions
 
             SetExpression(mc, this.GetCursorIndex());
 
-            var cc = ((Condition)mc.Arguments[0]).Arguments[0];
+            var firstExpression = ((Condition)mc.Arguments[0]).Arguments[0];
 
-            cc.Focus();
+            firstExpression.Focus();
         }
 
         public void InsertDerivative(Variable variable)
