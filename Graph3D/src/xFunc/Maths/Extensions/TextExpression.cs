@@ -690,20 +690,20 @@ namespace xFunc.Maths.Extensions
         {
             if (innerExpressions != null)
             {
-                var t = innerExpressions.Where(i => i.Key == index).Select(i => i).SingleOrDefault();
+                var removed = innerExpressions.Where(i => i.Key == index).SingleOrDefault();
 
-                if (t.Value != null)
-                    innerExpressions.Remove(t.Key);
+                if (removed.Value != null)
+                    innerExpressions.Remove(removed.Key);
 
                 // All shifted keys are removed before any is written back. Otherwise a moved entry
                 // could overwrite another entry that has not moved yet.
-                var arr = innerExpressions.Where(i => i.Key > index).ToArray();
+                var shifted = innerExpressions.Where(i => i.Key > index).ToArray();
 
-                for (int i = 0; i < arr.Length; i++)
-                    innerExpressions.Remove(arr[i].Key);
+                for (int i = 0; i < shifted.Length; i++)
+                    innerExpressions.Remove(shifted[i].Key);
 
-                for (int i = 0; i < arr.Length; i++)
-                    innerExpressions[arr[i].Key - 1] = arr[i].Value;
+                for (int i = 0; i < shifted.Length; i++)
+                    innerExpressions[shifted[i].Key - 1] = shifted[i].Value;
             }
         }
 
@@ -716,24 +716,24 @@ namespace xFunc.Maths.Extensions
         {
             if (innerExpressions != null)
             {
-                var arr = innerExpressions.Where(i => i.Key > index).ToArray();
+                var shifted = innerExpressions.Where(i => i.Key > index).ToArray();
 
-                for (int i = 0; i < arr.Length; i++)
-                    innerExpressions.Remove(arr[i].Key);
+                for (int i = 0; i < shifted.Length; i++)
+                    innerExpressions.Remove(shifted[i].Key);
 
                 // The entry for the placeholder itself must already be removed, or it would be
                 // shifted as a later key as well.
-                for (int i = 0; i < arr.Length; i++)
-                    innerExpressions[arr[i].Key + exp.Text.Length - 1] = arr[i].Value;
+                for (int i = 0; i < shifted.Length; i++)
+                    innerExpressions[shifted[i].Key + exp.Text.Length - 1] = shifted[i].Value;
 
                 if (exp.innerExpressions != null)
                 {
-                    var newArr = exp.innerExpressions.ToArray();
+                    var inserted = exp.innerExpressions.ToArray();
 
-                    for (int i = 0; i < newArr.Length; i++)
+                    for (int i = 0; i < inserted.Length; i++)
                     {
-                        innerExpressions[index + newArr[i].Key] = newArr[i].Value;
-                        newArr[i].Value.Parent = this;
+                        innerExpressions[index + inserted[i].Key] = inserted[i].Value;
+                        inserted[i].Value.Parent = this;
                     }
                 }
             }
@@ -771,14 +771,14 @@ namespace xFunc.Maths.Extensions
             }
             else if (exp is UnaryExpression)
             {
-                TextExpression t = (TextExpression)((UnaryExpression)exp).Argument;
+                TextExpression argument = (TextExpression)((UnaryExpression)exp).Argument;
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
 
-                if (!t.IsEmpty())
-                    Text = Text.Insert(index, t.Text);
+                if (!argument.IsEmpty())
+                    Text = Text.Insert(index, argument.Text);
 
-                RearrangeAfterInsert(index, t);
+                RearrangeAfterInsert(index, argument);
             }
             else if (exp is BinaryExpression)
             {
@@ -789,25 +789,25 @@ namespace xFunc.Maths.Extensions
 
                 // Left and right are joined into one text. The right side's keys are offset by the
                 // left length; for example, left "a$" and right "$" give "a$$" with keys 1 and 2.
-                TextExpression ins = new TextExpression(l.Text + r.Text);
+                TextExpression joined = new TextExpression(l.Text + r.Text);
 
                 if (l.innerExpressions != null)
                 {
                     foreach (var e in l.innerExpressions)
-                        ins.SetExpression(e.Value, e.Key);
+                        joined.SetExpression(e.Value, e.Key);
                 }
 
                 if (r.innerExpressions != null)
                 {
                     foreach (var e in r.innerExpressions)
-                        ins.SetExpression(e.Value, l.Text.Length + e.Key);
+                        joined.SetExpression(e.Value, l.Text.Length + e.Key);
                 }
 
 
                 Text = Text.Remove(index, 1);
                 RemoveExpression(index);
-                Text = Text.Insert(index, ins.Text);
-                RearrangeAfterInsert(index, ins);
+                Text = Text.Insert(index, joined.Text);
+                RearrangeAfterInsert(index, joined);
 
                 // The cursor lands at the join between the former left and right operands.
                 this.SetCursorIndex(index + l.Text.Length);
@@ -1155,13 +1155,13 @@ namespace xFunc.Maths.Extensions
             {
                 // Keys are taken from index upward, inclusive, because a part already at index is
                 // pushed right by the new character.
-                var arr = innerExpressions.Where(i => i.Key >= index).ToArray();
+                var shifted = innerExpressions.Where(i => i.Key >= index).ToArray();
 
-                for (int i = 0; i < arr.Length; i++)
-                    innerExpressions.Remove(arr[i].Key);
+                for (int i = 0; i < shifted.Length; i++)
+                    innerExpressions.Remove(shifted[i].Key);
 
-                for (int i = 0; i < arr.Length; i++)
-                    innerExpressions[arr[i].Key + 1] = arr[i].Value;
+                for (int i = 0; i < shifted.Length; i++)
+                    innerExpressions[shifted[i].Key + 1] = shifted[i].Value;
 
             }
         }
