@@ -1800,13 +1800,13 @@ namespace xFunc.Maths.Extensions
                 }
             }
 
-            Inverse i2 = new Inverse(m);
+            Inverse inverse = new Inverse(m);
 
-            m.Parent = i2;
-            i2.Parent = this;
+            m.Parent = inverse;
+            inverse.Parent = this;
             Insert('$');
 
-            SetExpression(i2, this.GetCursorIndex());
+            SetExpression(inverse, this.GetCursorIndex());
             m[0][0].Focus();
         }
 
@@ -1825,13 +1825,13 @@ namespace xFunc.Maths.Extensions
                 }
             }
 
-            Transpose i2 = new Transpose(m);
+            Transpose transpose = new Transpose(m);
 
-            m.Parent = i2;
-            i2.Parent = this;
+            m.Parent = transpose;
+            transpose.Parent = this;
             Insert('$');
 
-            SetExpression(i2, this.GetCursorIndex());
+            SetExpression(transpose, this.GetCursorIndex());
             m[0][0].Focus();
         }
 
@@ -1872,11 +1872,11 @@ namespace xFunc.Maths.Extensions
             TextExpression left = new TextExpression();
             TextExpression right = new TextExpression();
 
-            Max min = new Max(new IExpression[] { left, right }, 2);
-            left.Parent = min;
-            right.Parent = min;
+            Max max = new Max(new IExpression[] { left, right }, 2);
+            left.Parent = max;
+            right.Parent = max;
 
-            InsertDifferentParameters(min);
+            InsertDifferentParameters(max);
         }
 
         public void InsertAvg()
