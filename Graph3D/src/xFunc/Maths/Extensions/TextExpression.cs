@@ -1696,7 +1696,7 @@ namespace xFunc.Maths.Extensions
 
             // A copy of the old text is kept, because the loop below must find the '$' positions
             // of the removed base after Text has changed.
-            string tmp = Text;
+            string oldText = Text;
 
             int baseIndex = this.GetCursorIndex() - @base.Length;
             string removed = Text.Substring(baseIndex, @base.Length);
@@ -1704,32 +1704,32 @@ namespace xFunc.Maths.Extensions
             Text = Text.Remove(baseIndex, @base.Length);
             this.SetCursorIndex(this.GetCursorIndex() - @base.Length);
 
-            TextExpression b = new TextExpression(@base);
+            TextExpression newBaseText = new TextExpression(@base);
 
             // Parts inside the removed base are moved into the new base at offsets relative to its
             // start.
             for (int i = baseIndex; i < baseIndex + @base.Length; i++)
             {
-                if (tmp[i] != '$') continue;
+                if (oldText[i] != '$') continue;
 
                 IExpression v = this.InnerExpressions[i];
 
-                b.SetExpression(v, i - baseIndex);
-                v.Parent = b;
+                newBaseText.SetExpression(v, i - baseIndex);
+                v.Parent = newBaseText;
             }
 
-            foreach (var expr in b.InnerExpressions)
+            foreach (var expr in newBaseText.InnerExpressions)
             {
                 // Parts now owned by the base are dropped from this text by identity.
                 int index = InnerExpressions.Where(e => e.Value == expr.Value).Select(e => e.Key).FirstOrDefault();
                 InnerExpressions.Remove(index);
             }
 
-            TextExpression e2 = new TextExpression(exponent);
-            b.SetCursorIndex(@base.Length);
-            e2.SetCursorIndex(exponent.Length);
+            TextExpression exponentText = new TextExpression(exponent);
+            newBaseText.SetCursorIndex(@base.Length);
+            exponentText.SetCursorIndex(exponent.Length);
 
-            InsertBinary(new Pow(b, e2));
+            InsertBinary(new Pow(newBaseText, exponentText));
 
             // Parts after the removed base still carry their old keys, since InsertBinary shifted
             // only from the cursor. They move left by the base length, lowest key first, so none
@@ -1749,7 +1749,7 @@ namespace xFunc.Maths.Extensions
             }
             else
             {
-                e2.Focus();
+                exponentText.Focus();
             }
         }
 
