@@ -369,7 +369,6 @@ namespace xFunc.Maths.Extensions
                         if (innerExp is TextExpression)
                         {
                             args[i] = (TextExpression)innerExp;
-                        
                         }
                         else
                         {
@@ -386,7 +385,6 @@ namespace xFunc.Maths.Extensions
             }
 
             if (exp is BinaryExpression)
-
             {
                 BinaryExpression be = exp as BinaryExpression;
 
