@@ -1368,7 +1368,7 @@ namespace xFunc.Maths
                     }
                     else if ((ch == '(') || (ch == ')'))
                     {
-                        chSize = MeasureBracket() * scale; ;
+                        chSize = MeasureBracket() * scale;
                     }
                     else
                     {
