@@ -516,19 +516,19 @@ namespace xFunc.Maths
                 );
             // Upper strip: runs from y = 30 down to the middle piece. For height 150 it is
             // ceil(|30 - 43.5|) + 1 = 15 px.
-            int a = (int)Math.Ceiling(Microsoft.Xna.Framework.MathHelper.Distance(30, height / 2 - 31.5f))+1;
+            int upperStripHeight = (int)Math.Ceiling(Microsoft.Xna.Framework.MathHelper.Distance(30, height / 2 - 31.5f))+1;
             batch.Draw(
                 Textures.CurlyBracketLineLeft,
-               new Rectangle((int)Math.Ceiling( position.X), (int)Math.Floor(position.Y + 30), 40, a),
+               new Rectangle((int)Math.Ceiling( position.X), (int)Math.Floor(position.Y + 30), 40, upperStripHeight),
                 color
                 );
 
             // Lower strip: runs from just under the middle piece to the lower cap at height - 30.
             // For height 150 it is ceil(|106.5 - 120|) = 14 px.
-            var h = (int)Math.Ceiling(Microsoft.Xna.Framework.MathHelper.Distance((height / 2f) + 31.5f, height - 30));
+            var lowerStripHeight = (int)Math.Ceiling(Microsoft.Xna.Framework.MathHelper.Distance((height / 2f) + 31.5f, height - 30));
             batch.Draw(
                  Textures.CurlyBracketLineLeft,
-                 new Rectangle((int)Math.Ceiling(position.X), (int)Math.Floor(position.Y + (height / 2f) + 31.5f), 40, h),
+                 new Rectangle((int)Math.Ceiling(position.X), (int)Math.Floor(position.Y + (height / 2f) + 31.5f), 40, lowerStripHeight),
                  color
                  );
 
@@ -1425,8 +1425,7 @@ namespace xFunc.Maths
         /// <returns>Возвращает размер скобки</returns>
         private static Vector2 MeasureBracket()
         {
-            var a = MathFont.MeasureString("(");
-            return new Vector2(BRACKET_WIDTH, a.Y);
+            return new Vector2(BRACKET_WIDTH, MathFont.MeasureString("(").Y);
         }
 
         /// <summary>
@@ -1512,15 +1511,15 @@ namespace xFunc.Maths
                 size.X = BRACKET_WIDTH;
 
             bool isMinor = ((c == '+') || isStar || (c == '/') || (c == '-') || isMinus);
-            float size1 = isMinor ? 0.65f : 1;
+            float widthFactor = isMinor ? 0.65f : 1;
 
             if ((c == '∠') || (c == '<') || (c == '>') || (c == '=') || (c == '≡') ||
                 (c == '≤') || (c == '≥') || (c == '≠') || (c == '&') || (c == '|') || (c == '⊻') ||
                 (c == '⊽') || (c == '⊼') || (c == '⊕') || (c == '~'))
             {
-                size1 = 0.7f;
+                widthFactor = 0.7f;
             }
-            size.X *= size1;
+            size.X *= widthFactor;
             return size;
         }
 
