@@ -1138,7 +1138,7 @@ namespace xFunc.Maths
         public static IExpression Hit(float x, float y, out RectangleF? frame)
         {
             IExpression hitExpression = null;
-            double distance = Double.MaxValue;
+            double shortestDiagonal = Double.MaxValue;
             // Null frame and null result when nothing contains the point.
             frame = null;
 
@@ -1146,13 +1146,11 @@ namespace xFunc.Maths
             {
                 if (expFrame.Value.Contains(x, y))
                 {
-                    // Despite its name, this variable is the rectangle's diagonal length, not a
-                    // distance to its centre.
-                    var center = Math.Sqrt(expFrame.Value.Width * expFrame.Value.Width +
+                    var diagonal = Math.Sqrt(expFrame.Value.Width * expFrame.Value.Width +
                                            expFrame.Value.Height * expFrame.Value.Height);
-                    if (center < distance)
+                    if (diagonal < shortestDiagonal)
                     {
-                        distance = center;
+                        shortestDiagonal = diagonal;
                         hitExpression = expFrame.Key;
                         frame = expFrame.Value;
                     }
@@ -2409,11 +2407,10 @@ namespace xFunc.Maths
             var leftSize = ((BinaryExpression)div).Left.Measure();
             var rightSize = ((BinaryExpression)div).Right.Measure();
 
-            // Despite its name, the flag is true when the fraction is nested. Nested fractions
-            // reserve twice the taller part's height so GetCenterY's bar position lines up with a
-            // symmetric box.
-            bool single = !div.IsSingleExpression();
-            if (single)
+            // Nested fractions reserve twice the taller part's height so GetCenterY's bar position
+            // lines up with a symmetric box.
+            bool nested = !div.IsSingleExpression();
+            if (nested)
             {
                 return new Vector2(System.Math.Max(leftSize.X, rightSize.X) + 6, System.Math.Max(leftSize.Y, rightSize.Y) * 2 + 4);
             }
@@ -3009,13 +3006,13 @@ namespace xFunc.Maths
         }
         private static Vector2 MeasureIntegral(this DefiniteIntegral exp)
         {
-            var toSize = exp.Left.Measure();
-            var height = exp.Body.Measure();
-            var funcArg = exp.Right.Measure();
+            var fromSize = exp.Left.Measure();
+            var bodySize = exp.Body.Measure();
+            var toSize = exp.Right.Measure();
 
             // Overall width from 67 + 81 (letter size - 81)
-            return new Vector2(Max(height.X + 67 + 81, 43 + toSize.X, 76 + funcArg.X),
-                height.Y + funcArg.Y + toSize.Y + 8);
+            return new Vector2(Max(bodySize.X + 67 + 81, 43 + fromSize.X, 76 + toSize.X),
+                bodySize.Y + toSize.Y + fromSize.Y + 8);
         }
 
         private static void DrawDerivative(this Derivative exp, SpriteBatch batch, Vector2 position, Matrix transform)
