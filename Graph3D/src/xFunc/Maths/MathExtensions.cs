@@ -2009,8 +2009,8 @@ namespace xFunc.Maths
         private static void DrawRoot(this Root exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
             var size = exp.Measure();
-            var maxSize = ((BinaryExpression)exp).Right.Measure();
-            var minSize = ((BinaryExpression)exp).Left.Measure();
+            var maxSize = exp.Right.Measure();
+            var minSize = exp.Left.Measure();
             var color = exp.IsChildFocused() ? FOCUS_COLOR : Color.White * 0.9f;
 
             batch.Begin(
@@ -2061,13 +2061,13 @@ namespace xFunc.Maths
             // above the top.
             float maxOffsetY = Math.Max(0, (size.Y * ratio) - maxSize.Y);
 
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X, position.Y + maxOffsetY), transform);
-            ((BinaryExpression)exp).Left.Draw(batch, new Vector2(position.X + maxSize.X + ulRatioX - 7, position.Y + 6 + minOffsetY), transform);
+            exp.Right.Draw(batch, new Vector2(position.X, position.Y + maxOffsetY), transform);
+            exp.Left.Draw(batch, new Vector2(position.X + maxSize.X + ulRatioX - 7, position.Y + 6 + minOffsetY), transform);
         }
         private static Vector2 MeasureRoot(this Root exp)
         {
-            var maxSize = ((BinaryExpression)exp).Right.Measure();
-            var minSize = ((BinaryExpression)exp).Left.Measure();
+            var maxSize = exp.Right.Measure();
+            var minSize = exp.Left.Measure();
             const float ratio = 0.48f;
             // Must match DrawRoot's offsets, otherwise hit regions and neighbouring layout drift.
             float minOffsetY = Math.Max(0, maxSize.Y - (minSize.Y + 6) * ratio);
@@ -2291,8 +2291,8 @@ namespace xFunc.Maths
             var size = exp.Measure();
             // The label is drawn unscaled, so it keeps full size even in exponents or limits.
             var nameSize = MathFont.MeasureString("log");
-            var left = ((BinaryExpression)exp).Left.Measure();
-            var right = ((BinaryExpression)exp).Right.Measure();
+            var left = exp.Left.Measure();
+            var right = exp.Right.Measure();
             var color = exp.IsChildFocused() ? FOCUS_COLOR : Color.White;
 
             batch.Begin(
@@ -2303,16 +2303,16 @@ namespace xFunc.Maths
                 new Vector2(position.X + 0, position.Y + exp.Measure().Y / 2 - nameSize.Y / 2 + 1), color);
             batch.End();
 
-            ((BinaryExpression)exp).Left.Draw(batch,
+            exp.Left.Draw(batch,
                 new Vector2(position.X + nameSize.X + 4, position.Y + size.Y - left.Y - 1), transform);
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X + nameSize.X + left.X + 7, position.Y + 1), transform);
+            exp.Right.Draw(batch, new Vector2(position.X + nameSize.X + left.X + 7, position.Y + 1), transform);
         }
         private static Vector2 MeasureLog(this Log exp)
         {
             Vector2 size = new Vector2();
             var nameSize = MathFont.MeasureString("log");
-            var maxSize = ((BinaryExpression)exp).Right.Measure();
-            var minSize = ((BinaryExpression)exp).Left.Measure();
+            var maxSize = exp.Right.Measure();
+            var minSize = exp.Left.Measure();
 
             size.X = nameSize.X + maxSize.X + minSize.X + 7;
             // At least 60 px tall. Otherwise the base's height plus the argument's height, minus
@@ -2346,7 +2346,7 @@ namespace xFunc.Maths
         {
             // The 35 px covers the small "T" drawn 8 px past the argument. The 10 px covers the
             // argument's downward offset.
-            Vector2 size = ((Transpose)exp).Argument.Measure() + new Vector2(35, 10);
+            Vector2 size = exp.Argument.Measure() + new Vector2(35, 10);
             return size;
         }
         private static void DrawInverse(this Inverse exp, SpriteBatch batch, Vector2 position, Matrix transform)
@@ -2373,18 +2373,18 @@ namespace xFunc.Maths
         private static Vector2 MeasureInverse(this Inverse exp)
         {
             // 5 px wider than the transpose box to fit the two-character "-1" superscript.
-            Vector2 size = ((Inverse)exp).Argument.Measure() + new Vector2(40, 10);
+            Vector2 size = exp.Argument.Measure() + new Vector2(40, 10);
             return size;
         }
 
         private static void DrawDiv(this Div exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
-            var leftSize = ((BinaryExpression)exp).Left.Measure();
-            var rightSize = ((BinaryExpression)exp).Right.Measure();
+            var leftSize = exp.Left.Measure();
+            var rightSize = exp.Right.Measure();
             float maxWidth = System.Math.Max(leftSize.X, rightSize.X);
 
             // Draw left arg...
-            ((BinaryExpression)exp).Left.Draw(batch, new Vector2(position.X + maxWidth / 2 - leftSize.X / 2 + 3, position.Y), transform);
+            exp.Left.Draw(batch, new Vector2(position.X + maxWidth / 2 - leftSize.X / 2 + 3, position.Y), transform);
 
             // Draw a fraction bar...
             batch.Begin(
@@ -2400,12 +2400,12 @@ namespace xFunc.Maths
             batch.End();
 
             // Draw right arg...
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X + maxWidth / 2 - rightSize.X / 2 + 3, position.Y + leftSize.Y + 4), transform);
+            exp.Right.Draw(batch, new Vector2(position.X + maxWidth / 2 - rightSize.X / 2 + 3, position.Y + leftSize.Y + 4), transform);
         }
         private static Vector2 MeasureDiv(this Div div)
         {
-            var leftSize = ((BinaryExpression)div).Left.Measure();
-            var rightSize = ((BinaryExpression)div).Right.Measure();
+            var leftSize = div.Left.Measure();
+            var rightSize = div.Right.Measure();
 
             // Nested fractions reserve twice the taller part's height so GetCenterY's bar position
             // lines up with a symmetric box.
@@ -2421,13 +2421,13 @@ namespace xFunc.Maths
         }
         private static void DrawSub(this Sub exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
-            var leftSize = ((BinaryExpression)exp).Left.Measure();
-            var rightSize = ((BinaryExpression)exp).Right.Measure();
+            var leftSize = exp.Left.Measure();
+            var rightSize = exp.Right.Measure();
             var minusSize = MathFont.MeasureString("−");
             var maxSize = System.Math.Max(leftSize.Y, rightSize.Y);
 
             // Draw a left arg...
-            ((BinaryExpression)exp).Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
+            exp.Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
 
             // Draw a minus...
             batch.Begin(
@@ -2440,17 +2440,17 @@ namespace xFunc.Maths
             batch.End();
 
             // Draw a right arg...
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X + leftSize.X + minusSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
+            exp.Right.Draw(batch, new Vector2(position.X + leftSize.X + minusSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
         }
         private static void DrawMul(this Mul exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
-            var leftSize = ((BinaryExpression)exp).Left.Measure();
-            var rightSize = ((BinaryExpression)exp).Right.Measure();
+            var leftSize = exp.Left.Measure();
+            var rightSize = exp.Right.Measure();
             var mulSize = MathFont.MeasureString("x") * 0.75f;
             var maxSize = System.Math.Max(leftSize.Y, rightSize.Y);
 
             // Draw a left arg...
-            ((BinaryExpression)exp).Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
+            exp.Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
 
             // Draw a mul...
             batch.Begin(
@@ -2466,7 +2466,7 @@ namespace xFunc.Maths
             batch.End();
 
             // Then right arg...
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X + leftSize.X + mulSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
+            exp.Right.Draw(batch, new Vector2(position.X + leftSize.X + mulSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
 
         }
         /// <summary>
@@ -2480,8 +2480,8 @@ namespace xFunc.Maths
             // Выделение за счет побалдения цвета...
             Color color = focused ? FOCUS_COLOR : new Color(100, 100, 100, 255);
 
-            var leftSize = ((BinaryExpression)exp).Left.Measure();
-            var rightSize = ((BinaryExpression)exp).Right.Measure();
+            var leftSize = exp.Left.Measure();
+            var rightSize = exp.Right.Measure();
             bool hasNum = exp.Left.AsText().ContainsExpression();
 
             bool hasBrackets = exp.HasBrackets();
@@ -2491,19 +2491,19 @@ namespace xFunc.Maths
                 DrawOpenBracket(batch, position + new Vector2(0, rightSize.Y - distance), leftSize.Y, color, transform);
 
             // Left exp...
-            ((BinaryExpression)exp).Left.Draw(batch, new Vector2(position.X + brackets.X, position.Y + rightSize.Y - distance), transform);
+            exp.Left.Draw(batch, new Vector2(position.X + brackets.X, position.Y + rightSize.Y - distance), transform);
 
             if (hasBrackets)
                 DrawCloseBracket(batch, position + new Vector2(leftSize.X + brackets.X, rightSize.Y - distance), leftSize.Y, color, transform);
 
             // Right exp...
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X + leftSize.X + brackets.X * 2, position.Y), transform);
+            exp.Right.Draw(batch, new Vector2(position.X + leftSize.X + brackets.X * 2, position.Y), transform);
         }
         private static Vector2 MeasurePow(this Pow exp)
         {
             Vector2 size = new Vector2();
-            var leftSize = ((BinaryExpression)exp).Left.Measure();
-            var rightSize = ((BinaryExpression)exp).Right.Measure();
+            var leftSize = exp.Left.Measure();
+            var rightSize = exp.Right.Measure();
             bool hasNum = exp.Left.AsText().ContainsExpression();
 
             bool hasBraces = exp.HasBrackets();
@@ -3284,14 +3284,14 @@ namespace xFunc.Maths
         }
         private static void DrawAdd(this Add exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
-            var leftSize = ((BinaryExpression)exp).Left.Measure();
-            var rightSize = ((BinaryExpression)exp).Right.Measure();
+            var leftSize = exp.Left.Measure();
+            var rightSize = exp.Right.Measure();
             // The "+" is drawn at 0.8 scale, and the right operand starts after that scaled width.
             var plusSize = MathFont.MeasureString("+") * 0.8f;
             var maxSize = System.Math.Max(leftSize.Y, rightSize.Y);
 
             // Draw a left arg...
-            ((BinaryExpression)exp).Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
+            exp.Left.Draw(batch, new Vector2(position.X, position.Y + maxSize / 2 - leftSize.Y / 2), transform);
 
             // Draw a plus...
             batch.Begin(
@@ -3304,7 +3304,7 @@ namespace xFunc.Maths
             batch.End();
 
             // Draw a right arg...
-            ((BinaryExpression)exp).Right.Draw(batch, new Vector2(position.X + leftSize.X + plusSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
+            exp.Right.Draw(batch, new Vector2(position.X + leftSize.X + plusSize.X, position.Y + maxSize / 2 - rightSize.Y / 2), transform);
         }
     }
 }
