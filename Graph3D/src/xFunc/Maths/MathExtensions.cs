@@ -1612,8 +1612,7 @@ namespace xFunc.Maths
 
             // The 2 px height padding leaves room for the argument's 1 px downward offset in
             // DrawUnary.
-            var size = new Vector2(nameSize.X + argSize.X, System.Math.Max(nameSize.Y, argSize.Y) + 2);
-            return size;
+            return new Vector2(nameSize.X + argSize.X, System.Math.Max(nameSize.Y, argSize.Y) + 2);
         }
         private static Vector2 MeasureBinary(this BinaryExpression binary)
         {
@@ -1709,8 +1708,7 @@ namespace xFunc.Maths
             var leftArgument = binary.Left.Measure();
             var rightArgument = binary.Right.Measure();
             var textSize = MathFont.MeasureString(text);
-            var size = new Vector2(leftArgument.X + rightArgument.X + textSize.X, System.Math.Max(leftArgument.Y, rightArgument.Y));
-            return size;
+            return new Vector2(leftArgument.X + rightArgument.X + textSize.X, System.Math.Max(leftArgument.Y, rightArgument.Y));
         }
         private static Vector2 MeasureCondition(this Condition condition)
         {
@@ -1718,8 +1716,7 @@ namespace xFunc.Maths
             var logicSize = condition.ConditionLogic.Measure();
             // The 76 px plus bracket width reserves room for the ", if" label, which DrawCondition
             // places 96 px after the expression.
-            var size = new Vector2(expSize.X + logicSize.X + BRACKET_WIDTH + 76, System.Math.Max(expSize.Y, logicSize.Y));
-            return size;
+            return new Vector2(expSize.X + logicSize.X + BRACKET_WIDTH + 76, System.Math.Max(expSize.Y, logicSize.Y));
         }
         private static Vector2 MeasureExpression(this IExpression exp, params IExpression[] arguments)
         {
@@ -1759,8 +1756,7 @@ namespace xFunc.Maths
             // DrawExpression.
             width = System.Math.Max(width, 7);
 
-            var size = new Vector2((funcSize.X + brackets.X * 2 + width + 3), maxY);
-            return size;
+            return new Vector2((funcSize.X + brackets.X * 2 + width + 3), maxY);
         }
         /// <summary>
         /// Determines a size of the expression.
@@ -2079,8 +2075,7 @@ namespace xFunc.Maths
             // Overall height is height of left exp. + 6 + min offset between max expression and left expression...
             float height = minSize.Y + 6 + minOffsetY;
 
-            var size = new Vector2(width, height);
-            return size;
+            return new Vector2(width, height);
         }
         private static void DrawSqrt(this Sqrt exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
@@ -2131,8 +2126,7 @@ namespace xFunc.Maths
             // Overall height is height of argument + some magic that you do not need to know...
             float height = argSize.Y + 6;
 
-            var size = new Vector2(width, height);
-            return size;
+            return new Vector2(width, height);
         }
         private static void DrawVector(this Vector vector, SpriteBatch batch, Vector2 position, Matrix transform)
         {
@@ -2346,8 +2340,7 @@ namespace xFunc.Maths
         {
             // The 35 px covers the small "T" drawn 8 px past the argument. The 10 px covers the
             // argument's downward offset.
-            Vector2 size = exp.Argument.Measure() + new Vector2(35, 10);
-            return size;
+            return exp.Argument.Measure() + new Vector2(35, 10);
         }
         private static void DrawInverse(this Inverse exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
@@ -2373,8 +2366,7 @@ namespace xFunc.Maths
         private static Vector2 MeasureInverse(this Inverse exp)
         {
             // 5 px wider than the transpose box to fit the two-character "-1" superscript.
-            Vector2 size = exp.Argument.Measure() + new Vector2(40, 10);
-            return size;
+            return exp.Argument.Measure() + new Vector2(40, 10);
         }
 
         private static void DrawDiv(this Div exp, SpriteBatch batch, Vector2 position, Matrix transform)
@@ -2594,10 +2586,8 @@ namespace xFunc.Maths
             var commaSize = MeasureCharacter(',') * scale;
             var variableSize = solve.Variable.Measure();
 
-            Vector2 size = new Vector2(nameSize.X + expSize.X + commaSize.X + variableSize.X + 6,
+            return new Vector2(nameSize.X + expSize.X + commaSize.X + variableSize.X + 6,
                 System.Math.Max(System.Math.Max(nameSize.Y, expSize.Y), variableSize.Y) + 2);
-
-            return size;
         }
         private static void DrawUnaryMinus(this UnaryMinus exp, SpriteBatch batch, Vector2 position, Matrix transform)
         {
