@@ -949,12 +949,12 @@ namespace xFunc.Maths.Extensions
                     {
                         // A root's degree is the right operand, which is displayed first, so
                         // backspace there removes the root.
-                        BinaryExpression power = Parent.AsBinary();
+                        BinaryExpression root = Parent.AsBinary();
 
-                        if (this == power.Right)
+                        if (this == root.Right)
                             RemoveFromParent();
                         else
-                            power.Right.Focus(false);
+                            root.Right.Focus(false);
 
                     }
                     else if (Parent is Solve)
@@ -1085,8 +1085,8 @@ namespace xFunc.Maths.Extensions
                     }
                     else if (exp is DefiniteIntegral)
                     {
-                        DefiniteIntegral i = exp.AsDefiniteIntegral();
-                        i.Variable.Focus(false);
+                        DefiniteIntegral integral = exp.AsDefiniteIntegral();
+                        integral.Variable.Focus(false);
                     }
                     else if (exp is Solve)
                     {
@@ -1422,23 +1422,23 @@ namespace xFunc.Maths.Extensions
             if (variable == null)
                 throw new ArgumentNullException();
 
-            TextExpression head = new TextExpression();
-            TextExpression arg = new TextExpression();
             TextExpression body = new TextExpression();
+            TextExpression from = new TextExpression();
+            TextExpression to = new TextExpression();
             // The step is fixed at 1.
             Number step = new Number(1);
 
-            Sum s = new Sum(head, arg, body, step, variable) { Parent = this };
+            Sum s = new Sum(body, from, to, step, variable) { Parent = this };
             variable.Parent = s;
-            head.Parent = s;
-            arg.Parent = s;
             body.Parent = s;
+            from.Parent = s;
+            to.Parent = s;
             step.Parent = s;
 
             Insert('$');
             SetExpression(s, this.GetCursorIndex());
             variable.SetCursorIndex(1);
-            arg.Focus();
+            from.Focus();
         }
 
         public void InsertProduct(Variable variable)
@@ -1446,22 +1446,22 @@ namespace xFunc.Maths.Extensions
             if (variable == null)
                 throw new ArgumentNullException();
 
-            TextExpression head = new TextExpression();
-            TextExpression arg = new TextExpression();
             TextExpression body = new TextExpression();
+            TextExpression from = new TextExpression();
+            TextExpression to = new TextExpression();
             Number step = new Number(1);
 
-            Product p = new Product(head, arg, body, step, variable) { Parent = this };
+            Product p = new Product(body, from, to, step, variable) { Parent = this };
             variable.Parent = p;
-            head.Parent = p;
-            arg.Parent = p;
             body.Parent = p;
+            from.Parent = p;
+            to.Parent = p;
             step.Parent = p;
 
             Insert('$');
             SetExpression(p, this.GetCursorIndex());
             variable.SetCursorIndex(1);
-            arg.Focus();
+            from.Focus();
         }
 
         /// <summary>
