@@ -1971,8 +1971,8 @@ namespace xFunc.Maths
                 {
                     var pow = ((Pow)exp);
 
-                    bool hasBraces = pow.Left.AsText().ContainsExpression();
-                    int distance = hasBraces ? 22 : 38;
+                    bool baseHasExpression = pow.Left.AsText().ContainsExpression();
+                    int distance = baseHasExpression ? 22 : 38;
 
                     var left = pow.Left.Measure();
 
@@ -2474,10 +2474,10 @@ namespace xFunc.Maths
 
             var leftSize = exp.Left.Measure();
             var rightSize = exp.Right.Measure();
-            bool hasNum = exp.Left.AsText().ContainsExpression();
+            bool baseHasExpression = exp.Left.AsText().ContainsExpression();
 
             bool hasBrackets = exp.HasBrackets();
-            int distance = hasNum ? 22 : 38;
+            int distance = baseHasExpression ? 22 : 38;
             var brackets = hasBrackets ? MeasureBracket(leftSize.Y) : Vector2.Zero;
             if (hasBrackets)
                 DrawOpenBracket(batch, position + new Vector2(0, rightSize.Y - distance), leftSize.Y, color, transform);
@@ -2496,11 +2496,11 @@ namespace xFunc.Maths
             Vector2 size = new Vector2();
             var leftSize = exp.Left.Measure();
             var rightSize = exp.Right.Measure();
-            bool hasNum = exp.Left.AsText().ContainsExpression();
+            bool baseHasExpression = exp.Left.AsText().ContainsExpression();
 
-            bool hasBraces = exp.HasBrackets();
-            var brackets = hasBraces ? MeasureBracket(leftSize.Y) : Vector2.Zero;
-            int distance = hasNum ? 22 : 38;
+            bool hasBrackets = exp.HasBrackets();
+            var brackets = hasBrackets ? MeasureBracket(leftSize.Y) : Vector2.Zero;
+            int distance = baseHasExpression ? 22 : 38;
 
             size.X = leftSize.X + rightSize.X + brackets.X * 2;
             // Height = base + exponent minus the overlap. For base 60, exponent 40 and distance
