@@ -118,7 +118,7 @@ namespace xFunc.Maths
 		{
 			// At offset 0 this asks for -1, which SetCursorIndex rejects. The call then changes
 			// nothing.
-			number.SetCursorIndex(checked(number.GetCursorIndex() - 1));
+			number.SetCursorIndex(number.GetCursorIndex() - 1);
 		}
 
 		public static bool IsLeftNode(this IExpression exp)
@@ -202,7 +202,7 @@ namespace xFunc.Maths
 							// cursor arrived from the right.
 							focusedExpression.FocusParent();
 							IExpression focusedExpression2 = GetFocusedExpression();
-							focusedExpression2.SetLastIndex(checked(focusedExpression2.GetCursorIndex() - 1));
+							focusedExpression2.SetLastIndex(focusedExpression2.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == sum.Arguments[1])
@@ -229,7 +229,7 @@ namespace xFunc.Maths
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression3 = GetFocusedExpression();
-							focusedExpression3.SetLastIndex(checked(focusedExpression3.GetCursorIndex() - 1));
+							focusedExpression3.SetLastIndex(focusedExpression3.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == product.Arguments[1])
@@ -257,7 +257,7 @@ namespace xFunc.Maths
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression4 = GetFocusedExpression();
-							focusedExpression4.SetLastIndex(checked(focusedExpression4.GetCursorIndex() - 1));
+							focusedExpression4.SetLastIndex(focusedExpression4.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == definiteIntegral.Right)
@@ -285,7 +285,7 @@ namespace xFunc.Maths
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression5 = GetFocusedExpression();
-							focusedExpression5.SetLastIndex(checked(focusedExpression5.GetCursorIndex() - 1));
+							focusedExpression5.SetLastIndex(focusedExpression5.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == derivative.Expression)
@@ -310,7 +310,7 @@ namespace xFunc.Maths
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression6 = GetFocusedExpression();
-							focusedExpression6.SetLastIndex(checked(focusedExpression6.GetCursorIndex() - 1));
+							focusedExpression6.SetLastIndex(focusedExpression6.GetCursorIndex() - 1);
 							return;
 						}
 					}
@@ -321,7 +321,7 @@ namespace xFunc.Maths
 						int indexOfExpression = vector.GetIndexOfExpression(focusedExpression);
 						if (indexOfExpression > 0)
 						{
-							IExpression iExpression = vector.Arguments[checked(indexOfExpression - 1)];
+							IExpression iExpression = vector.Arguments[indexOfExpression - 1];
 							if (iExpression != null)
 							{
 								iExpression.Focus(indexFromLeft: false, resetCursorIndex: false);
@@ -336,7 +336,7 @@ namespace xFunc.Maths
 								// Records the row being left as the matrix's last index before
 								// focus moves into the row above.
 								matrix.SetLastIndex(indexOfExpression2);
-								IExpression iExpression2 = matrix.Arguments[checked(indexOfExpression2 - 1)];
+								IExpression iExpression2 = matrix.Arguments[indexOfExpression2 - 1];
 								if (iExpression2 != null)
 								{
 									iExpression2.Focus(indexFromLeft: false, resetCursorIndex: false);
@@ -345,12 +345,12 @@ namespace xFunc.Maths
 							}
 							focusedExpression.FocusParent();
 							IExpression focusedExpression7 = GetFocusedExpression();
-							focusedExpression7.SetLastIndex(checked(focusedExpression7.GetCursorIndex() - 1));
+							focusedExpression7.SetLastIndex(focusedExpression7.GetCursorIndex() - 1);
 							return;
 						}
 						vector.FocusParent();
 						IExpression focusedExpression8 = GetFocusedExpression();
-						focusedExpression8.SetLastIndex(checked(focusedExpression8.GetCursorIndex() - 1));
+						focusedExpression8.SetLastIndex(focusedExpression8.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent.IsMatrix())
 					{
@@ -362,21 +362,21 @@ namespace xFunc.Maths
 						if (columnIndex > 0)
 						{
 							Matrix matrix2 = differentParametersExpression.AsMatrix();
-							matrix2.GetCell(checked(columnIndex - 1), rowIndex).Focus(indexFromLeft: false, resetCursorIndex: false);
+							matrix2.GetCell(columnIndex - 1, rowIndex).Focus(indexFromLeft: false, resetCursorIndex: false);
 						}
 						else if (rowIndex > 0)
 						{
 							if (differentParametersExpression.IsMatrix())
 							{
 								Matrix matrix3 = differentParametersExpression.AsMatrix();
-								matrix3.GetCell(checked(matrix3.GetColumnSize() - 1), checked(rowIndex - 1)).Focus(indexFromLeft: false, resetCursorIndex: false);
+								matrix3.GetCell(matrix3.GetColumnSize() - 1, rowIndex - 1).Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression9 = GetFocusedExpression();
-							focusedExpression9.SetLastIndex(checked(focusedExpression9.GetCursorIndex() - 1));
+							focusedExpression9.SetLastIndex(focusedExpression9.GetCursorIndex() - 1);
 						}
 					}
 					else if (focusedExpression.Parent is DifferentParametersExpression differentParametersExpression2)
@@ -384,7 +384,7 @@ namespace xFunc.Maths
 						int indexOfExpression3 = differentParametersExpression2.GetIndexOfExpression(focusedExpression);
 						if (indexOfExpression3 > 0)
 						{
-							IExpression iExpression5 = differentParametersExpression2.Arguments[checked(indexOfExpression3 - 1)];
+							IExpression iExpression5 = differentParametersExpression2.Arguments[indexOfExpression3 - 1];
 							if (iExpression5 != null)
 							{
 								iExpression5.Focus(indexFromLeft: false, resetCursorIndex: false);
@@ -394,7 +394,7 @@ namespace xFunc.Maths
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression10 = GetFocusedExpression();
-							focusedExpression10.SetLastIndex(checked(focusedExpression10.GetCursorIndex() - 1));
+							focusedExpression10.SetLastIndex(focusedExpression10.GetCursorIndex() - 1);
 						}
 					}
 					else if (focusedExpression.Parent is Root)
@@ -406,7 +406,7 @@ namespace xFunc.Maths
 						}
 						focusedExpression.FocusParent();
 						IExpression focusedExpression11 = GetFocusedExpression();
-						focusedExpression11.SetLastIndex(checked(focusedExpression11.GetCursorIndex() - 1));
+						focusedExpression11.SetLastIndex(focusedExpression11.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent is Condition condition)
 					{
@@ -415,7 +415,7 @@ namespace xFunc.Maths
 						MultiCondition multiCondition = (MultiCondition)condition.Parent;
 						IExpression[] arguments = condition.Arguments;
 						int num2 = -1;
-						for (int i = 0; i < arguments.Length; i = checked(i + 1))
+						for (int i = 0; i < arguments.Length; i++)
 						{
 							IExpression iExpression6 = arguments[i];
 							if (iExpression6 == focusedExpression)
@@ -429,18 +429,18 @@ namespace xFunc.Maths
 						// last argument.
 						if (num2 > 0)
 						{
-							condition.Arguments[checked(num2 - 1)].Focus(indexFromLeft: false, resetCursorIndex: false);
+							condition.Arguments[num2 - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
 							return;
 						}
 						int num3 = multiCondition.Arguments.ToList().IndexOf(condition);
 						if (num3 > 0)
 						{
-							multiCondition.Arguments[checked(num3 - 1)].Focus(indexFromLeft: false, resetCursorIndex: false);
+							multiCondition.Arguments[num3 - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
 							return;
 						}
 						focusedExpression.FocusParent();
 						IExpression focusedExpression12 = GetFocusedExpression();
-						focusedExpression12.SetLastIndex(checked(focusedExpression12.GetCursorIndex() - 1));
+						focusedExpression12.SetLastIndex(focusedExpression12.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent is MultiCondition)
 					{
@@ -452,7 +452,7 @@ namespace xFunc.Maths
 						{
 							focusedExpression.FocusParent();
 							IExpression focusedExpression13 = GetFocusedExpression();
-							focusedExpression13.SetLastIndex(checked(focusedExpression13.GetCursorIndex() - 1));
+							focusedExpression13.SetLastIndex(focusedExpression13.GetCursorIndex() - 1);
 						}
 						else if (focusedExpression == solve.Variable)
 						{
@@ -467,7 +467,7 @@ namespace xFunc.Maths
 					{
 						focusedExpression.FocusParent();
 						IExpression focusedExpression14 = GetFocusedExpression();
-						focusedExpression14.SetLastIndex(checked(focusedExpression14.GetCursorIndex() - 1));
+						focusedExpression14.SetLastIndex(focusedExpression14.GetCursorIndex() - 1);
 					}
 				}
 			}
@@ -599,7 +599,7 @@ namespace xFunc.Maths
 					MultiCondition multiCondition = (MultiCondition)condition.Parent;
 					IExpression[] arguments = condition.Arguments;
 					int num = -1;
-					for (int i = 0; i < arguments.Length; i = checked(i + 1))
+					for (int i = 0; i < arguments.Length; i++)
 					{
 						IExpression iExpression = arguments[i];
 						if (iExpression == focusedExpression)
@@ -611,16 +611,16 @@ namespace xFunc.Maths
 					// When the current argument is the last one, this test fails and the cursor
 					// moves on to the next condition. The condition node's own offset is bumped
 					// before focus moves to its next argument.
-					if (num < checked(arguments.Length - 1))
+					if (num < arguments.Length - 1)
 					{
 						focusedExpression.Parent.IncrementIndex();
-						condition.Arguments[checked(num + 1)].Focus();
+						condition.Arguments[num + 1].Focus();
 						return;
 					}
 					int num2 = multiCondition.Arguments.ToList().IndexOf(condition);
-					if (num2 < checked(multiCondition.Arguments.Length - 1))
+					if (num2 < multiCondition.Arguments.Length - 1)
 					{
-						multiCondition.Arguments[checked(num2 + 1)].Focus();
+						multiCondition.Arguments[num2 + 1].Focus();
 						return;
 					}
 					// At the very last argument of the last condition, this node's offset is
@@ -650,15 +650,15 @@ namespace xFunc.Maths
 						int columnIndex = focusedExpression.GetColumnIndex();
 						// Matrix cells are visited row-major: next column, then the first cell of
 						// the next row, then out after the last cell.
-						if (columnIndex < checked(matrix.GetColumnSize() - 1))
+						if (columnIndex < matrix.GetColumnSize() - 1)
 						{
-							matrix.GetCell(checked(columnIndex + 1), rowIndex).Focus();
+							matrix.GetCell(columnIndex + 1, rowIndex).Focus();
 						}
-						else if (rowIndex < checked(matrix.GetRowSize() - 1))
+						else if (rowIndex < matrix.GetRowSize() - 1)
 						{
 							if (matrix != null)
 							{
-								matrix.GetCell(0, checked(rowIndex + 1)).Focus();
+								matrix.GetCell(0, rowIndex + 1).Focus();
 							}
 						}
 						else
@@ -670,12 +670,12 @@ namespace xFunc.Maths
 					else
 					{
 						int indexOfExpression = differentParametersExpression.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression < checked(differentParametersExpression.Arguments.Length - 1))
+						if (indexOfExpression < differentParametersExpression.Arguments.Length - 1)
 						{
 							// The target's offset is reset to 0 before focus, so the cursor enters
 							// the next argument at its start.
-							differentParametersExpression.Arguments[checked(indexOfExpression + 1)].SetCursorIndex(0);
-							IExpression iExpression2 = differentParametersExpression.Arguments[checked(indexOfExpression + 1)];
+							differentParametersExpression.Arguments[indexOfExpression + 1].SetCursorIndex(0);
+							IExpression iExpression2 = differentParametersExpression.Arguments[indexOfExpression + 1];
 							if (iExpression2 != null)
 							{
 								iExpression2.Focus();
@@ -689,10 +689,10 @@ namespace xFunc.Maths
 								// When a vector is a row of a matrix, finishing the row moves to
 								// the next row. The matrix offset counts how many rows have been
 								// passed.
-								if (indexOfExpression2 < checked(matrix2.GetRowSize() - 1))
+								if (indexOfExpression2 < matrix2.GetRowSize() - 1)
 								{
 									matrix2.IncrementIndex();
-									matrix2.Arguments[checked(indexOfExpression2 + 1)].Focus();
+									matrix2.Arguments[indexOfExpression2 + 1].Focus();
 								}
 								else
 								{
@@ -753,7 +753,7 @@ namespace xFunc.Maths
 		{
 			if (different.Arguments != null)
 			{
-				for (int i = 0; i < different.Arguments.Length; i = checked(i + 1))
+				for (int i = 0; i < different.Arguments.Length; i++)
 				{
 					if (different.Arguments[i] == exp)
 					{
@@ -901,7 +901,7 @@ namespace xFunc.Maths
 				{
 					// Indexer order here is (row, column), unlike GetCell, which takes (column,
 					// row). The last cell is [rows-1, SizeOfVectors-1].
-					matrix[checked(matrix.Arguments.Length - 1), checked(matrix.SizeOfVectors - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					matrix[matrix.Arguments.Length - 1, matrix.SizeOfVectors - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Vector vector)
@@ -912,7 +912,7 @@ namespace xFunc.Maths
 				}
 				else
 				{
-					vector[checked(vector.Arguments.Length - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					vector[vector.Arguments.Length - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Variable)
@@ -995,7 +995,7 @@ namespace xFunc.Maths
 				}
 				else
 				{
-					multiCondition.Arguments[checked(multiCondition.Arguments.Length - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					multiCondition.Arguments[multiCondition.Arguments.Length - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Condition)
@@ -1007,7 +1007,7 @@ namespace xFunc.Maths
 				}
 				else
 				{
-					condition.Arguments[checked(condition.Arguments.Length - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					condition.Arguments[condition.Arguments.Length - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Solve)
@@ -1046,7 +1046,7 @@ namespace xFunc.Maths
 				}
 				if (differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0)
 				{
-					IExpression iExpression4 = differentParametersExpression.Arguments[checked(differentParametersExpression.Arguments.Length - 1)];
+					IExpression iExpression4 = differentParametersExpression.Arguments[differentParametersExpression.Arguments.Length - 1];
 					if (iExpression4 != null)
 					{
 						iExpression4.Focus(indexFromLeft, resetCursorIndex: false);
@@ -1056,7 +1056,7 @@ namespace xFunc.Maths
 				{
 					differentParametersExpression.FocusParent();
 					IExpression focusedExpression18 = GetFocusedExpression();
-					focusedExpression18.SetLastIndex(checked(focusedExpression18.GetCursorIndex() - 1));
+					focusedExpression18.SetLastIndex(focusedExpression18.GetCursorIndex() - 1);
 				}
 			}
 		}
@@ -1492,9 +1492,9 @@ namespace xFunc.Maths
 				Matrix matrix = differentParametersExpression.AsMatrix();
 				if (matrix != null)
 				{
-					for (int i = 0; i < differentParametersExpression.GetColumnSize(); i = checked(i + 1))
+					for (int i = 0; i < differentParametersExpression.GetColumnSize(); i++)
 					{
-						for (int j = 0; j < differentParametersExpression.GetRowSize(); j = checked(j + 1))
+						for (int j = 0; j < differentParametersExpression.GetRowSize(); j++)
 						{
 							if (matrix.Arguments[j].Arguments[i] == exp)
 							{
@@ -1515,7 +1515,7 @@ namespace xFunc.Maths
 				Vector vector = differentParametersExpression.AsVector();
 				if (vector != null)
 				{
-					for (int i = 0; i < vector.Arguments.Length; i = checked(i + 1))
+					for (int i = 0; i < vector.Arguments.Length; i++)
 					{
 						if (vector[i] == exp)
 						{
@@ -1526,9 +1526,9 @@ namespace xFunc.Maths
 				Matrix matrix = differentParametersExpression.AsMatrix();
 				if (matrix != null)
 				{
-					for (int j = 0; j < differentParametersExpression.GetColumnSize(); j = checked(j + 1))
+					for (int j = 0; j < differentParametersExpression.GetColumnSize(); j++)
 					{
-						for (int k = 0; k < differentParametersExpression.GetRowSize(); k = checked(k + 1))
+						for (int k = 0; k < differentParametersExpression.GetRowSize(); k++)
 						{
 							if (matrix.Arguments[k].Arguments[j] == exp)
 							{
