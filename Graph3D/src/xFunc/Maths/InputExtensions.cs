@@ -41,8 +41,6 @@ namespace xFunc.Maths
 		static InputExtensions()
 		{
 			lastIndexes = new Dictionary<IExpression, int>();
-			lastIndexes = new Dictionary<IExpression, int>();
-			cursorIndexes = new Dictionary<IExpression, int>();
 			cursorIndexes = new Dictionary<IExpression, int>();
 		}
 
@@ -1114,8 +1112,7 @@ namespace xFunc.Maths
 			{
 				throw new ArgumentNullException("exp");
 			}
-			TextExpression textExpression = null;
-			textExpression = (exp as TextExpression);
+			TextExpression textExpression = exp as TextExpression;
 			if (textExpression == null)
 			{
 				textExpression = new TextExpression(exp);
