@@ -112,11 +112,11 @@ namespace xFunc.Maths
 			exp.SetCursorIndex(checked(exp.GetCursorIndex() + 1));
 		}
 
-		public static void DecrementIndex(this IExpression number)
+		public static void DecrementIndex(this IExpression exp)
 		{
 			// At offset 0 this asks for -1, which SetCursorIndex rejects. The call then changes
 			// nothing.
-			number.SetCursorIndex(number.GetCursorIndex() - 1);
+			exp.SetCursorIndex(exp.GetCursorIndex() - 1);
 		}
 
 		public static bool IsLeftNode(this IExpression exp)
@@ -199,8 +199,8 @@ namespace xFunc.Maths
 							// then set one below its cursor, so IsIndexFromLeft reports that the
 							// cursor arrived from the right.
 							focusedExpression.FocusParent();
-							IExpression focusedExpression2 = GetFocusedExpression();
-							focusedExpression2.SetLastIndex(focusedExpression2.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == sum.Arguments[1])
@@ -226,8 +226,8 @@ namespace xFunc.Maths
 						if (focusedExpression == product.Variable)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression3 = GetFocusedExpression();
-							focusedExpression3.SetLastIndex(focusedExpression3.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == product.Arguments[1])
@@ -254,8 +254,8 @@ namespace xFunc.Maths
 						if (focusedExpression == definiteIntegral.Left)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression4 = GetFocusedExpression();
-							focusedExpression4.SetLastIndex(focusedExpression4.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == definiteIntegral.Right)
@@ -282,8 +282,8 @@ namespace xFunc.Maths
 						if (focusedExpression == derivative.Variable)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression5 = GetFocusedExpression();
-							focusedExpression5.SetLastIndex(focusedExpression5.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == derivative.Expression)
@@ -307,8 +307,8 @@ namespace xFunc.Maths
 						if (focusedExpression == nDerivative.Number)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression6 = GetFocusedExpression();
-							focusedExpression6.SetLastIndex(focusedExpression6.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 					}
@@ -316,39 +316,39 @@ namespace xFunc.Maths
 					{
 						// Steps to the previous element of the vector. At the first element it
 						// moves to the previous row of an enclosing matrix, or climbs out.
-						int indexOfExpression = vector.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression > 0)
+						int elementIndex = vector.GetIndexOfExpression(focusedExpression);
+						if (elementIndex > 0)
 						{
-							IExpression iExpression = vector.Arguments[indexOfExpression - 1];
-							if (iExpression != null)
+							IExpression previous = vector.Arguments[elementIndex - 1];
+							if (previous != null)
 							{
-								iExpression.Focus(indexFromLeft: false, resetCursorIndex: false);
+								previous.Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 							return;
 						}
 						if (vector.Parent is Matrix matrix)
 						{
-							int indexOfExpression2 = matrix.GetIndexOfExpression(vector);
-							if (indexOfExpression2 > 0)
+							int rowIndex = matrix.GetIndexOfExpression(vector);
+							if (rowIndex > 0)
 							{
 								// Records the row being left as the matrix's last index before
 								// focus moves into the row above.
-								matrix.SetLastIndex(indexOfExpression2);
-								IExpression iExpression2 = matrix.Arguments[indexOfExpression2 - 1];
-								if (iExpression2 != null)
+								matrix.SetLastIndex(rowIndex);
+								IExpression previousRow = matrix.Arguments[rowIndex - 1];
+								if (previousRow != null)
 								{
-									iExpression2.Focus(indexFromLeft: false, resetCursorIndex: false);
+									previousRow.Focus(indexFromLeft: false, resetCursorIndex: false);
 								}
 								return;
 							}
 							focusedExpression.FocusParent();
-							IExpression focusedExpression7 = GetFocusedExpression();
-							focusedExpression7.SetLastIndex(focusedExpression7.GetCursorIndex() - 1);
+							IExpression textAroundMatrix = GetFocusedExpression();
+							textAroundMatrix.SetLastIndex(textAroundMatrix.GetCursorIndex() - 1);
 							return;
 						}
 						vector.FocusParent();
-						IExpression focusedExpression8 = GetFocusedExpression();
-						focusedExpression8.SetLastIndex(focusedExpression8.GetCursorIndex() - 1);
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent.IsMatrix())
 					{
@@ -359,40 +359,40 @@ namespace xFunc.Maths
 						int columnIndex = focusedExpression.GetColumnIndex();
 						if (columnIndex > 0)
 						{
-							Matrix matrix2 = differentParametersExpression.AsMatrix();
-							matrix2.GetCell(columnIndex - 1, rowIndex).Focus(indexFromLeft: false, resetCursorIndex: false);
+							Matrix matrix = differentParametersExpression.AsMatrix();
+							matrix.GetCell(columnIndex - 1, rowIndex).Focus(indexFromLeft: false, resetCursorIndex: false);
 						}
 						else if (rowIndex > 0)
 						{
 							if (differentParametersExpression.IsMatrix())
 							{
-								Matrix matrix3 = differentParametersExpression.AsMatrix();
-								matrix3.GetCell(matrix3.GetColumnSize() - 1, rowIndex - 1).Focus(indexFromLeft: false, resetCursorIndex: false);
+								Matrix matrix = differentParametersExpression.AsMatrix();
+								matrix.GetCell(matrix.GetColumnSize() - 1, rowIndex - 1).Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression9 = GetFocusedExpression();
-							focusedExpression9.SetLastIndex(focusedExpression9.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 						}
 					}
-					else if (focusedExpression.Parent is DifferentParametersExpression differentParametersExpression2)
+					else if (focusedExpression.Parent is DifferentParametersExpression differentParametersExpression)
 					{
-						int indexOfExpression3 = differentParametersExpression2.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression3 > 0)
+						int index = differentParametersExpression.GetIndexOfExpression(focusedExpression);
+						if (index > 0)
 						{
-							IExpression iExpression5 = differentParametersExpression2.Arguments[indexOfExpression3 - 1];
-							if (iExpression5 != null)
+							IExpression previous = differentParametersExpression.Arguments[index - 1];
+							if (previous != null)
 							{
-								iExpression5.Focus(indexFromLeft: false, resetCursorIndex: false);
+								previous.Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression10 = GetFocusedExpression();
-							focusedExpression10.SetLastIndex(focusedExpression10.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 						}
 					}
 					else if (focusedExpression.Parent is Root)
@@ -403,8 +403,8 @@ namespace xFunc.Maths
 							return;
 						}
 						focusedExpression.FocusParent();
-						IExpression focusedExpression11 = GetFocusedExpression();
-						focusedExpression11.SetLastIndex(focusedExpression11.GetCursorIndex() - 1);
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent is Condition condition)
 					{
@@ -412,33 +412,33 @@ namespace xFunc.Maths
 						// MultiCondition. Any other parent throws InvalidCastException.
 						MultiCondition multiCondition = (MultiCondition)condition.Parent;
 						IExpression[] arguments = condition.Arguments;
-						int num2 = -1;
+						int argumentIndex = -1;
 						for (int i = 0; i < arguments.Length; i++)
 						{
-							IExpression iExpression6 = arguments[i];
-							if (iExpression6 == focusedExpression)
+							IExpression argument = arguments[i];
+							if (argument == focusedExpression)
 							{
-								num2 = i;
+								argumentIndex = i;
 								break;
 							}
 						}
 						// Order is: previous argument in this condition, then the previous
 						// condition, then out. Focus on the previous condition enters it at its
 						// last argument.
-						if (num2 > 0)
+						if (argumentIndex > 0)
 						{
-							condition.Arguments[num2 - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
+							condition.Arguments[argumentIndex - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
 							return;
 						}
-						int num3 = multiCondition.Arguments.ToList().IndexOf(condition);
-						if (num3 > 0)
+						int conditionIndex = multiCondition.Arguments.ToList().IndexOf(condition);
+						if (conditionIndex > 0)
 						{
-							multiCondition.Arguments[num3 - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
+							multiCondition.Arguments[conditionIndex - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
 							return;
 						}
 						focusedExpression.FocusParent();
-						IExpression focusedExpression12 = GetFocusedExpression();
-						focusedExpression12.SetLastIndex(focusedExpression12.GetCursorIndex() - 1);
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent is MultiCondition)
 					{
@@ -449,8 +449,8 @@ namespace xFunc.Maths
 						if (focusedExpression == solve.Argument)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression13 = GetFocusedExpression();
-							focusedExpression13.SetLastIndex(focusedExpression13.GetCursorIndex() - 1);
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 						}
 						else if (focusedExpression == solve.Variable)
 						{
@@ -464,8 +464,8 @@ namespace xFunc.Maths
 					else
 					{
 						focusedExpression.FocusParent();
-						IExpression focusedExpression14 = GetFocusedExpression();
-						focusedExpression14.SetLastIndex(focusedExpression14.GetCursorIndex() - 1);
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 				}
 			}
@@ -596,29 +596,29 @@ namespace xFunc.Maths
 				{
 					MultiCondition multiCondition = (MultiCondition)condition.Parent;
 					IExpression[] arguments = condition.Arguments;
-					int num = -1;
+					int argumentIndex = -1;
 					for (int i = 0; i < arguments.Length; i++)
 					{
-						IExpression iExpression = arguments[i];
-						if (iExpression == focusedExpression)
+						IExpression argument = arguments[i];
+						if (argument == focusedExpression)
 						{
-							num = i;
+							argumentIndex = i;
 							break;
 						}
 					}
 					// When the current argument is the last one, this test fails and the cursor
 					// moves on to the next condition. The condition node's own offset is bumped
 					// before focus moves to its next argument.
-					if (num < arguments.Length - 1)
+					if (argumentIndex < arguments.Length - 1)
 					{
 						focusedExpression.Parent.IncrementIndex();
-						condition.Arguments[num + 1].Focus();
+						condition.Arguments[argumentIndex + 1].Focus();
 						return;
 					}
-					int num2 = multiCondition.Arguments.ToList().IndexOf(condition);
-					if (num2 < multiCondition.Arguments.Length - 1)
+					int conditionIndex = multiCondition.Arguments.ToList().IndexOf(condition);
+					if (conditionIndex < multiCondition.Arguments.Length - 1)
 					{
-						multiCondition.Arguments[num2 + 1].Focus();
+						multiCondition.Arguments[conditionIndex + 1].Focus();
 						return;
 					}
 					// At the very last argument of the last condition, this node's offset is
@@ -667,50 +667,50 @@ namespace xFunc.Maths
 					}
 					else
 					{
-						int indexOfExpression = differentParametersExpression.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression < differentParametersExpression.Arguments.Length - 1)
+						int index = differentParametersExpression.GetIndexOfExpression(focusedExpression);
+						if (index < differentParametersExpression.Arguments.Length - 1)
 						{
 							// The target's offset is reset to 0 before focus, so the cursor enters
 							// the next argument at its start.
-							differentParametersExpression.Arguments[indexOfExpression + 1].SetCursorIndex(0);
-							IExpression iExpression2 = differentParametersExpression.Arguments[indexOfExpression + 1];
-							if (iExpression2 != null)
+							differentParametersExpression.Arguments[index + 1].SetCursorIndex(0);
+							IExpression next = differentParametersExpression.Arguments[index + 1];
+							if (next != null)
 							{
-								iExpression2.Focus();
+								next.Focus();
 							}
 						}
 						else if (focusedExpression.Parent is Vector vector)
 						{
-							if (focusedExpression.Parent?.Parent is Matrix matrix2)
+							if (focusedExpression.Parent?.Parent is Matrix parentMatrix)
 							{
-								int indexOfExpression2 = matrix2.GetIndexOfExpression(vector);
+								int rowIndex = parentMatrix.GetIndexOfExpression(vector);
 								// When a vector is a row of a matrix, finishing the row moves to
 								// the next row. The matrix offset counts how many rows have been
 								// passed.
-								if (indexOfExpression2 < matrix2.GetRowSize() - 1)
+								if (rowIndex < parentMatrix.GetRowSize() - 1)
 								{
-									matrix2.IncrementIndex();
-									matrix2.Arguments[indexOfExpression2 + 1].Focus();
+									parentMatrix.IncrementIndex();
+									parentMatrix.Arguments[rowIndex + 1].Focus();
 								}
 								else
 								{
 									focusedExpression.FocusParent();
-									IExpression focusedExpression15 = GetFocusedExpression();
-									focusedExpression15?.IncrementIndex();
+									IExpression enclosingText = GetFocusedExpression();
+									enclosingText?.IncrementIndex();
 								}
 							}
 							else
 							{
 								focusedExpression.FocusParent();
-								IExpression focusedExpression16 = GetFocusedExpression();
-								focusedExpression16?.IncrementIndex();
+								IExpression enclosingText = GetFocusedExpression();
+								enclosingText?.IncrementIndex();
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression17 = GetFocusedExpression();
-							focusedExpression17?.IncrementIndex();
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText?.IncrementIndex();
 						}
 					}
 				}
@@ -802,30 +802,30 @@ namespace xFunc.Maths
 		/// </summary>
 		public static bool IsChildFocused(this IExpression exp)
 		{
-			bool flag = false;
+			bool focused = false;
 			if (exp is UnaryExpression unaryExpression)
 			{
-				flag = unaryExpression.Argument.IsFocused();
+				focused = unaryExpression.Argument.IsFocused();
 			}
 			else if (exp is BinaryExpression binaryExpression)
 			{
-				flag = (binaryExpression.Left.IsFocused() || binaryExpression.Right.IsFocused());
+				focused = (binaryExpression.Left.IsFocused() || binaryExpression.Right.IsFocused());
 			}
 			else if (exp is Matrix matrix)
 			{
 				Vector[] arguments = matrix.Arguments;
 				foreach (Vector vector in arguments)
 				{
-					IExpression[] arguments2 = vector.Arguments;
-					foreach (IExpression exp2 in arguments2)
+					IExpression[] cells = vector.Arguments;
+					foreach (IExpression cell in cells)
 					{
-						flag = exp2.IsFocused();
-						if (flag)
+						focused = cell.IsFocused();
+						if (focused)
 						{
 							break;
 						}
 					}
-					if (flag)
+					if (focused)
 					{
 						break;
 					}
@@ -833,9 +833,9 @@ namespace xFunc.Maths
 			}
 			else if (exp is DifferentParametersExpression differentParametersExpression)
 			{
-				flag = ((differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0) ? differentParametersExpression.Arguments.Any((IExpression a) => a.IsFocused()) : false);
+				focused = ((differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0) ? differentParametersExpression.Arguments.Any((IExpression a) => a.IsFocused()) : false);
 			}
-			return flag;
+			return focused;
 		}
 
 		/// <summary>
@@ -1026,10 +1026,10 @@ namespace xFunc.Maths
 				{
 					if (differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0)
 					{
-						IExpression iExpression3 = differentParametersExpression.Arguments[0];
-						if (iExpression3 != null)
+						IExpression first = differentParametersExpression.Arguments[0];
+						if (first != null)
 						{
-							iExpression3.Focus(indexFromLeft, resetCursorIndex: false);
+							first.Focus(indexFromLeft, resetCursorIndex: false);
 						}
 					}
 					else
@@ -1044,17 +1044,17 @@ namespace xFunc.Maths
 				}
 				if (differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0)
 				{
-					IExpression iExpression4 = differentParametersExpression.Arguments[differentParametersExpression.Arguments.Length - 1];
-					if (iExpression4 != null)
+					IExpression last = differentParametersExpression.Arguments[differentParametersExpression.Arguments.Length - 1];
+					if (last != null)
 					{
-						iExpression4.Focus(indexFromLeft, resetCursorIndex: false);
+						last.Focus(indexFromLeft, resetCursorIndex: false);
 					}
 				}
 				else
 				{
 					differentParametersExpression.FocusParent();
-					IExpression focusedExpression18 = GetFocusedExpression();
-					focusedExpression18.SetLastIndex(focusedExpression18.GetCursorIndex() - 1);
+					IExpression enclosingText = GetFocusedExpression();
+					enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 				}
 			}
 		}
@@ -1562,37 +1562,37 @@ namespace xFunc.Maths
 			{
 				throw new ArgumentNullException("exp");
 			}
-			bool flag = false;
+			bool valid = false;
 			if (exp.IsBinary())
 			{
 				BinaryExpression binaryExpression = exp.AsBinary();
-				flag = (binaryExpression.Left.Validate() && binaryExpression.Right.Validate());
+				valid = (binaryExpression.Left.Validate() && binaryExpression.Right.Validate());
 			}
 			else if (exp.IsUnary())
 			{
 				UnaryExpression unaryExpression = exp.AsUnary();
-				flag = unaryExpression.Argument.Validate();
+				valid = unaryExpression.Argument.Validate();
 			}
 			else if (exp.IsVariable())
 			{
-				flag = true;
+				valid = true;
 			}
 			else if (exp.IsNumber())
 			{
-				flag = true;
+				valid = true;
 			}
 			else if (exp.HasDifferentParameters())
 			{
-				flag = true;
+				valid = true;
 				DifferentParametersExpression differentParametersExpression = exp.AsDifferentParameters();
 				IExpression[] arguments = differentParametersExpression.Arguments;
 				// Every argument is validated, even after one fails, so every argument gets its
 				// own valid state set.
-				foreach (IExpression exp2 in arguments)
+				foreach (IExpression argument in arguments)
 				{
-					if (!exp2.Validate())
+					if (!argument.Validate())
 					{
-						flag = false;
+						valid = false;
 					}
 				}
 			}
@@ -1603,7 +1603,7 @@ namespace xFunc.Maths
 				{
 					try
 					{
-						flag = (testParser.Parse(textExpression.ToString()) != null);
+						valid = (testParser.Parse(textExpression.ToString()) != null);
 					}
 					catch (Exception ex)
 					{
@@ -1611,8 +1611,8 @@ namespace xFunc.Maths
 					}
 				}
 			}
-			exp.SetValidState(flag);
-			return flag;
+			exp.SetValidState(valid);
+			return valid;
 		}
 
 		/// <summary>
