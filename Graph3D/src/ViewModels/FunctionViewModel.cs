@@ -449,7 +449,7 @@ namespace Graph3D.ViewModels
             {
                 if (!this.ScientificResult.HasValue)
                     return this.GetFormattedValue(this.ResultValue, this.IsApproximated);
-                return this.GetFormattedValue((double)this.ScientificResult.Value.Base, this.IsApproximated);
+                return this.GetFormattedValue(this.ScientificResult.Value.Base, this.IsApproximated);
             }
         }
 
@@ -717,7 +717,7 @@ namespace Graph3D.ViewModels
             var tex = InputExtensions.GetFocusedExpression();
             if (tex is TextExpression text)
             {
-                text.AsText()?.InsertVector(size);
+                text.InsertVector(size);
             }
         }
 
@@ -726,7 +726,7 @@ namespace Graph3D.ViewModels
             var tex = InputExtensions.GetFocusedExpression();
             if (tex is TextExpression text)
             {
-                text.AsText()?.InsertMultiCondition(size);
+                text.InsertMultiCondition(size);
             }
         }
 
@@ -735,7 +735,7 @@ namespace Graph3D.ViewModels
             var tex = InputExtensions.GetFocusedExpression();
             if (tex is TextExpression text)
             {
-                text.AsText()?.InsertMatrix(columns, rows);
+                text.InsertMatrix(columns, rows);
             }
         }
 
@@ -744,7 +744,7 @@ namespace Graph3D.ViewModels
             var tex = InputExtensions.GetFocusedExpression();
             if (tex is TextExpression text)
             {
-                text.AsText()?.InsertTranspose(columns, rows);
+                text.InsertTranspose(columns, rows);
             }
         }
 
@@ -753,7 +753,7 @@ namespace Graph3D.ViewModels
             var tex = InputExtensions.GetFocusedExpression();
             if (tex is TextExpression text)
             {
-                text.AsText()?.InsertInverse(columns, rows);
+                text.InsertInverse(columns, rows);
             }
         }
 
@@ -2400,7 +2400,7 @@ namespace Graph3D.ViewModels
                     {
                         for (int i = 0; i < matrix.Arguments.Length; i++)
                         {
-                            Vector vector = (Vector)matrix.Arguments[i];
+                            Vector vector = matrix.Arguments[i];
                             for (int j = 0; j < vector.Arguments.Length; j++)
                             {
                                 Number number = vector.Arguments[j] as Number;
