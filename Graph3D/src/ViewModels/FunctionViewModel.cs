@@ -687,10 +687,10 @@ namespace Graph3D.ViewModels
         /// <summary>
         /// Inserts a digit character.
         /// </summary>
-        public void InsertDigit(string sender)
+        public void InsertDigit(string digit)
         {
             char c;
-            if (char.TryParse(sender, out c))
+            if (char.TryParse(digit, out c))
             {
                 this.InsertDigit(c);
             }
@@ -706,16 +706,16 @@ namespace Graph3D.ViewModels
             {
                 text.Insert(c);
             }
-            else if (exp is Variable var)
+            else if (exp is Variable variable)
             {
-                var.Name = c.ToString();
+                variable.Name = c.ToString();
             }
         }
 
         public void InsertVector(int size)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
                 text.InsertVector(size);
             }
@@ -723,8 +723,8 @@ namespace Graph3D.ViewModels
 
         public void InsertMultiCondition(int size)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
                 text.InsertMultiCondition(size);
             }
@@ -732,8 +732,8 @@ namespace Graph3D.ViewModels
 
         public void InsertMatrix(int columns, int rows)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
                 text.InsertMatrix(columns, rows);
             }
@@ -741,8 +741,8 @@ namespace Graph3D.ViewModels
 
         public void InsertTranspose(int columns, int rows)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
                 text.InsertTranspose(columns, rows);
             }
@@ -750,8 +750,8 @@ namespace Graph3D.ViewModels
 
         public void InsertInverse(int columns, int rows)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
                 text.InsertInverse(columns, rows);
             }
@@ -764,9 +764,8 @@ namespace Graph3D.ViewModels
         /// </summary>
         public void Solve(string variable = "x")
         {
-            TextExpression tex = this.CurrentExpression;
+            TextExpression exp = this.CurrentExpression;
 
-            var exp = tex;
             TextExpression text = new TextExpression("x");
             Solve solve = new Solve(new IExpression[] { exp, text }, 2);
             // The parent links are set by hand because the Solve constructor is given the children
@@ -1269,10 +1268,10 @@ namespace Graph3D.ViewModels
                 // the counter.
                 if (name.Length == 1)
                 {
-                    char var = name[0];
-                    if (expression.IsVariable() && InputHelper.IsVariable(var))
+                    char letter = name[0];
+                    if (expression.IsVariable() && InputHelper.IsVariable(letter))
                     {
-                        ((Variable)(object)expression).Name = var.ToString();
+                        ((Variable)(object)expression).Name = letter.ToString();
                         expression.SetCursorIndex(1);
                         if (expression.Parent.IsSum() || expression.Parent.IsProduct())
                             InputExtensions.CursorRight();
@@ -1492,7 +1491,7 @@ namespace Graph3D.ViewModels
         /// </summary>
         protected Variable GetCounterVariable()
         {
-            Variable var = null;
+            Variable variable = null;
             List<char> vars = CounterVariables.ToList();
 
             if (Graph3DGame.Current.ExpressionContainer.Expression != null)
@@ -1526,14 +1525,14 @@ namespace Graph3D.ViewModels
 
             if (vars.Count > 0)
             {
-                var = new Variable(vars.First().ToString());
+                variable = new Variable(vars.First().ToString());
             }
             else
             {
-                var = new Variable("n");
+                variable = new Variable("n");
             }
 
-            return var;
+            return variable;
         }
 
         /// <summary>
@@ -1542,7 +1541,7 @@ namespace Graph3D.ViewModels
         /// </summary>
         protected Variable GetIntegralVariable()
         {
-            Variable var = null;
+            Variable variable = null;
             List<char> vars = IntegralVariables.ToList();
 
             if (Graph3DGame.Current.ExpressionContainer.Expression != null)
@@ -1575,14 +1574,14 @@ namespace Graph3D.ViewModels
 
             if (vars.Count > 0)
             {
-                var = new Variable(vars.First().ToString());
+                variable = new Variable(vars.First().ToString());
             }
             else
             {
-                var = new Variable("x");
+                variable = new Variable("x");
             }
 
-            return var;
+            return variable;
         }
 
         /// <summary>
@@ -2120,8 +2119,8 @@ namespace Graph3D.ViewModels
             if (!String.IsNullOrWhiteSpace(expression))
             {
                 Parser parser = new Parser();
-                var exp2 = parser.Parse(expression);
-                if (exp2 != null)
+                var parsed = parser.Parse(expression);
+                if (parsed != null)
                 {
                     try
                     {
@@ -2138,8 +2137,8 @@ namespace Graph3D.ViewModels
                             try
                             {
                                 var processor = new Processor();
-                                var de = processor.Parse(ansString);
-                                functions.Add(new UserFunction("ans", 0), de);
+                                var ansExpression = processor.Parse(ansString);
+                                functions.Add(new UserFunction("ans", 0), ansExpression);
                             }
                             catch
                             {
@@ -2147,7 +2146,7 @@ namespace Graph3D.ViewModels
                             }
                         }
 
-                        return exp2.Execute(new ExpressionParameters(measurement, parameters, functions));
+                        return parsed.Execute(new ExpressionParameters(measurement, parameters, functions));
                     }
                     catch (Exception e)
                     {
