@@ -1730,9 +1730,9 @@ namespace Graph3D.ViewModels
             Graph3DGame.Current.CurrentFunctionG = null;
             Graph3DGame.Current.CurrentFunctionH = null;
 
-            Function function1 = null;
-            Function function2 = null;
-            Function function3 = null;
+            Function functionF = null;
+            Function functionG = null;
+            Function functionH = null;
 
             this.Mode = mode;
 
@@ -1746,17 +1746,17 @@ namespace Graph3D.ViewModels
                 case FunctionType.Polar:
                 case FunctionType.Sphere:
 
-                    function1 = expF != null ? new Function(expF, Measurement, fnType)
+                    functionF = expF != null ? new Function(expF, Measurement, fnType)
                     {
                         RangeTheta = CalculateThetaRangeForIndex(0, fnType),
                         RangePhi = CalculatePhiRangeForIndex(0, fnType)
                     } : null;
-                    function2 = expG != null ? new Function(expG, Measurement, fnType)
+                    functionG = expG != null ? new Function(expG, Measurement, fnType)
                     {
                         RangeTheta = CalculateThetaRangeForIndex(1, fnType),
                         RangePhi = CalculatePhiRangeForIndex(1, fnType)
                     } : null;
-                    function3 = expH != null ? new Function(expH, Measurement, fnType)
+                    functionH = expH != null ? new Function(expH, Measurement, fnType)
                     {
                         RangeTheta = CalculateThetaRangeForIndex(2, fnType),
                         RangePhi = CalculatePhiRangeForIndex(2, fnType)
@@ -1767,20 +1767,20 @@ namespace Graph3D.ViewModels
                 case FunctionType.Implicit2D:
                 case FunctionType.Implicit3D:
                 case FunctionType.Contour2D:
-                    function1 = expF != null ? new Function(expF, Measurement, fnType) : null;
-                    function2 = expG != null ? new Function(expG, Measurement, fnType) : null;
-                    function3 = expH != null ? new Function(expH, Measurement, fnType) : null;
+                    functionF = expF != null ? new Function(expF, Measurement, fnType) : null;
+                    functionG = expG != null ? new Function(expG, Measurement, fnType) : null;
+                    functionH = expH != null ? new Function(expH, Measurement, fnType) : null;
                     break;
                 case FunctionType.Param2D:
                 case FunctionType.FuncUV:
                     // Parametric functions combine all three slots into one function in slot f.
-                    function1 = expF != null ? new Function(expF, expG, expH, Measurement, fnType) : null;
+                    functionF = expF != null ? new Function(expF, expG, expH, Measurement, fnType) : null;
                     break;
                 case FunctionType.Vector2D:
-                    function1 = Function.CreateVector2D(expF, expG, measurement);
+                    functionF = Function.CreateVector2D(expF, expG, measurement);
                     break;
                 case FunctionType.Vector3D:
-                    function1 = Function.CreateVector3D(expF, expG, expH, measurement);
+                    functionF = Function.CreateVector3D(expF, expG, expH, measurement);
                     break;
             }
 
@@ -1789,11 +1789,11 @@ namespace Graph3D.ViewModels
             Graph3DGame.Current.Pause();
             if (Graph3DGame.Current.AutoZRange)
             {
-                Graph3DGame.Current.RangeZ = Graph3DGame.Current.GetAutoRange(function1, function2, function3);
+                Graph3DGame.Current.RangeZ = Graph3DGame.Current.GetAutoRange(functionF, functionG, functionH);
             }
-            Graph3DGame.Current.CurrentFunctionF = function1;
-            Graph3DGame.Current.CurrentFunctionG = function2;
-            Graph3DGame.Current.CurrentFunctionH = function3;
+            Graph3DGame.Current.CurrentFunctionF = functionF;
+            Graph3DGame.Current.CurrentFunctionG = functionG;
+            Graph3DGame.Current.CurrentFunctionH = functionH;
             ViewModelLocator.SharedLocator.Main.UpdateScale(Mode);
             ViewModelLocator.SharedLocator.Main.CenterPosition();
             ViewModelLocator.SharedLocator.Main.RaisePropertyChanged("IsTimeable");
