@@ -274,18 +274,18 @@ namespace Graph3D.ViewModels
             RaisePropertyChanged(nameof(SelectedGraph));
 
             // The defaults are 0.17 for surfaces and 0.7 for wires and the grid.
-            var defaultValue = 0.17f;
+            var defaultValue = Settings.DEFAULT_SOLID_ALPHA;
             SurfaceF = defaultValue;
             SurfaceG = defaultValue;
             SurfaceH = defaultValue;
 
-            var wireAlpha = 0.7f;
+            var wireAlpha = Settings.DEFAULT_WIRE_ALPHA;
 
             WireAlphaF = wireAlpha;
             WireAlphaG = wireAlpha;
             WireAlphaH = wireAlpha;
 
-            GridAlpha = 0.7f;
+            GridAlpha = Settings.DEFAULT_CAPTION_ALPHA;
 
             ComplexEnabled = true;
             Legend = true;
