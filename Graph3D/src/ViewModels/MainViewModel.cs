@@ -36,7 +36,7 @@ namespace Graph3D.ViewModels
                     case nameof(FunctionViewModel.Mode):
                         // IsDarkMode follows Mode only through this handler. Until the first Mode
                         // change it stays false.
-                        IsDarkMode = GetIsDarkMode(functionVM.Mode);
+                        IsDarkMode = Is3DMode(functionVM.Mode);
                         break;
                 }
             };
@@ -182,7 +182,7 @@ namespace Graph3D.ViewModels
         /// True for the 3D modes. UpdateScale also uses it to pick 0.4 for 3D and 0.6 for
         /// everything else.
         /// </summary>
-        private bool GetIsDarkMode(CalculatorMode mode)
+        private bool Is3DMode(CalculatorMode mode)
         {
             switch (mode)
             {
@@ -201,7 +201,7 @@ namespace Graph3D.ViewModels
 
         public void UpdateScale(CalculatorMode mode)
         {
-            Graph3DGame.Current.Scale = GetIsDarkMode(mode) ? DEFAULT_3D_SCALE : DEFAULT_2D_SCALE;
+            Graph3DGame.Current.Scale = Is3DMode(mode) ? DEFAULT_3D_SCALE : DEFAULT_2D_SCALE;
         }
 
         public void UpdateScale()
