@@ -110,8 +110,8 @@ namespace Graph3D.ViewModels
             // mode, taken as an int when it is first resolved.
             SimpleIoc.Default.Register(() =>
             {
-                var mode = SimpleIoc.Default.GetInstance<FunctionViewModel>();
-                int value = (int)mode.Mode;
+                var functionVM = SimpleIoc.Default.GetInstance<FunctionViewModel>();
+                int value = (int)functionVM.Mode;
                 return new ModeViewModel(value);
             });
             SimpleIoc.Default.Register<ColorsViewModel>();
