@@ -76,10 +76,10 @@ namespace Graph3D.ViewModels
 	        var group = groupedItems[section];
 
 	        var i = 0;
-	        foreach (var kvp in group)
+	        foreach (var item in group)
 	        {
 	            if (i == index)
-	                return kvp;
+	                return item;
 
 	            ++i;
 	        }
