@@ -449,7 +449,7 @@ namespace Graph3D.ViewModels
             {
                 if (!this.ScientificResult.HasValue)
                     return this.GetFormattedValue(this.ResultValue, this.IsApproximated);
-                return this.GetFormattedValue((double)this.ScientificResult.Value.Base, this.IsApproximated);
+                return this.GetFormattedValue(this.ScientificResult.Value.Base, this.IsApproximated);
             }
         }
 
@@ -687,10 +687,10 @@ namespace Graph3D.ViewModels
         /// <summary>
         /// Inserts a digit character.
         /// </summary>
-        public void InsertDigit(string sender)
+        public void InsertDigit(string digit)
         {
             char c;
-            if (char.TryParse(sender, out c))
+            if (char.TryParse(digit, out c))
             {
                 this.InsertDigit(c);
             }
@@ -706,54 +706,54 @@ namespace Graph3D.ViewModels
             {
                 text.Insert(c);
             }
-            else if (exp is Variable var)
+            else if (exp is Variable variable)
             {
-                var.Name = c.ToString();
+                variable.Name = c.ToString();
             }
         }
 
         public void InsertVector(int size)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
-                text.AsText()?.InsertVector(size);
+                text.InsertVector(size);
             }
         }
 
         public void InsertMultiCondition(int size)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
-                text.AsText()?.InsertMultiCondition(size);
+                text.InsertMultiCondition(size);
             }
         }
 
         public void InsertMatrix(int columns, int rows)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
-                text.AsText()?.InsertMatrix(columns, rows);
+                text.InsertMatrix(columns, rows);
             }
         }
 
         public void InsertTranspose(int columns, int rows)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
-                text.AsText()?.InsertTranspose(columns, rows);
+                text.InsertTranspose(columns, rows);
             }
         }
 
         public void InsertInverse(int columns, int rows)
         {
-            var tex = InputExtensions.GetFocusedExpression();
-            if (tex is TextExpression text)
+            var focused = InputExtensions.GetFocusedExpression();
+            if (focused is TextExpression text)
             {
-                text.AsText()?.InsertInverse(columns, rows);
+                text.InsertInverse(columns, rows);
             }
         }
 
@@ -764,9 +764,8 @@ namespace Graph3D.ViewModels
         /// </summary>
         public void Solve(string variable = "x")
         {
-            TextExpression tex = this.CurrentExpression;
+            TextExpression exp = this.CurrentExpression;
 
-            var exp = tex;
             TextExpression text = new TextExpression("x");
             Solve solve = new Solve(new IExpression[] { exp, text }, 2);
             // The parent links are set by hand because the Solve constructor is given the children
@@ -1269,10 +1268,10 @@ namespace Graph3D.ViewModels
                 // the counter.
                 if (name.Length == 1)
                 {
-                    char var = name[0];
-                    if (expression.IsVariable() && InputHelper.IsVariable(var))
+                    char letter = name[0];
+                    if (expression.IsVariable() && InputHelper.IsVariable(letter))
                     {
-                        ((Variable)(object)expression).Name = var.ToString();
+                        ((Variable)(object)expression).Name = letter.ToString();
                         expression.SetCursorIndex(1);
                         if (expression.Parent.IsSum() || expression.Parent.IsProduct())
                             InputExtensions.CursorRight();
@@ -1492,7 +1491,7 @@ namespace Graph3D.ViewModels
         /// </summary>
         protected Variable GetCounterVariable()
         {
-            Variable var = null;
+            Variable variable = null;
             List<char> vars = CounterVariables.ToList();
 
             if (Graph3DGame.Current.ExpressionContainer.Expression != null)
@@ -1526,14 +1525,14 @@ namespace Graph3D.ViewModels
 
             if (vars.Count > 0)
             {
-                var = new Variable(vars.First().ToString());
+                variable = new Variable(vars.First().ToString());
             }
             else
             {
-                var = new Variable("n");
+                variable = new Variable("n");
             }
 
-            return var;
+            return variable;
         }
 
         /// <summary>
@@ -1542,7 +1541,7 @@ namespace Graph3D.ViewModels
         /// </summary>
         protected Variable GetIntegralVariable()
         {
-            Variable var = null;
+            Variable variable = null;
             List<char> vars = IntegralVariables.ToList();
 
             if (Graph3DGame.Current.ExpressionContainer.Expression != null)
@@ -1575,14 +1574,14 @@ namespace Graph3D.ViewModels
 
             if (vars.Count > 0)
             {
-                var = new Variable(vars.First().ToString());
+                variable = new Variable(vars.First().ToString());
             }
             else
             {
-                var = new Variable("x");
+                variable = new Variable("x");
             }
 
-            return var;
+            return variable;
         }
 
         /// <summary>
@@ -1731,9 +1730,9 @@ namespace Graph3D.ViewModels
             Graph3DGame.Current.CurrentFunctionG = null;
             Graph3DGame.Current.CurrentFunctionH = null;
 
-            Function function1 = null;
-            Function function2 = null;
-            Function function3 = null;
+            Function functionF = null;
+            Function functionG = null;
+            Function functionH = null;
 
             this.Mode = mode;
 
@@ -1747,17 +1746,17 @@ namespace Graph3D.ViewModels
                 case FunctionType.Polar:
                 case FunctionType.Sphere:
 
-                    function1 = expF != null ? new Function(expF, Measurement, fnType)
+                    functionF = expF != null ? new Function(expF, Measurement, fnType)
                     {
                         RangeTheta = CalculateThetaRangeForIndex(0, fnType),
                         RangePhi = CalculatePhiRangeForIndex(0, fnType)
                     } : null;
-                    function2 = expG != null ? new Function(expG, Measurement, fnType)
+                    functionG = expG != null ? new Function(expG, Measurement, fnType)
                     {
                         RangeTheta = CalculateThetaRangeForIndex(1, fnType),
                         RangePhi = CalculatePhiRangeForIndex(1, fnType)
                     } : null;
-                    function3 = expH != null ? new Function(expH, Measurement, fnType)
+                    functionH = expH != null ? new Function(expH, Measurement, fnType)
                     {
                         RangeTheta = CalculateThetaRangeForIndex(2, fnType),
                         RangePhi = CalculatePhiRangeForIndex(2, fnType)
@@ -1768,20 +1767,20 @@ namespace Graph3D.ViewModels
                 case FunctionType.Implicit2D:
                 case FunctionType.Implicit3D:
                 case FunctionType.Contour2D:
-                    function1 = expF != null ? new Function(expF, Measurement, fnType) : null;
-                    function2 = expG != null ? new Function(expG, Measurement, fnType) : null;
-                    function3 = expH != null ? new Function(expH, Measurement, fnType) : null;
+                    functionF = expF != null ? new Function(expF, Measurement, fnType) : null;
+                    functionG = expG != null ? new Function(expG, Measurement, fnType) : null;
+                    functionH = expH != null ? new Function(expH, Measurement, fnType) : null;
                     break;
                 case FunctionType.Param2D:
                 case FunctionType.FuncUV:
                     // Parametric functions combine all three slots into one function in slot f.
-                    function1 = expF != null ? new Function(expF, expG, expH, Measurement, fnType) : null;
+                    functionF = expF != null ? new Function(expF, expG, expH, Measurement, fnType) : null;
                     break;
                 case FunctionType.Vector2D:
-                    function1 = Function.CreateVector2D(expF, expG, measurement);
+                    functionF = Function.CreateVector2D(expF, expG, measurement);
                     break;
                 case FunctionType.Vector3D:
-                    function1 = Function.CreateVector3D(expF, expG, expH, measurement);
+                    functionF = Function.CreateVector3D(expF, expG, expH, measurement);
                     break;
             }
 
@@ -1790,11 +1789,11 @@ namespace Graph3D.ViewModels
             Graph3DGame.Current.Pause();
             if (Graph3DGame.Current.AutoZRange)
             {
-                Graph3DGame.Current.RangeZ = Graph3DGame.Current.GetAutoRange(function1, function2, function3);
+                Graph3DGame.Current.RangeZ = Graph3DGame.Current.GetAutoRange(functionF, functionG, functionH);
             }
-            Graph3DGame.Current.CurrentFunctionF = function1;
-            Graph3DGame.Current.CurrentFunctionG = function2;
-            Graph3DGame.Current.CurrentFunctionH = function3;
+            Graph3DGame.Current.CurrentFunctionF = functionF;
+            Graph3DGame.Current.CurrentFunctionG = functionG;
+            Graph3DGame.Current.CurrentFunctionH = functionH;
             ViewModelLocator.SharedLocator.Main.UpdateScale(Mode);
             ViewModelLocator.SharedLocator.Main.CenterPosition();
             ViewModelLocator.SharedLocator.Main.RaisePropertyChanged("IsTimeable");
@@ -2120,8 +2119,8 @@ namespace Graph3D.ViewModels
             if (!String.IsNullOrWhiteSpace(expression))
             {
                 Parser parser = new Parser();
-                var exp2 = parser.Parse(expression);
-                if (exp2 != null)
+                var parsed = parser.Parse(expression);
+                if (parsed != null)
                 {
                     try
                     {
@@ -2138,8 +2137,8 @@ namespace Graph3D.ViewModels
                             try
                             {
                                 var processor = new Processor();
-                                var de = processor.Parse(ansString);
-                                functions.Add(new UserFunction("ans", 0), de);
+                                var ansExpression = processor.Parse(ansString);
+                                functions.Add(new UserFunction("ans", 0), ansExpression);
                             }
                             catch
                             {
@@ -2147,7 +2146,7 @@ namespace Graph3D.ViewModels
                             }
                         }
 
-                        return exp2.Execute(new ExpressionParameters(measurement, parameters, functions));
+                        return parsed.Execute(new ExpressionParameters(measurement, parameters, functions));
                     }
                     catch (Exception e)
                     {
@@ -2400,7 +2399,7 @@ namespace Graph3D.ViewModels
                     {
                         for (int i = 0; i < matrix.Arguments.Length; i++)
                         {
-                            Vector vector = (Vector)matrix.Arguments[i];
+                            Vector vector = matrix.Arguments[i];
                             for (int j = 0; j < vector.Arguments.Length; j++)
                             {
                                 Number number = vector.Arguments[j] as Number;

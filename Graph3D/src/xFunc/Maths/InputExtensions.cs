@@ -41,8 +41,6 @@ namespace xFunc.Maths
 		static InputExtensions()
 		{
 			lastIndexes = new Dictionary<IExpression, int>();
-			lastIndexes = new Dictionary<IExpression, int>();
-			cursorIndexes = new Dictionary<IExpression, int>();
 			cursorIndexes = new Dictionary<IExpression, int>();
 		}
 
@@ -114,11 +112,11 @@ namespace xFunc.Maths
 			exp.SetCursorIndex(checked(exp.GetCursorIndex() + 1));
 		}
 
-		public static void DecrementIndex(this IExpression number)
+		public static void DecrementIndex(this IExpression exp)
 		{
 			// At offset 0 this asks for -1, which SetCursorIndex rejects. The call then changes
 			// nothing.
-			number.SetCursorIndex(checked(number.GetCursorIndex() - 1));
+			exp.SetCursorIndex(exp.GetCursorIndex() - 1);
 		}
 
 		public static bool IsLeftNode(this IExpression exp)
@@ -201,8 +199,8 @@ namespace xFunc.Maths
 							// then set one below its cursor, so IsIndexFromLeft reports that the
 							// cursor arrived from the right.
 							focusedExpression.FocusParent();
-							IExpression focusedExpression2 = GetFocusedExpression();
-							focusedExpression2.SetLastIndex(checked(focusedExpression2.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == sum.Arguments[1])
@@ -228,8 +226,8 @@ namespace xFunc.Maths
 						if (focusedExpression == product.Variable)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression3 = GetFocusedExpression();
-							focusedExpression3.SetLastIndex(checked(focusedExpression3.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == product.Arguments[1])
@@ -256,8 +254,8 @@ namespace xFunc.Maths
 						if (focusedExpression == definiteIntegral.Left)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression4 = GetFocusedExpression();
-							focusedExpression4.SetLastIndex(checked(focusedExpression4.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == definiteIntegral.Right)
@@ -284,8 +282,8 @@ namespace xFunc.Maths
 						if (focusedExpression == derivative.Variable)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression5 = GetFocusedExpression();
-							focusedExpression5.SetLastIndex(checked(focusedExpression5.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 						if (focusedExpression == derivative.Expression)
@@ -309,8 +307,8 @@ namespace xFunc.Maths
 						if (focusedExpression == nDerivative.Number)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression6 = GetFocusedExpression();
-							focusedExpression6.SetLastIndex(checked(focusedExpression6.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 							return;
 						}
 					}
@@ -318,39 +316,39 @@ namespace xFunc.Maths
 					{
 						// Steps to the previous element of the vector. At the first element it
 						// moves to the previous row of an enclosing matrix, or climbs out.
-						int indexOfExpression = vector.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression > 0)
+						int elementIndex = vector.GetIndexOfExpression(focusedExpression);
+						if (elementIndex > 0)
 						{
-							IExpression iExpression = vector.Arguments[checked(indexOfExpression - 1)];
-							if (iExpression != null)
+							IExpression previous = vector.Arguments[elementIndex - 1];
+							if (previous != null)
 							{
-								iExpression.Focus(indexFromLeft: false, resetCursorIndex: false);
+								previous.Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 							return;
 						}
 						if (vector.Parent is Matrix matrix)
 						{
-							int indexOfExpression2 = matrix.GetIndexOfExpression(vector);
-							if (indexOfExpression2 > 0)
+							int rowIndex = matrix.GetIndexOfExpression(vector);
+							if (rowIndex > 0)
 							{
 								// Records the row being left as the matrix's last index before
 								// focus moves into the row above.
-								matrix.SetLastIndex(indexOfExpression2);
-								IExpression iExpression2 = matrix.Arguments[checked(indexOfExpression2 - 1)];
-								if (iExpression2 != null)
+								matrix.SetLastIndex(rowIndex);
+								IExpression previousRow = matrix.Arguments[rowIndex - 1];
+								if (previousRow != null)
 								{
-									iExpression2.Focus(indexFromLeft: false, resetCursorIndex: false);
+									previousRow.Focus(indexFromLeft: false, resetCursorIndex: false);
 								}
 								return;
 							}
 							focusedExpression.FocusParent();
-							IExpression focusedExpression7 = GetFocusedExpression();
-							focusedExpression7.SetLastIndex(checked(focusedExpression7.GetCursorIndex() - 1));
+							IExpression textAroundMatrix = GetFocusedExpression();
+							textAroundMatrix.SetLastIndex(textAroundMatrix.GetCursorIndex() - 1);
 							return;
 						}
 						vector.FocusParent();
-						IExpression focusedExpression8 = GetFocusedExpression();
-						focusedExpression8.SetLastIndex(checked(focusedExpression8.GetCursorIndex() - 1));
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent.IsMatrix())
 					{
@@ -361,40 +359,40 @@ namespace xFunc.Maths
 						int columnIndex = focusedExpression.GetColumnIndex();
 						if (columnIndex > 0)
 						{
-							Matrix matrix2 = differentParametersExpression.AsMatrix();
-							matrix2.GetCell(checked(columnIndex - 1), rowIndex).Focus(indexFromLeft: false, resetCursorIndex: false);
+							Matrix matrix = differentParametersExpression.AsMatrix();
+							matrix.GetCell(columnIndex - 1, rowIndex).Focus(indexFromLeft: false, resetCursorIndex: false);
 						}
 						else if (rowIndex > 0)
 						{
 							if (differentParametersExpression.IsMatrix())
 							{
-								Matrix matrix3 = differentParametersExpression.AsMatrix();
-								matrix3.GetCell(checked(matrix3.GetColumnSize() - 1), checked(rowIndex - 1)).Focus(indexFromLeft: false, resetCursorIndex: false);
+								Matrix matrix = differentParametersExpression.AsMatrix();
+								matrix.GetCell(matrix.GetColumnSize() - 1, rowIndex - 1).Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression9 = GetFocusedExpression();
-							focusedExpression9.SetLastIndex(checked(focusedExpression9.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 						}
 					}
-					else if (focusedExpression.Parent is DifferentParametersExpression differentParametersExpression2)
+					else if (focusedExpression.Parent is DifferentParametersExpression differentParametersExpression)
 					{
-						int indexOfExpression3 = differentParametersExpression2.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression3 > 0)
+						int index = differentParametersExpression.GetIndexOfExpression(focusedExpression);
+						if (index > 0)
 						{
-							IExpression iExpression5 = differentParametersExpression2.Arguments[checked(indexOfExpression3 - 1)];
-							if (iExpression5 != null)
+							IExpression previous = differentParametersExpression.Arguments[index - 1];
+							if (previous != null)
 							{
-								iExpression5.Focus(indexFromLeft: false, resetCursorIndex: false);
+								previous.Focus(indexFromLeft: false, resetCursorIndex: false);
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression10 = GetFocusedExpression();
-							focusedExpression10.SetLastIndex(checked(focusedExpression10.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 						}
 					}
 					else if (focusedExpression.Parent is Root)
@@ -405,8 +403,8 @@ namespace xFunc.Maths
 							return;
 						}
 						focusedExpression.FocusParent();
-						IExpression focusedExpression11 = GetFocusedExpression();
-						focusedExpression11.SetLastIndex(checked(focusedExpression11.GetCursorIndex() - 1));
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent is Condition condition)
 					{
@@ -414,33 +412,33 @@ namespace xFunc.Maths
 						// MultiCondition. Any other parent throws InvalidCastException.
 						MultiCondition multiCondition = (MultiCondition)condition.Parent;
 						IExpression[] arguments = condition.Arguments;
-						int num2 = -1;
-						for (int i = 0; i < arguments.Length; i = checked(i + 1))
+						int argumentIndex = -1;
+						for (int i = 0; i < arguments.Length; i++)
 						{
-							IExpression iExpression6 = arguments[i];
-							if (iExpression6 == focusedExpression)
+							IExpression argument = arguments[i];
+							if (argument == focusedExpression)
 							{
-								num2 = i;
+								argumentIndex = i;
 								break;
 							}
 						}
 						// Order is: previous argument in this condition, then the previous
 						// condition, then out. Focus on the previous condition enters it at its
 						// last argument.
-						if (num2 > 0)
+						if (argumentIndex > 0)
 						{
-							condition.Arguments[checked(num2 - 1)].Focus(indexFromLeft: false, resetCursorIndex: false);
+							condition.Arguments[argumentIndex - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
 							return;
 						}
-						int num3 = multiCondition.Arguments.ToList().IndexOf(condition);
-						if (num3 > 0)
+						int conditionIndex = multiCondition.Arguments.ToList().IndexOf(condition);
+						if (conditionIndex > 0)
 						{
-							multiCondition.Arguments[checked(num3 - 1)].Focus(indexFromLeft: false, resetCursorIndex: false);
+							multiCondition.Arguments[conditionIndex - 1].Focus(indexFromLeft: false, resetCursorIndex: false);
 							return;
 						}
 						focusedExpression.FocusParent();
-						IExpression focusedExpression12 = GetFocusedExpression();
-						focusedExpression12.SetLastIndex(checked(focusedExpression12.GetCursorIndex() - 1));
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 					else if (focusedExpression.Parent is MultiCondition)
 					{
@@ -451,8 +449,8 @@ namespace xFunc.Maths
 						if (focusedExpression == solve.Argument)
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression13 = GetFocusedExpression();
-							focusedExpression13.SetLastIndex(checked(focusedExpression13.GetCursorIndex() - 1));
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 						}
 						else if (focusedExpression == solve.Variable)
 						{
@@ -466,8 +464,8 @@ namespace xFunc.Maths
 					else
 					{
 						focusedExpression.FocusParent();
-						IExpression focusedExpression14 = GetFocusedExpression();
-						focusedExpression14.SetLastIndex(checked(focusedExpression14.GetCursorIndex() - 1));
+						IExpression enclosingText = GetFocusedExpression();
+						enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 					}
 				}
 			}
@@ -598,29 +596,29 @@ namespace xFunc.Maths
 				{
 					MultiCondition multiCondition = (MultiCondition)condition.Parent;
 					IExpression[] arguments = condition.Arguments;
-					int num = -1;
-					for (int i = 0; i < arguments.Length; i = checked(i + 1))
+					int argumentIndex = -1;
+					for (int i = 0; i < arguments.Length; i++)
 					{
-						IExpression iExpression = arguments[i];
-						if (iExpression == focusedExpression)
+						IExpression argument = arguments[i];
+						if (argument == focusedExpression)
 						{
-							num = i;
+							argumentIndex = i;
 							break;
 						}
 					}
 					// When the current argument is the last one, this test fails and the cursor
 					// moves on to the next condition. The condition node's own offset is bumped
 					// before focus moves to its next argument.
-					if (num < checked(arguments.Length - 1))
+					if (argumentIndex < arguments.Length - 1)
 					{
 						focusedExpression.Parent.IncrementIndex();
-						condition.Arguments[checked(num + 1)].Focus();
+						condition.Arguments[argumentIndex + 1].Focus();
 						return;
 					}
-					int num2 = multiCondition.Arguments.ToList().IndexOf(condition);
-					if (num2 < checked(multiCondition.Arguments.Length - 1))
+					int conditionIndex = multiCondition.Arguments.ToList().IndexOf(condition);
+					if (conditionIndex < multiCondition.Arguments.Length - 1)
 					{
-						multiCondition.Arguments[checked(num2 + 1)].Focus();
+						multiCondition.Arguments[conditionIndex + 1].Focus();
 						return;
 					}
 					// At the very last argument of the last condition, this node's offset is
@@ -650,15 +648,15 @@ namespace xFunc.Maths
 						int columnIndex = focusedExpression.GetColumnIndex();
 						// Matrix cells are visited row-major: next column, then the first cell of
 						// the next row, then out after the last cell.
-						if (columnIndex < checked(matrix.GetColumnSize() - 1))
+						if (columnIndex < matrix.GetColumnSize() - 1)
 						{
-							matrix.GetCell(checked(columnIndex + 1), rowIndex).Focus();
+							matrix.GetCell(columnIndex + 1, rowIndex).Focus();
 						}
-						else if (rowIndex < checked(matrix.GetRowSize() - 1))
+						else if (rowIndex < matrix.GetRowSize() - 1)
 						{
 							if (matrix != null)
 							{
-								matrix.GetCell(0, checked(rowIndex + 1)).Focus();
+								matrix.GetCell(0, rowIndex + 1).Focus();
 							}
 						}
 						else
@@ -669,50 +667,50 @@ namespace xFunc.Maths
 					}
 					else
 					{
-						int indexOfExpression = differentParametersExpression.GetIndexOfExpression(focusedExpression);
-						if (indexOfExpression < checked(differentParametersExpression.Arguments.Length - 1))
+						int index = differentParametersExpression.GetIndexOfExpression(focusedExpression);
+						if (index < differentParametersExpression.Arguments.Length - 1)
 						{
 							// The target's offset is reset to 0 before focus, so the cursor enters
 							// the next argument at its start.
-							differentParametersExpression.Arguments[checked(indexOfExpression + 1)].SetCursorIndex(0);
-							IExpression iExpression2 = differentParametersExpression.Arguments[checked(indexOfExpression + 1)];
-							if (iExpression2 != null)
+							differentParametersExpression.Arguments[index + 1].SetCursorIndex(0);
+							IExpression next = differentParametersExpression.Arguments[index + 1];
+							if (next != null)
 							{
-								iExpression2.Focus();
+								next.Focus();
 							}
 						}
 						else if (focusedExpression.Parent is Vector vector)
 						{
-							if (focusedExpression.Parent?.Parent is Matrix matrix2)
+							if (focusedExpression.Parent?.Parent is Matrix parentMatrix)
 							{
-								int indexOfExpression2 = matrix2.GetIndexOfExpression(vector);
+								int rowIndex = parentMatrix.GetIndexOfExpression(vector);
 								// When a vector is a row of a matrix, finishing the row moves to
 								// the next row. The matrix offset counts how many rows have been
 								// passed.
-								if (indexOfExpression2 < checked(matrix2.GetRowSize() - 1))
+								if (rowIndex < parentMatrix.GetRowSize() - 1)
 								{
-									matrix2.IncrementIndex();
-									matrix2.Arguments[checked(indexOfExpression2 + 1)].Focus();
+									parentMatrix.IncrementIndex();
+									parentMatrix.Arguments[rowIndex + 1].Focus();
 								}
 								else
 								{
 									focusedExpression.FocusParent();
-									IExpression focusedExpression15 = GetFocusedExpression();
-									focusedExpression15?.IncrementIndex();
+									IExpression enclosingText = GetFocusedExpression();
+									enclosingText?.IncrementIndex();
 								}
 							}
 							else
 							{
 								focusedExpression.FocusParent();
-								IExpression focusedExpression16 = GetFocusedExpression();
-								focusedExpression16?.IncrementIndex();
+								IExpression enclosingText = GetFocusedExpression();
+								enclosingText?.IncrementIndex();
 							}
 						}
 						else
 						{
 							focusedExpression.FocusParent();
-							IExpression focusedExpression17 = GetFocusedExpression();
-							focusedExpression17?.IncrementIndex();
+							IExpression enclosingText = GetFocusedExpression();
+							enclosingText?.IncrementIndex();
 						}
 					}
 				}
@@ -753,7 +751,7 @@ namespace xFunc.Maths
 		{
 			if (different.Arguments != null)
 			{
-				for (int i = 0; i < different.Arguments.Length; i = checked(i + 1))
+				for (int i = 0; i < different.Arguments.Length; i++)
 				{
 					if (different.Arguments[i] == exp)
 					{
@@ -804,30 +802,30 @@ namespace xFunc.Maths
 		/// </summary>
 		public static bool IsChildFocused(this IExpression exp)
 		{
-			bool flag = false;
+			bool focused = false;
 			if (exp is UnaryExpression unaryExpression)
 			{
-				flag = unaryExpression.Argument.IsFocused();
+				focused = unaryExpression.Argument.IsFocused();
 			}
 			else if (exp is BinaryExpression binaryExpression)
 			{
-				flag = (binaryExpression.Left.IsFocused() || binaryExpression.Right.IsFocused());
+				focused = (binaryExpression.Left.IsFocused() || binaryExpression.Right.IsFocused());
 			}
 			else if (exp is Matrix matrix)
 			{
 				Vector[] arguments = matrix.Arguments;
 				foreach (Vector vector in arguments)
 				{
-					IExpression[] arguments2 = vector.Arguments;
-					foreach (IExpression exp2 in arguments2)
+					IExpression[] cells = vector.Arguments;
+					foreach (IExpression cell in cells)
 					{
-						flag = exp2.IsFocused();
-						if (flag)
+						focused = cell.IsFocused();
+						if (focused)
 						{
 							break;
 						}
 					}
-					if (flag)
+					if (focused)
 					{
 						break;
 					}
@@ -835,9 +833,9 @@ namespace xFunc.Maths
 			}
 			else if (exp is DifferentParametersExpression differentParametersExpression)
 			{
-				flag = ((differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0) ? differentParametersExpression.Arguments.Any((IExpression a) => a.IsFocused()) : false);
+				focused = ((differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0) ? differentParametersExpression.Arguments.Any((IExpression a) => a.IsFocused()) : false);
 			}
-			return flag;
+			return focused;
 		}
 
 		/// <summary>
@@ -901,7 +899,7 @@ namespace xFunc.Maths
 				{
 					// Indexer order here is (row, column), unlike GetCell, which takes (column,
 					// row). The last cell is [rows-1, SizeOfVectors-1].
-					matrix[checked(matrix.Arguments.Length - 1), checked(matrix.SizeOfVectors - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					matrix[matrix.Arguments.Length - 1, matrix.SizeOfVectors - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Vector vector)
@@ -912,7 +910,7 @@ namespace xFunc.Maths
 				}
 				else
 				{
-					vector[checked(vector.Arguments.Length - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					vector[vector.Arguments.Length - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Variable)
@@ -995,7 +993,7 @@ namespace xFunc.Maths
 				}
 				else
 				{
-					multiCondition.Arguments[checked(multiCondition.Arguments.Length - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					multiCondition.Arguments[multiCondition.Arguments.Length - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Condition)
@@ -1007,7 +1005,7 @@ namespace xFunc.Maths
 				}
 				else
 				{
-					condition.Arguments[checked(condition.Arguments.Length - 1)].Focus(indexFromLeft, resetCursorIndex: false);
+					condition.Arguments[condition.Arguments.Length - 1].Focus(indexFromLeft, resetCursorIndex: false);
 				}
 			}
 			else if (exp is Solve)
@@ -1028,10 +1026,10 @@ namespace xFunc.Maths
 				{
 					if (differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0)
 					{
-						IExpression iExpression3 = differentParametersExpression.Arguments[0];
-						if (iExpression3 != null)
+						IExpression first = differentParametersExpression.Arguments[0];
+						if (first != null)
 						{
-							iExpression3.Focus(indexFromLeft, resetCursorIndex: false);
+							first.Focus(indexFromLeft, resetCursorIndex: false);
 						}
 					}
 					else
@@ -1046,17 +1044,17 @@ namespace xFunc.Maths
 				}
 				if (differentParametersExpression.Arguments != null && differentParametersExpression.Arguments.Length != 0)
 				{
-					IExpression iExpression4 = differentParametersExpression.Arguments[checked(differentParametersExpression.Arguments.Length - 1)];
-					if (iExpression4 != null)
+					IExpression last = differentParametersExpression.Arguments[differentParametersExpression.Arguments.Length - 1];
+					if (last != null)
 					{
-						iExpression4.Focus(indexFromLeft, resetCursorIndex: false);
+						last.Focus(indexFromLeft, resetCursorIndex: false);
 					}
 				}
 				else
 				{
 					differentParametersExpression.FocusParent();
-					IExpression focusedExpression18 = GetFocusedExpression();
-					focusedExpression18.SetLastIndex(checked(focusedExpression18.GetCursorIndex() - 1));
+					IExpression enclosingText = GetFocusedExpression();
+					enclosingText.SetLastIndex(enclosingText.GetCursorIndex() - 1);
 				}
 			}
 		}
@@ -1114,8 +1112,7 @@ namespace xFunc.Maths
 			{
 				throw new ArgumentNullException("exp");
 			}
-			TextExpression textExpression = null;
-			textExpression = (exp as TextExpression);
+			TextExpression textExpression = exp as TextExpression;
 			if (textExpression == null)
 			{
 				textExpression = new TextExpression(exp);
@@ -1492,9 +1489,9 @@ namespace xFunc.Maths
 				Matrix matrix = differentParametersExpression.AsMatrix();
 				if (matrix != null)
 				{
-					for (int i = 0; i < differentParametersExpression.GetColumnSize(); i = checked(i + 1))
+					for (int i = 0; i < differentParametersExpression.GetColumnSize(); i++)
 					{
-						for (int j = 0; j < differentParametersExpression.GetRowSize(); j = checked(j + 1))
+						for (int j = 0; j < differentParametersExpression.GetRowSize(); j++)
 						{
 							if (matrix.Arguments[j].Arguments[i] == exp)
 							{
@@ -1515,7 +1512,7 @@ namespace xFunc.Maths
 				Vector vector = differentParametersExpression.AsVector();
 				if (vector != null)
 				{
-					for (int i = 0; i < vector.Arguments.Length; i = checked(i + 1))
+					for (int i = 0; i < vector.Arguments.Length; i++)
 					{
 						if (vector[i] == exp)
 						{
@@ -1526,9 +1523,9 @@ namespace xFunc.Maths
 				Matrix matrix = differentParametersExpression.AsMatrix();
 				if (matrix != null)
 				{
-					for (int j = 0; j < differentParametersExpression.GetColumnSize(); j = checked(j + 1))
+					for (int j = 0; j < differentParametersExpression.GetColumnSize(); j++)
 					{
-						for (int k = 0; k < differentParametersExpression.GetRowSize(); k = checked(k + 1))
+						for (int k = 0; k < differentParametersExpression.GetRowSize(); k++)
 						{
 							if (matrix.Arguments[k].Arguments[j] == exp)
 							{
@@ -1565,37 +1562,37 @@ namespace xFunc.Maths
 			{
 				throw new ArgumentNullException("exp");
 			}
-			bool flag = false;
+			bool valid = false;
 			if (exp.IsBinary())
 			{
 				BinaryExpression binaryExpression = exp.AsBinary();
-				flag = (binaryExpression.Left.Validate() && binaryExpression.Right.Validate());
+				valid = (binaryExpression.Left.Validate() && binaryExpression.Right.Validate());
 			}
 			else if (exp.IsUnary())
 			{
 				UnaryExpression unaryExpression = exp.AsUnary();
-				flag = unaryExpression.Argument.Validate();
+				valid = unaryExpression.Argument.Validate();
 			}
 			else if (exp.IsVariable())
 			{
-				flag = true;
+				valid = true;
 			}
 			else if (exp.IsNumber())
 			{
-				flag = true;
+				valid = true;
 			}
 			else if (exp.HasDifferentParameters())
 			{
-				flag = true;
+				valid = true;
 				DifferentParametersExpression differentParametersExpression = exp.AsDifferentParameters();
 				IExpression[] arguments = differentParametersExpression.Arguments;
 				// Every argument is validated, even after one fails, so every argument gets its
 				// own valid state set.
-				foreach (IExpression exp2 in arguments)
+				foreach (IExpression argument in arguments)
 				{
-					if (!exp2.Validate())
+					if (!argument.Validate())
 					{
-						flag = false;
+						valid = false;
 					}
 				}
 			}
@@ -1606,7 +1603,7 @@ namespace xFunc.Maths
 				{
 					try
 					{
-						flag = (testParser.Parse(textExpression.ToString()) != null);
+						valid = (testParser.Parse(textExpression.ToString()) != null);
 					}
 					catch (Exception ex)
 					{
@@ -1614,8 +1611,8 @@ namespace xFunc.Maths
 					}
 				}
 			}
-			exp.SetValidState(flag);
-			return flag;
+			exp.SetValidState(valid);
+			return valid;
 		}
 
 		/// <summary>
