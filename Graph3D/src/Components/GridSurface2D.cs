@@ -99,8 +99,8 @@ namespace Graph3D.Components
                     pass.Apply();
                     // Two vertices per line in a LineList, so the primitive count is half the
                     // vertex count.
-                    int x = this.lineData.Length / 2;
-                    this.effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, x);
+                    int primitiveCount = this.lineData.Length / 2;
+                    this.effect.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, primitiveCount);
                 }
             }
         }
