@@ -63,19 +63,19 @@ namespace Graph3D.Components
         /// </summary>
         private float NormalizeDegrees(float degrees)
         {
-            float num = degrees % 360f;
-            if (num >= 0f)
+            float remainder = degrees % 360f;
+            if (remainder >= 0f)
             {
-                return num;
+                return remainder;
             }
-            return num + 360f;
+            return remainder + 360f;
         }
 
         public void Draw(Microsoft.Xna.Framework.GameTime gameTime, Matrix world, Matrix view, Matrix projection, float alpha)
         {
             // Colour alpha scaled by the caller's alpha; dividing by 256 means a full 255 gives
             // about 0.996, not 1.
-            float x = this.Color.A / 256f * alpha;
+            float opacity = this.Color.A / 256f * alpha;
             if (this.AlphaBlending)
             {
                 // Reads the global camera rotation, so fading needs Graph3DGame.Current to be set.
@@ -88,45 +88,45 @@ namespace Graph3D.Components
                     // gives about half alpha.
                     if (degrees >= 350 && degrees <= 359.99f)
                     {
-                        x = Helper.MapRange(degrees, 350, 359.99f, 0, x);
+                        opacity = Helper.MapRange(degrees, 350, 359.99f, 0, opacity);
                     }
                     else if (degrees < 350 && degrees > 190)
                     {
-                        x = 0;
+                        opacity = 0;
                     }
                     else if (degrees >= 180 && degrees <= 190)
                     {
-                        x = Helper.MapRange(degrees, 190, 180, 0, x);
+                        opacity = Helper.MapRange(degrees, 190, 180, 0, opacity);
                     }
                 }
                 else if (this.Reference.X > 0)
                 {
                     if (degrees >= 0 && degrees <= 10)
                     {
-                        x = Helper.MapRange(degrees, 0, 10, x, 0);
+                        opacity = Helper.MapRange(degrees, 0, 10, opacity, 0);
                     }
                     else if (degrees >= 170 && degrees <= 180)
                     {
-                        x = Helper.MapRange(degrees, 170, 180, 0, x);
+                        opacity = Helper.MapRange(degrees, 170, 180, 0, opacity);
                     }
                     else if (degrees > 10 && degrees < 170)
                     {
-                        x = 0;
+                        opacity = 0;
                     }
                 }
                 else if (this.Reference.Z < 0)
                 {
                     if (degrees >= 260 && degrees <= 270)
                     {
-                        x = Helper.MapRange(degrees, 260, 270, 0, x);
+                        opacity = Helper.MapRange(degrees, 260, 270, 0, opacity);
                     }
                     else if (degrees < 260 && degrees > 100)
                     {
-                        x = 0;
+                        opacity = 0;
                     }
                     else if (degrees >= 90 && degrees <= 100)
                     {
-                        x = Helper.MapRange(degrees, 90, 100, x, 0);
+                        opacity = Helper.MapRange(degrees, 90, 100, opacity, 0);
                     }
                 }
                 else if (this.Reference.Z > 0)
@@ -137,16 +137,16 @@ namespace Graph3D.Components
                     {
                         if (degrees >= 80 && degrees <= 90)
                         {
-                            x = Helper.MapRange(degrees, 80, 90, 0, x);
+                            opacity = Helper.MapRange(degrees, 80, 90, 0, opacity);
                         }
                         else if (degrees >= 270 && degrees <= 280)
                         {
-                            x = Helper.MapRange(degrees, 270, 280, x, 0);
+                            opacity = Helper.MapRange(degrees, 270, 280, opacity, 0);
                         }
                     }
                     else
                     {
-                        x = 0;
+                        opacity = 0;
                     }
                 }
             }
@@ -156,7 +156,7 @@ namespace Graph3D.Components
             this.basicEffect.VertexColorEnabled = true;
             this.basicEffect.LightingEnabled = false;
             this.basicEffect.PreferPerPixelLighting = false;
-            this.basicEffect.Alpha = x;
+            this.basicEffect.Alpha = opacity;
 
             // With both Reference X and Z zero, no branch applies and the plane is drawn at full
             // computed alpha.
