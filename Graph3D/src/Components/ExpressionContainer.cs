@@ -278,9 +278,7 @@ namespace Graph3D.Components
                 }
                 else if (x > rootFrame.Right)
                 {
-                    var t = Expression.Text;
-                    var l = t.Length;
-                    Expression.SetCursorIndex(l);
+                    Expression.SetCursorIndex(Expression.Text.Length);
                 }
 
                 Expression.Focus(true, false);
@@ -383,8 +381,8 @@ namespace Graph3D.Components
             {
                 // The panel scale is applied before the parent transform, and the same matrix is
                 // used for the expression so both scale together.
-                var scale = Matrix.CreateScale(Scale) * transform;
-                base.Draw(gameTime, batch, alpha * Alpha, scale);
+                var scaledTransform = Matrix.CreateScale(Scale) * transform;
+                base.Draw(gameTime, batch, alpha * Alpha, scaledTransform);
 
                 if (Expression != null)
                 {
@@ -420,7 +418,7 @@ namespace Graph3D.Components
                         (int)((ActualHeight - Padding.Top - Padding.Bottom) * Scale) - 5);
                     GraphicsDevice.RasterizerState = SCISSOR_ENABLED;
 
-                    Expression.Draw(batch, new Vector2(x2, y2), Matrix.CreateTranslation(HorizontalOffset, VerticalOffset, 0) * scale);
+                    Expression.Draw(batch, new Vector2(x2, y2), Matrix.CreateTranslation(HorizontalOffset, VerticalOffset, 0) * scaledTransform);
 
                     // Sets the device back to the plain cull-none state so later drawing is not
                     // clipped.
