@@ -69,7 +69,7 @@ namespace Graph3D.Android.Fragments
             Button cmdCancel = view.FindViewById<Button>(ResId.cmdSettingsCancel);
             cmdCancel.Click += (s,e) => 
             {
-              Hide?.Invoke(this, EventArgs.Empty); ;
+              Hide?.Invoke(this, EventArgs.Empty);
             };
 
             Button cmdDefaults = (Button)view.FindViewById(ResId.cmdSetDefaults);
