@@ -177,8 +177,8 @@ namespace Graph3D.Android.Fragments
         /// </summary>
         void UpdateSelectedGraph(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            var value = e.PropertyName;
-            switch (value)
+            var property = e.PropertyName;
+            switch (property)
             {
                 case nameof(viewModel.SelectedGraph.Color):
                     tvSurface.Text = viewModel.SelectedGraph.Color.ToString() + " %";
