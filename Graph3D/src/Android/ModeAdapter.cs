@@ -70,20 +70,20 @@ namespace Graph3D.Android
                 // layout.
                 view = layoutInflator.Inflate(Layout.SpinnerItemHeader, null);
 
-                SpinnerItem selected = Items[0];
-                var titleLabel1 = view.FindViewById<TextView>(ResId.titleLabel);
-                titleLabel1.Text = selected.Title;
+                SpinnerItem item = Items[0];
+                var titleLabel = view.FindViewById<TextView>(ResId.titleLabel);
+                titleLabel.Text = item.Title;
             }
             else
             {
                  view = layoutInflator.Inflate(Layout.SpinnerItem, null);
 
-                SpinnerItem selected = Items[position];
-                var titleLabel1 = view.FindViewById<TextView>(ResId.titleLabel);
-                var descriptionLabel1 = view.FindViewById<TextView>(ResId.descriptionLabel);
+                SpinnerItem item = Items[position];
+                var titleLabel = view.FindViewById<TextView>(ResId.titleLabel);
+                var descriptionLabel = view.FindViewById<TextView>(ResId.descriptionLabel);
 
-                titleLabel1.Text = selected.Title;
-                descriptionLabel1.Text = selected.Description;
+                titleLabel.Text = item.Title;
+                descriptionLabel.Text = item.Description;
             }
   
 
