@@ -43,7 +43,7 @@ namespace Graph3D.Android
             // 100 dp.
             float dp = px / ((int) displayMetrics.DensityDpi / (float) 160);
 
-            return (int) Math.Round((double) dp);
+            return (int) Math.Round(dp);
         }
 
         public static int ConvertDpToPixel(Context ctx, float dp)
@@ -52,7 +52,7 @@ namespace Graph3D.Android
 
             float px = dp * ((int) displayMetrics.DensityDpi / (float) 160);
 
-            return (int) Math.Round((double) px);
+            return (int) Math.Round(px);
         }
 
         public static void RequestLandscape(Context context)
