@@ -93,9 +93,8 @@ namespace Graph3D.Android
                     DisplayMetrics dm = rootView.Resources.DisplayMetrics;
 
                     // The gap between the content view's bottom and the visible frame's bottom is
-                    // the height covered by the keyboard; checked makes an overflow throw instead
-                    // of wrapping.
-                    int heightDiff = checked(rootView.Bottom - r.Bottom);
+                    // the height covered by the keyboard.
+                    int heightDiff = rootView.Bottom - r.Bottom;
 
                     // The 100 threshold is in dp, scaled by density to pixels: at density 2.0 the
                     // gap must exceed 200 px to count as the keyboard.
