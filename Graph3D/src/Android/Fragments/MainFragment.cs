@@ -221,16 +221,16 @@ namespace Graph3D.Android.Fragments
                 // On tablets the timer and rotation toggle are moved. The rotation button sits at
                 // 460dp from the left, just past the 420dp timer and its 10dp margin, so these
                 // values must change together.
-                var parameters2 = (RelativeLayout.LayoutParams)gridTimer.LayoutParameters;
-                parameters2.RightMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 10f);
-                parameters2.BottomMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 10f);
-                parameters2.Width = DeviceHelper.ConvertDpToPixel(this.Activity, 420f);
-                gridTimer.LayoutParameters = parameters2;
+                var timerParams = (RelativeLayout.LayoutParams)gridTimer.LayoutParameters;
+                timerParams.RightMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 10f);
+                timerParams.BottomMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 10f);
+                timerParams.Width = DeviceHelper.ConvertDpToPixel(this.Activity, 420f);
+                gridTimer.LayoutParameters = timerParams;
 
-                var parameters = (RelativeLayout.LayoutParams)tglRotation.LayoutParameters;
-                parameters.LeftMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 460f);
-                parameters.BottomMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 10f);
-                tglRotation.LayoutParameters = parameters;
+                var rotationParams = (RelativeLayout.LayoutParams)tglRotation.LayoutParameters;
+                rotationParams.LeftMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 460f);
+                rotationParams.BottomMargin = DeviceHelper.ConvertDpToPixel(this.Activity, 10f);
+                tglRotation.LayoutParameters = rotationParams;
             }
 
             tglPlay.Click += (s, e) =>
@@ -342,11 +342,11 @@ namespace Graph3D.Android.Fragments
                         break;
                     case "KeyboardChanged":
                         // If the activity is not a MainActivity, this counts as "keyboard hidden".
-                        var result = (this.Activity as MainActivity)?.IsKeyboardVisible ?? false;
+                        var isKeyboardVisible = (this.Activity as MainActivity)?.IsKeyboardVisible ?? false;
                         // Closing the keyboard while the save panel is open dismisses that panel
                         // and restores the graph controls. On tablets the calculator is shown
                         // again, mirroring the save panel's Hide handler.
-                        if (!result && selectedFragment is SaveFragment)
+                        if (!isKeyboardVisible && selectedFragment is SaveFragment)
                         {
                             HideSaveView();
                             ShowShareButtons();
@@ -602,35 +602,35 @@ namespace Graph3D.Android.Fragments
                 return string.Empty;
             }
 
-            string values = string.Empty;
+            string variables = string.Empty;
             // Any function type not listed leaves the argument list empty, so the text reads like
             // "f∧()≈...".
             switch (graphInfo.FnType)
             {
                 case FunctionType.FuncFX: // f(x)
-                    values = "x";
+                    variables = "x";
                     break;
                 case FunctionType.FuncFXY: // f(x, y)
-                    values = "x,y";
+                    variables = "x,y";
                     break;
                 case FunctionType.FuncUV: // f(u,v)
-                    values = "u,v";
+                    variables = "u,v";
                     break;
                 case FunctionType.Param2D: // f(t)
-                    values = "u";
+                    variables = "u";
                     break;
                 case FunctionType.Polar: // f(θ)
-                    values = "θ";
+                    variables = "θ";
                     break;
                 case FunctionType.Sphere: // f(θ,φ)
-                    values = "θ,φ";
+                    variables = "θ,φ";
                     break;
             }
 
             // For example, a FuncFXY graph with max 3.14159 and min -1 gives "f∧(x,y)≈3.14" and
             // "f∨(x,y)≈-1.00". Values are rounded to two decimals in the current culture.
-            var max = name + "∧(" + values + ")≈" + graphInfo.MaxValue.ToString("0.00");
-            var min = name + "∨(" + values + ")≈" + graphInfo.MinValue.ToString("0.00");
+            var max = name + "∧(" + variables + ")≈" + graphInfo.MaxValue.ToString("0.00");
+            var min = name + "∨(" + variables + ")≈" + graphInfo.MinValue.ToString("0.00");
             return "\n" + max + "\n" + min + "\n";
         }
 
@@ -813,10 +813,10 @@ namespace Graph3D.Android.Fragments
                         functionView.View.Clickable = false;
                         fragmentContainer.Visibility = ViewStates.Gone;
 
-                        // This local variable shadows the fragment's MainViewModel. The IsTimeable
-                        // check below uses the field.
-                        var viewModel = ViewModelLocator.SharedLocator.Function;
-                        viewModel.HideExpression();
+                        // The IsTimeable check below reads the fragment's MainViewModel, not this
+                        // one.
+                        var functionViewModel = ViewModelLocator.SharedLocator.Function;
+                        functionViewModel.HideExpression();
                         Graph3DGame.Current.IsExpressionEnabled = false;
                     }
 
@@ -859,8 +859,8 @@ namespace Graph3D.Android.Fragments
             }
 
             Graph3DGame.Current.IsExpressionEnabled = true;
-            var viewModel = ViewModelLocator.SharedLocator.Function;
-            viewModel.ShowExpression();
+            var functionViewModel = ViewModelLocator.SharedLocator.Function;
+            functionViewModel.ShowExpression();
 
             HideTimer();
             leftContainer.Visibility = ViewStates.Visible;
@@ -877,8 +877,8 @@ namespace Graph3D.Android.Fragments
             functionView.View.Clickable = false;
             functionView.View.Visibility = ViewStates.Gone;
 
-            var viewModel = ViewModelLocator.SharedLocator.Function;
-            viewModel.HideExpression();
+            var functionViewModel = ViewModelLocator.SharedLocator.Function;
+            functionViewModel.HideExpression();
             Graph3DGame.Current.IsExpressionEnabled = false;
         }
 
