@@ -1064,20 +1064,20 @@ namespace Graph3D.Android.Fragments
             subView.Alpha = 0;
             subView.Visibility = ViewStates.Visible;
 
-            var animation1 = ValueAnimator.OfFloat(0, weight);
-            animation1.SetDuration(30);
-            animation1.SetInterpolator(new LinearInterpolator());
-            animation1.Update += (s, e) =>
+            var weightAnimation = ValueAnimator.OfFloat(0, weight);
+            weightAnimation.SetDuration(30);
+            weightAnimation.SetInterpolator(new LinearInterpolator());
+            weightAnimation.Update += (s, e) =>
             {
                 ((LinearLayout.LayoutParams)gridSubMenu.LayoutParameters).Weight = (float)e.Animation.AnimatedValue;
                 gridSubMenu.RequestLayout();
             };
-            animation1.Start();
+            weightAnimation.Start();
 
-            var animation2 = ValueAnimator.OfFloat(0, 1);
-            animation2.SetDuration(30);
-            animation2.SetInterpolator(new LinearInterpolator());
-            animation2.Update += (s, e) =>
+            var fadeAnimation = ValueAnimator.OfFloat(0, 1);
+            fadeAnimation.SetDuration(30);
+            fadeAnimation.SetInterpolator(new LinearInterpolator());
+            fadeAnimation.Update += (s, e) =>
             {
                 subView.Alpha = (float)e.Animation.AnimatedValue;
                 gridDisableView.Alpha = (float)e.Animation.AnimatedValue;
@@ -1086,7 +1086,7 @@ namespace Graph3D.Android.Fragments
             // sub-menu, so taps outside the panel dismiss it.
             gridDisableView.Visibility = ViewStates.Visible;
             gridDisableView.Alpha = 0;
-            animation2.Start();
+            fadeAnimation.Start();
 
             lastSubView = subView;
         }
@@ -1097,37 +1097,37 @@ namespace Graph3D.Android.Fragments
         /// </summary>
         void CloseSubMenu()
         {
-            var animation1 = ValueAnimator.OfFloat(currentSubViewWeight, 0);
-            animation1.SetDuration(30);
-            animation1.SetInterpolator(new LinearInterpolator());
-            animation1.Update += (s, e) =>
+            var weightAnimation = ValueAnimator.OfFloat(currentSubViewWeight, 0);
+            weightAnimation.SetDuration(30);
+            weightAnimation.SetInterpolator(new LinearInterpolator());
+            weightAnimation.Update += (s, e) =>
             {
                 ((LinearLayout.LayoutParams)gridSubMenu.LayoutParameters).Weight = (float)e.Animation.AnimatedValue;
                 gridSubMenu.RequestLayout();
             };
-            animation1.Start();
+            weightAnimation.Start();
 
-            var animation2 = ValueAnimator.OfFloat(1, 0);
-            animation2.SetDuration(30);
-            animation2.SetInterpolator(new LinearInterpolator());
-            animation2.Update += (s, e) =>
+            var fadeAnimation = ValueAnimator.OfFloat(1, 0);
+            fadeAnimation.SetDuration(30);
+            fadeAnimation.SetInterpolator(new LinearInterpolator());
+            fadeAnimation.Update += (s, e) =>
             {
                 lastSubView.Alpha = (float)e.Animation.AnimatedValue;
                 gridDisableView.Alpha = (float)e.Animation.AnimatedValue;
             };
-            animation2.AnimationStart += (a, b) =>
+            fadeAnimation.AnimationStart += (a, b) =>
             {
                 gridDisableView.Visibility = ViewStates.Visible;
                 gridDisableView.Alpha = 1;
             };
             // At the end the overlay is made invisible and transparent so it stops intercepting
             // taps on the keypad.
-            animation2.AnimationEnd += (a, b) =>
+            fadeAnimation.AnimationEnd += (a, b) =>
             {
                 gridDisableView.Visibility = ViewStates.Invisible;
                 gridDisableView.Alpha = 0;
             };
-            animation2.Start();
+            fadeAnimation.Start();
         }
 
         /// <summary>
@@ -1445,32 +1445,32 @@ namespace Graph3D.Android.Fragments
         /// </summary>
         void ShowResults(double[] results = null, string variable = "X")
         {
-            ResultsTableViewModel results_vm = null;
+            ResultsTableViewModel resultsViewModel = null;
             if (results == null)
             {
                 var viewModel = ViewModelLocator.SharedLocator.Function;
 
-                var val = viewModel.ExpressionF?.ToString();
-                // Blank text or a parse failure leaves results_vm null, and the fragment is still
-                // opened with it.
-                if(!string.IsNullOrWhiteSpace(val))
+                var text = viewModel.ExpressionF?.ToString();
+                // Blank text or a parse failure leaves resultsViewModel null, and the fragment is
+                // still opened with it.
+                if(!string.IsNullOrWhiteSpace(text))
                 {
                     try
                     {
                         var parser = new xFunc.Maths.Processor();
-                        var expr = parser.Parse(val);
+                        var expr = parser.Parse(text);
 
-                        results_vm = new ResultsTableViewModel(expr, viewModel.Measurement);
+                        resultsViewModel = new ResultsTableViewModel(expr, viewModel.Measurement);
                     }
                     catch (Exception) { }
                 }
             }
             else
             {
-                results_vm = new ResultsTableViewModel(results, variable);
+                resultsViewModel = new ResultsTableViewModel(results, variable);
             }
 
-            var childView = new ResultsFragment(results_vm);
+            var childView = new ResultsFragment(resultsViewModel);
             childView.Hide += (s, e) =>
             {
                 HideChildView();
@@ -1523,14 +1523,14 @@ namespace Graph3D.Android.Fragments
 
             var margin = DeviceHelper.ConvertDpToPixel(Activity, 8);
             var marginTop = Resources.GetDimensionPixelSize(Resource.Dimension.title_bar_height);
-            var _height_space = height - marginTop;
+            var heightSpace = height - marginTop;
 
             Graph3DGame.Current.ExpressionScale = 1.0f;
             // Worked example: display height 1920 px and title bar 100 px give 1820 px of space.
             // The frame starts at 100 + 0.07 * 1820 = 227 px and is 0.25 * 1820 = 455 px tall when
             // a result is visible, or 564 px when none is. The 0.25 and 0.31 ratios track the 25
             // and 31 layout weights in UpdateSingleResult.
-            Graph3DGame.Current.ExpressionFrame = new System.Drawing.Rectangle(margin, (int)(marginTop + _height_space * 0.07), maxWidth - margin * 2, (int)(_height_space * (ViewModelLocator.SharedLocator.Function.IsResultVisible ? 0.25 : 0.31)));
+            Graph3DGame.Current.ExpressionFrame = new System.Drawing.Rectangle(margin, (int)(marginTop + heightSpace * 0.07), maxWidth - margin * 2, (int)(heightSpace * (ViewModelLocator.SharedLocator.Function.IsResultVisible ? 0.25 : 0.31)));
             // The scroll offset is reset because the previous offset may not fit the new frame
             // size.
             Graph3DGame.Current.ExpressionContainer.ResetScrollOffset();
