@@ -173,8 +173,8 @@ namespace Graph3D.Graphs
                 {
                     // Only X and Y are remapped into the -5..5 display square; Z passes through
                     // unchanged.
-                    m.X = (float) this.MapRange(m.X, this._minX, this._maxX, -5, 5);
-                    m.Y = (float) this.MapRange(m.Y, this._minY, this._maxY, -5, 5);
+                    m.X = this.MapRange(m.X, this._minX, this._maxX, -5, 5);
+                    m.Y = this.MapRange(m.Y, this._minY, this._maxY, -5, 5);
                     
                     return m;
                 }, this.ContourLevels, this.IsoLevels, this.Colors, 0.03f, false, false, Vector3.Zero, PrimitiveType.TriangleList, ref vertices, token);
@@ -208,7 +208,7 @@ namespace Graph3D.Graphs
             if (this.vertices == null || this.vertices.Length == 0 || this.primitiveCount == 0)
                 return;
 
-            this.vertexFXBuffer.SetData(this.vertices);;
+            this.vertexFXBuffer.SetData(this.vertices);
             // WireAlpha overrides the alpha that Draw set on the effect.
             effect.Alpha = WireAlpha;
             
