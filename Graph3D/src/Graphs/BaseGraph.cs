@@ -589,9 +589,9 @@ namespace Graph3D.Graphs
             // Input y and z trade places. X goes to -5..5, output Y takes z over a taller -10..10,
             // and output Z takes y reversed, so y at its maximum lands at -5.
             return new Vector3(
-                (float)MapRange(v.X, _minX, _maxX, -5, 5),
-                (float)MapRange(v.Y, _minZ, _maxZ, -10, 10),
-                (float)MapRange(v.Z, _minY, _maxY, 5, -5));
+                MapRange(v.X, _minX, _maxX, -5, 5),
+                MapRange(v.Y, _minZ, _maxZ, -10, 10),
+                MapRange(v.Z, _minY, _maxY, 5, -5));
         }
         /// <summary>
         /// Re-maps a point 2D from the current range to a 10x10 range.
@@ -600,8 +600,8 @@ namespace Graph3D.Graphs
         {
             // Both axes go to -5..5; with an x range of -10..10, x 5 maps to 2.5.
             return new Vector2(
-                (float)MapRange(v.X, _minX, _maxX, -5, 5),
-                (float)MapRange(v.Y, _minY, _maxY, -5, 5));
+                MapRange(v.X, _minX, _maxX, -5, 5),
+                MapRange(v.Y, _minY, _maxY, -5, 5));
         }
 
         /// <summary>
