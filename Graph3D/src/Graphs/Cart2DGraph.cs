@@ -323,39 +323,38 @@ namespace Graph3D.Graphs
                     
                     // Each pass evaluates both ends of its segment, so every interior sample is
                     // computed twice, once as x1 and again as the next x0.
-                    Complex result = GetLeftResult(x0, time);
-                    double y0 = result.Real;
+                    Complex left0 = GetLeftResult(x0, time);
+                    double y0 = left0.Real;
 
-                    Complex result2 = GetLeftResult(x1, time);
-                    double y1 = result2.Real;
+                    Complex left1 = GetLeftResult(x1, time);
 
                     // Values are clamped to twice the y window before mapping. With _minY = -10
                     // and _maxY = 10, y = 50 clamps to 20 and maps to 10, twice the visible
                     // half-height of 5.
-                    double yc0 = CutOff(result.Real, _minY * 2, _maxY * 2);
-                    float yc0Surface = (float)CutOffSurface(result.Real, _minY * 2, _maxY * 2).Value;
+                    double yc0 = CutOff(left0.Real, _minY * 2, _maxY * 2);
+                    float yc0Surface = (float)CutOffSurface(left0.Real, _minY * 2, _maxY * 2).Value;
 
-                    double yc1 = CutOff(result2.Real, _minY * 2, _maxY * 2);
-                    float yc1Surface = (float)CutOffSurface(result2.Real, _minY * 2, _maxY * 2).Value;
+                    double yc1 = CutOff(left1.Real, _minY * 2, _maxY * 2);
+                    float yc1Surface = (float)CutOffSurface(left1.Real, _minY * 2, _maxY * 2).Value;
 
                     // Maps the world window onto the -5..5 drawing space. With _minX = -10 and
                     // _maxX = 10, x = 5 becomes 2.5.
-                    float q0 = (float)MapRange(x0, _minX, _maxX, -5, 5);
-                    float q1 = (float)MapRange(x1, _minX, _maxX, -5, 5);
+                    float q0 = MapRange(x0, _minX, _maxX, -5, 5);
+                    float q1 = MapRange(x1, _minX, _maxX, -5, 5);
                     float w0 = (float)MapRange(yc0, _minY, _maxY, -5, 5);
                     float w1 = (float)MapRange(yc1, _minY, _maxY, -5, 5);
 
-                    float e0 = (float)MapRange(yc0Surface, _minY, _maxY, -5, 5);
-                    float e1 = (float)MapRange(yc1Surface, _minY, _maxY, -5, 5);
+                    float e0 = MapRange(yc0Surface, _minY, _maxY, -5, 5);
+                    float e1 = MapRange(yc1Surface, _minY, _maxY, -5, 5);
 
                     AddLine(new Vector2(q0, w0), new Vector2(q1, w1), Color);
 
                     if (complexEnabled)
                     {
-                        double imag0 = result.Imaginary;
+                        double imag0 = left0.Imaginary;
                         imag0 = CutOff(imag0, _minY * 2, _maxY * 2);
 
-                        double imag1 = result2.Imaginary;
+                        double imag1 = left1.Imaginary;
                         imag1 = CutOff(imag1, _minY * 2, _maxY * 2);
 
                         float w0i = (float)MapRange(imag0, _minY, _maxY, -5, 5);
@@ -366,30 +365,27 @@ namespace Graph3D.Graphs
                         // Marks the graph as having imaginary parts only when a sign test on the
                         // imaginary parts passes. DrawImaginaryLines skips drawing while this flag
                         // is false.
-                        if (result.Imaginary > 0 || result2.Imaginary < 0)
+                        if (left0.Imaginary > 0 || left1.Imaginary < 0)
                             containsComplex = true;
                     }
 
                     // Right graph
                     if (Right != null)
                     {
-                        Complex result3 = GetRightResult(x0, time);
-                        double y2 = result3.Real;
+                        Complex right0 = GetRightResult(x0, time);
+                        Complex right1 = GetRightResult(x1, time);
 
-                        Complex result4 = GetRightResult(x1, time);
-                        double y3 = result4.Real;
+                        double yc2 = CutOff(right0.Real, _minY * 2, _maxY * 2);
+                        float yc2Surface = (float)CutOffSurface(right0.Real, _minY * 2, _maxY * 2).Value;
 
-                        double yc2 = CutOff(result3.Real, _minY * 2, _maxY * 2);
-                        float yc2Surface = (float)CutOffSurface(result3.Real, _minY * 2, _maxY * 2).Value;
-
-                        double yc3 = CutOff(result4.Real, _minY * 2, _maxY * 2);
-                        float yc3Surface = (float)CutOffSurface(result4.Real, _minY * 2, _maxY * 2).Value;
+                        double yc3 = CutOff(right1.Real, _minY * 2, _maxY * 2);
+                        float yc3Surface = (float)CutOffSurface(right1.Real, _minY * 2, _maxY * 2).Value;
 
                         float w2 = (float)MapRange(yc2, _minY, _maxY, -5, 5);
                         float w3 = (float)MapRange(yc3, _minY, _maxY, -5, 5);
 
-                        float e2 = (float)MapRange(yc2Surface, _minY, _maxY, -5, 5);
-                        float e3 = (float)MapRange(yc3Surface, _minY, _maxY, -5, 5);
+                        float e2 = MapRange(yc2Surface, _minY, _maxY, -5, 5);
+                        float e3 = MapRange(yc3Surface, _minY, _maxY, -5, 5);
 
                         // The right-hand side is drawn in the graph colour blended 70% toward
                         // black, so the two sides of the equation can be told apart.
@@ -397,10 +393,10 @@ namespace Graph3D.Graphs
 
                         if (complexEnabled)
                         {
-                            double imag2 = result3.Imaginary;
+                            double imag2 = right0.Imaginary;
                             imag2 = CutOff(imag2, _minY * 2, _maxY * 2);
 
-                            double imag3 = result4.Imaginary;
+                            double imag3 = right1.Imaginary;
                             imag3 = CutOff(imag3, _minY * 2, _maxY * 2);
 
                             float w2i = (float)MapRange(imag2, _minY, _maxY, -5, 5);
@@ -408,7 +404,7 @@ namespace Graph3D.Graphs
 
                             AddImaginaryLine(new Vector2(q0, w2i), new Vector2(q1, w3i), Color.Lerp(colorImg, Color.Black, 0.7f));
 
-                            if (result3.Imaginary > 0 || result4.Imaginary < 0)
+                            if (right0.Imaginary > 0 || right1.Imaginary < 0)
                                 containsComplex = true;
                         }
 
@@ -575,28 +571,28 @@ namespace Graph3D.Graphs
         {
             int i = 0;
             pointVertices = new VertexPositionColorTexture[2 * 3];
-            Vector2 VecZero = new Vector2(-0.1f, -0.1f);
+            Vector2 offset = new Vector2(-0.1f, -0.1f);
             Color color = Color.White;
-            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X, VecZero.Y, 0), color, new Vector2(0, 0));
-            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X + size, VecZero.Y, 0), color, new Vector2(1, 0));
-            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X, VecZero.Y + size, 0), color, new Vector2(0, 1));
+            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X, offset.Y, 0), color, new Vector2(0, 0));
+            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X + size, offset.Y, 0), color, new Vector2(1, 0));
+            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X, offset.Y + size, 0), color, new Vector2(0, 1));
 
-            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X + size, VecZero.Y, 0), color, new Vector2(1, 0));
-            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X + size, VecZero.Y + size, 0), color, new Vector2(1, 1));
-            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X, VecZero.Y + size, 0), color, new Vector2(0, 1));
+            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X + size, offset.Y, 0), color, new Vector2(1, 0));
+            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X + size, offset.Y + size, 0), color, new Vector2(1, 1));
+            pointVertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X, offset.Y + size, 0), color, new Vector2(0, 1));
         }
 
         void CreateRectangleVertices(ref VertexPositionColorTexture[] vertices, float width, float height, Color color)
         {
-            Vector2 VecZero = new Vector2(-0.1f, -0.1f);
+            Vector2 offset = new Vector2(-0.1f, -0.1f);
             int i = 0;
-            vertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X, VecZero.Y, 0), color, new Vector2(0, 0));
-            vertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X + width, VecZero.Y, 0), color, new Vector2(1, 0));
-            vertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X, VecZero.Y + height, 0), color, new Vector2(0, 1));
+            vertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X, offset.Y, 0), color, new Vector2(0, 0));
+            vertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X + width, offset.Y, 0), color, new Vector2(1, 0));
+            vertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X, offset.Y + height, 0), color, new Vector2(0, 1));
 
-            vertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X + width, VecZero.Y, 0), color, new Vector2(1, 0));
-            vertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X + width, VecZero.Y + height, 0), color, new Vector2(1, 1));
-            vertices[i++] = new VertexPositionColorTexture(new Vector3(VecZero.X, VecZero.Y + height, 0), color, new Vector2(0, 1));
+            vertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X + width, offset.Y, 0), color, new Vector2(1, 0));
+            vertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X + width, offset.Y + height, 0), color, new Vector2(1, 1));
+            vertices[i++] = new VertexPositionColorTexture(new Vector3(offset.X, offset.Y + height, 0), color, new Vector2(0, 1));
         }
 
         public void AddIntersectionPoint(double x, double y)
@@ -904,7 +900,7 @@ namespace Graph3D.Graphs
             Vector2 topLeft = point.MappedLocation + new Vector2(-0.6f, +0.6f);
             string textLine1 = "X≈" + FormatValue(point.XValue);
             string textLine2 = "Y≈" + FormatValue(point.YValue);
-            float maxWidth = (float)Math.Max(MeasureTextWidth(textLine1), MeasureTextWidth(textLine2)) + 0.2f;
+            float maxWidth = Math.Max(MeasureTextWidth(textLine1), MeasureTextWidth(textLine2)) + 0.2f;
             float height = 0.8f; // 2 * 0.4f
 
             DrawTexture(gameTime, world, view, projection, alpha, topLeft.X, topLeft.Y, maxWidth, height, xFunc.Maths.Extensions.Textures.ToolTip, color);
