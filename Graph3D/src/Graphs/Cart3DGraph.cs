@@ -415,9 +415,9 @@ namespace Graph3D.Graphs
 
                 // The sample grids hold Steps + 1 entries per axis because the loops include both
                 // From and To.
-                double[,] arrayZ = new double[rangeX.Steps + 1, rangeY.Steps + 1];
-                double[] arrayX = new double[rangeX.Steps + 1];
-                double[] arrayY = new double[rangeY.Steps + 1];
+                double[,] zValues = new double[rangeX.Steps + 1, rangeY.Steps + 1];
+                double[] xValues = new double[rangeX.Steps + 1];
+                double[] yValues = new double[rangeY.Steps + 1];
 
                 var time = Time;
 
@@ -443,18 +443,18 @@ namespace Graph3D.Graphs
                     {
                         return;
                     }
-                    arrayX[xIndex] = x;
+                    xValues[xIndex] = x;
                     yIndex = 0;
                     for (double y = rangeY.From; y <= rangeY.To + rangeY.Step / 2; y += rangeY.Step)
                     {
                         if (xIndex == 0)
                         {
-                            arrayY[yIndex] = y;
+                            yValues[yIndex] = y;
                         }
 
                         var v = CalculateVector(x, y, time);
 
-                        arrayZ[xIndex, yIndex] = v.Z;
+                        zValues[xIndex, yIndex] = v.Z;
 
                         results[xIndex, yIndex] = v;
 
@@ -498,14 +498,14 @@ namespace Graph3D.Graphs
 
                 // xIndex and yIndex now hold the sample counts. The cell count per axis is one
                 // less, since each cell uses the sample at index + 1.
-                var xs = xIndex - 1;
-                var ys = yIndex - 1;
+                var xCells = xIndex - 1;
+                var yCells = yIndex - 1;
 
                 xIndex = 0;
-                for (; xIndex < xs; xIndex++)
+                for (; xIndex < xCells; xIndex++)
                 {
                     yIndex = 0;
-                    for (; yIndex < ys; yIndex++)
+                    for (; yIndex < yCells; yIndex++)
                     {
                         // Each grid cell becomes two triangles that share the diagonal from (x, y)
                         // to (x + 1, y + 1). This one uses the corner at (x + 1, y).
@@ -579,12 +579,12 @@ namespace Graph3D.Graphs
 
                 // The filled contour bands use the height colors made fully opaque and darkened to
                 // 30% of their strength. For example, (200, 100, 0) becomes (60, 30, 0).
-                Color[] colorsv = new Color[Colors.Length];
+                Color[] bandColors = new Color[Colors.Length];
                 for (int i = 0; i < Colors.Length; i++)
                 {
                     var c = Colors[i];
-                    c.A = (byte)255;
-                    colorsv[i] = Color.Lerp(Color.Black, c, 0.3f);
+                    c.A = 255;
+                    bandColors[i] = Color.Lerp(Color.Black, c, 0.3f);
                 }
 
                 if (IsContourEnabled)
@@ -592,7 +592,7 @@ namespace Graph3D.Graphs
                     // In contour mode the lines come from the sampled grid, with 8 levels between
                     // fMin and fMax. They use the height colors or plain white. The mapping flips
                     // Y (+5 to -5) and scales height to -10..10.
-                    var d = Graph3D.Helpers.ContourHelper.CreateContourVertices(arrayX, arrayY, arrayZ, fMin, fMax,
+                    primitiveContourCount = Graph3D.Helpers.ContourHelper.CreateContourVertices(xValues, yValues, zValues, fMin, fMax,
                         m =>
                         {
                             m.X = MapRange(m.X, _minX, _maxX, -5, +5);
@@ -601,25 +601,21 @@ namespace Graph3D.Graphs
                             return m;
                         }, null, 8, IsWireColorEnabled ? Colors : new Color[] { Color.White },
                          1, true, true, Microsoft.Xna.Framework.Vector3.Zero, PrimitiveType.LineList, ref contourVertices, token);
-
-                    primitiveContourCount = d;
                 }
                 else
                 {
                     // Without contour mode, filled bands are built from the formula itself on a
                     // 100-sample grid and drawn as triangles, with 4 levels. They are shifted by
                     // -10 in Y so they sit under the surface.
-                    var d = Graph3D.Helpers.ContourHelper.CreateContourVertices(rangeX.From, rangeX.To, rangeY.From, rangeY.To, 100,
+                    primitiveContourCount = Graph3D.Helpers.ContourHelper.CreateContourVertices(rangeX.From, rangeX.To, rangeY.From, rangeY.To, 100,
                         (x, y) => Calculate(x, y, time),
                         m =>
                         {
                             m.X = MapRange(m.X, _minX, _maxX, -5, +5);
                             m.Y = MapRange(m.Y, _minY, _maxY, +5, -5);
                             return m;
-                        }, null, 4, colorsv,
+                        }, null, 4, bandColors,
                          0.05f, false, true, new Vector3(0, -10, 0), PrimitiveType.TriangleList, ref contourVertices, token);
-
-                    primitiveContourCount = d;
                 }
             }
         }
