@@ -290,8 +290,8 @@ namespace Graph3D.Helpers
         {
             // NaN marks "no value yet". NaN samples fail both comparisons, so they never replace a
             // real extreme.
-            var min1 = double.NaN;
-            var max1 = double.NaN;
+            var sampledMin = double.NaN;
+            var sampledMax = double.NaN;
 
             var xRange = new Range(minX, maxX, 100);
             var yRange = new Range(minY, maxY, 100);
@@ -300,34 +300,34 @@ namespace Graph3D.Helpers
             zValues = new double[xRange.Steps + 1, yRange.Steps + 1];
             xValues = new double[xRange.Steps + 1];
             yValues = new double[yRange.Steps + 1];
-            int x = 0, y = 0;
+            int xIndex = 0, yIndex = 0;
             // The loop bounds and step come from Range, so the number of iterations follows its
             // From/To/Step values.
-            for (double j = yRange.From; j <= yRange.To + yRange.Step / 2; j += yRange.Step)
+            for (double y = yRange.From; y <= yRange.To + yRange.Step / 2; y += yRange.Step)
             {
-                yValues[y] = j;
-                x = 0; // first value of x-coordinate array
-                for (double i = xRange.From; i <= xRange.To + xRange.Step / 2; i += xRange.Step)
+                yValues[yIndex] = y;
+                xIndex = 0; // first value of x-coordinate array
+                for (double x = xRange.From; x <= xRange.To + xRange.Step / 2; x += xRange.Step)
                 {
-                    var value = func(i, j);
-                    if (double.IsNaN(min1) || value < min1)
-                        min1 = value;
-                    if (double.IsNaN(max1) || value > max1)
-                        max1 = value;
+                    var value = func(x, y);
+                    if (double.IsNaN(sampledMin) || value < sampledMin)
+                        sampledMin = value;
+                    if (double.IsNaN(sampledMax) || value > sampledMax)
+                        sampledMax = value;
 
                     // x coordinates are the same for every row, so they are recorded only on the
                     // first row.
-                    if (y == 0) // first iteration
-                        xValues[x] = i;
+                    if (yIndex == 0) // first iteration
+                        xValues[xIndex] = x;
 
                     // Stored as [x, y] so that Contour's first index walks along x.
-                    zValues[x, y] = value;
-                    x++;
+                    zValues[xIndex, yIndex] = value;
+                    xIndex++;
                 }
-                y++;
+                yIndex++;
             }
-            min = min1;
-            max = max1;
+            min = sampledMin;
+            max = sampledMax;
         }
 
         /// <summary>
@@ -377,8 +377,8 @@ namespace Graph3D.Helpers
             out double max
             )
         {
-            var min1 = double.NaN;
-            var max1 = double.NaN;
+            var sampledMin = double.NaN;
+            var sampledMax = double.NaN;
             double[] xValues = null;
             double[] yValues = null;
             double[,] zValues = null;
@@ -391,15 +391,15 @@ namespace Graph3D.Helpers
                 out xValues,
                 out yValues,
                 out zValues,
-                out min1,
-                out max1
+                out sampledMin,
+                out sampledMax
             );
-            min = min1;
-            max = max1;
+            min = sampledMin;
+            max = sampledMax;
             return CreateContourLines(
                 xValues, yValues, zValues,
                 isoLevels, contourLevels,
-                min1, max1);
+                sampledMin, sampledMax);
         }
 
         /// <summary>
