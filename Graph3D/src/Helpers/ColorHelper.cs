@@ -44,7 +44,7 @@ namespace Graph3D.Helpers
                     // Example: three colours with v = 0.75 gives unit 0.5 and segment 1, so the
                     // result is halfway from colors[1] to colors[2].
                     return Color.Lerp(colors[i], colors[i + 1], 
-                        (float)Helper.MapRange(v, (float)start, (float)(start + unit), 0f, 1f));
+                        Helper.MapRange(v, (float)start, (float)(start + unit), 0f, 1f));
                 }
                 // for next iteration
                 start += unit;
