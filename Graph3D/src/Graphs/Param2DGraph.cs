@@ -181,9 +181,9 @@ namespace Graph3D.Graphs
             Reset();
 
             int index = 0;
-            var rU = Ranges["u"].Value;
+            var rangeU = Ranges["u"].Value;
 
-            for (double u = rU.From; u <= rU.To; u += rU.Step)
+            for (double u = rangeU.From; u <= rangeU.To; u += rangeU.Step)
             {
                 token.ThrowIfCancellationRequested();
 
@@ -209,7 +209,7 @@ namespace Graph3D.Graphs
 
             // This uses the same u sequence as the first loop, so index lines up with the stored
             // results.
-            for (double u = rU.From; u <= rU.To; u += rU.Step)
+            for (double u = rangeU.From; u <= rangeU.To; u += rangeU.Step)
             {
                 AddLineTo(results[index++], Color);
             }
