@@ -337,10 +337,10 @@ namespace Graph3D.Graphs
             if (linesVertices != null && lineCount > 1)
             {
                 Matrix view = effect.View;
-                foreach (Vector3 value in FX_BLUR)
+                foreach (Vector3 offset in FX_BLUR)
                 {
                     // Each pass is offset from the view Draw set.
-                    effect.View = view * Matrix.CreateTranslation(value);
+                    effect.View = view * Matrix.CreateTranslation(offset);
 
                     effect.GraphicsDevice.SetVertexBuffer(this.vertexFXBuffer);
 
