@@ -64,18 +64,18 @@ namespace Graph3D.Graphs
             this.IsVisible = true;
             this.Opacity = 1f;
 
-            Parameter p1 = new Parameter("θ", 0);
-            Parameter p2 = new Parameter("φ", 0);
-            Parameter p3 = new Parameter("t", 0);
+            Parameter theta = new Parameter("θ", 0);
+            Parameter phi = new Parameter("φ", 0);
+            Parameter time = new Parameter("t", 0);
 
             // φ is added before θ; what depends on this order isn't visible here.
-            this.AddParameter(p2);
-            this.AddParameter(p1);
-            this.AddParameter(p3);
+            this.AddParameter(phi);
+            this.AddParameter(theta);
+            this.AddParameter(time);
 
-            this.parameterTheta = p1;
-            this.parameterPhi = p2;
-            this.parameterTime = p3;
+            this.parameterTheta = theta;
+            this.parameterPhi = phi;
+            this.parameterTime = time;
 
             this.Ranges["θ"] = new Range(0.0, 360.0, 36);
             this.Ranges["φ"] = new Range(0.0, 360.0, 36);
@@ -369,8 +369,8 @@ namespace Graph3D.Graphs
 
                 // Ranges are walked in degrees and turned into radians per sample; the loop
                 // includes To, so a 0–360 range samples both ends of the seam.
-                Range rTheta = (Range)this.Ranges["θ"].Value.ToDegree();
-                Range rPhi = (Range)this.Ranges["φ"].Value.ToDegree();
+                Range rTheta = this.Ranges["θ"].Value.ToDegree();
+                Range rPhi = this.Ranges["φ"].Value.ToDegree();
 
                 double time = this.Time;
 
@@ -387,15 +387,15 @@ namespace Graph3D.Graphs
 
                 // k is the θ row and j the φ column of the sample grid.
                 int k = 0;
-                for (double i = rTheta.From; i <= rTheta.To; i += rTheta.Step)
+                for (double thetaDegrees = rTheta.From; thetaDegrees <= rTheta.To; thetaDegrees += rTheta.Step)
                 {
                     token.ThrowIfCancellationRequested();
 
                     int j = 0;
-                    for (double a = rPhi.From; a <= rPhi.To; a += rPhi.Step)
+                    for (double phiDegrees = rPhi.From; phiDegrees <= rPhi.To; phiDegrees += rPhi.Step)
                     {
-                        double theta = this.DegToRad(i);
-                        double phi = this.DegToRad(a);
+                        double theta = this.DegToRad(thetaDegrees);
+                        double phi = this.DegToRad(phiDegrees);
 
                         Vector3 point = this.Calculate(theta, phi, time);
                         point = this.CutOff(point);
@@ -467,16 +467,16 @@ namespace Graph3D.Graphs
         {
             double max = 0.0;
 
-            Range rTheta = (Range)this.Ranges["θ"].Value.ToDegree();
-            Range rPhi = (Range)this.Ranges["φ"].Value.ToDegree();
+            Range rTheta = this.Ranges["θ"].Value.ToDegree();
+            Range rPhi = this.Ranges["φ"].Value.ToDegree();
             double time = this.Time;
 
-            for (double i = rTheta.From; i <= rTheta.To; i += rTheta.Step)
+            for (double thetaDegrees = rTheta.From; thetaDegrees <= rTheta.To; thetaDegrees += rTheta.Step)
             {
-                for (double a = rPhi.From; a <= rPhi.To; a += rPhi.Step)
+                for (double phiDegrees = rPhi.From; phiDegrees <= rPhi.To; phiDegrees += rPhi.Step)
                 {
-                    double theta = this.DegToRad(i);
-                    double phi = this.DegToRad(a);
+                    double theta = this.DegToRad(thetaDegrees);
+                    double phi = this.DegToRad(phiDegrees);
 
                     Vector3 point = this.Calculate(theta, phi, time);
                     // Uses Z before the Y/Z swap and mapping, so this is the largest |r·cos θ|
