@@ -326,27 +326,27 @@ namespace Graph3D.Graphs
 
             if (z > mid)
             {
-                double d1 = z - mid;
-                var dd = Distance(mid, fMax);
-                if (dd == 0)
+                double distance = z - mid;
+                var maxDistance = Distance(mid, fMax);
+                if (maxDistance == 0)
                 {
                     return Color.White.ToVector3();
                 }
-                // This is d1 / dd, the fraction of the way from the midpoint to the end of the
-                // range.
-                double d2 = 1.0 / (dd / d1);
-                return Vector3.SmoothStep(ZERO_COLOR, MAX_COLOR, (float)d2);
+                // This is distance / maxDistance, the fraction of the way from the midpoint to the
+                // end of the range.
+                double amount = 1.0 / (maxDistance / distance);
+                return Vector3.SmoothStep(ZERO_COLOR, MAX_COLOR, (float)amount);
             }
             else if (z < mid)
             {
-                double d1 = mid - z;
-                var dd = Distance(mid, fMin);
-                if (dd == 0)
+                double distance = mid - z;
+                var minDistance = Distance(mid, fMin);
+                if (minDistance == 0)
                 {
                     return Color.White.ToVector3();
                 }
-                double d2 = 1.0 / (dd / d1);
-                return Vector3.SmoothStep(ZERO_COLOR, MIN_COLOR, (float)d2);
+                double amount = 1.0 / (minDistance / distance);
+                return Vector3.SmoothStep(ZERO_COLOR, MIN_COLOR, (float)amount);
             }
             return ZERO_COLOR;
         }
@@ -430,7 +430,7 @@ namespace Graph3D.Graphs
         protected Vector3 Calculate(double u, double v, double t)
         {
             // 参数方程的赋值
-            Vector3 vv = Vector_NaN;
+            Vector3 point = Vector_NaN;
 
             try
             {
@@ -439,7 +439,7 @@ namespace Graph3D.Graphs
                 parameterV.Value = v;
                 parameterT.Value = t;
 
-                vv = new Vector3(
+                point = new Vector3(
                     (float)(double)ExpressionX.Execute(Parameters), // 自变量
                     (float)(double)ExpressionY.Execute(Parameters),
                     (float)(double)ExpressionZ.Execute(Parameters)
@@ -447,7 +447,7 @@ namespace Graph3D.Graphs
             }
             catch { }
 
-            return vv;
+            return point;
         }
 
         private static readonly VertexPositionNormalColor EMPTY_VERTEX = default(VertexPositionNormalColor);
@@ -544,17 +544,17 @@ namespace Graph3D.Graphs
             float valueMaxY = float.NaN;
             float valueMaxZ = float.NaN;
 
-            for (double u = rangeU.From, ii = 0; u < rangeU.To; u += rangeU.Step, ii++)
+            for (double u = rangeU.From, uIndex = 0; u < rangeU.To; u += rangeU.Step, uIndex++)
             {
                 token.ThrowIfCancellationRequested();
-                for (double v = rangeV.From, jj = 0; v < rangeV.To; v += rangeV.Step, jj++)
+                for (double v = rangeV.From, vIndex = 0; v < rangeV.To; v += rangeV.Step, vIndex++)
                 {
                     // 计算位置
                     Vector3 p = Calculate(u, v, t);
                     p = CutOff(p);
                     p = SwapYZ(p);
                     p = MapRange(p);
-                    points[(int)ii, (int)jj] = p;
+                    points[(int)uIndex, (int)vIndex] = p;
 
                     if (float.IsNaN(valueMinX) || valueMinX > p.X)
                     {
@@ -589,22 +589,22 @@ namespace Graph3D.Graphs
 
 
             // 颜色设置为随着Z来变类似黄金矿点
-            int arrLen = points.GetLength(0);
-            int arrLen2 = points.GetLength(1);
-            int iii = 0;
+            int uCount = points.GetLength(0);
+            int vCount = points.GetLength(1);
+            int i = 0;
             // Each cell becomes two triangles: (i,j),(i+1,j),(i+1,j+1) and
             // (i,j),(i,j+1),(i+1,j+1). p4 is the same point as p1.
-            for (; iii < arrLen - 1; iii += 1) // 步长是指轴上定义域的间隔单位多少
+            for (; i < uCount - 1; i += 1) // 步长是指轴上定义域的间隔单位多少
             {
-                for (int jj = 0; jj < arrLen2 - 1; jj += 1)
+                for (int j = 0; j < vCount - 1; j += 1)
                 {
-                    Vector3 p1 = points[iii, jj];
+                    Vector3 p1 = points[i, j];
                     Vector3 p2, p3, p4, p5, p6;
-                    p2 = points[iii + 1, jj];
-                    p3 = points[iii + 1, jj + 1];
-                    p4 = points[iii, jj];
-                    p5 = points[iii, jj + 1];
-                    p6 = points[iii + 1, jj + 1];
+                    p2 = points[i + 1, j];
+                    p3 = points[i + 1, j + 1];
+                    p4 = points[i, j];
+                    p5 = points[i, j + 1];
+                    p6 = points[i + 1, j + 1];
 
                     // 如果包含NaN的值，则跳过
                     if (ContainsNaN(p1, p2, p3, p4, p5, p6))
@@ -688,14 +688,14 @@ namespace Graph3D.Graphs
             }
             fMin = valueMinY;
             fMax = valueMaxY;
-            int arrLen = points.GetLength(0);
-            int ii = 0;
+            int count = points.GetLength(0);
+            int i = 0;
             // Consecutive samples are joined in red. No triangles are made, so a curve has only
             // wire.
-            for (; ii < arrLen - 1; ii += 1) // 步长是指轴上定义域的间隔单位多少
+            for (; i < count - 1; i += 1) // 步长是指轴上定义域的间隔单位多少
             {
-                Vector3 p1 = points[ii];
-                Vector3 p2 = points[ii + 1];
+                Vector3 p1 = points[i];
+                Vector3 p2 = points[i + 1];
 
                 AddLine(p1, p2, Color.Red);
             }
