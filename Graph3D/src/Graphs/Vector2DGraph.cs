@@ -125,15 +125,15 @@ namespace Graph3D.Graphs
 
                 // A complex result contributes only its real part. Any other result type leaves
                 // the component NaN, and Create then drops the point.
-                if (resultX is double padR)
-                    rX = (float)padR;
-                else if (resultX is Complex comR)
-                    rX = (float)comR.Real;
+                if (resultX is double doubleX)
+                    rX = (float)doubleX;
+                else if (resultX is Complex complexX)
+                    rX = (float)complexX.Real;
 
-                if (resultY is double padI)
-                    rY = (float)padI;
-                else if (resultY is Complex comI)
-                    rY = (float)comI.Real;
+                if (resultY is double doubleY)
+                    rY = (float)doubleY;
+                else if (resultY is Complex complexY)
+                    rY = (float)complexY.Real;
 
                 return new Vector2(rX, rY);
             }
@@ -197,9 +197,6 @@ namespace Graph3D.Graphs
             // The arrow head is 20% darker than its line, blended toward black.
             Vector3 c = Color.Lerp(Color.Black, color, 0.8f).ToVector3();
 
-            var sub = arrowHead - startPosition;
-            var mag = sub.Length();
-
             var lengthP = 0.17f;
 
 
@@ -208,7 +205,6 @@ namespace Graph3D.Graphs
             var p3 = startPosition + result * lengthP;
 
             arrowVertices[arrowIndex++] = new VertexPositionNormalColor(new Vector3(p1.X, p1.Y, 0), NORMAL, c);
-            var sub1 = arrowHead - startPosition;
             arrowVertices[arrowIndex++] = new VertexPositionNormalColor(new Vector3(p2.X, p2.Y, 0), NORMAL, c);
             arrowVertices[arrowIndex++] = new VertexPositionNormalColor(new Vector3(p3.X, p3.Y, 0), NORMAL, c);
 
@@ -217,7 +213,6 @@ namespace Graph3D.Graphs
             p3 = startPosition + result * lengthP;
 
             arrowVertices[arrowIndex++] = new VertexPositionNormalColor(new Vector3(p1.X, p1.Y, 0), NORMAL, c);
-            var sub2 = arrowHead - startPosition;
             arrowVertices[arrowIndex++] = new VertexPositionNormalColor(new Vector3(p2.X, p2.Y, 0), NORMAL, c);
             arrowVertices[arrowIndex++] = new VertexPositionNormalColor(new Vector3(p3.X, p3.Y, 0), NORMAL, c);
         }
@@ -239,17 +234,17 @@ namespace Graph3D.Graphs
             fMin = MaxValue;
             fMax = MinValue;
 
-            List<Tuple<Vector2, Vector2, Vector2>> list = new List<Tuple<Vector2, Vector2, Vector2>>();
+            List<Tuple<Vector2, Vector2, Vector2>> arrows = new List<Tuple<Vector2, Vector2, Vector2>>();
 
             // The loop covers twice the configured span, -20..20 for the default range, before
             // MapRange converts each point into plot space.
-            for (double j = ry.From * 2; j <= ry.To * 2; j += ry.Step)
+            for (double y = ry.From * 2; y <= ry.To * 2; y += ry.Step)
             {
-                for (double i = rx.From * 2; i <= rx.To * 2; i += rx.Step)
+                for (double x = rx.From * 2; x <= rx.To * 2; x += rx.Step)
                 {
                     token.ThrowIfCancellationRequested();
 
-                    v0 = new Vector2((float)i, (float)j); // Original point
+                    v0 = new Vector2((float)x, (float)y); // Original point
                     v0 = MapRange(v0);                    // IN 3D SPACE
 
                     v = CalculateVector(v0.X, v0.Y, Time); // Direction vector
@@ -271,15 +266,15 @@ namespace Graph3D.Graphs
                             fMax = mag;
 
 
-                        list.Add(new Tuple<Vector2, Vector2, Vector2>(v0, v, v1));
+                        arrows.Add(new Tuple<Vector2, Vector2, Vector2>(v0, v, v1));
                         index++;
                     }
                 }
             }
 
-            foreach (var g in list)
+            foreach (var arrow in arrows)
             {
-                var sub = g.Item3 - g.Item1; // direction vector
+                var sub = arrow.Item3 - arrow.Item1; // direction vector
                 var mag = sub.Length(); // magnitude
 
                 // Magnitudes are mapped onto 0..1 between fMin and fMax, which sets the blend from
@@ -287,8 +282,8 @@ namespace Graph3D.Graphs
                 var r = Helper.MapRange(mag, (float)fMin, (float)fMax, 0f, 1f);
                 var color = Color.Lerp(LowColor, HighColor, r);
 
-                AddLine(g.Item1, g.Item3, color);
-                AddArrow(g.Item1, g.Item2, g.Item3, color);
+                AddLine(arrow.Item1, arrow.Item3, color);
+                AddArrow(arrow.Item1, arrow.Item2, arrow.Item3, color);
             }
 
             // Counts come from the number of valid points. For 100 points, verticesLength is 100*6
@@ -336,8 +331,8 @@ namespace Graph3D.Graphs
         {
             if (lineLength > 0)
             {
-                // Lines use WireAlpha, and arrows use twice that at 580. Both override the alpha
-                // passed to Draw.
+                // Lines use WireAlpha, and arrows use twice that in DrawArrows. Both override the
+                // alpha passed to Draw.
                 effect.Alpha = WireAlpha;
 
                 var view = effect.View;
