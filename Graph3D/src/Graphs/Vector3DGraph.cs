@@ -146,23 +146,23 @@ namespace Graph3D.Graphs
                 this.parameterZ.Value = z;
                 this.parameterTime.Value = t;
 
-                object a = this.expX.Execute(this.Parameters);
-                object b = this.expY.Execute(this.Parameters);
-                object c = this.expZ.Execute(this.Parameters);
+                object resultX = this.expX.Execute(this.Parameters);
+                object resultY = this.expY.Execute(this.Parameters);
+                object resultZ = this.expZ.Execute(this.Parameters);
                 
                 float x_val = float.NaN;
                 float y_val = float.NaN;
                 float z_val = float.NaN;
 
                 
-                if (a is double d) x_val = (float)d;
-                else if (a is Complex ac) x_val = (float)ac.Real;
+                if (resultX is double doubleX) x_val = (float)doubleX;
+                else if (resultX is Complex complexX) x_val = (float)complexX.Real;
 
-                if (b is double e) y_val = (float)e;
-                else if (b is Complex bc) y_val = (float)bc.Real;
+                if (resultY is double doubleY) y_val = (float)doubleY;
+                else if (resultY is Complex complexY) y_val = (float)complexY.Real;
 
-                if (c is double f) z_val = (float)f;
-                else if (c is Complex cc) z_val = (float)cc.Real;
+                if (resultZ is double doubleZ) z_val = (float)doubleZ;
+                else if (resultZ is Complex complexZ) z_val = (float)complexZ.Real;
                 
                 
                 return new Vector3(x_val, y_val, z_val);
@@ -266,9 +266,9 @@ namespace Graph3D.Graphs
                             // Grid coordinates are mapped into display space before evaluation, so
                             // the formula sees display units, not the user's range. For example,
                             // with _minX = 0 and _maxX = 10, x = 10 becomes 5.
-                            var px = (float) MapRange(p1.X, this._minX, this._maxX, -5, 5);
-                            var py = (float) MapRange(p1.Y, this._minY, this._maxY, -5, 5);
-                            var pz = (float) MapRange(p1.Z, this._minZ, this._maxZ, -10, 10);
+                            var px = MapRange(p1.X, this._minX, this._maxX, -5, 5);
+                            var py = MapRange(p1.Y, this._minY, this._maxY, -5, 5);
+                            var pz = MapRange(p1.Z, this._minZ, this._maxZ, -10, 10);
 
                             p1 = new Vector3(px, py, pz);
 
