@@ -12,7 +12,7 @@ namespace Graph3D
         {
             // split value in base and exponent
             var baseValue = double.NaN;
-            var exponent = 1; ;
+            var exponent = 1;
             SplitNumber(value, out baseValue, out exponent);
             Base = baseValue;
             Exponent = exponent;
@@ -61,15 +61,15 @@ namespace Graph3D
 
             // Current-culture formatting here, but IsScientificNumber uses invariant culture; a
             // culture with a different decimal separator changes what Parse sees.
-            var num = value.ToString();
-            int index = num.IndexOf("E");
+            var text = value.ToString();
+            int index = text.IndexOf("E");
 
             if (index >= 0)
             {
-                var s = checked(index + 1);
-                var length = checked(num.Length - s);
-                exponent = int.Parse(num.Substring(s, length));
-                baseValue = double.Parse(num.Substring(0, index));
+                var start = index + 1;
+                var length = text.Length - start;
+                exponent = int.Parse(text.Substring(start, length));
+                baseValue = double.Parse(text.Substring(0, index));
                 // Returns true only if the value was in E notation with an exponent other than 1.
                 return exponent != 1;
             }
