@@ -245,7 +245,7 @@ namespace Graph3D
                 {
                     // A zero multiple is shown as the number itself, not as "0π".
                     case 0:
-                        return FormatNumber((double)value, decimalPlaces);
+                        return FormatNumber(value, decimalPlaces);
                     case -1:
                         return "-" + constantChar;
                     case 1:
@@ -254,7 +254,7 @@ namespace Graph3D
                         return multiplier + constantChar.ToString();
                 }
             }
-            return FormatNumber((double)value, decimalPlaces);
+            return FormatNumber(value, decimalPlaces);
         }
 
         /// <summary>
