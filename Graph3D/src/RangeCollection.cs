@@ -65,12 +65,12 @@ namespace Graph3D
 
 		public IEnumerator<Range> GetEnumerator()
 		{
-			return (IEnumerator<Range>)dictionary.Values.GetEnumerator();
+			return dictionary.Values.GetEnumerator();
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return (IEnumerator)dictionary.Values.GetEnumerator();
+			return dictionary.Values.GetEnumerator();
 		}
 
 		public void Add(Range range)
