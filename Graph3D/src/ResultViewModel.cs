@@ -67,7 +67,7 @@ namespace Graph3D
 			int count = 1;
 			foreach (double result in results)
 			{
-				this.rowValues.Add (variable.ToUpper() + count.ToString() + GetFormattedValue((object)result));
+				this.rowValues.Add (variable.ToUpper() + count.ToString() + GetFormattedValue(result));
 				count++;
 			}
 			IsSolveExpression = true;
@@ -82,17 +82,17 @@ namespace Graph3D
 			get
 			{
 				var expression = ViewModelLocator.SharedLocator.Function.ExpressionF;
-				IExpression exp = null;
+				IExpression parsed = null;
 				try
 				{
-					// A parse failure leaves exp null, which falls through to the x/y range text
+					// A parse failure leaves parsed null, which falls through to the x/y range text
 					// below.
-					exp = new Processor().Parse(expression.ToString());
+					parsed = new Processor().Parse(expression.ToString());
 				}
 				catch
 				{
 				}
-				var solveExp = exp as Solve;
+				var solveExp = parsed as Solve;
 				if (solveExp != null)
 				{
 					// Solve rows always report a fixed -100 to 100 range, independent of the
