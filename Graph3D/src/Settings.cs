@@ -320,7 +320,6 @@ namespace Graph3D
         /// </summary>
         public static Settings Load()
         {
-            Settings settings = null;
             using (IsolatedStorageFile file = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 // With no file, Default is returned and nothing is written until Save is called.
@@ -338,16 +337,16 @@ namespace Graph3D
                     }
                 }
             }
-            return settings ?? Settings.Default;
+            return Settings.Default;
         }
 
         public void AddFunction(Function fn)
         {
             // Names match case-insensitively, so adding "Foo" replaces an existing "foo" and the
             // new entry moves to the end.
-            Function n = this.Functions.Where(f => f.Name.ToLower() == fn.Name.ToLower()).FirstOrDefault();
-            if (n != null)
-                this.Functions.Remove(n);
+            Function existing = this.Functions.Where(f => f.Name.ToLower() == fn.Name.ToLower()).FirstOrDefault();
+            if (existing != null)
+                this.Functions.Remove(existing);
 
             this.Functions.Add(fn);
         }
