@@ -772,17 +772,17 @@ namespace Graph3D
                     // the real type.
                     return new Function(this.zFunction, this.AngleMeasurement) { Name = this.Name, FnType = this.FnType };
                 case FunctionType.Vector3D:
-                    var func = Function.CreateVector3D(this.xFunction, this.yFunction, this.zFunction, this.AngleMeasurement);
-                    func.Name = this.Name;
-                    return func;
+                    var vector3D = Function.CreateVector3D(this.xFunction, this.yFunction, this.zFunction, this.AngleMeasurement);
+                    vector3D.Name = this.Name;
+                    return vector3D;
                 case FunctionType.FuncUV:
                     // Texts are already in u/v form, so converting them again leaves them
                     // unchanged.
                     return new Function(this.xFunction, this.yFunction, this.zFunction, this.AngleMeasurement) { Name = this.Name, FnType = this.FnType };
                 case FunctionType.Vector2D:
-                    var func_2 = Function.CreateVector2D(this.xFunction, this.yFunction, this.AngleMeasurement);
-                    func_2.Name = this.Name;
-                    return func_2;
+                    var vector2D = Function.CreateVector2D(this.xFunction, this.yFunction, this.AngleMeasurement);
+                    vector2D.Name = this.Name;
+                    return vector2D;
                 case FunctionType.Param2D:
                     return new Function(this.xFunction, this.yFunction, this.AngleMeasurement) { Name = this.Name, FnType = this.FnType };
                 default:
@@ -798,10 +798,10 @@ namespace Graph3D
             // True when z depends on u or v outside a sum, product, integral or derivative that
             // binds them. If any bound use of the variable exists, that variable counts as not
             // free.
-            var v = new Variable("u");
-            var w = new Variable("v");
-            return xFunc.Maths.Parser.HasVar(this.zFuncExp, v) && !IsCounterVariable(this.zFuncExp, v) ||
-                xFunc.Maths.Parser.HasVar(this.zFuncExp, w) && !IsCounterVariable(this.zFuncExp, w);
+            var u = new Variable("u");
+            var v = new Variable("v");
+            return xFunc.Maths.Parser.HasVar(this.zFuncExp, u) && !IsCounterVariable(this.zFuncExp, u) ||
+                xFunc.Maths.Parser.HasVar(this.zFuncExp, v) && !IsCounterVariable(this.zFuncExp, v);
         }
 
         /// <summary>
