@@ -226,9 +226,9 @@ namespace Graph3D
 
         public void Draw(GameTime gameTime, Matrix world, Matrix view, Matrix projection)
         {
-            // This local shadows the IsCube property and holds the half-height in units, 5 or 10.
+            // The half-height of the box in units, 5 or 10.
             // It sets the range of the vertical-axis label loops.
-            var IsCube = this.IsCube ? 5 : 10;
+            var halfHeight = this.IsCube ? 5 : 10;
 
             var currentRotationY = Graph3DGame.Current.CurrentRotationY;
             var currentRotationX = Graph3DGame.Current.CurrentRotationX;
@@ -264,7 +264,7 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            string label = null;
+            string lastLabel = null;
 
             // Eleven tick positions run from -5 to 5. MapRange is called with the bounds reversed
             // (5, -5), so c = -5 gets rangeY.To. For example, with Y from -10 to 10, c = -5 maps
@@ -282,9 +282,9 @@ namespace Graph3D
 
                 // If the last label had more than two digits, this tick is skipped and the state
                 // reset. Wide labels are thinned to every other position so they do not overlap.
-                if (label != null && label.Replace("-", "").Length > 2)
+                if (lastLabel != null && lastLabel.Replace("-", "").Length > 2)
                 {
-                    label = null;
+                    lastLabel = null;
                     continue;
                 }
 
@@ -295,7 +295,7 @@ namespace Graph3D
 
                 // Ranges narrower than the tick count round adjacent ticks to the same text; the
                 // repeat is not drawn.
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -322,7 +322,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
 
             models['Y'].Draw(
@@ -335,7 +335,7 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            label = null;
+            lastLabel = null;
 
             for (int c = -5; c <= 5; c++)
             {
@@ -346,16 +346,16 @@ namespace Graph3D
                     continue;
                 }
 
-                if (label != null && label.Replace("-", "").Length > 2)
+                if (lastLabel != null && lastLabel.Replace("-", "").Length > 2)
                 {
-                    label = null;
+                    lastLabel = null;
                     continue;
                 }
 
                 var s = rangeY.To < 5 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -378,7 +378,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
 
             models['X'].Draw(
@@ -391,7 +391,7 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            label = null;
+            lastLabel = null;
 
             for (int c = -5; c <= 5; c++)
             {
@@ -404,16 +404,16 @@ namespace Graph3D
                     continue;
                 }
 
-                if (label != null && label.Replace("-", "").Length > 2)
+                if (lastLabel != null && lastLabel.Replace("-", "").Length > 2)
                 {
-                    label = null;
+                    lastLabel = null;
                     continue;
                 }
 
                 var s = rangeX.To < 5 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -436,7 +436,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
 
             models['X'].Draw(
@@ -449,7 +449,7 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            label = null;
+            lastLabel = null;
 
             for (int c = -5; c <= 5; c++)
             {
@@ -460,16 +460,16 @@ namespace Graph3D
                     continue;
                 }
 
-                if (label != null && label.Replace("-", "").Length > 2)
+                if (lastLabel != null && lastLabel.Replace("-", "").Length > 2)
                 {
-                    label = null;
+                    lastLabel = null;
                     continue;
                 }
 
                 var s = rangeX.To < 5 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -492,7 +492,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
 
             models['Z'].Draw(
@@ -505,13 +505,13 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            label = null;
+            lastLabel = null;
 
-            // The vertical labels cover -IsCube..IsCube, one per unit of box height, to match the
+            // The vertical labels cover -halfHeight..halfHeight, one per unit of box height, to match the
             // bands built in CreateGrid. There is no width thinning here.
-            for (int c = -IsCube; c <= IsCube; c++)
+            for (int c = -halfHeight; c <= halfHeight; c++)
             {
-                var mappedValue = Helper.MapRange(c, -IsCube, IsCube, (float)rangeZ.From, (float)rangeZ.To);
+                var mappedValue = Helper.MapRange(c, -halfHeight, halfHeight, (float)rangeZ.From, (float)rangeZ.To);
 
                 if (float.IsNaN(mappedValue) || float.IsInfinity(mappedValue))
                 {
@@ -522,7 +522,7 @@ namespace Graph3D
                 var s = rangeZ.To < 10 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -545,7 +545,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
 
             models['Z'].Draw(
@@ -558,11 +558,11 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            label = null;
+            lastLabel = null;
 
-            for (int c = -IsCube; c <= IsCube; c++)
+            for (int c = -halfHeight; c <= halfHeight; c++)
             {
-                var mappedValue = Helper.MapRange(c, -IsCube, IsCube, (float)rangeZ.From, (float)rangeZ.To);
+                var mappedValue = Helper.MapRange(c, -halfHeight, halfHeight, (float)rangeZ.From, (float)rangeZ.To);
 
                 if (float.IsNaN(mappedValue) || float.IsInfinity(mappedValue))
                 {
@@ -572,7 +572,7 @@ namespace Graph3D
                 var s = rangeZ.To < 10 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -595,7 +595,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
         }
     }
@@ -656,7 +656,7 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            string label = null;
+            string lastLabel = null;
 
             // The loop covers c = -10..10 but maps from -5..5, so values extrapolate past the
             // range. For example, with X from -5 to 5, c = 10 gives 10.
@@ -669,16 +669,16 @@ namespace Graph3D
                     continue;
                 }
 
-                if (label != null && label.Replace("-", "").Length > 2)
+                if (lastLabel != null && lastLabel.Replace("-", "").Length > 2)
                 {
-                    label = null;
+                    lastLabel = null;
                     continue;
                 }
 
                 var s = rangeX.To <= 5 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -706,7 +706,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
 
             models['Y'].Draw(
@@ -718,7 +718,7 @@ namespace Graph3D
                 captionColor,
                 captionAlpha);
 
-            label = null;
+            lastLabel = null;
 
             for (int c = -10; c <= 10; c++)
             {
@@ -738,7 +738,7 @@ namespace Graph3D
                 var s = rangeY.To <= 5 ? "0.0" : "0";
                 var lbl = Math.Round(mappedValue, 1).ToString(s, CultureInfo.InvariantCulture);
 
-                if (lbl == label)
+                if (lbl == lastLabel)
                 {
                     continue;
                 }
@@ -760,7 +760,7 @@ namespace Graph3D
                     p += 110;
                 }
 
-                label = lbl;
+                lastLabel = lbl;
             }
         }
     }
