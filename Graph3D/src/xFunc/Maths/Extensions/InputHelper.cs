@@ -38,12 +38,11 @@ namespace xFunc.Maths.Extensions
 
         public static int? GetNumber(Keys key)
         {
-            var k = (int)key;
-            // Checks the raw enum values of the Keys ranges tested in IsDigit: 48..57 for D0..D9,
-            // 96..105 for NumPad0..NumPad9. For example NumPad7 is 103, and 103 - 96 = 7. Any
-            // other key returns null instead of throwing.
-            if (k >= 48 && k <= 57) return k - 48;
-            else if (k >= 96 && k <= 105) return k - 96;
+            // Checks the Keys ranges tested in IsDigit: D0..D9 and NumPad0..NumPad9. The digit is
+            // the key's distance from the range's start, so NumPad7 gives 7. Any other key returns
+            // null instead of throwing.
+            if (key >= Keys.D0 && key <= Keys.D9) return key - Keys.D0;
+            else if (key >= Keys.NumPad0 && key <= Keys.NumPad9) return key - Keys.NumPad0;
             return null;
         }
 
