@@ -102,7 +102,7 @@ namespace Graph3D
 				var rangeString = GetRangeString("x", 
 					0 - ViewModelLocator.SharedLocator.Range.RangeXValue, 
 					ViewModelLocator.SharedLocator.Range.RangeXValue);
-				if (HasMultipleInputParamters())
+				if (HasMultipleInputParameters())
 				{
 					rangeString += "; " + GetRangeString("y", 
 						0 - ViewModelLocator.SharedLocator.Range.RangeYValue, 
@@ -295,7 +295,7 @@ namespace Graph3D
 
 		public virtual int GetRowCount ()
 		{
-			if (!HasMultipleInputParamters())
+			if (!HasMultipleInputParameters())
 			{
 				return GetRowForXCount ();
 			}
@@ -346,7 +346,7 @@ namespace Graph3D
 			return rowValues [rowIndex];
 		}
 
-		public bool HasMultipleInputParamters()
+		public bool HasMultipleInputParameters()
 		{
 			return exp != null && Parser.HasVar(exp, new Variable("y"));
 		}

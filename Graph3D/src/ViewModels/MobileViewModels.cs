@@ -29,7 +29,7 @@ namespace Graph3D.ViewModels
 
             // Expressions with two inputs give (x, y, result) cells. Otherwise each row is a
             // single x and its result.
-            if (HasMultipleInputParamters())
+            if (HasMultipleInputParameters())
             {
                 int rows = GetRowCount();
                 for (int i = 0; i < rows; i++)
